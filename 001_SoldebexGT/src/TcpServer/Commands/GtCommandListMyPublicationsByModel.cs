@@ -1,0 +1,25 @@
+using Soldebex.GT.Database;
+
+using Soldebex.GT.Logs;
+
+namespace Soldebex.GT.TcpServer.Commands
+{
+    class GtCommandListMyPublicationsByModel: GtCommandListPublicationsByModel {
+
+        /// <summary>
+        /// Same as the parent command, but limited to publications sent to the user.
+        /// </summary>
+        protected override System.Collections.Generic.List<GtCommandListCampEnCours.Campaign> GetListCampaign(DB ADB, CmdParams AParams, out int n) {
+
+            return base.GetListCampaign(ADB, AParams, /*filter=*/true, /*isUserSent=*/true, out n);
+
+        }
+
+        /// <summary>
+        /// No command-bit check here; access rests on the filtering of the list itself.
+        /// </summary>
+        protected override void DoCheckRights() {
+           
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+namespace Soldebex.Automation
+{
+  /// <summary>
+  /// Signs in, returns the user list, and signs out in finally even when listing throws.
+  /// </summary>
+  public static class CmdListUser
+  {
+    public static List<User> Execute(ConnectionInfo AInfo)
+    {
+      Command.Result r;
+      var secret = Command.GetEcdhSecret(AInfo);
+      string cookie;
+      r = Command.Logon(AInfo, secret, out cookie);
+      if (r.Status != Status.NoError) throw new ECommandException(r);
+      try
+      {
+        var cmd = new CommandListUser();
+        r = cmd.Execute(AInfo, cookie);
+        // A non-NoError status becomes ECommandException before any response parsing.
+        if (r.Status != Status.NoError) throw new ECommandException(r);
+        return cmd.GetListFromResponse(r);
+      }
+      finally
+      {
+        var cmd = new CommandLogout();
+        cmd.Execute(AInfo, cookie);
+      }
+    }
+  }
+}

@@ -1,0 +1,23 @@
+using System;
+namespace Soldebex.Automation
+{
+    /// <summary>
+    /// Deletes a user by numeric id.
+    /// </summary>
+    class CommandDeleteUser : Command
+    {
+        public Int32 UserId;
+
+        protected override int CommandCte()
+        {
+            return 1063;
+        }
+
+        protected override void BuildParams()
+        {
+            base.BuildParams();
+
+            m_Params.Add(UserId.ToString());
+        }
+    }
+}

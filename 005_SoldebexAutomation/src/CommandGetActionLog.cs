@@ -1,0 +1,25 @@
+using System;
+namespace Soldebex.Automation
+{
+    /// <summary>
+    /// Fetches the log of one action run, identified by AcsId.
+    /// </summary>
+    class CommandGetActionLog : Command
+    {
+        public Int64 AcsId;
+
+        protected override int CommandCte()
+        {
+            return 1052;
+        }
+
+        protected override void BuildParams()
+        {
+            base.BuildParams();
+
+            m_Params.Add(AcsId.ToString());
+        }
+
+
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Net.Http;
+
+namespace Soldebex.Automation
+{
+    class CommandGetLogonInfo : Command
+    {
+        /// <summary>
+        /// Member order matches the field order of the tab-separated response, since GetInfo
+        /// indexes by the enum value.
+        /// </summary>
+        public enum InstanceInfo
+        {
+            AUTH_TYPE, ECDH_PUBLIC_KEY, AUTHORIZATION_ENDPOINT, TOKEN_ENDPOINT,
+            SCOPE, CLIENT_ID, PROFILE_ENDPOINT, ALLOW_GT_LOGON, OIDC_PORTAL_NAME,
+            CLIENT_SECRET
+        };
+
+        /// <summary>
+        /// Runs before logon, so no session id is sent.
+        /// </summary>
+        protected override bool HasSession() { return false; }
+
+        protected override int CommandCte() { return 1142; }
+
+        protected override string BuildCommand(string ASessionId)
+        {
+            return String.Format("{0}", CommandCte());
+        }
+
+        public static string GetInfo(Command.Result result, InstanceInfo info)
+        {
+            string[] nv = result.ResponseString.Split('\t');
+            // At least ten fields are required, one per InstanceInfo member; extra fields are
+            // ignored.
+            if (nv.Length < 10)
+                throw new Exception("Invalid server response");
+            return nv[(int)info];
+        }
+    }
+}

@@ -1,5 +1,4 @@
 using System;
-using System.Net.Http;
 
 namespace Soldebex.Automation
 {
@@ -31,9 +30,9 @@ namespace Soldebex.Automation
         public static string GetInfo(Command.Result result, InstanceInfo info)
         {
             string[] nv = result.ResponseString.Split('\t');
-            // At least ten fields are required, one per InstanceInfo member; extra fields are
-            // ignored.
-            if (nv.Length < 10)
+            // The server sends all ten fields only for OAuth authentication; otherwise just the
+            // authentication type and the public key. Asking for a field it did not send throws.
+            if (nv.Length <= (int)info)
                 throw new Exception("Invalid server response");
             return nv[(int)info];
         }

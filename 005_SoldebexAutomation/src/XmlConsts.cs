@@ -169,6 +169,7 @@ namespace Soldebex.Automation
         public const string XML_NBINVALID = "NbInvalid";
         public const string XML_NBENATTENTE = "NbEnAttente";
         public const string XML_MODELID = "ModelId";
+        public const string XML_PROJECTID = "ProjectId";
         public const string XML_DATEEXECUTION = "DateExecution";
         public const string XML_IDX = "Idx";
         public const string XML_LINES = "Lines";

@@ -8,8 +8,7 @@ using System.Xml;
 using System.Xml.Linq;
 
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
-using Soldebex.GT.Calcul;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT
 {

@@ -307,7 +307,7 @@ namespace Soldebex.GT
                         throw new EGtCalDataNotFound("Cannot find model {0}", AMId);
                     name = Convert.ToString(reader.GetValue(0));
                     // Only questionnaire models can be compared; other types throw.
-                    if (Convert.ToInt32(reader.GetValue(1)) != (int)GTCalaItemType.ItemQuestionnaire)
+                    if (Convert.ToInt32(reader.GetValue(1)) != Modele.MODELE_QST)
                         throw new EGtCalDataTypeMismatch("Model '{0}' is not a questionnaire", name);
                     blob = (byte[])reader.GetValue(2);
                 }

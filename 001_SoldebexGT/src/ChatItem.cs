@@ -262,7 +262,7 @@ namespace Soldebex.GT
 
 			// Administrators and above keep every right. Everyone else takes the model rights as
 			// an upper bound.
-			if (session.User.Privilege < SUSR.Privilege.Administrator)
+			if (session.User.Privilege < UserPrivilege.ADMIN)
 			{
 				Rights r = session.User.GetTotalRightsForModel(MId);
 				if (r == null)

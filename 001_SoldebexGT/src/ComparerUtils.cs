@@ -13,6 +13,31 @@ namespace Soldebex.GT
         public partial class KeyArrayComparer<T>: IEqualityComparer<T[]>
         {
             /// <summary>
+            /// Deux arrays sont égaux s'ils ont la même longueur et les mêmes éléments au même rang.
+            /// Null et DBNull sont une même absence de valeur.
+            /// </summary>
+            public virtual bool Equals(T[] x, T[] y)
+            {
+                if (ReferenceEquals(x, y))
+                    return true;
+                if (x == null || y == null || x.Length != y.Length)
+                    return false;
+                for (int i = 0; i < x.Length; i++)
+                {
+                    object lX = x[i], lY = y[i];
+                    bool lXEmpty = lX == null || Convert.IsDBNull(lX), lYEmpty = lY == null || Convert.IsDBNull(lY);
+                    if (lXEmpty || lYEmpty)
+                    {
+                        if (lXEmpty != lYEmpty)
+                            return false;
+                    }
+                    else if (!lX.Equals(lY))
+                        return false;
+                }
+                return true;
+            }
+
+            /// <summary>
             /// Calcule un hash en additionant les hash de chaque élément de l'array
             /// Les valeurs nulles et DBNulls sont ignorées.
             /// </summary>

@@ -5,7 +5,7 @@ namespace Soldebex.GT
     /// <summary>
     /// Convert object and types.
     /// </summary>
-    public sealed class ConvertUtils
+    public static class ConvertUtils
     {
 
         /// <summary>
@@ -39,14 +39,14 @@ namespace Soldebex.GT
             return false;
         }
 
-        public static DateTime AsZulu(System.DateTime ADateTime)
+        public static DateTime AsZulu(this System.DateTime ADateTime)
         {
             // The Kind is only relabelled and the clock value stays the same, so a local time is
             // not shifted to UTC.
             return DateTime.SpecifyKind(ADateTime, DateTimeKind.Utc);
         }
 
-        public static string AsZuluStr(System.DateTime ADateTime)
+        public static string AsZuluStr(this System.DateTime ADateTime)
         {
             // The "s" format has no zone suffix, e.g. 2024-03-31T14:05:00.
             return AsZulu(ADateTime).ToString("s");

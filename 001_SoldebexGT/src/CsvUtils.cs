@@ -219,6 +219,7 @@ namespace Soldebex.GT
 			CultureInfo ACultureInfo, Encoding AEncoding, char ACsvDelimiter, char AQuoteChar);
 		public abstract string GetColumnNameAt(int ACol);
 		public abstract T GetValueAt(int ACol, int ARow);
+		public abstract void LoadFromFile(string AFileName, char ACsvDelimiter, char AQuoteChar);
 		#endregion Abstract methods
 
 		#region CsvReader

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
-using Soldebex.GT.Tools;
 using System.Globalization;
 
 namespace Soldebex.GT

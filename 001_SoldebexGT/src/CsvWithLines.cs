@@ -1,4 +1,3 @@
-using Soldebex.GT.Tools;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Soldebex.GT.Database;
 using Soldebex.GT.QstX;
-using Soldebex.GT.Tools;
 
 namespace Soldebex.GT
 {

@@ -4,8 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Data.SqlClient;
 using System.Data;
-using Soldebex.GT.Diffusion;
-using Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.QstX;
 using Soldebex.GT.Database;
 

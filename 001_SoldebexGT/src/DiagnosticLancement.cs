@@ -1,7 +1,7 @@
 using Soldebex.GT.Database;
-using Soldebex.GT.Diffusion;
 using Soldebex.GT.QstX;
-using Logs;
+using Soldebex.GT.Actions;
+using static Soldebex.GT.Logs;
 using System;
 using System.Collections.Generic;
 using System.IO;

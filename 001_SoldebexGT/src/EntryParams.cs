@@ -2,21 +2,6 @@ namespace Soldebex.GT
 {
     using System.Runtime.Serialization;
 
-    #region AutoSelectMode
-    [DataContract]
-    public enum AutoSelectMode
-    {
-        [EnumMember]
-        None = 0,
-        [EnumMember]
-        Validator = 1,
-        [EnumMember]
-        Replier = 2,
-        [EnumMember]
-        Manager = 3
-    }
-    #endregion
-
     public class EntryParams
     {
 

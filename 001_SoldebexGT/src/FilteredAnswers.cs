@@ -67,7 +67,7 @@ namespace Soldebex.GT
 
                     byte[] result = (byte[])value;
 
-                    if ((Convert.ToInt32(reader.GetValue(2)) & ((int)QstX.QSecurity.sCrypted)) != 0)
+                    if ((Convert.ToInt32(reader.GetValue(2)) & ((int)SecurityFlags.AnsCrypt)) != 0)
                     {
                         byte[] P12 = (byte[])reader.GetValue(3);
                         string P12pwd = Convert.ToString(reader.GetValue(4));
@@ -91,21 +91,21 @@ namespace Soldebex.GT
         {
             AnswerDataRights res = new AnswerDataRights();
 
-            if ((m_Session != null)&&(m_Session.User != null)&&(m_Session.User.Privilege < UserPrivilege.upAdmin))
+            if ((m_Session != null)&&(m_Session.User != null)&&(m_Session.User.Privilege < UserPrivilege.ADMIN))
             {
                 Rights Rights = m_Session.User.GetTotalRightsForModel(m_Model.Id);
                 if (Rights == null)
                 {
                     throw new EGtException("Internal error: R == null");
                 }
-                res.HasValidationRight = Rights[Right.rValidateAnswerForModel];
-                res.HasQViewRight = Rights[Right.rViewQstForModel];
-                res.HasAViewRight = Rights[Right.rViewAnswerForModel];
-                res.HasRelanceRight = Rights[Right.rRelance];
-                res.HasAcceptRefusedRight = Rights[Right.rAcceptRefused];
-                res.HasCloseQstRight = Rights[Right.rCloseQst];
-                res.HasAViewForModifRight = Rights[Right.rViewAnswerForModif];
-                res.HasQViewForModifRight = Rights[Right.rViewQstForModif];
+                res.HasValidationRight = Rights[60];
+                res.HasQViewRight = Rights[23];
+                res.HasAViewRight = Rights[20];
+                res.HasRelanceRight = Rights[43];
+                res.HasAcceptRefusedRight = Rights[61];
+                res.HasCloseQstRight = Rights[62];
+                res.HasAViewForModifRight = Rights[63];
+                res.HasQViewForModifRight = Rights[64];
             }
 
             return res;
@@ -1032,7 +1032,7 @@ namespace Soldebex.GT
 
                     byte[] result = (byte[])value;
                     AValues = AxesValues.GetNewFromXml((byte[])reader.GetValue(2));
-                    if ((Convert.ToInt32(reader.GetValue(3)) & ((int)QstX.QSecurity.sCrypted)) != 0)
+                    if ((Convert.ToInt32(reader.GetValue(3)) & ((int)SecurityFlags.AnsCrypt)) != 0)
                     {
                         byte[] P12 = (byte[])reader.GetValue(4);
                         string P12pwd = Convert.ToString(reader.GetValue(5));

@@ -8,7 +8,7 @@ using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Text;
 using Soldebex.GT.Database;
-using Soldebex.GT.Database.DB;
+using static Soldebex.GT.Database.DB;
 using Soldebex.GT.Processes;
 
 
@@ -668,8 +668,8 @@ namespace Soldebex.GT {
         // An element with the same name is written empty alongside the root attribute; only the
         // attribute is checked on load.
         XmlUtils.WriteStringToXml(xWrite, XML_SECRETENCRYPTION, "");
-				XmlUtils.WriteStringToXml(xWrite, XML_LOGLEVEL, Logs.GetLevelStr(LogLevel));
-        XmlUtils.WriteStringToXml(xWrite, XML_EVENTLOGLEVEL, Logs.GetLevelStr(EventLogLevel));
+				XmlUtils.WriteStringToXml(xWrite, XML_LOGLEVEL, Logs.GetLevelStr(LogLevel, false));
+        XmlUtils.WriteStringToXml(xWrite, XML_EVENTLOGLEVEL, Logs.GetLevelStr(EventLogLevel, false));
 
 				XmlUtils.WriteStringToXml(xWrite, XML_LOGSMAXFILES, m_LogsMaxFiles.ToString());
 				XmlUtils.WriteStringToXml(xWrite, XML_LOGSMAXSIZEKO, m_LogsMaxSizeKo.ToString());

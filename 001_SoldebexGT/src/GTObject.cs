@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using Soldebex.GT.Database;
 
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 
 namespace Soldebex.GT

@@ -1,7 +1,5 @@
-using Excel = Microsoft.Office.Interop.Excel;
 
-using Logs;
-using Stats;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.Actions;
 using Soldebex.GT.Database;
 using System.Text;
@@ -168,9 +166,9 @@ namespace Soldebex.GT
 
             switch (act.ActionType())
             {
-                case (int)ETypeAction.TACTION_DIFFUSION_QUESTIONNAIRE:
-                case (int)ETypeAction.TACTION_DIFFUSION_CONNCUR:
-                case (int)ETypeAction.TACTION_DIFFUSION_INFOC: paramsId = StatementDatePrepareParams(StatementDate); break;
+                case GTAction.ACT_LAUNCH_CAMP:
+                case GTAction.ACT_RESTITUTION_QST:
+                case GTAction.ACT_LAUNCH_RST: paramsId = StatementDatePrepareParams(StatementDate); break;
             }
 
             string prepareResult = act.Prepare(paramsId);

@@ -1,6 +1,6 @@
 namespace Soldebex.GT
 {
-    using Soldebex.GT.Logs;
+    using static Soldebex.GT.Logs;
     using System;
     using System.Collections.Generic;
     using System.IO;

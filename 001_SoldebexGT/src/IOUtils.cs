@@ -179,7 +179,7 @@ namespace Soldebex.GT
             return false;
         }
 
-        public static void CreateDirectory(string ADirectory, bool DeleteFirst)
+        public static void CreateDirectory(string ADirectory, bool DeleteFirst = false)
         {
             if (IsDirectoryRoot(ADirectory)) return;
 

@@ -1,6 +1,6 @@
 using Soldebex.GT.Actions;
 using Soldebex.GT.Database;
-using Logs;
+using static Soldebex.GT.Logs;
 using System;
 using System.Security.Cryptography;
 
@@ -116,13 +116,13 @@ namespace Soldebex.GT
         public void CheckCountsForAddModelelQst(DB ADB)
         {
 
-            if (CountModels(ADB, (int)ETypeModele.TMODELE_QUESTIONNAIRE) >= nQst)
+            if (CountModels(ADB, Modele.MODELE_QST) >= nQst)
                 throw new EGtCommandInsufficientModeleLic();
         }
         public void CheckCountsForAddModelelXls(DB ADB)
         {
 
-            if (CountModels(ADB, (int)ETypeModele.TMODELE_XLS) >= nXls)
+            if (CountModels(ADB, Modele.MODELE_XL) >= nXls)
                 throw new EGtCommandInsufficientModeleLic();
         }
         /// <summary>
@@ -141,11 +141,11 @@ namespace Soldebex.GT
                     action_typed = Convert.ToInt32(scal);
             }
             // CHECK QST
-            if (action_typed!= -1 && action_typed != (int)ETypeAction.TACTION_LAUNCH_SEQ)
+            if (action_typed!= -1 && action_typed != Actions.GTAction.ACT_COMBINED)
             {
-                if(nQst >= 0 && CountModels(ADB, (int)ETypeModele.TMODELE_QUESTIONNAIRE) > nQst) 
+                if(nQst >= 0 && CountModels(ADB, Modele.MODELE_QST) > nQst) 
                     throw new EGtCommandInsufficientModeleLic();
-                if(nXls >= 0 && CountModels(ADB, (int)ETypeModele.TMODELE_XLS) > nXls) 
+                if(nXls >= 0 && CountModels(ADB, Modele.MODELE_XL) > nXls) 
                     throw new EGtCommandInsufficientModeleLic();
             }
 

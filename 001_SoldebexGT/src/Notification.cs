@@ -1,7 +1,7 @@
 using System;
 using System.Data.Common;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.SMTP;
 
 namespace Soldebex.GT

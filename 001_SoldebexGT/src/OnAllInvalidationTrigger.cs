@@ -74,7 +74,7 @@ namespace Soldebex.GT
 							answeredQstSet.Add(comp);
 							break;
 						}
-                        else if (row.ValidationStatus == AnswerValidationStatus.Validated || row.ValidationStatus == AnswerValidationStatus.NotValidated)
+                        else if (row.ValidationStatus == AnswerValidationStatus.Validated || row.ValidationStatus == AnswerValidationStatus.None)
                         {
 							// Any matching answer that is validated or still awaiting validation
 							// stops the trigger at once, even if other answers for that entity are

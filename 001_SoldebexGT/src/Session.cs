@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT
 {

@@ -9,7 +9,7 @@ namespace Soldebex.GT
     /// <summary>
     /// Classe utilitaire pour la gestion de <tt>String</tt>.
     /// </summary>
-    public sealed class StringUtils
+    public static class StringUtils
 	{
         private static readonly object lockThis = new object();
         private static int m_TmpCounter = 0;
@@ -32,7 +32,7 @@ namespace Soldebex.GT
         /// <summary>
         /// Remove AEnd if end of ASource 
         /// </summary>
-        public static string RemoveLastStr(string ASource, string AEnd)
+        public static string RemoveLastStr(this string ASource, string AEnd)
         {
             // The comparison is culture-sensitive and the case must match exactly.
             if (String.IsNullOrEmpty(AEnd) || !ASource.EndsWith(AEnd))
@@ -59,7 +59,7 @@ namespace Soldebex.GT
         /// <summary>
         /// Remove AEnd if end of ASource 
         /// </summary>
-        public static string RemoveLastChar(string ASource, char AEnd)
+        public static string RemoveLastChar(this string ASource, char AEnd)
         {
             if (!String.IsNullOrEmpty(ASource) && (ASource[ASource.Length - 1] == AEnd))
                 return ASource.Remove(ASource.Length - 1);
@@ -141,12 +141,12 @@ namespace Soldebex.GT
             return BytesToString(File.ReadAllBytes(AFileName), AEncoding);
         }
 
-        public static string StreamToString(MemoryStream AStream)
+        public static string StreamToString(this MemoryStream AStream)
         {
             return StreamToString(AStream, System.Text.Encoding.UTF8);
         }
 
-        public static string StreamToString(MemoryStream AStream, Encoding AEncoding)
+        public static string StreamToString(this MemoryStream AStream, Encoding AEncoding)
         {
             return BytesToString(AStream.ToArray(), AEncoding);
         }

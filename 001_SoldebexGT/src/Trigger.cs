@@ -6,7 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Soldebex.GT.Actions;
 using System.Threading;
-using Logs;
+using static Soldebex.GT.Logs;
 
 
 namespace Soldebex.GT
@@ -235,7 +235,7 @@ namespace Soldebex.GT
 				               calDB.GTTableName (GTDBConsts.GTTable.Action),
 				               calDB.GTTableName (GTDBConsts.GTTable.Modele),
 				               pjtId,
-				               (int) ActionType.UNREF_QUST, (int) ActionType.MERGE_VALUES);
+				               GTAction.ACT_LAUNCH_CAMP, GTAction.ACT_LAUNCH_RST);
 			using (DBCommand lCmd = calDB.CreateCommand(lQry))
 			{
 				using (DbDataReader lDBReader = lCmd.ExecuteReader())
@@ -578,10 +578,10 @@ namespace Soldebex.GT
 						string exeParams = "";
 						GTEnvironment.Instance.AddToLog (LogLevel.Debug, "Action Execution param");
 						switch (action.ActionType ()) {
-						case ActionType.CLOS_CAMPAGNE:
+						case GTAction.ACT_CLOSE_CAMP:
 							exeParams = ActionHelper.CloseCampExecutionParams (statementDate);
 							break;
-						case ActionType.INTEG_CAMPAGNE:
+						case GTAction.ACT_INTEGR_CAMP:
 							List<long> filteredIds = GetFilteredQstSentId (config, qstId, entity);
 							// When no questionnaire of the campaign passes the filters, the entry
 							// is skipped before any status row is inserted. No status or log is
@@ -590,18 +590,18 @@ namespace Soldebex.GT
 								continue;
 							exeParams = ActionHelper.IntegrateCampExecutionParams (statementDate, filteredIds, entry.Entry.Filtered);
 							break;
-						case ActionType.RELANCE:
+						case GTAction.ACT_RELANCE_CAMP:
 							List<AxesValues> filteredAV = GetFilteredAxesValuesFromQstSent (config, qstId, entity);
 							if (filteredAV.Count == 0)
 								continue;
 							exeParams = ActionHelper.RelanceExecutionParams (entry, action, statementDate, qstId, filteredAV);
 							break;
-						case ActionType.SQL_TARGET:
+						case GTAction.ACT_EXEC_SQL:
 							exeParams = ActionHelper.SQLExecutionParams ();
 							break;
-						case ActionType.QUST_REPONSE:
-						case ActionType.UNREF_QUST:
-						case ActionType.XLTEMPLATE:
+						case GTAction.ACT_RESTITUTION_QST:
+						case GTAction.ACT_LAUNCH_CAMP:
+						case GTAction.ACT_LAUNCH_RST:
 							GTActionQstOrXLSX QXAction = (GTActionQstOrXLSX)action;
 							List<AxesValues> kernelDatapool = getFilteredKernel (QXAction.Kernel, entry, entity, config);
 							if (kernelDatapool.Count == 0)
@@ -614,7 +614,7 @@ namespace Soldebex.GT
 								exeParams = ActionHelper.ActionWithKernel (entry, kernelDatapool, statementDate);
 							}
 							break;
-						case ActionType.OPEN_CLOSE_QST:
+						case GTAction.ACT_OPEN_CLOSE_QST:
 							GTActionOpenCloseQst ocqAction = (GTActionOpenCloseQst)action;
 							List<AxesValues> ocqKernelDatapool = getFilteredKernel (ocqAction.Kernel, entry, entity, config);
 							if (ocqKernelDatapool.Count == 0)
@@ -625,7 +625,7 @@ namespace Soldebex.GT
 								exeParams = ActionHelper.ActionOpenCloseQst (ocqKernelDatapool, statementDate);
 							}
 							break;
-						case ActionType.XL_SIMPLE_CALC:
+						case GTAction.ACT_XLCAL_SIMPLE:
 							GTActionXlCalSimple XSCAction = (GTActionXlCalSimple)action;
 							List<AxesValues> XSCkernelDatapool = getFilteredKernel (XSCAction.Kernel, entry, entity, config);
 							if (XSCkernelDatapool.Count == 0)

@@ -142,8 +142,8 @@ namespace Soldebex.GT
         /// <param name="AOnlyFirstLine">if true, only the first line of the reader is processed.</param>
         /// <param name="ASkipEmptyElt">no XML tag are added for null or empty tags</param>
         /// <returns>xml document as a string.</returns>
-        public static string ReaderToXml(DbDataReader reader, string ARootNode, string AItemNode, string AColDateArrete, bool AOnlyFirstLine, bool ASkipEmptyElt,
-            List<AdditionalAttribute> AAddAttributes)
+        public static string ReaderToXml(DbDataReader reader, string ARootNode, string AItemNode = "Item", string AColDateArrete = null, bool AOnlyFirstLine = false, bool ASkipEmptyElt = false,
+            List<AdditionalAttribute> AAddAttributes = null)
 		{
             MemoryStream lStream;
             // The writer is closed before the stream is read, so everything is flushed into

@@ -12,7 +12,7 @@ using System.Threading;
 using System.Timers;
 
 using Soldebex.GT;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.Database;
 
 namespace GTServer
@@ -352,7 +352,7 @@ namespace GTServer
                 
             if (err != 0)
             {
-                GTEnvironment.Instance.AddToLog(LogLevel.SYSERROR, strLog);
+                GTEnvironment.Instance.AddToLog(LogLevel.Error, strLog);
 
                 // Shutdown runs first so the environment is stopped before the process exits.
                 Shutdown();
@@ -363,7 +363,7 @@ namespace GTServer
        
 
         /// <summary>
-        /// Releases a COM object; a failure is logged as SYSERROR and not rethrown.
+        /// Releases a COM object; a failure is logged as an error and not rethrown.
         /// </summary>
         private static void releaseObject(object obj)
         {
@@ -375,7 +375,7 @@ namespace GTServer
             catch (Exception ex)
             {
                 obj = null;
-                GTEnvironment.Instance.AddToLog(LogLevel.SYSERROR, "Exception Occured while releasing object " + ex.ToString());
+                GTEnvironment.Instance.AddToLog(LogLevel.Error, "Exception Occured while releasing object " + ex.ToString());
             }
         }
 
@@ -406,7 +406,7 @@ namespace GTServer
                 // Loading config
                 if (!GTEnvironment.Instance.LoadConfig(m_Params.InstanceName, m_EventLog, m_Params.DoConsole, true, ref strLog))
                 {
-                    GTEnvironment.Instance.AddToLog(LogLevel.SYSERROR, "Cannot load instance {0}: {1}", m_Params.InstanceName, strLog);
+                    GTEnvironment.Instance.AddToLog(LogLevel.Error, "Cannot load instance {0}: {1}", m_Params.InstanceName, strLog);
                     DebugLog.AddToLog("Cannot load instance {0}: {1}", m_Params.InstanceName, strLog);
                     Environment.Exit(100);
                 }
@@ -461,7 +461,7 @@ namespace GTServer
                 if (err != 0)
                 {
                     DebugLog.AddToLog("Licence check DONE.");
-                    GTEnvironment.Instance.AddToLog(LogLevel.SYSERROR, strLog);
+                    GTEnvironment.Instance.AddToLog(LogLevel.Error, strLog);
                     Environment.Exit(err);
                     return;
                 }
@@ -527,7 +527,7 @@ namespace GTServer
                 m_EventLog.WriteEntry("Service stopping...", EventLogEntryType.Information);
             }
 
-            GTEnvironment.Instance.AddToLog(LogLevel.SYSINFO, "Shutting down...");
+            GTEnvironment.Instance.AddToLog(LogLevel.Info, "Shutting down...");
             // Ending environment
             GTEnvironment.Instance.Stop();
 

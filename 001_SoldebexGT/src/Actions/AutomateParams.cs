@@ -1,6 +1,6 @@
 using System;
 using Soldebex.GT;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using System.Xml;
 using System.Xml.Linq;
 

@@ -363,7 +363,7 @@ namespace Soldebex.GT.Actions
             // and before a sequence value is taken.
             if (AType == ACT_COMBINED)
             {
-                LicenseInfo lic = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
+                Licence lic = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
                 if (lic.nAuto < 1)
                 {
                     throw new EGtCommandRequireAutomationLicense();
@@ -427,7 +427,7 @@ namespace Soldebex.GT.Actions
                     int actType = Convert.ToInt32(oActType);
                     if (actType == ACT_COMBINED)
                     {
-                        LicenseInfo lic = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
+                        Licence lic = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
                         if (lic.nAuto < 1)
                         {
                             throw new EGtCommandRequireAutomationLicense();
@@ -439,7 +439,7 @@ namespace Soldebex.GT.Actions
             GTNamedObject.CheckValidName(AName);
             try
             {
-                using (DbCommand cmdUpd = ADB.CreateUpdateCommand(GTDBConsts.GTTable.Action, "ACT_ID", AId,
+                using (DBCommand cmdUpd = ADB.CreateUpdateCommand(GTDBConsts.GTTable.Action, "ACT_ID", AId,
                         new string[] { "ACT_NAME", "ACT_CONFIG", "ACT_UPDATE_TIME", "USR_ID_UPDATE", "ACT_SYNC_ID", "ACT_DESCRIPTION", "ACT_NONEXEC", "ACT_VISIBLE" }))
                 {
                     cmdUpd.Parameters[0].Value = AName;
@@ -492,7 +492,7 @@ namespace Soldebex.GT.Actions
                         }
                         else if (actType == ACT_COMBINED)
                         {
-                            LicenseInfo lic = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
+                            Licence lic = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
                             if (lic.nAuto < 1)
                             {
                                 throw new EGtCommandRequireAutomationLicense();
@@ -543,7 +543,7 @@ namespace Soldebex.GT.Actions
                                 foreach (SequenceEntry sq in combined.SequenceEntries)
                                 {
                                     // Only entries of type Action are compared with AId here.
-                                    if (sq.Entry.Type == SequenceEntry.TypeEnum.Action && sq.Entry.ActionId == AId)
+                                    if (sq.Entry.Type == EntryType.Action && sq.Entry.ActionId == AId)
                                     {
                                         throw new EGtCalData("Cannot delete action: used in combined action \"{0}\"", readerAction.GetString(2));
                                     }

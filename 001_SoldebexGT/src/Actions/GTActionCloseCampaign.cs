@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using System.IO;
 
 using Soldebex.GT.Database;
-using Soldebex.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.Actions
 {
@@ -23,13 +23,13 @@ namespace Soldebex.GT.Actions
 		//===========================================================================
 		public override int ActionType()
 		{
-			return Database.GTDBConsts.GTActionType.CloseCampaign;
+			return GTAction.ACT_CLOSE_CAMP;
 		}
 
 		//===========================================================================
 		public override int ActionBit()
 		{
-			return Database.GTDBConsts.Policies.CloseCampaign;
+			return 44;
 		}
 
 		//===========================================================================
@@ -75,7 +75,7 @@ namespace Soldebex.GT.Actions
 					"UPDATE {0} SET CSNT_STATUS = {1}, CSNT_CLOSEDTIME = {2} " +
 					"WHERE MDL_ID = {3} AND CSNT_DATEARRETE = {4} AND CSNT_RESTITUTION = {5}",
 					ADB.GTTableName(GTDBConsts.GTTable.CampagneSent), 
-					(int)GTDBConsts.CampaignStatus.Closed,
+					(int)CampaignStatus.Closed,
 					colDd,
 					Model.Id,
 					colDate,
@@ -250,7 +250,7 @@ namespace Soldebex.GT.Actions
 
 				// Closing twice is refused: any status other than Open throws and nothing is
 				// updated.
-				if (Campaign.GetCampaignStatus(this.dbCal, Model.Id, m_DateArrete, m_IsResitution, true) != GTDBConsts.CampaignStatus.Open)
+				if (Campaign.GetCampaignStatus(this.dbCal, Model.Id, m_DateArrete, m_IsResitution, true) != CampaignStatus.Opened)
 					throw new EGtCalDataCampaignAlreadyClosed(
 						"Campaign {0}:{1} already closed",
 						Model.Name,
@@ -282,12 +282,12 @@ namespace Soldebex.GT.Actions
 						Notification nf = new Notification(NotificationType.CLOSED_PUBLICATION,
 										   usr.Id,
 										   sendUsrId,
-										   campaignId);
+										   campaignId, 0);
 						nf.InsertDB(dbCal);
 					}
 				}
 				//build mails
-				Dictionary<object[], List<FilteredAnswers.AnswerData>> dicByValidation = GetListByValidation();
+				Dictionary<object[], List<FilteredAnswers.AnswerData>> dicByValidation = GetListByValidation(null, false);
 				IOUtils.CreateDirectory(ATmpLocation, true);
 
 				Dictionary<long, bool> destinataires;
@@ -313,7 +313,7 @@ namespace Soldebex.GT.Actions
 							Notification nf = new Notification(NotificationType.CLOSED_PUBLICATION,
 											   usrId,
 											   sendUsrId,
-											   campaignId);
+											   campaignId, 0);
 							nf.InsertDB(dbCal);
 						}
 					}
@@ -327,7 +327,7 @@ namespace Soldebex.GT.Actions
 							Notification nf = new Notification(NotificationType.CLOSED_PUBLICATION,
 											   usrId,
 											   sendUsrId,
-											   campaignId);
+											   campaignId, 0);
 							nf.InsertDB(dbCal);
 						}
 					}
@@ -343,7 +343,7 @@ namespace Soldebex.GT.Actions
 							Notification nf = new Notification(NotificationType.CLOSED_PUBLICATION,
 											   usrId,
 											   sendUsrId,
-											   campaignId);
+											   campaignId, 0);
 							nf.InsertDB(dbCal);
 						}
 					}

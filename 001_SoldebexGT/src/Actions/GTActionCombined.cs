@@ -5,10 +5,8 @@ using System.Xml;
 using System.Xml.Linq;
 using System.IO;
 
-using Soldebex.GT.TypeLib.Mathildoc;
-using Soldebex.Excel;
 using Soldebex.GT.Database;
-using Soldebex.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.Actions
 {
@@ -41,13 +39,13 @@ namespace Soldebex.GT.Actions
         //===========================================================================
         public override int ActionBit()
         {
-            return Database.GTDBConsts.Policies.Combined;
+            return 47;
         }
 
         //===========================================================================
         public override int ActionType()
         {
-            return Database.GTDBConsts.GTActionType.Combined;
+            return GTAction.ACT_COMBINED;
         }
 
         //===========================================================================
@@ -86,7 +84,7 @@ namespace Soldebex.GT.Actions
                     SequenceEntryResult entryResult = new SequenceEntryResult();
                     entryResult.Entry = seqEntry.Entry;
 
-                    if (seqEntry.Entry.Type == GTDBConsts.GTActionsClassification.Action)
+                    if (seqEntry.Entry.Type == EntryType.Action)
                     {
                         // ExecuteActionEntry adds its own result to m_Results, so entryResult is
                         // not used on this path.
@@ -201,34 +199,34 @@ namespace Soldebex.GT.Actions
                 // Action types not listed here run with empty execution parameters.
                 switch (refAction.ActionType())
                 {
-                    case GTDBConsts.GTActionType.CloseCampaign:
+                    case GTAction.ACT_CLOSE_CAMP:
                         executionParams = ActionHelper.CloseCampExecutionParams(m_DateArrete);
                         break;
-                    case GTDBConsts.GTActionType.IntegrateCampaign:
+                    case GTAction.ACT_INTEGR_CAMP:
                         executionParams = ActionHelper.IntegrateCampExecutionParams(m_DateArrete);
                         break;
-                    case GTDBConsts.GTActionType.Relance:
+                    case GTAction.ACT_RELANCE_CAMP:
                         executionParams = ActionHelper.RelanceExecutionParams(entry, refAction, m_DateArrete);
                         break;
-                    case GTDBConsts.GTActionType.SQL:
+                    case GTAction.ACT_EXEC_SQL:
                         executionParams = ActionHelper.SQLExecutionParams();
                         break;
-                    case GTDBConsts.GTActionType.Publication:
-                    case GTDBConsts.GTActionType.LancementPublication:
+                    case GTAction.ACT_LAUNCH_CAMP:
+                    case GTAction.ACT_LAUNCH_RST:
                         // The cast assumes the factory returns this class for both publication
                         // types.
                         GTActionLancementPublication act = (GTActionLancementPublication)refAction;
                         executionParams = ActionWithKernel(entry, act, act.StatmentDateSrc, act.Kernel);
                         break;
-                    case GTDBConsts.GTActionType.Restitution:
+                    case GTAction.ACT_RESTITUTION_QST:
                         GTActionRestitutionQst act2 = (GTActionRestitutionQst)refAction;
                         executionParams = ActionWithKernel(entry, act2, act2.StatmentDateSrc, act2.Kernel);
                         break;
-                    case GTDBConsts.GTActionType.Excel:
+                    case GTAction.ACT_XLCAL_SIMPLE:
                         GTActionXlCalSimple act3 = (GTActionXlCalSimple)refAction;
                         executionParams = ActionWithKernel(entry, act3, null, act3.Kernel);
                         break;
-                    case GTDBConsts.GTActionType.OpenCloseQst:
+                    case GTAction.ACT_OPEN_CLOSE_QST:
                         GTActionOpenCloseQst act4 = (GTActionOpenCloseQst)refAction;
                         executionParams = ActionOpenCloseQst(act4, act4.StatmentDateSrc, act4.Kernel);
                         break;

@@ -1,7 +1,7 @@
 using Soldebex.GT.GtOnline;
 using Soldebex.GT.SMTP;
 using Soldebex.GT.TcpServer.Commands;
-using Logs;
+using static Soldebex.GT.Logs;
 using System;
 using System.Collections.Generic;
 using System.IO;

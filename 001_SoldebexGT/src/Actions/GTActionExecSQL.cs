@@ -1,6 +1,5 @@
 using System.Xml;
 using Soldebex.GT.Database;
-using Soldebex.GT.XML;
 
 namespace Soldebex.GT.Actions
 {

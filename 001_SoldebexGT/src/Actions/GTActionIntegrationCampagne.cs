@@ -1,6 +1,6 @@
 using Soldebex.GT.Database;
 using Soldebex.GT.GtOnline;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.Processes;
 using Soldebex.GT.QstX;
 using System;
@@ -54,7 +54,7 @@ namespace Soldebex.GT.Actions
                 CustomLastReponseAxes.Clear();
                 // Custom axes are read only in last-answer mode when validation axes are not used;
                 // in that case the Axes element has to be there.
-                if (Mode == ExportMode.emLastResponse && !UseValidationAxes)
+                if (Mode == ExportMode.emLastByAxes && !UseValidationAxes)
                 {
                     var axes = ANode.Element("Axes");
                     foreach (var axe in axes.Elements("Axis"))
@@ -350,14 +350,12 @@ namespace Soldebex.GT.Actions
 
         public override int ActionType()
         {
-            return (int)GTActionConsts.GTActionType.Integration;
+            return GTAction.ACT_INTEGR_CAMP;
         }
 
         public override int ActionBit()
         {
-            return ((int)GTDBConsts.GTRights.CanCharge +
-                    (int)GTDBConsts.GTRights.CanExport +
-                    (int)GTDBConsts.GTRights.CanShow);
+            return 41;
         }
 
         public override string Prepare(string AParams)
@@ -615,7 +613,7 @@ namespace Soldebex.GT.Actions
                     statement += string.Format(" AND A.QANS_VALIDATIONSTATUS <> {0} ", (long)AnswerValidationStatus.Invalidated);
                     break;
                 case IntegrationValidationStatus.But_Waiting:
-                    statement += string.Format(" AND A.QANS_VALIDATIONSTATUS <> {0} ", (long)AnswerValidationStatus.Waiting);
+                    statement += string.Format(" AND A.QANS_VALIDATIONSTATUS <> {0} ", (long)AnswerValidationStatus.None);
                     break;
                 default:
                     break;
@@ -745,7 +743,7 @@ namespace Soldebex.GT.Actions
                     if (!mdlReader.Read())
                         throw new EGtCalDataNotFound("Cannot find model {0}", Model.Id);
                     sqlName = Convert.ToString(mdlReader.GetValue(0));
-                    if (Convert.ToInt32(mdlReader.GetValue(1)) != (int)Model.ModelType.mtQST)
+                    if (Convert.ToInt32(mdlReader.GetValue(1)) != Modele.MODELE_QST)
                         throw new EGtCalDataTypeMismatch("Model '{0}' is not a questionnaire", sqlName);
                     qstBlob = (byte[])mdlReader.GetValue(2);
                 }
@@ -1709,7 +1707,7 @@ namespace Soldebex.GT.Actions
 
                     // In last-answer mode the key columns must stay in the table even when the
                     // destination does not have them, since the filter groups on them.
-                    if (m_ExportParams.Mode == ExportMode.emLastResponse)
+                    if (m_ExportParams.Mode == ExportMode.emLastByAxes)
                         refColumns = refColumns.Union(lastAnsColumns).ToList();
 
                     for (int csntIdx = 0; csntIdx < campaignDatas.Count; csntIdx++)
@@ -1727,7 +1725,7 @@ namespace Soldebex.GT.Actions
                             if (cmpCSV == null)
                                 cmpCSV = newCmpCSV;
                             else
-                                cmpCSV.UnionWith(newCmpCSV);
+                                cmpCSV.UnionWith(newCmpCSV, null);
                         }
                     }
 
@@ -1748,7 +1746,7 @@ namespace Soldebex.GT.Actions
                         CultureInfo.CurrentCulture, System.Text.Encoding.UTF8,
                         CsvUtils.ListSeparator(), '\"');
 
-                    if (m_ExportParams.Mode == ExportMode.emLastResponse)
+                    if (m_ExportParams.Mode == ExportMode.emLastByAxes)
                     {
                         //Filtre sur la dernière réponse en ne conservant que les QstSent dont le dernier QstSent est la date max.
 

@@ -1,7 +1,4 @@
-using Soldebex.GT.Consts;
 using Soldebex.GT.Database;
-using Soldebex.GT.Helper;
-using Soldebex.GT.Logging;
 using Soldebex.GT.Processes;
 using Soldebex.GT.QstX;
 using Soldebex.GT.SMTP;
@@ -130,7 +127,7 @@ namespace Soldebex.GT.Actions
                     P12Pwd = null;
                     SecFlags = SecurityFlags.None;
                 }
-                using (DBCommand lCmd = ADB.CreateInsertCommand(GT.Database.GTDBConsts.GTTable.CampagneSent,
+                using (DBCommand lCmd = ADB.CreateInsertCommand(GTDBConsts.GTTable.CampagneSent,
                     new string[] { "CSNT_ID", "MDL_ID", "CSNT_MDL_BLOB","CSNT_DATEARRETE", "CSNT_EXEC", "CSNT_P12", "CSNT_P12_PWD",
                         "CSNT_SECURITY_FLAGS", "MDL_USE_ADDRVALIDATION", "ACT_SYNC_ID", "ACT_ID", "CSNT_RESTITUTION" }))
                 {
@@ -201,7 +198,7 @@ namespace Soldebex.GT.Actions
             public void InsertIntoDB(DB ADB, ExecutionCampagne ACampagne)
             {
                 byte[] lBlob = IOUtils.FileToBytes(FilePath);
-                using (DBCommand lCmd = ADB.CreateInsertCommand(GT.Database.GTDBConsts.GTTable.QstSent,
+                using (DBCommand lCmd = ADB.CreateInsertCommand(GTDBConsts.GTTable.QstSent,
                        new string[] { "QSNT_ID", "CSNT_ID", "QSNT_BLOB", "QSNT_SENT", "QSNT_KV_AXES_VALUES", 
                            "QSNT_EMAIL", "QSNT_ATTACHFILENAME", "QSNT_ROOTEKV_AXES_VALUES", "QSNT_READ" }))
                 {
@@ -562,7 +559,7 @@ namespace Soldebex.GT.Actions
 
         private void CheckCampaignClosed()
         {
-            if (Campaign.GetCampaignStatus(this.dbCal, this.Model.Id, m_DateArrete, IsRestitution(), false) != Campaign.CampaignStatus.csOpen)
+            if (Campaign.GetCampaignStatus(this.dbCal, this.Model.Id, m_DateArrete, IsRestitution(), false) != CampaignStatus.Opened)
                 throw new EGtCalDataCampaignClosed(Model.Name, m_DateArrete);
         }
 
@@ -642,7 +639,7 @@ namespace Soldebex.GT.Actions
             string lEntity = context.kernelLine.GetEntityString();
             GTEnvironment.Instance.AddToLog(Logs.LogLevel.Info, "Processing entity: {0}", lEntity);
             // Temporary directory
-            long lQId = dbPair.cal.GetNextSequenceVal(Consts.GTDBConsts.GTSequence.QstSent);
+            long lQId = dbPair.cal.GetNextSequenceVal(GTDBConsts.GTSequence.QstSent);
             string lQstTmpDir = ATmpLocation + "\\" + lQId.ToString();
             IOUtils.CreateDirectory(lQstTmpDir, true);
 
@@ -1073,7 +1070,7 @@ namespace Soldebex.GT.Actions
                 lEC.Restitution = IsRestitution();
                 // The campaign id is reserved from the sequence now, even though the campaign row
                 // is inserted only in Commit.
-                lEC.Id = this.dbCal.GetNextSequenceVal(Consts.GTDBConsts.GTSequence.CampagneSent);
+                lEC.Id = this.dbCal.GetNextSequenceVal(GTDBConsts.GTSequence.CampagneSent);
                 lEC.ModelId = this.Model.Id;
                 // With no synchronisation action, the campaign is tied to this action's own id.
                 if (this.SyncId > 0)
@@ -1331,7 +1328,7 @@ namespace Soldebex.GT.Actions
                             lPprvUsrs.Add(user);
                             if (!User.hasPrivilegeForModel(this.dbCal, user, this.Model.Id, UserPrivilege.REPLIER))
                             {
-                                using (GT.Database.DBCommand lcmd = this.dbCal.CreateInsertCommand(Database.GTDBConsts.GTTable.LMGU ,new string[]{"USR_ID", "MDL_ID", "GRP_ID"}))
+                                using (GT.Database.DBCommand lcmd = this.dbCal.CreateInsertCommand(GTDBConsts.GTTable.LMGU ,new string[]{"USR_ID", "MDL_ID", "GRP_ID"}))
                                 {
                                     lcmd.Parameters[0].Value = user;
                                     lcmd.Parameters[1].Value = this.Model.Id;
@@ -1350,7 +1347,7 @@ namespace Soldebex.GT.Actions
                                 } 
                                 if (user != lSrcUsrId)
                                 {
-                                    Notification lNt = new Notification(lExCamp.Restitution ? NotificationType.Receipt : NotificationType.Message, user, lSrcUsrId, lExCamp.Id, lQst.QId);
+                                    Notification lNt = new Notification(lExCamp.Restitution ? NotificationType.NEW_RESTITUTION : NotificationType.NEW_CAMPAIGN, user, lSrcUsrId, lExCamp.Id, lQst.QId);
                                     lNoti.Add(lNt.InsertDB(this.dbCal));
                                 }
                             }

@@ -38,7 +38,7 @@ namespace Soldebex.GT.Actions {
         /// Retourne le mot de 32 bits répresentant les droits nécessaires pour exécuter l'action.
         /// </summary>
         /// <returns>Valeur correspondant au bit ubCalQstOpenClose</returns>
-        public override int ActionBit() { return (int)UserRightBits.ubCalQstOpenClose; }
+        public override int ActionBit() { return 62; }
 
         /// <summary>
         /// Retourne le type de l'action.
@@ -78,7 +78,7 @@ namespace Soldebex.GT.Actions {
             XElement nodeDateArrete = rootNode.Element("DateArrete");
             if (nodeDateArrete != null)
                 m_SourceDateArrete.LoadFromXml(nodeDateArrete, dbCli, true);
-            m_Kernel = new DiffusionKernel(dbCli, new GT.AddressBook(dbCli, rootNode),
+            m_Kernel = new DiffusionKernel(dbCli, new Actions.AddressBook(dbCli, rootNode),
                 new RelationAffectation(dbCli, rootNode), Model);
             // The kernel must be initialised before Prepare or Execute ask it for lines.
             m_Kernel.Init();
@@ -239,7 +239,7 @@ namespace Soldebex.GT.Actions {
         /// Users at INTERNAL privilege or above skip the per-model right check.
         /// </summary>
         private void CheckRights(long AModelId, int ABit) {
-            if (Session.User.Privilege < UserPrivilege.INTERNAL) {
+            if (Session.User.Privilege < UserPrivilege.DEVELOPER) {
                 Rights rightsForModel = Session.User.GetTotalRightsForModel(AModelId);
                 if (rightsForModel == null) throw new EGtCommandInsufficientRights();
                 if (!rightsForModel[ABit])

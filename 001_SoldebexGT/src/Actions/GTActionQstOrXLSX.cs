@@ -8,7 +8,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using Soldebex.GT.Database;
-using Soldebex.GT.GUI;
 using Soldebex.GT.Processes;
 using Soldebex.GT.QstX;
 
@@ -23,7 +22,7 @@ namespace Soldebex.GT.Actions
 
         public override int ActionType()
         {
-            return (int)ActionTypes.atLancementRestitution;
+            return GTAction.ACT_LAUNCH_RST;
         }
 
         protected override QstPerso CreateQstPerso(long ACsntId, long AQId, string ASentAddress, string ARepoGUID, bool AUseAddrValidation, int AAuthentMode, PublicationFlags APubFlags)
@@ -42,7 +41,7 @@ namespace Soldebex.GT.Actions
 
         public override int ActionType()
         {
-            return (int)ActionTypes.atLancementDiff;
+            return GTAction.ACT_LAUNCH_CAMP;
         }
 
         protected override QstPerso CreateQstPerso(long ACsntId, long AQId, string ASentAddress, string ARepoGUID, bool AUseAddrValidation, int AAuthentMode, PublicationFlags APubFlags)

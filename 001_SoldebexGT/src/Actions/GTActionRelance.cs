@@ -4,12 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
-using Soldebex.GT.BlankEditor;
 using Soldebex.GT.Database;
 using Soldebex.GT.GtOnline;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.SMTP;
-using Soldebex.GT.XML;
 
 namespace Soldebex.GT.Actions
 {
@@ -79,7 +77,7 @@ namespace Soldebex.GT.Actions
 
                     if (m_AutoSelectPending)
                     {
-                        if (status == AnswerValidationStatus.Pending || status == AnswerValidationStatus.Draft)
+                        if (status == AnswerValidationStatus.None || status == AnswerValidationStatus.Draft)
                         {
                             retVal.Add(key, datas);
                             // Skips the Invalidated test so the key is never added twice, which
@@ -433,7 +431,7 @@ namespace Soldebex.GT.Actions
                 // kept only if the mail file is saved and the commit is reached.
                 dbCal.BeginTransaction();
                 if (Campaign.GetCampaignStatus(dbCal, Model.Id, m_DateArrete, false, true)
-                    != CampaignStatus.OPENED)
+                    != CampaignStatus.Opened)
                     throw new EGtCalDataCampaignClosed(Model.Name, m_DateArrete);
 
                 IOUtils.CreateDirectory(ATmpLocation, false);

@@ -54,7 +54,7 @@ namespace Soldebex.GT.Actions
         /// </summary>
         public override int ActionBit()
         {
-            return (int)(UserRightBits.ubCalModeleEdit);
+            return 49;
         }
 
         public override int ActionType() { return 10; }

@@ -1,8 +1,7 @@
-using Soldebex.GT.Database.DB;
+using static Soldebex.GT.Database.DB;
 using Soldebex.GT.Processes;
-using Soldebex.GT.Processes.ExternProcess;
+using static Soldebex.GT.Processes.ExternProcess;
 using Soldebex.GT.SMTP;
-using Soldebex.GT.Utils;
 using Ionic.Zip;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using U = Soldebex.GT.Utils.XmlUtils;
+using U = Soldebex.GT.XmlUtils;
 
 namespace Soldebex.GT.Actions
 {
@@ -330,7 +329,7 @@ namespace Soldebex.GT.Actions
 
             // The personalisation tool needs a QstPerso, but only its items matter here; the ids
             // and address are placeholders.
-            var perso = new QstPerso(1152921504606846975, 1152921504606846975, "dummy", m_RepoGUID, false, 0, Soldebex.GT.Database.DB.PublicationFlags.None, false, false);
+            var perso = new QstPerso(1152921504606846975, 1152921504606846975, "dummy", m_RepoGUID, false, 0, PublicationFlags.None, false, false);
             perso.ConsoAddr = "dummy@dummy.com";
             perso.DocumentName = Path.ChangeExtension(name, ".qstx");
 
@@ -366,7 +365,7 @@ namespace Soldebex.GT.Actions
                             sb.Append(errors[err]);
                     }
                     if (m_PersoErrorsAsErrors)
-                        throw new Database.EGtCliDataPersoErrors(sb.ToString());
+                        throw new EGtCliDataPersoErrors(sb.ToString());
                     else
                         GTEnvironment.Instance.AddToLog(Logs.LogLevel.Warning, sb.ToString());
                 }
@@ -506,17 +505,17 @@ namespace Soldebex.GT.Actions
                 int statusUpdate;
                 GetTmpLocationAndStatus(out tmpLocation, out statusUpdate);
                 if (string.IsNullOrEmpty(tmpLocation))
-                    throw new Database.EGtCalDataNotFound("Empty TmpLocation for ACS_ID = {0}", this.AcsId);
+                    throw new EGtCalDataNotFound("Empty TmpLocation for ACS_ID = {0}", this.AcsId);
                 var generatedListPath = tmpLocation + @"\" + GENERATEDFILES_FILENAME;
                 var savedMailsPath = tmpLocation + @"\Sending.xml";
                 if (!Directory.Exists(tmpLocation))
-                    throw new Database.EGtCalDataNotFound("Directory '{0}' does not exists", tmpLocation);
+                    throw new EGtCalDataNotFound("Directory '{0}' does not exists", tmpLocation);
                 if (!File.Exists(generatedListPath))
-                    throw new Database.EGtCalDataCantFindFile(generatedListPath);
+                    throw new EGtCalDataCantFindFile(generatedListPath);
                 // Sending.xml is only required when mails are on, since Execute writes it only in
                 // that case.
                 if (m_DoSendMails && !File.Exists(savedMailsPath))
-                    throw new Database.EGtCalDataCantFindFile(savedMailsPath);
+                    throw new EGtCalDataCantFindFile(savedMailsPath);
 
                 GeneratedFileList generatedFiles = new GeneratedFileList();
                 generatedFiles.LoadFromXml(generatedListPath);
@@ -585,20 +584,20 @@ namespace Soldebex.GT.Actions
         {
             var fullPath = ATmpLocation + @"\GeneratedFiles.xml";
             if (!File.Exists(fullPath))
-                throw new Database.EGtCalDataCantFindFile(fullPath);
-            return Utility.StringUtils.FileToString(fullPath);
+                throw new EGtCalDataCantFindFile(fullPath);
+            return StringUtils.FileToString(fullPath);
         }
 
         public override string GetPreviewItemXml(string ATmpLocation, long AId)
         {
             var genFilesPath = ATmpLocation + @"\GeneratedFiles.xml";
             if (!File.Exists(genFilesPath))
-                throw new Database.EGtCalDataCantFindFile(genFilesPath);
+                throw new EGtCalDataCantFindFile(genFilesPath);
             GeneratedFileList genFileList = new GeneratedFileList();
             genFileList.LoadFromXml(genFilesPath);
             GeneratedFile item;
             if (!genFileList.TryGetValue(AId, out item))
-                throw new Database.EGtCalDataNotFound("Id = {0} not found", AId);
+                throw new EGtCalDataNotFound("Id = {0} not found", AId);
 
             string pPath = item.GetSrcFilePath(ATmpLocation);
 
@@ -614,7 +613,7 @@ namespace Soldebex.GT.Actions
                     wr.WriteFullEndElement();
                 wr.WriteFullEndElement();
                 wr.Close();
-                return Utility.StringUtils.StreamToString(memStrm);
+                return StringUtils.StreamToString(memStrm);
             }
         }
     }

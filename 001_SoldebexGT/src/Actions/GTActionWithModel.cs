@@ -4,7 +4,7 @@ using System.Data.Common;
 using System.IO;
 using System.Xml;
 using System.Xml.Linq;
-using Soldebex.GT.Database.DB;
+using static Soldebex.GT.Database.DB;
 using Soldebex.GT.Processes;
 using Soldebex.GT.Database;
 
@@ -37,7 +37,7 @@ namespace Soldebex.GT.Actions
                         throw new EGtActionInvalidConfig("Invalid sort field {0}: not found in table {1}", ordInfo.FieldName, ATable.Name);
 
                     // Direction 0 means descending; any other value means ascending.
-                    ordInfo.Direction = XmlUtils.ReadXmlAttrInt32(oneSort, "Direction") == 0 ? OrderDirection.Descending : OrderDirection.Ascending;
+                    ordInfo.Direction = XmlUtils.ReadXmlAttrInt32(oneSort, "Direction") == 0 ? OrderDirection.Desc : OrderDirection.Asc;
                     result.Add(ordInfo);
                 }
             }
@@ -112,7 +112,7 @@ namespace Soldebex.GT.Actions
             Message msg;
             msg = msg = Message.GetFirstMessage(this.dbCal, AType, this.Model.Id);
             if (msg == null)
-                throw new Database.EGtCalDataNotFound("No message for action {0}", this.Name);
+                throw new EGtCalDataNotFound("No message for action {0}", this.Name);
 
             return msg;
         }
@@ -141,7 +141,7 @@ namespace Soldebex.GT.Actions
 
             this.Name = AName;
             this.m_Model = (Modele)Activator.CreateInstance(mdlClass);
-            this.m_Model.FromDB(dbCal, AIdMdl, true, true);
+            this.m_Model.FromDB(dbCal, AIdMdl, true, true, true);
             OnModelLoaded();
 
             this.LoadFromXml(rootNode);
@@ -155,7 +155,7 @@ namespace Soldebex.GT.Actions
                 using (var reader = cmd.ExecuteReader())
                 {
                     if (!reader.Read())
-                        throw new Database.EGtCalDataNotFound("Not action with Id = {0}", AId);
+                        throw new EGtCalDataNotFound("Not action with Id = {0}", AId);
                     idMdl = Convert.ToInt64(reader.GetValue(0));
                     name = reader.GetString(1);
                 }

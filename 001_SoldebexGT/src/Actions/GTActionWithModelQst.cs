@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using Soldebex.GT.Database.DB;
+using static Soldebex.GT.Database.DB;
 using Soldebex.GT.QstX;
 
 namespace Soldebex.GT.Actions
@@ -24,7 +24,7 @@ namespace Soldebex.GT.Actions
             base.OnModelLoaded();
             string errMsg;
             if (!this.Qst.LoadFromBytes(this.Model.Blob, AnswerMode.None, out errMsg))
-                throw new Database.EGtCalDataQstLoad(errMsg);
+                throw new EGtCalDataQstLoad(errMsg);
         }
 
         protected void GetKernelAxesToXml(XmlWriter AWriter)

@@ -5,9 +5,9 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 
-using Soldebex.GT.Database.DB;
+using static Soldebex.GT.Database.DB;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.XLCal;
 using Ionic.Zip;
 using Soldebex.GT.SMTP;

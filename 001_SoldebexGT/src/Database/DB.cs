@@ -6,7 +6,7 @@ using System.Data.Common;
 using System.Data.OleDb;
 using System.Text;
 using Soldebex.GT.QstX;
-using Soldebex.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.Database
 {
@@ -1081,7 +1081,7 @@ namespace Soldebex.GT.Database
         /// </summary>
         /// <param name="AOrderInfos"></param>
         /// <returns></returns>
-        public string SQLGetOrderBy(OrderInfo[] AOrderInfos)
+        public string SQLGetOrderBy(params OrderInfo[] AOrderInfos)
         {
             // Null or empty input gives an empty string, so callers can append the result
             // unconditionally.
@@ -1513,7 +1513,7 @@ namespace Soldebex.GT.Database
                     // On ne sélectionne que les vrais tables
                     if (isTable || isView)
                     {
-                        LTableInfo.TableType = (isTable) ? DBTableType.Normal : DBTableType.View;
+                        LTableInfo.TableType = (isTable) ? DBTableType.Table : DBTableType.View;
                         LList.Add(LTableInfo);
                     }
                 }

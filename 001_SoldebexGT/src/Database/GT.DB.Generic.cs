@@ -7,7 +7,6 @@ using System.Web;
 
 using Oracle.DataAccess.Client;
 
-using Soldebex.GT.Utils.Excel;
 using Soldebex.GT;
 
 namespace Soldebex.GT.Database

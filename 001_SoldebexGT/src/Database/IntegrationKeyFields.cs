@@ -1,5 +1,4 @@
 using Soldebex.GT.Actions;
-using Soldebex.GT.Utils.Excel;
 using Ionic.Zip;
 using System;
 using System.Collections.Generic;

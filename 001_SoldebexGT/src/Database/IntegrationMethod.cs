@@ -3,7 +3,7 @@ using System.Xml.Linq;
 using System.Data.Common;
 using System.Collections.Generic;
 using System.Text;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.Actions;
 
 

@@ -3,8 +3,7 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Text;
-using Soldebex.GT.Logs;
-using Soldebex.GT.Configuration;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.Actions;
 
 namespace Soldebex.GT.Database

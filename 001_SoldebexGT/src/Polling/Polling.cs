@@ -13,16 +13,11 @@ using System.Threading;
 using System.Web.UI;
 using Soldebex.GT;
 using Soldebex.GT.Database;
-using Soldebex.GT.GTIO;
 using Soldebex.GT.GtOnline;
-using Soldebex.GT.Logs;
-using Soldebex.GT.Mails;
-using Soldebex.GT.Monads;
-using Soldebex.GT.Persistence;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.Processes;
 using Soldebex.GT.QstX;
 using Soldebex.GT.SMTP;
-using Soldebex.GT.Utils;
 using Ionic.Zip;
 
 namespace Soldebex.GT.Polling
@@ -1020,7 +1015,7 @@ namespace Soldebex.GT.Polling
                                                data.AId, data.SentAddress,
                                                data.Orphan.ToString());
                         }
-                        else if (data.Refused != AnswerRefused.None)
+                        else if (data.Refused != AnswerRefused.No)
                         {
                             GTEnvironment.Instance.AddToLog(LogLevel.Info,
                                                "Answer {0} from {1} for {2} {3}inserted but refused: {4} closed.",
@@ -1145,7 +1140,7 @@ namespace Soldebex.GT.Polling
                         {
                             if ((u.Id != fromUserId) && (!notifiedUsers.Contains(u.Id)))
                             {
-                                Notification notif = new Notification(data.Draft ? NotificationType.NEW_ANSWER_DRAFT : NotificationType.NEW_ANSWER, u.Id, fromUserId, camp.CSntId, data.QId);
+                                Notification notif = new Notification(data.Draft ? NotificationType.NEW_DRAFT : NotificationType.NEW_ANSWER, u.Id, fromUserId, camp.CSntId, data.QId);
                                 
                                 if (User.WantsEmailNotifications(ADB, u.Id))
                                 {
@@ -1746,7 +1741,7 @@ namespace Soldebex.GT.Polling
                                 {
                                     notifiedUsers.Add(destinataireId);
                                     
-                                    Notification notif = new Notification(data.Draft ? NotificationType.NEW_ANSWER_DRAFT :NotificationType.NEW_ANSWER, destinataireId, correspondantId, data.CSnt.CSntId, data.QId);
+                                    Notification notif = new Notification(data.Draft ? NotificationType.NEW_DRAFT :NotificationType.NEW_ANSWER, destinataireId, correspondantId, data.CSnt.CSntId, data.QId);
 
                                     m_NotificationIds.Add(notif.InsertDB(ADB));
                                 }
@@ -1759,7 +1754,7 @@ namespace Soldebex.GT.Polling
                                 {
                                     notifiedUsers.Add(destinataireId);
 
-                                    Notification notif = new Notification(data.Draft ? NotificationType.NEW_ANSWER_DRAFT : NotificationType.NEW_ANSWER, destinataireId, correspondantId, data.CSnt.CSntId, data.QId);
+                                    Notification notif = new Notification(data.Draft ? NotificationType.NEW_DRAFT : NotificationType.NEW_ANSWER, destinataireId, correspondantId, data.CSnt.CSntId, data.QId);
 
                                     m_NotificationIds.Add(notif.InsertDB(ADB));
                                 }
@@ -1772,7 +1767,7 @@ namespace Soldebex.GT.Polling
                                 {
                                     notifiedUsers.Add(destinataireId);
 
-                                    Notification notif = new Notification(data.Draft ? NotificationType.NEW_ANSWER_DRAFT : NotificationType.NEW_ANSWER, destinataireId, correspondantId, data.CSnt.CSntId, data.QId);
+                                    Notification notif = new Notification(data.Draft ? NotificationType.NEW_DRAFT : NotificationType.NEW_ANSWER, destinataireId, correspondantId, data.CSnt.CSntId, data.QId);
 
                                     m_NotificationIds.Add(notif.InsertDB(ADB));
                                 }

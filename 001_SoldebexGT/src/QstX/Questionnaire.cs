@@ -71,7 +71,7 @@ namespace Soldebex.GT.QstX {
         Reader reader = new Reader(this);
         reader.LoadFromFile(fileName, mode, branchContainer, out ABranchItems);
         m_HeadersHash = new HeadersHash(this);
-        if (m_AnswerMode == AnswerMode.AllQst) {
+        if (m_AnswerMode == AnswerMode.None) {
           m_Tree = new CompartmentTree(this);
           m_Tree.BuildAll();
         }
@@ -248,7 +248,7 @@ namespace Soldebex.GT.QstX {
     /// </summary>
     public CompartmentTree Tree {
       get {
-        if (m_AnswerMode != AnswerMode.AllQst) {
+        if (m_AnswerMode != AnswerMode.None) {
           throw new EGtException("Compartment tree not available in mode {0}", m_AnswerMode);
         }
         return m_Tree;

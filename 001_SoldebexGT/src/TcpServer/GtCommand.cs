@@ -5,7 +5,7 @@ using System.IO;
 using System.Xml;
 using System.Net;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using System.Xml.Linq;
 using System.Text;
 using System.Data;
@@ -209,7 +209,7 @@ namespace Soldebex.GT.TcpServer
     /// </summary>
     public string GetSQLModelFilter(DB ADB, string AMdlAlias, bool AAddAnd, bool AAddWhere = false)
     {
-      if (Session.User.Privilege >= Rights.User.ADMINISTR)
+      if (Session.User.Privilege >= UserPrivilege.ADMIN)
         return "";
 
       string Res = String.Format("{0}.MDL_ID IN (SELECT L.MDL_ID FROM {1} L WHERE L.USR_ID = {2})",
@@ -248,7 +248,7 @@ namespace Soldebex.GT.TcpServer
     /// <param name="AModelId">the model that we are interested on</param>
     public void CheckRights(long AModelId, int ABit)
     {
-      if (Session.User.Privilege < Rights.User.ADMINISTR) {
+      if (Session.User.Privilege < UserPrivilege.ADMIN) {
         Rights Right = Session.User.GetTotalRightsForModel(AModelId);
         if (Right == null)
           throw new EGtCommandInsufficientRights();
@@ -263,7 +263,7 @@ namespace Soldebex.GT.TcpServer
     /// </summary>
     public void CheckRights(int ABit)
     {
-      if (Session.User.Privilege < Rights.User.ADMINISTR) {
+      if (Session.User.Privilege < UserPrivilege.ADMIN) {
         if (!Session.User.HasAtLeastOneRight(ABit))
           throw new EGtCommandInsufficientRights();
       }

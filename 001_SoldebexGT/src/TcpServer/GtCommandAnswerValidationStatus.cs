@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.SMTP;
 
 namespace Soldebex.GT.TcpServer
@@ -163,7 +163,7 @@ namespace Soldebex.GT.TcpServer
 
         protected void UpdateValidationStatus(DB ADB, AnswerInfo ASelected, List<AnswerInfo> AToUpdate, AnswerValidationStatus AStatus, string AComment)
         {
-            if (AStatus == AnswerValidationStatus.Todo)
+            if (AStatus == AnswerValidationStatus.None)
                 throw new EGtException("Wrong status.");
             int statusBd = (int) AStatus;
 
@@ -193,11 +193,11 @@ namespace Soldebex.GT.TcpServer
             // Collects the updated ids for the migration request sent after commit.
             m_AnswerIds.Add(ASelected.AId);
 
-            Database.Message selectedMessage = null;
+            Message selectedMessage = null;
             if (AStatus == AnswerValidationStatus.Validated || AStatus == AnswerValidationStatus.Invalidated)
             {
-                Database.Message mesValidated = Database.Message.GetFirstMessage(ADB, MessageType.AnswerValidated, m_MdlId);
-                Database.Message mesInvalidated = Database.Message.GetFirstMessage(ADB, MessageType.AnswerInvalidated, m_MdlId);
+                Message mesValidated = Message.GetFirstMessage(ADB, MessageType.AnswerValidated, m_MdlId);
+                Message mesInvalidated = Message.GetFirstMessage(ADB, MessageType.AnswerInvalidated, m_MdlId);
                 selectedMessage = null;
                 if (AStatus == AnswerValidationStatus.Validated)
                     selectedMessage = mesValidated;
@@ -205,7 +205,7 @@ namespace Soldebex.GT.TcpServer
                     selectedMessage = mesInvalidated;
 
 
-                Database.Message.CCInfo cc = new Database.Message.CCInfo();
+                Message.CCInfo cc = new Message.CCInfo();
                 // Addresses are trimmed so the same address with surrounding spaces does not show
                 // up as two entries.
                 cc.Corresps.Add(ASelected.SentAddress.Trim());
@@ -256,7 +256,7 @@ namespace Soldebex.GT.TcpServer
                     {
                         // Sent values are merged with answered values so that tags in the override
                         // can resolve against either set.
-                        AxesValues attributes = Soldebex.GT.Database.AxesValues.Merge(AxesValues.Concat(ansdata.SentKVValues, ansdata.SentRootExKVValues), AxesValues.Concat(ansdata.KVValues, ansdata.RootExKVValues));
+                        AxesValues attributes = AxesValues.Merge(AxesValues.Concat(ansdata.SentKVValues, ansdata.SentRootExKVValues), AxesValues.Concat(ansdata.KVValues, ansdata.RootExKVValues));
                         bool allReplaced;
                         string toOverrided = TagUtils.UnTag(selectedMessage.ToOverride, attributes.GetColumns(), attributes.GetValues(), lstVars, out allReplaced);
                         sendTo.Add(toOverrided);
@@ -279,14 +279,14 @@ namespace Soldebex.GT.TcpServer
                         //Pour chaque mail actuel
                         foreach (string mail in foreTo.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            long userid = Database.User.GetUserIdFromEmail(ADB, mail);
+                            long userid = User.GetUserIdFromEmail(ADB, mail);
 
                             //Pas à lui même et pas envoyé plusieurs fois
                             if (userid > 0 && userid != m_Session.User.Id && !notified.Contains(userid))
                             {
                                 notified.Add(userid);
                                 Notification n = new Notification(
-                                    AStatus == AnswerValidationStatus.Validated ? NotificationType.BackOfficeAnswerValidated : NotificationType.BackOfficeAnswerInvalidated,
+                                    AStatus == AnswerValidationStatus.Validated ? NotificationType.VALIDATED_ANSWER : NotificationType.INVALIDATED_ANSWER,
                                     userid, Session.User.Id, m_CId, ASelected.QId);
 
                                 if (User.WantsEmailNotifications(ADB, userid))
@@ -321,11 +321,11 @@ namespace Soldebex.GT.TcpServer
                             lstVars);
 
                         //Si on communique avec qq d'interne, on ne doit pas rajouter le texte.
-                        if (Database.User.Exists(ADB, foreTo))
-                            item.BodyText = Database.Message.RemoveFooter(item.BodyText);
+                        if (User.Exists(ADB, foreTo))
+                            item.BodyText = Message.RemoveFooter(item.BodyText);
                         //Sinon, on doit rajouter les motclés du pied de page
                         else
-                            item.BodyText = Database.Message.RemoveFooterKeyWords(item.BodyText);
+                            item.BodyText = Message.RemoveFooterKeyWords(item.BodyText);
 
                         //Information pour le mail
                         item.Id = ADB.GetNextSequenceVal(GTDBConsts.GTSequence.Id).ToString();
@@ -355,14 +355,14 @@ namespace Soldebex.GT.TcpServer
                     //on ne notifie qu'une seule fois un utilisateur
                     foreach (string mail in cc.Answerers)
                     {
-                        long userid = Database.User.GetUserIdFromEmail(ADB, mail);
+                        long userid = User.GetUserIdFromEmail(ADB, mail);
 
                         //Pas à lui même et pas envoyé plusieurs fois
                         if (userid > 0 && userid != m_Session.User.Id && !notified.Contains(userid))
                         {
                             notified.Add(userid);
                             Notification n = new Notification(
-                                AStatus == AnswerValidationStatus.Validated ? NotificationType.BackOfficeAnswerValidated : NotificationType.BackOfficeAnswerInvalidated,
+                                AStatus == AnswerValidationStatus.Validated ? NotificationType.VALIDATED_ANSWER : NotificationType.INVALIDATED_ANSWER,
                                 userid, Session.User.Id, m_CId, ASelected.QId);
                             m_NotificationIds.Add(n.InsertDB(ADB));
                         }
@@ -370,14 +370,14 @@ namespace Soldebex.GT.TcpServer
 
                     foreach (string mail in cc.Corresps)
                     {
-                        long userid = Database.User.GetUserIdFromEmail(ADB, mail);
+                        long userid = User.GetUserIdFromEmail(ADB, mail);
 
                         //Pas à lui même et pas envoyé plusieurs fois
                         if (userid > 0 && userid != m_Session.User.Id && !notified.Contains(userid))
                         {
                             notified.Add(userid);
                             Notification n = new Notification(
-                                AStatus == AnswerValidationStatus.Validated ? NotificationType.BackOfficeAnswerValidated : NotificationType.BackOfficeAnswerInvalidated,
+                                AStatus == AnswerValidationStatus.Validated ? NotificationType.VALIDATED_ANSWER : NotificationType.INVALIDATED_ANSWER,
                                 userid, Session.User.Id, m_CId, ASelected.QId);
                             m_NotificationIds.Add(n.InsertDB(ADB));
                         }
@@ -389,7 +389,7 @@ namespace Soldebex.GT.TcpServer
                 }
             }
 
-            // ValidatedOther is applied to matching answers only on validation. An invalidation
+            // Validated is applied to matching answers only on validation. An invalidation
             // leaves them unchanged.
             if (AStatus != AnswerValidationStatus.Validated)
                 return;
@@ -398,7 +398,7 @@ namespace Soldebex.GT.TcpServer
             using (DBCommand cmd = ADB.CreateCommand(String.Format(
                 "UPDATE {0} SET QANS_VALIDATIONSTATUS = {1} WHERE (QANS_ID = {2}) AND (QANS_VALIDATIONSTATUS <> {1})" +
                 " AND (QANS_VALIDATIONSTATUS <> {3})",
-                ADB.GTTableName(GTDBConsts.GTTable.Answer), (byte)AnswerValidationStatus.ValidatedOther, sqlParamId, (byte)AnswerValidationStatus.InvalidatedOther)))
+                ADB.GTTableName(GTDBConsts.GTTable.Answer), (byte)AnswerValidationStatus.Validated, sqlParamId, (byte)AnswerValidationStatus.Invalidated)))
             {
                 // A single prepared command is reused and only the id value changes between
                 // executions.

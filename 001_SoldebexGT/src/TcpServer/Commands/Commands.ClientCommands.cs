@@ -6,15 +6,11 @@ using System.Net.NetworkInformation;
 using System.Xml.XPath;
 using System.Xml;
 using System.Xml.Linq;
-using Logs;
-using Soldebex.GT.Security;
+using static Soldebex.GT.Logs;
 using System.IO;
 using Soldebex.GT.SMTP;
-using Soldebex.GT.TcpClient;
-using Soldebex.GT.TestCases;
 using Soldebex.GT.Actions;
 using Soldebex.GT.GtOnline;
-using Soldebex.GT.Actions.Block;
 using System.Data.Common;
 using System.DirectoryServices.Protocols;
 using System.Net;
@@ -222,6 +218,7 @@ namespace Soldebex.GT.TcpServer.Commands
                                 identifier = dr.IsDBNull(4) ? string.Empty : Convert.ToString(dr.GetValue(4)),
                                 email = email,
                                 failedattempts = iFailedAttempts,
+                                locked = Convert.ToInt32(dr.GetValue(7)) != 0,
                                 mustChangePwd = Convert.ToInt32(dr.GetValue(8)) != 0,
                             };
 
@@ -461,7 +458,7 @@ namespace Soldebex.GT.TcpServer.Commands
                         user.failedattempts = 0;
 
                         // Insert the passwords in the new format and check it
-                        User.InsertNewPassword(ADB, user.Id, user.priv, user.mustChangePwd, pwd);
+                        User.InsertNewPassword(ADB, user.Id, user.priv, user.mustChangePwd, pwd, pwdPolicy);
                         result = new User(ADB, user.Id, user.login, String.Empty, user.priv, user.identifier, user.email, false);
                     }
                     else
@@ -597,7 +594,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
                 if (ClientCode() == 103)
                 {
-                    LicenceManager.Licence licence = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
+                    Licence licence = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
                     if (licence.nAuto < 1)
                     {
                         throw new EGtCommandInsufficientUsersLic();
@@ -630,9 +627,9 @@ namespace Soldebex.GT.TcpServer.Commands
 
                     string expiredStr = expiredt == DateTime.MinValue ? "" : expiredt.AsZuluStr();
 
-                    string resultStr = BuildResponse(OK, session.Id, ((int)session.User.Privilege).ToString(), expiredStr, mustchgpwdStr);
+                    string resultStr = BuildResponse(GtCommandConsts.S_OK, session.Id, ((int)session.User.Privilege).ToString(), expiredStr, mustchgpwdStr);
 
-                    if (session.User.Privilege < UserPrivilege.VALIDATION)
+                    if (session.User.Privilege < UserPrivilege.VALIDATOR)
                         resultStr += "\t" + session.User.OrRights().ToString();
 
                     resultStr += "\t" + user.EMail;
@@ -868,7 +865,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
                         gtConnection.CommitTransaction();
 
-                        return BuildResponse(OK, replyBase64, message.StreamToString());
+                        return BuildResponse(GtCommandConsts.S_OK, replyBase64, message.StreamToString());
 
                     }
                 }

@@ -32,7 +32,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            if (Session.User.Privilege < UserPrivilege.STAT)
+            if (Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
             long scrId;
             if (!long.TryParse(RemoveSession(AParams), out scrId))

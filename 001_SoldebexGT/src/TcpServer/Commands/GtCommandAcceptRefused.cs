@@ -1,7 +1,6 @@
 using System;
 
 using Soldebex.GT.Database;
-using Soldebex.ClrLib.DataAccess;
 using Soldebex.GT.TcpServer;
 
 namespace Soldebex.GT.TcpServer.Commands

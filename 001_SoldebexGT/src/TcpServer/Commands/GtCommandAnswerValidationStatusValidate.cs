@@ -1,4 +1,3 @@
-using Soldebex.GT.Auth;
 
 namespace Soldebex.GT.TcpServer.Commands
 {

@@ -75,7 +75,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 if (AParams.PastAndFuture)
                     using (DBCommand Cmd2 = ACalDB.CreateCommand(
                         string.Format("UPDATE {0} SET QANS_REFUSSTATUS = {1} WHERE QANS_ID IN (SELECT A.QANS_ID FROM {0} A WHERE A.QSNT_ID = {2})",
-                        ACalDB.GTTableName(GTDBConsts.GTTable.Answer), (int)AnswerStatus.Refusal, AParams.QId)))
+                        ACalDB.GTTableName(GTDBConsts.GTTable.Answer), (int)AnswerRefused.QstClosed, AParams.QId)))
                     {
                         Cmd2.ExecuteNonQuery();
                     }

@@ -1,6 +1,6 @@
 using Soldebex.GT.Actions;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using System;
 using System.IO;
 using System.Text;

@@ -45,7 +45,7 @@ namespace Soldebex.GT.TcpServer.Commands
         public override string Execute(string AParams)
         {
             // Copying needs at least Advanced privilege.
-            if (Session.User.Privilege < GtUserPrivilege.Advanced)
+            if (Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
                 long ActionId;
             if (!long.TryParse(RemoveSession(AParams), out ActionId))

@@ -1,4 +1,3 @@
-using Soldebex.GT.CalPropDB;
 using Soldebex.GT.Database;
 using System;
 using System.Collections.Generic;
@@ -336,7 +335,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            if (Session.User.Privilege < GtUserPrivilege.Advanced)
+            if (Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
             long ModeleId;
             if (!long.TryParse(RemoveSession(AParams), out ModeleId))

@@ -2,7 +2,6 @@ using System;
 
 using Soldebex.GT.Database;
 using Soldebex.GT.Actions;
-using Soldebex.GT.Auth;
 
 namespace Soldebex.GT.TcpServer.Commands
 {
@@ -16,7 +15,7 @@ namespace Soldebex.GT.TcpServer.Commands
         public override string Execute(string AParams)
         {
             // Only administrators may delete actions.
-            if (this.Session.User.Privilege < Privilege.Administrator)
+            if (this.Session.User.Privilege < UserPrivilege.ADMIN)
                 throw new EGtCommandInsufficientRights();
 
             DB calDB = GetCalConnection();

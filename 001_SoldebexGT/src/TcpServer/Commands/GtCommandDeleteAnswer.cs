@@ -37,7 +37,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         db.CommitTransaction();
 
-        return BRetOk;
+        return GtCommandConsts.S_OK;
       }
       finally
       {

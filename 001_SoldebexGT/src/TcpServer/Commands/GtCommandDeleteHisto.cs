@@ -5,12 +5,11 @@ using System.Data.Common;
 using System.Text;
 using System.Xml.Linq;
 
-using Soldebex.ClrLib.DataAccess;
 
 using Soldebex.GT.TcpServer;
 using Soldebex.GT.Database;
 using Soldebex.GT.Actions;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.TcpServer.Commands
 {
@@ -105,7 +104,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
             // Rights per model are checked only for GESTIONNAIRE and above; the check runs after
             // every row is read, so any refusal aborts before deletion.
-            if (Session.User.Privilege >= UserPrivilege.GESTIONNAIRE)
+            if (Session.User.Privilege >= UserPrivilege.MANAGER)
             {
                 // Check Rights
                 foreach (long vMdlId in vMdlSet)

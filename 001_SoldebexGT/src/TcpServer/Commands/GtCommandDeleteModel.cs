@@ -1,6 +1,5 @@
 using System;
 
-using Soldebex.GT.Auth;
 using Soldebex.GT.Database;
 
 
@@ -39,7 +38,7 @@ namespace Soldebex.GT.TcpServer.Commands
         public override string Execute(string AParams)
         {
             // Only administrators may delete models.
-            if (this.Session.User.Privilege < Privilege.Administrator)
+            if (this.Session.User.Privilege < UserPrivilege.ADMIN)
                 throw new EGtCommandInsufficientRights();
 
             DB calDB = GetCalConnection();

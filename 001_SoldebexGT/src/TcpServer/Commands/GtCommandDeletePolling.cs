@@ -1,7 +1,6 @@
-using Soldebex.ClrLib.DataAccess;
 using Soldebex.GT.TcpServer;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.TcpServer.Commands
 {
@@ -37,7 +36,7 @@ namespace Soldebex.GT.TcpServer.Commands
             }
 
             // Check Rights
-            if (Session.User.Privilege < UserPrivilege.GESTIONNAIRE)
+            if (Session.User.Privilege < UserPrivilege.MANAGER)
             {
                 throw new EGtCommandInsufficientRights();
             }

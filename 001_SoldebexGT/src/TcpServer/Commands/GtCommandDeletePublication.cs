@@ -3,10 +3,8 @@ using System.Collections.Generic;
 
 
 using Soldebex.GT.Database;
-using Soldebex.ClrLib.DataAccess;
 using Soldebex.GT.TcpServer;
-using Soldebex.GT.Filters;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.GtOnline;
 
 namespace Soldebex.GT.TcpServer.Commands

@@ -10,7 +10,7 @@ namespace Soldebex.GT.TcpServer.Commands
 	{
 		public override string Execute(string AParams)
 		{
-            if (Session.User.Privilege < GtUserPrivilege.Advanced)
+            if (Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
             DB Db = GetCalConnection();
 			try {

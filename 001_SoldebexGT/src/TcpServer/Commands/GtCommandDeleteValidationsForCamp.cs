@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 
 using Soldebex.GT.Database;
-using Soldebex.ClrLib.DataAccess;
 
 using Soldebex.GT.TcpServer;
 
-using Soldebex.GT.Filters;
 using Soldebex.GT.GtOnline;
 using System.Linq;
 

@@ -60,10 +60,10 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            if (this.Session.User.Privilege < Licence.UserPrivilege.Develop)
+            if (this.Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
             // The session prefix is stripped before the fields are split.
-            GtCommandEditAction.CmdParams cmdParams = GtCommandEditAction.CmdParams.FromParams(GtCommand.RemoveSession(AParams));
+            GtCommandEditAction.CmdParams cmdParams = GtCommandEditAction.CmdParams.FromParams(RemoveSession(AParams));
             if (cmdParams == null)
                 throw new EGtInvalidParams();
             long mdl_id;

@@ -13,7 +13,7 @@ namespace Soldebex.GT.TcpServer.Commands
         public override string Execute(string AParams)
         {
             // Check Rights
-            if (Session.User.Privilege < UserPrivilege.GESTIONNAIRE)
+            if (Session.User.Privilege < UserPrivilege.MANAGER)
             {
                 throw new EGtCommandInsufficientRights();
             }

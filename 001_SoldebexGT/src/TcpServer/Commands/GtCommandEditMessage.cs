@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 
-using Soldebex.ClrLib.DataAccess;
 
 using Soldebex.GT.Database;
 

@@ -46,9 +46,9 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            if (this.Session.User.Privilege < Licence.UserPrivilege.Develop)
+            if (this.Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
-            GtCommandEditModel.CmdParams cmdParams = GtCommandEditModel.CmdParams.FromParams(GtCommand.RemoveSession(AParams));
+            GtCommandEditModel.CmdParams cmdParams = GtCommandEditModel.CmdParams.FromParams(RemoveSession(AParams));
             if (cmdParams == null)
                 throw new EGtInvalidParams();
             Soldebex.GT.Database.DB calConnection = this.GetCalConnection();
@@ -57,7 +57,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 calConnection.BeginTransaction();
                 // The model id comes from the parameters, not from the XML, so the update targets
                 // the requested row.
-                Modele modele = Modele.FromXml(GtCommand.StringToXml(cmdParams.DataXml), cmdParams.MId, true);
+                Modele modele = Modele.FromXml(StringToXml(cmdParams.DataXml), cmdParams.MId, true);
                 // The duplicate-name check runs inside the transaction, before the update.
                 modele.CheckDuplicateNameForUpdate(calConnection, modele.Name);
                 modele.UpdateDB(calConnection, this.Session.User, true);

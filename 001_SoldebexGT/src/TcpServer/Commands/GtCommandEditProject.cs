@@ -54,7 +54,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
 		public override string Execute(string AParams)
 		{
-			if (Convert.ToInt32(this.Session.User.Privilege) < Convert.ToInt32(UserPrivilege.WORKER))
+			if (Convert.ToInt32(this.Session.User.Privilege) < Convert.ToInt32(UserPrivilege.DEVELOPER))
 				throw new EGtCommandInsufficientRights();
 
 			var lCmdParams = CmdParams.FromParams(RemoveSession(AParams));

@@ -46,7 +46,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
 		{
-            if (Session.User.Privilege < GtUserPrivilege.Advanced)
+            if (Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
             CmdParams Params = ParseParams(RemoveSession(AParams));
             if (Params == null)

@@ -2,10 +2,8 @@ using System;
 using System.Text;
 
 using Soldebex.GT.Database;
-using Soldebex.ClrLib.DataAccess;
 using Soldebex.GT.TcpServer;
-using Soldebex.GT.Filters;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.GtOnline;
 
 using System.Data;

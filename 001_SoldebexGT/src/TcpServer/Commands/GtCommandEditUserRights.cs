@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 
 using Soldebex.GT.Database;
-using Soldebex.ClrLib.DataAccess;
 using Soldebex.GT.TcpServer;
-using Soldebex.GT.Filters;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.GtOnline;
 
 namespace Soldebex.GT.TcpServer.Commands
@@ -72,7 +70,7 @@ namespace Soldebex.GT.TcpServer.Commands
             }
 
             // Check Rights
-            if (Session.User.Privilege < UserPrivilege.GESTIONNAIRE)
+            if (Session.User.Privilege < UserPrivilege.MANAGER)
             {
                 throw new EGtCommandInsufficientRights();
             }

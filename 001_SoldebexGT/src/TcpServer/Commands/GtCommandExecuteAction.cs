@@ -110,7 +110,7 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             string path = GTEnvironment.Instance.Config.Dirs.TmpDir + "\\" + StringUtils.GetTmpName();
             actStartTime = DateTime.UtcNow;
-            DBCommand updateCommand = AAction.dbCal.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", (object)AAction.AcsId, "ACS_STATUS", "ACS_START_TIME", "ACS_TMPLOCATION", "ACT_TYPE", "ACT_NAME", "ACT_CONFIG");
+            DBCommand updateCommand = AAction.dbCal.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", AAction.AcsId, "ACS_STATUS", "ACS_START_TIME", "ACS_TMPLOCATION", "ACT_TYPE", "ACT_NAME", "ACT_CONFIG");
             try
             {
                 updateCommand.Parameters[0].Value = (object)1;
@@ -140,7 +140,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 return;
             try
             {
-                DBCommand updateCommand = calConnection.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", (object)this.AcsId, "ACS_STATUS", "ACS_ERRORTEXT", "ACS_ERRORCODE");
+                DBCommand updateCommand = calConnection.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", this.AcsId, "ACS_STATUS", "ACS_ERRORTEXT", "ACS_ERRORCODE");
                 try
                 {
                     updateCommand.Parameters[0].Value = (object)3;
@@ -250,7 +250,7 @@ namespace Soldebex.GT.TcpServer.Commands
         /// </summary>
         public override long PreExecute(string AParams)
         {
-            GtCommandExecuteAction.CmdParams param = this.ParseParams(GtCommand.RemoveSession(AParams));
+            GtCommandExecuteAction.CmdParams param = this.ParseParams(RemoveSession(AParams));
             if (param == null)
                 throw new EGtInvalidParams();
             Soldebex.GT.Database.DB calConnection = this.GetCalConnection();
@@ -300,7 +300,7 @@ namespace Soldebex.GT.TcpServer.Commands
             Soldebex.GT.Actions.GTAction GTAction = (Soldebex.GT.Actions.GTAction)null;
             try
             {
-                GtCommandExecuteAction.CmdParams param = this.ParseParams(GtCommand.RemoveSession(AParams));
+                GtCommandExecuteAction.CmdParams param = this.ParseParams(RemoveSession(AParams));
                 if (param == null)
                     throw new EGtInvalidParams();
                 // A null connection makes the by-name lookup open and close its own connection.

@@ -170,7 +170,7 @@ namespace Soldebex.GT.TcpServer.Commands
               {
                 lWriter.WriteStartElement("Item");
                 lSeqEntry.ToXml(lWriter);
-                if (lSeqEntry.Entry.Type == SequenceEntry.EntryType.eAction)
+                if (lSeqEntry.Entry.Type == EntryType.Action)
                 {
                   using (DBCommand lCommand = ADB.CreateCommand(string.Format("SELECT A.ACT_NAME FROM {0} A WHERE A.ACT_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.Action), lSeqEntry.Entry.ActionId)))
                   using (DbDataReader lReader = lCommand.ExecuteReader())
@@ -383,7 +383,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
       public static ExportParams FromParams(string AParams)
       {
-        string[] lParamsParts = AParams.Split(new char[] { TAB_CHAR });
+        string[] lParamsParts = AParams.Split(new char[] { '\t' });
         if (lParamsParts.Length != 2)
           return null;
         byte[] lSecret = EncryptionHelper.ECDHDeriveSecret(Encoding.UTF8.GetString(Convert.FromBase64String(lParamsParts[0])));

@@ -119,7 +119,7 @@ namespace Soldebex.GT.TcpServer.Commands
       if (!GTEnvironment.Instance.Config.PasswordPolicy.EnableForgot)
         throw new EGtCalDataForgotPasswordFeatureDisabled();
 
-      string[] lParams = AParams.Split(new char[] { TAB_CHAR });
+      string[] lParams = AParams.Split(new char[] { '\t' });
       if (lParams.Count() != 2)
         throw new EGtInvalidParams();
 

@@ -65,7 +65,7 @@ namespace Soldebex.GT.TcpServer.Commands
             {
                 // The whole parameter is the model id. A non-numeric value throws a
                 // FormatException, not EGtInvalidParams.
-                long AMdlId = long.Parse(GtCommand.RemoveSession(AParams));
+                long AMdlId = long.Parse(RemoveSession(AParams));
                 MemoryStream xmlMemStream;
                 using (XmlWriter AWriter = XmlUtils.GetNewWriter(out xmlMemStream, false))
                 {

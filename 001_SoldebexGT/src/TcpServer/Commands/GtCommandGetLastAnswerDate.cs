@@ -4,8 +4,6 @@ using Soldebex.GT.Database;
 using Soldebex.GT.Actions;
 using System.Data.Common;
 
-using Soldebex.GT.Auth;
-using Soldebex.GT.Statistics;
 
 namespace Soldebex.GT.TcpServer.Commands
 {
@@ -23,7 +21,7 @@ namespace Soldebex.GT.TcpServer.Commands
         /// </summary>
         private CmdParams ParseParams(string AParams)
         {
-            string[] Fields = AParams.Split(TAB_CHAR);
+            string[] Fields = AParams.Split('\t');
             if (Fields.Length != 2)
                 return null;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Xml;
-using Soldebex.GT.Users.PasswordPolicy;
 
 namespace Soldebex.GT.TcpServer.Commands
 {

@@ -2,7 +2,7 @@ namespace Soldebex.GT.TcpServer.Commands
 {
     using Soldebex.GT.Actions;
     using Soldebex.GT.Database;
-    using Soldebex.GT.Logs;
+    using static Soldebex.GT.Logs;
     using Soldebex.GT.SMTP;
     using System;
     using System.Collections.Generic;
@@ -59,7 +59,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 string lCondByType = "";
                 if (AOnlyCloseOrFollow)
                 {
-                    lCondByType = string.Format(" AND ((ACT_TYPE = {0}) OR (ACT_TYPE = {1}))", (int)ActionType.CLOSE_CAMP, (int)ActionType.FOLLOW_UP);
+                    lCondByType = string.Format(" AND ((ACT_TYPE = {0}) OR (ACT_TYPE = {1}))", GTAction.ACT_CLOSE_CAMP, GTAction.ACT_RELANCE_CAMP);
                 }
                 using (DBCommand lCmd = ADB.CreateCommand(
                      "SELECT ACT_ID, ACT_NAME, ACT_TYPE, ACT_DESCRIPTION FROM {0} WHERE MDL_ID = {1} {2}",
@@ -297,7 +297,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 foreach (SequenceEntry lEntry in lAct.SequenceEntries)
                 {
                     GTEnvironment.Instance.AddToLog(LogLevel.Debug, "Updating combined action item: {0}", lEntry.Entry.ActionId);
-                    if (lEntry.Entry.Type == SequenceEntryType.ACTION)
+                    if (lEntry.Entry.Type == EntryType.Action)
                     {
                         string lActNameParam = ADB.SQLMakeParam("ACT_NAME");
                         using (DBCommand lActCmd = ADB.CreateCommand(string.Format(
@@ -337,12 +337,12 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             foreach (GtCommandExport.ActionData act in AActions)
             {
-                if (AModel.Type == ModeleType.QUESTIONNAIRE || ((act.Type != (int)ActionType.CLOSE_CAMP) && (act.Type != (int)ActionType.FOLLOW_UP)))
+                if (AModel.Type == Modele.MODELE_QST || ((act.Type != GTAction.ACT_CLOSE_CAMP) && (act.Type != GTAction.ACT_RELANCE_CAMP)))
                 {
-                    if (AModel.Type == ModeleType.QUESTIONNAIRE)
+                    if (AModel.Type == Modele.MODELE_QST)
                     {
-                        AHasFollowUp = AHasFollowUp || (act.Type == (int)ActionType.FOLLOW_UP);
-                        AHasCloseCamp = AHasCloseCamp || (act.Type == (int)ActionType.CLOSE_CAMP);
+                        AHasFollowUp = AHasFollowUp || (act.Type == GTAction.ACT_RELANCE_CAMP);
+                        AHasCloseCamp = AHasCloseCamp || (act.Type == GTAction.ACT_CLOSE_CAMP);
                     }
 
                     long lNewId = GTAction.InsertDB(ADB, Session.User,
@@ -372,11 +372,11 @@ namespace Soldebex.GT.TcpServer.Commands
             {
                 if (lCurrentDic.ContainsKey(act.Name))
                 {
-                    if (act.Type == (int)ActionType.CLOSE_CAMP)
+                    if (act.Type == GTAction.ACT_CLOSE_CAMP)
                     {
                         AHasCloseCamp = true;
                     }
-                    if (act.Type == (int)ActionType.FOLLOW_UP)
+                    if (act.Type == GTAction.ACT_RELANCE_CAMP)
                     {
                         AHasFollowUp = true;
                     }
@@ -388,12 +388,12 @@ namespace Soldebex.GT.TcpServer.Commands
                 }
             }
             List<GtCommandExport.ActionData> lClosedOrFollow = new List<GtCommandExport.ActionData>();
-            if (AModel.Type == ModeleType.QUESTIONNAIRE)
+            if (AModel.Type == Modele.MODELE_QST)
             {
                 for (int i = lToIns.Count - 1; i >= 0; i--)
                 {
                     GtCommandExport.ActionData lAct = lToIns[i];
-                    if (lAct.Type == (int)ActionType.CLOSE_CAMP || lAct.Type == (int)ActionType.FOLLOW_UP)
+                    if (lAct.Type == GTAction.ACT_CLOSE_CAMP || lAct.Type == GTAction.ACT_RELANCE_CAMP)
                     {
                         lClosedOrFollow.Add(lAct);
                         lToIns.RemoveAt(i);
@@ -437,7 +437,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 }
             }
 
-            if (AModel.Type != ModeleType.QUESTIONNAIRE)
+            if (AModel.Type != Modele.MODELE_QST)
             {
                 return;
             }
@@ -466,8 +466,8 @@ namespace Soldebex.GT.TcpServer.Commands
                         lCloseOrFollow.Name, lCloseOrFollow.Description, lCurAct.Id, lCloseOrFollow.Config, -1, lCloseOrFollow.NonExec,
                         lCloseOrFollow.Visible
                         );
-                    AHasFollowUp = AHasFollowUp || lCloseOrFollow.Type == (int)ActionType.FOLLOW_UP;
-                    AHasCloseCamp = AHasCloseCamp || lCloseOrFollow.Type == (int)ActionType.CLOSE_CAMP;
+                    AHasFollowUp = AHasFollowUp || lCloseOrFollow.Type == GTAction.ACT_RELANCE_CAMP;
+                    AHasCloseCamp = AHasCloseCamp || lCloseOrFollow.Type == GTAction.ACT_CLOSE_CAMP;
                 }
                 if (AHasCloseCamp && AHasFollowUp)
                 {
@@ -497,11 +497,11 @@ namespace Soldebex.GT.TcpServer.Commands
             int lNewQstCount = 0, lNewXlsCount = 0;
             foreach (SmallModel lSmallModel in lCurModels)
             {
-                if (lSmallModel.Typ == ModeleType.QUESTIONNAIRE)
+                if (lSmallModel.Typ == Modele.MODELE_QST)
                 {
                     lNewQstCount++;
                 }
-                if (lSmallModel.Typ == ModeleType.XLSFORM)
+                if (lSmallModel.Typ == Modele.MODELE_XL)
                 {
                     lNewXlsCount++;
                 }
@@ -517,11 +517,11 @@ namespace Soldebex.GT.TcpServer.Commands
                 if (lFounded == null)
                 {
                     SmallModel lSmallModel = Modele.GetSmallFromXml(lModuleElt, -1, "IMPORT_GT");
-                    if (lSmallModel.Typ == ModeleType.QUESTIONNAIRE)
+                    if (lSmallModel.Typ == Modele.MODELE_QST)
                     {
                         lNewQstCount++;
                     }
-                    if (lSmallModel.Typ == ModeleType.XLSFORM)
+                    if (lSmallModel.Typ == Modele.MODELE_XL)
                     {
                         lNewXlsCount++;
                     }
@@ -600,7 +600,7 @@ namespace Soldebex.GT.TcpServer.Commands
                             ProcessUpdateActions(ADB, lModel, lModActions, ref lHasFollowUp, ref lHasCloseCamp, lOldActionToNew);
                         }
 
-                        if (lModel.Type == ModeleType.QUESTIONNAIRE)
+                        if (lModel.Type == Modele.MODELE_QST)
                         {
                             if (!lHasFollowUp)
                             {
@@ -635,7 +635,7 @@ namespace Soldebex.GT.TcpServer.Commands
             {
                 foreach (GtCommandExport.ActionData act in lPair.Value)
                 {
-                    if (act.Type == (int)ActionType.COMBINE)
+                    if (act.Type == GTAction.ACT_COMBINED)
                     {
                         UpdateCombined(ADB, lOldActionToNew[act.Id], act.Config);
                     }
@@ -684,7 +684,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            if (Session.User.Privilege < UserPrivilege.EXPERT)
+            if (Session.User.Privilege < UserPrivilege.DEVELOPER)
             {
                 throw new EGtCommandInsufficientRights();
             }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml;
 using System.Xml.Linq;
 using Soldebex.GT.Database;
-using Soldebex.GT.Messages;
 using Ionic.Zip;
 
 namespace Soldebex.GT.TcpServer.Commands

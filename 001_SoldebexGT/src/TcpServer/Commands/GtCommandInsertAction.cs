@@ -82,9 +82,9 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            if (this.Session.User.Privilege < Licence.UserPrivilege.Develop)
+            if (this.Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
-            GtCommandInsertAction.CmdParams cmdParams = this.ParseParams(GtCommand.RemoveSession(AParams));
+            GtCommandInsertAction.CmdParams cmdParams = this.ParseParams(RemoveSession(AParams));
             if (cmdParams == null)
                 throw new EGtInvalidParams();
             GTAction newAction = GTActionFactory.GetNewAction(GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, cmdParams.Type);

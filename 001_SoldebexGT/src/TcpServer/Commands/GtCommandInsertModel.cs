@@ -27,19 +27,19 @@ namespace Soldebex.GT.TcpServer.Commands
             Soldebex.GT.Database.DB calConnection = this.GetCalConnection();
             try
             {
-                if (this.Session.User.Privilege < Licence.UserPrivilege.Develop)
+                if (this.Session.User.Privilege < UserPrivilege.DEVELOPER)
                     throw new EGtCommandInsufficientRights();
                 calConnection.BeginTransaction();
                 // -1 marks the model as new. The database id comes from InsertDB.
-                Modele modele = Modele.FromXml(GtCommand.StringToXml(GtCommand.RemoveSession(AParams)), -1L, true);
+                Modele modele = Modele.FromXml(StringToXml(RemoveSession(AParams)), -1L, true);
                 // A model without a blob is rejected as invalid parameters.
                 if (modele.Blob == null)
                     throw new EGtInvalidParams();
                 Licence licence = LicenceManager.GetLicence(GTEnvironment.Instance.EnvName);
                 // A licence count of -1 means unlimited, so the count check is skipped.
-                if (modele.Type == Modele.TypeModel.Questionnaire && licence.nQst != -1)
+                if (modele.Type == Modele.MODELE_QST && licence.nQst != -1)
                     licence.CheckCountsForAddModelelQst(calConnection);
-                if (modele.Type == Modele.TypeModel.Excel && licence.nXls != -1)
+                if (modele.Type == Modele.MODELE_XL && licence.nXls != -1)
                     licence.CheckCountsForAddModelelXls(calConnection);
                 modele.CheckDuplicateName(calConnection, modele.Name);
                 long nextSequenceVal = modele.InsertDB(calConnection, this.Session.User, true);

@@ -11,7 +11,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
       try
       {
-        if (Session.User.Privilege < TGtConnectPrivilege.cpAdmin) throw new EGtCommandInsufficientRights();
+        if (Session.User.Privilege < UserPrivilege.ADMIN) throw new EGtCommandInsufficientRights();
 
         calDB.BeginTransaction();
 

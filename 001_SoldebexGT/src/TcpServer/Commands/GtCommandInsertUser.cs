@@ -17,7 +17,7 @@ namespace Soldebex.GT.TcpServer.Commands
             public static CmdParams FromParams(string AParams)
             {
                 CmdParams lRes = new CmdParams();
-                string[] lSplited = AParams.Split(GTTCPConsts.CC_TAB);
+                string[] lSplited = AParams.Split('\t');
                 if (lSplited.Count() != 2)
                 {
                     return null;

@@ -69,7 +69,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
             // Restricts rows to the models the session user may see, through the "M" alias of the
             // model table.
-            string filter = GetSQLModelFilter(ADB, "M");
+            string filter = GetSQLModelFilter(ADB, "M", false);
             if (!string.IsNullOrEmpty(filter))
             {
                 sqlCmd += " AND (" + filter + ")";
@@ -109,7 +109,7 @@ namespace Soldebex.GT.TcpServer.Commands
                     xmlWriter.WriteStartElement("List");
                     xmlWriter.WriteFullEndElement();
                     xmlWriter.Close();
-                    return BuildResponse(BRetOk, "0", StringUtils.StreamToString(dataStream));
+                    return BuildResponse(GtCommandConsts.S_OK, "0", StringUtils.StreamToString(dataStream));
                 }
             }
             
@@ -154,7 +154,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
                 db.CommitTransaction();
 
-                return BuildResponse(BRetOk, nbItems.ToString(), dataString);
+                return BuildResponse(GtCommandConsts.S_OK, nbItems.ToString(), dataString);
             }
             finally
             {

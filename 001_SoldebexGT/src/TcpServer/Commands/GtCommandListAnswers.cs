@@ -183,14 +183,14 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             var answers = new FilteredAnswers(Session, ACalDB, ACliDB, AParams.Model);
             answers.AddFilterHash(FilteredAnswers.FilterHashType.Values, GetCommandBit());
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.Validation, (int)ModeleAction.ValidationReponse);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ, (int)ModeleAction.VisualisationQuestion);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, (int)ModeleAction.VisualisationReponse);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.AcceptRefused, (int)ModeleAction.AccepterQuestionnaireRefuse);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.Relance, (int)ModeleAction.RelancerEnqueteurs);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, (int)ModeleAction.Demande_cloture_de_la_question);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, (int)ModeleAction.VisualisationReponseAvantModif);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, (int)ModeleAction.VisualisationQuestionAvantModif);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.Validation, 60);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ, 23);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, 20);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.AcceptRefused, 61);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.Relance, 43);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, 62);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, 63);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, 64);
             var datas = answers.GetQstSentDatas(AParams.DateArrete);
             var answerDatas = answers.GetAnswerDatas(AParams.DateArrete, FilteredAnswers.FilterStatus.All, true, false, true, true);
             // GetQstSentDatas may return null, while GetAnswerDatas is used as a list without a
@@ -480,7 +480,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 var entities = GetEntities(calDB, cliDB, aList, true);
                 // Administrators, and users who hold the validation or answer viewing right on the
                 // model, see every entity.
-                if (Session.User.Privilege >= User.UserPrivilege.Administrator)
+                if (Session.User.Privilege >= UserPrivilege.ADMIN)
                 {
                     entitiesList = entities;
                 }
@@ -490,7 +490,7 @@ namespace Soldebex.GT.TcpServer.Commands
                     Rights entityRights;
                     if (Session.User.ModeleTotalRights.TryGetValue(cmdParams.Model.Id, out entityRights))
                     {
-                        if (entityRights[(int)ModeleAction.ValidationReponse] || entityRights[(int)ModeleAction.VisualisationReponse])
+                        if (entityRights[60] || entityRights[20])
                             seeAll = true;
                     }
                     if (seeAll)

@@ -5,11 +5,7 @@ using System.Xml;
 using System.Xml.Linq;
 
 using Soldebex.GT.Actions;
-using Soldebex.GT.Auth;
 using Soldebex.GT.Database;
-using Soldebex.GT.Forms;
-using Soldebex.GT.QstResult;
-using Soldebex.GT.Recipients;
 
 namespace Soldebex.GT.TcpServer.Commands
 {
@@ -84,7 +80,7 @@ namespace Soldebex.GT.TcpServer.Commands
                             NbInvalid++;
                             break;
 
-                        case AnswerValidationStatus.Pending:
+                        case AnswerValidationStatus.None:
                         default:
                             NbEnAttente++;
                             break;

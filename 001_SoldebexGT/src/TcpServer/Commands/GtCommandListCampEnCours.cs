@@ -5,12 +5,7 @@ using System.Xml;
 using System.Data.Common;
 
 using Soldebex.GT.Actions;
-using Soldebex.GT.Auth; 
 using Soldebex.GT.Database;
-using Soldebex.GT.Forms;
-using Soldebex.GT.QstResult;
-using Soldebex.GT.Recipients;
-using Soldebex.GT.Statistics;
 
 namespace Soldebex.GT.TcpServer.Commands
 {
@@ -57,7 +52,7 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             CmdParams ret = new CmdParams();
             // Needs at least offset and count; a missing or unparsable model id leaves ModelId 0.
-            string[] vars = RemoveSession(AParams).Split(TAB_CHAR);
+            string[] vars = RemoveSession(AParams).Split('\t');
             if (vars.Length < 2)
                 return null;
             if (!int.TryParse(vars[0], out ret.Offset))
@@ -91,10 +86,10 @@ namespace Soldebex.GT.TcpServer.Commands
 
             // Relaunch actions only, used to find the latest relaunch per model and date.
             string subquery = String.Format("SELECT * FROM {0} WHERE ACT_TYPE = {1}",
-                                                    ADB.GTTableName(GTDBConsts.GTTable.ActionStatus), (int)GTDBConsts.ActType.Relaunch);
+                                                    ADB.GTTableName(GTDBConsts.GTTable.ActionStatus), GTAction.ACT_RELANCE_CAMP);
             // Plain users see only campaigns where a questionnaire was sent to an address
             // containing their email.
-            if (this.Session.User.Privilege == Privilege.User) {
+            if (this.Session.User.Privilege == UserPrivilege.REPLIER) {
                 // Quotes are doubled because the email is put straight into the SQL literal.
                 string email = (this.Session.User.EMail ?? "").Replace("'", "''");
                 if (filter.Equals (""))
@@ -199,7 +194,7 @@ namespace Soldebex.GT.TcpServer.Commands
             for (int i = 0; i < ret.Count; i++)
             {
                 // Administrators get every campaign with all rights.
-                if (this.Session.User.Privilege >= Privilege.Administrator)
+                if (this.Session.User.Privilege >= UserPrivilege.ADMIN)
                     retVal.Add(ret[i]);
                 else
                 {
@@ -309,7 +304,7 @@ namespace Soldebex.GT.TcpServer.Commands
             DB cliDB = null;
             // Non-administrators also need the client database for answer filtering;
             // administrators use only the calendar connection.
-            if (this.Session.User.Privilege < Privilege.Administrator)
+            if (this.Session.User.Privilege < UserPrivilege.ADMIN)
             {
                 GetBothConnection(out calDB, out cliDB);
             }

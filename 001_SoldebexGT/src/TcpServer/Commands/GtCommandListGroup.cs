@@ -12,7 +12,7 @@ namespace Soldebex.GT.TcpServer.Commands
     {
         public override string Execute(string AParams)
         {
-            if (Session.User.Privilege < RightsPrivilege.Gestionnaire)
+            if (Session.User.Privilege < UserPrivilege.MANAGER)
                 throw new EGtCommandInsufficientRights();
 
             DB dbCal, dbCli;

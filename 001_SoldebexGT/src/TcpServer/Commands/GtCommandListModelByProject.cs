@@ -40,7 +40,7 @@ namespace Soldebex.GT.TcpServer.Commands
                       ADB.GTTableName(GTDBConsts.GTTable.Modele), ADB.GTTableName(GTDBConsts.GTTable.User), ADB.GTTableName(GTDBConsts.GTTable.CampagneSent), Params.ID);
 
       // Appends the per-user model restriction, so the count query sees the same rows.
-      string filter = GetSQLModelFilter(ADB, "M");
+      string filter = GetSQLModelFilter(ADB, "M", false);
       if (!string.IsNullOrEmpty(filter))
       {
         SQLCommand += " AND (" + filter + ")";

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using System.DirectoryServices.Protocols;
 using Soldebex.GT.TcpServer;
 
@@ -80,7 +80,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         GTEnvironment.Instance.AddToLog(LogLevel.Debug, dataStr);
 
         // The count is of all answers, not of the filtered entities.
-        return BuildResponse(BRetOk, answerList.Count.ToString(), Params.Model.Name, dataStr);
+        return BuildResponse(GtCommandConsts.S_OK, answerList.Count.ToString(), Params.Model.Name, dataStr);
       }
       finally
       {

@@ -23,7 +23,7 @@ namespace Soldebex.GT.TcpServer.Commands
         protected CmdParams ParseParams(string AParams)
         {
             CmdParams result = new CmdParams();
-            string[] lParams = RemoveSession(AParams).Split(HardProtocolDefinititions.TabDelimiter);
+            string[] lParams = RemoveSession(AParams).Split('\t');
 
             // Exactly one tab-separated value is accepted; anything else counts as invalid
             // parameters.
@@ -205,7 +205,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 db.CommitTransaction();
 
                 string dataString = ToXml(list);
-                return BuildResponse(BRetOk, n.ToString(), dataString);
+                return BuildResponse(GtCommandConsts.S_OK, n.ToString(), dataString);
             }
             finally
             {

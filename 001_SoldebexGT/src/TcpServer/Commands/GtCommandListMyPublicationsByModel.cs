@@ -1,6 +1,6 @@
 using Soldebex.GT.Database;
 
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.TcpServer.Commands
 {

@@ -18,7 +18,7 @@ namespace Soldebex.GT.TcpServer.Commands
         protected CmdParams ParseParams(string AParams)
         {
             CmdParams result = new CmdParams();
-            string[] lParams = RemoveSession(AParams).Split(HardProtocolDefinititions.TabDelimiter);
+            string[] lParams = RemoveSession(AParams).Split('\t');
 
             // Exactly two values are expected: the offset, then the count.
             if (lParams.Length != 2)
@@ -290,7 +290,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 db.CommitTransaction();
 
                 string dataString = ToXml(list);
-                return BuildResponse(BRetOk,n.ToString(), dataString);
+                return BuildResponse(GtCommandConsts.S_OK,n.ToString(), dataString);
             }
             finally
             {

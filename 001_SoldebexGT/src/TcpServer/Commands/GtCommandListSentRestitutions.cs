@@ -115,13 +115,13 @@ namespace Soldebex.GT.TcpServer.Commands
             rest.UserFromLogin       = Convert.ToString(reader.GetValue(9));
             object bytes             = reader.GetValue(10);
             if (bytes != null && !Convert.IsDBNull(bytes)) rest.UserFromPhoto = (byte[])bytes;
-            if (Session.User.Privilege >= TGtConnectPrivilege.cpAdmin ||
+            if (Session.User.Privilege >= UserPrivilege.ADMIN ||
                 rest.Email.Contains(Session.User.EMail))
             {
               result.Add(rest);
             }
             else
-            if (Session.User.Privilege >= TGtConnectPrivilege.cpLimited &&
+            if (Session.User.Privilege >= UserPrivilege.VALIDATOR &&
                 Session.User.AppearsInFilterForModel(AModelId, GetCommandBit(), rest.KVValues))
             {
               result.Add(rest);

@@ -39,7 +39,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
 		public override string Execute(string AParams)
 		{
-			if ((Convert.ToInt32(this.Session.User.Privilege) < Convert.ToInt32(UserPrivilege.WORKER)) && (!this.Session.User.HasAtLeastOneRight(GetCommandBit())))
+			if ((Convert.ToInt32(this.Session.User.Privilege) < Convert.ToInt32(UserPrivilege.DEVELOPER)) && (!this.Session.User.HasAtLeastOneRight(GetCommandBit())))
 			{
 				MemoryStream lStream;
 				using (XmlWriter lWriter = XmlUtils.GetNewWriter(out lStream, false))
@@ -68,7 +68,7 @@ namespace Soldebex.GT.TcpServer.Commands
 				string lSQLCommand = GetSQLCommand(lDB, out lOrderBy);
 
 				string lItems;
-				using (var lCommand = lDB.CreateCommand(lDB.SQLAddOrderByAndLimit(lSQLCommand, lOrderBy, 0)))
+				using (var lCommand = lDB.CreateCommand(lDB.SQLAddOrderByAndLimit(lSQLCommand, lOrderBy, 0, 0)))
 				using (var lReader = lCommand.ExecuteReader())
 				{
 					lItems = XmlUtils.ReaderToXml(lReader,

@@ -66,7 +66,7 @@ namespace Soldebex.GT.TcpServer.Commands
             CmdParams cmdParams = ParseParams(AParams);
             if (cmdParams == null)
                 throw new EGtInvalidParams();
-            if (Session.User.Privilege < RightsPrivilege.Gestionnaire)
+            if (Session.User.Privilege < UserPrivilege.MANAGER)
                 throw new EGtCommandInsufficientRights();
             DB db = GetCalConnection();
 

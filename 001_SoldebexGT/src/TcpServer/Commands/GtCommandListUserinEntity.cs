@@ -129,7 +129,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
 					if (lUser.ModeleTotalRights.TryGetValue(lMId, out var lrights))
 					{
-						if (lrights[(int)Rights.RightBit.ManageEditGenerateReports] && lUser.AppearsInFilterForModel(lMId, (int)Rights.RightBit.ManageEditGenerateReports, lKVvalues))
+						if (lrights[70] && lUser.AppearsInFilterForModel(lMId, 70, lKVvalues))
 						{
 							chatUser.privilege = UserPrivilege.MANAGER;
 							result.Add(chatUser);
@@ -139,7 +139,7 @@ namespace Soldebex.GT.TcpServer.Commands
 								usersInEntity.Remove(lUser.EMail);
 							}
 						}
-						else if (lrights[(int)Rights.RightBit.ViewReports] && lUser.AppearsInFilterForModel(lMId, (int)Rights.RightBit.ViewReports, lKVvalues))
+						else if (lrights[60] && lUser.AppearsInFilterForModel(lMId, 60, lKVvalues))
 						{
 							chatUser.privilege = UserPrivilege.VALIDATOR;
 							result.Add(chatUser);

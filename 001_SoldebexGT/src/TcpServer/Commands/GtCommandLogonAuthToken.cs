@@ -57,7 +57,7 @@ namespace Soldebex.GT.TcpServer.Commands
 					var expireDate = expireDt == DateTime.MinValue ? "" : ConvertUtils.AsZuluStr(expireDt);
 					var response = BuildResponse("OK", [lSession.Id, lUser.Login, ((int)lSession.User.Privilege).ToString(), expireDate, mustChangePassword]);
 
-					if (Convert.ToInt32(lSession.User.Privilege) < Convert.ToInt32(UserPrivilege.WORKER))
+					if (Convert.ToInt32(lSession.User.Privilege) < Convert.ToInt32(UserPrivilege.DEVELOPER))
 						response += $"\t{lSession.User.OrRights()}";
 
 					lDB.CommitTransaction();

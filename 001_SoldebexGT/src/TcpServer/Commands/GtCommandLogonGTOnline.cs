@@ -27,14 +27,14 @@ namespace Soldebex.GT.TcpServer.Commands
 				var firstName = profile.firstName;
 				var lastName = profile.lastName;
 
-				var lUserInDB = GetUserByLoginOrEmail(ADB, login, email, checkPassword: false);
+				var lUserInDB = GetUserByLoginOrEmail(ADB, login, email, false);
 				User lUser = null;
 				if (lUserInDB != null)
 				{
 					if (lUserInDB.locked)
 						return null;
 
-					lUser = new User(ADB, lUserInDB.Id, lUserInDB.login, "", lUserInDB.priv, lUserInDB.identifier, lUserInDB.email, useMD5: false, "", "");
+					lUser = new User(ADB, lUserInDB.Id, lUserInDB.login, "", lUserInDB.priv, lUserInDB.identifier, lUserInDB.email, false, "", "");
 				}
 				else
 				{

@@ -54,14 +54,14 @@ namespace Soldebex.GT.TcpServer.Commands
 					if (profile.ContainsKey("family_name"))
 						lastName = profile["family_name"].ToString();
 
-					var lUserInDB = GetUserByLoginOrEmail(ADB, login, email, checkPassword: false);
+					var lUserInDB = GetUserByLoginOrEmail(ADB, login, email, false);
 
 					if (lUserInDB != null)
 					{
 						if (lUserInDB.locked)
 							return null;
 
-						lUser = new User(ADB, lUserInDB.Id, lUserInDB.login, "", lUserInDB.priv, lUserInDB.identifier, lUserInDB.email, useMD5: false, "", "");
+						lUser = new User(ADB, lUserInDB.Id, lUserInDB.login, "", lUserInDB.priv, lUserInDB.identifier, lUserInDB.email, false, "", "");
 					}
 					else
 					{

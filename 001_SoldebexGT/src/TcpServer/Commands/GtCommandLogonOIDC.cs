@@ -1,7 +1,7 @@
 using System;
 using System.Net.Http;
 
-using Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.TcpServer;
 
 using Newtonsoft.Json;
@@ -89,7 +89,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                         ADB.BeginTransaction();
                         ret = new User(0, login, "", UserPrivilege.REPLIER, login, email, false, firstname, lastname);
                         // Create user.
-                        ret.Id = ret.InsertDB(ADB, null, true);
+                        ret.Id = ret.InsertDB(ADB, null, out long _, true);
                         ret.Init(ADB);
                         ret.AddAsReplierToMatchingSentQstModels(ADB);
                         ADB.CommitTransaction();
@@ -130,7 +130,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                     lDB.BeginTransaction();
                     // Disconnect all previous session from this user
                     // except from mobile application
-                    if (lCmdParams.KillPreviousSession && ClientCode() != ClientTypes.Mobile )
+                    if (lCmdParams.KillPreviousSession && ClientCode() != 103 )
                         Session.DeleteUserSessions(lDB, lUser.Id, ClientCode());
 
                     // Get the current session
@@ -153,7 +153,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                                         }
                                 );
 
-                    if(lSession.User.Privilege < UserPrivilege.ADMINISTRATOR) {
+                    if(lSession.User.Privilege < UserPrivilege.ADMIN) {
                         lResult = lResult + '\t' + lSession.User.OrRights();
                     }
 

@@ -139,7 +139,7 @@ namespace Soldebex.GT.TcpServer.Commands
         protected void UpdateValidationStatus(DB ADB, GtCommandAnswerValidationStatus.AnswerInfo ASelected, List<GtCommandAnswerValidationStatus.AnswerInfo> AToUpdate, AnswerValidationStatus AStatus, string AComment,
                                               BaseAnswerInfo baseAnswerInfo, SMTPSender sender, ref List<long> notificationIds)
         {
-            if (AStatus == AnswerValidationStatus.ToValidate) throw new EGtException("Wrong status.");
+            if (AStatus == AnswerValidationStatus.None) throw new EGtException("Wrong status.");
             int lStatusInt = (int)AStatus;
             DateTime lValidationTime = DateTime.UtcNow;
             string lSParamComment = ADB.SQLMakeParam("QANS_VALIDATIONCOMMENT");
@@ -222,7 +222,7 @@ namespace Soldebex.GT.TcpServer.Commands
                             if (lUserId > 0 && lUserId != m_Session.User.Id && !lNotifSent.Contains(lUserId))
                             {
                                 lNotifSent.Add(lUserId);
-                                Notification lNotification = new Notification(AStatus == AnswerValidationStatus.Validated ? NotificationType.AnswerValidated : NotificationType.AnswerInvalidated, lUserId, this.Session.User.Id, baseAnswerInfo.CampaignId, ASelected.QId);
+                                Notification lNotification = new Notification(AStatus == AnswerValidationStatus.Validated ? NotificationType.VALIDATED_ANSWER : NotificationType.INVALIDATED_ANSWER, lUserId, this.Session.User.Id, baseAnswerInfo.CampaignId, ASelected.QId);
                                 if (User.WantsEmailNotifications(ADB, lUserId))
                                 {
                                     SMTPSender.Item lMailItem = lNotification.CreateEmail(sender.Items.LongCount() + lSendDelta, lForEachItem, baseAnswerInfo.ModelName, baseAnswerInfo.StatmentDate, baseAnswerInfo.QstSentName, lUserNameGT);
@@ -266,7 +266,7 @@ namespace Soldebex.GT.TcpServer.Commands
                         if (lUserId > 0 && lUserId != m_Session.User.Id && !lNotifSent.Contains(lUserId))
                         {
                             lNotifSent.Add(lUserId);
-                            Notification lNotification = new Notification(AStatus == AnswerValidationStatus.Validated ? NotificationType.AnswerValidated : NotificationType.AnswerInvalidated, lUserId, this.Session.User.Id, baseAnswerInfo.CampaignId, ASelected.QId);
+                            Notification lNotification = new Notification(AStatus == AnswerValidationStatus.Validated ? NotificationType.VALIDATED_ANSWER : NotificationType.INVALIDATED_ANSWER, lUserId, this.Session.User.Id, baseAnswerInfo.CampaignId, ASelected.QId);
                             notificationIds.Add(lNotification.InsertDB(ADB));
                         }
                     }
@@ -276,7 +276,7 @@ namespace Soldebex.GT.TcpServer.Commands
                         if (lUserId > 0 && lUserId != m_Session.User.Id && !lNotifSent.Contains(lUserId))
                         {
                             lNotifSent.Add(lUserId);
-                            Notification lNotification = new Notification(AStatus == AnswerValidationStatus.Validated ? NotificationType.AnswerValidated : NotificationType.AnswerInvalidated, lUserId, this.Session.User.Id, baseAnswerInfo.CampaignId, ASelected.QId);
+                            Notification lNotification = new Notification(AStatus == AnswerValidationStatus.Validated ? NotificationType.VALIDATED_ANSWER : NotificationType.INVALIDATED_ANSWER, lUserId, this.Session.User.Id, baseAnswerInfo.CampaignId, ASelected.QId);
                             notificationIds.Add(lNotification.InsertDB(ADB));
                         }
                     }
@@ -295,7 +295,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
             string lSParamQAnsId = ADB.SQLMakeParam("QANS_ID");
             using (DBCommand lCmd = ADB.CreateCommand(string.Format("UPDATE {0} SET QANS_VALIDATIONSTATUS = {1} WHERE (QANS_ID = {2}) AND (QANS_VALIDATIONSTATUS <> {1}) AND (QANS_VALIDATIONSTATUS <> {3})",
-                                                                    ADB.GTTableName(GTDBConsts.GTTable.Answer), (int)AnswerValidationStatus.DoubleOfValidated, lSParamQAnsId, (int)AnswerValidationStatus.Invalidated)))
+                                                                    ADB.GTTableName(GTDBConsts.GTTable.Answer), (int)AnswerValidationStatus.Validated, lSParamQAnsId, (int)AnswerValidationStatus.Invalidated)))
             {
                 DbParameter lParam = lCmd.AddParameter(lSParamQAnsId);
                 for (int i = 0; i < AToUpdate.Count; ++i)

@@ -24,7 +24,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 ps.ExecuteNonQuery();
 
                 db.CommitTransaction();
-                return this.BRetOk;
+                return GtCommandConsts.S_OK;
             }
             finally
             {

@@ -24,7 +24,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         }
 
         public override int GetCommandBit() {
-            return (int)GTDBConsts.GTProfileRight.READ_WRITE;
+            return 0;
         }
 
         public override string Execute(string AParams) {

@@ -58,7 +58,7 @@ namespace Soldebex.GT.TcpServer.Commands
             if (AParams.PastAndFuture)
             {
                 using (DBCommand lCmd = ACalDB.CreateCommand(string.Format("UPDATE {0} SET QANS_REFUSSTATUS = {1} WHERE QANS_ID IN (" +
-                                        "SELECT A.QANS_ID FROM {0} A WHERE A.QSNT_ID = {2})", ACalDB.GTTableName(GTDBConsts.GTTable.Answer), (int)WaitingAnswerRefusalStatus.None, AParams.QId)))
+                                        "SELECT A.QANS_ID FROM {0} A WHERE A.QSNT_ID = {2})", ACalDB.GTTableName(GTDBConsts.GTTable.Answer), (int)AnswerRefused.No, AParams.QId)))
                 {
                     lCmd.ExecuteNonQuery();
                 }

@@ -80,17 +80,17 @@ namespace Soldebex.GT.TcpServer.Commands
             int cntX = 0;
             foreach (SmallModel m in lstML)
             {
-                if (m.Typ == ModeleType.Questionnaire)
+                if (m.Typ == Modele.MODELE_QST)
                     cntQ++;
-                if (m.Typ == ModeleType.Excel)
+                if (m.Typ == Modele.MODELE_XL)
                     cntX++;
             }
 
             foreach (SmallModel m in GetExceptRepalced)
             {
-                if (m.Typ == ModeleType.Questionnaire)
+                if (m.Typ == Modele.MODELE_QST)
                     cntQ++;
-                if (m.Typ == ModeleType.Excel)
+                if (m.Typ == Modele.MODELE_XL)
                     cntX++;
             }
 
@@ -103,7 +103,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            if (Session.User.Privilege < RightsPrivilege.Gestionnaire)
+            if (Session.User.Privilege < UserPrivilege.MANAGER)
                 throw new EGtCommandInsufficientRights();
 
             CmdParams cmdParams = CmdParams.FromParams(RemoveSession(AParams));

@@ -10,7 +10,7 @@ using Ionic.Zip;
 
 using Soldebex.GT.Actions;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.TcpServer.Commands
 {
@@ -125,7 +125,8 @@ namespace Soldebex.GT.TcpServer.Commands
 
     private void ProcessCompartmentData(GTActionLancementCampagne AAction, GTActionQstOrXLSX.CompartmentData AData, AxesValues AKVValues)
     {
-      using (DbDataReader reader = AAction.Kernel.DoLeftOuterJoin(AData.SrcTable, AData.Order.ToArray(), null, -1, AKVValues, out bool forThisQst, null))
+      bool forThisQst;
+      using (DbDataReader reader = AAction.Kernel.DoLeftOuterJoin(AData.SrcTable, AData.Order.ToArray(), null, -1, AKVValues, out forThisQst, null))
       {
         BuildCompDataCsv(AData, reader, AAction);
       }

@@ -17,7 +17,7 @@ namespace Soldebex.GT.TcpServer.Commands
             {
                 GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "UserIsInEntity params {0}", AParams);
                 // Receives the parameters with the session already removed by Execute.
-                var lParams = AParams.Split(HardProtocolDefinititions.TabDelimiter);
+                var lParams = AParams.Split('\t');
                 var result = new CmdParams();
 
                 if (lParams.Length != 1)
@@ -115,7 +115,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
                 db.CommitTransaction();
 
-                return BuildResponse(BRetOk, retParams);
+                return BuildResponse(GtCommandConsts.S_OK, retParams);
             }
             finally
             {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.TcpServer.Commands {
     internal class GtCommandViewMessage : GtCommandMessage {

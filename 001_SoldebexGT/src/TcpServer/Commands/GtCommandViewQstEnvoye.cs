@@ -27,7 +27,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         protected virtual bool ViewForModif() { return false; }
         public override int GetCommandBit()
         {
-            return (int)UserRightBits.ubCalSentQstView;
+            return 23;
         }
         /// <summary>
         /// Permet d'exécuter la commande.
@@ -80,7 +80,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         protected override bool ViewForModif() { return true; }
         public override int GetCommandBit()
         {
-            return (int)UserRightBits.ubCalSentQstModif;
+            return 64;
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using Soldebex.GT.QstX;
 
 namespace Soldebex.GT.TcpServer.Commands {

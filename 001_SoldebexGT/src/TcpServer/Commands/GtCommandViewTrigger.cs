@@ -2,12 +2,12 @@ using System;
 using System.IO;
 using System.Xml;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 
 namespace Soldebex.GT.TcpServer.Commands {
     internal class GtCommandViewTrigger : GtCommand {
         public override int GetCommandBit() {
-            return (int)GTDBConsts.GTProfileRight.CTRL_WRITE;
+            return 22;
         }
 
         public override string Execute(string AParams) {

@@ -364,7 +364,7 @@ namespace Brarora
                                     if (roption == "")
                                         roption = frmResources.GetString("strCertInstKO");
                                     else
-                                        roption = string.Format(frmResources.GetString("strCertInstKOCont"), roption);
+                                        roption = string.Format(frmResources.GetString("strCertInstKoCont"), roption);
                                     MessageBox.Show(roption, "Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                     n = 2;
                                 }
@@ -400,13 +400,13 @@ namespace Brarora
                     }
                     catch (Exception e)
                     {
-                        ErrMsg = string.Format(frmResources.GetString("strCertInstKOCont"), e.Message);
+                        ErrMsg = string.Format(frmResources.GetString("strCertInstKoCont"), e.Message);
                     }
 
                 }
                 catch (Exception e)
                 {
-                    ErrMsg = string.Format(frmResources.GetString("strCertInstKOCont"), e.Message);
+                    ErrMsg = string.Format(frmResources.GetString("strCertInstKoCont"), e.Message);
                 }
 
                 frmResources.ReleaseAllResources();

@@ -214,17 +214,9 @@ namespace Brarora
         {
             // Supprimer avant de mettre à jour la base 
             const string strDelTedious = "DELETE FROM {0}";
-            // The action and procedure models are deleted before the models. The upgrader then
-            // rebuilds them all.
-            using (DBCommand l_cmd = ADB.CreateCommand(string.Format(strDelTedious, ADB.GTTableName(GTDBConsts.GTTable.GT_MODELE_ACTION))))
-            {
-                l_cmd.ExecuteNonQuery();
-            }
-            using (DBCommand l_cmd = ADB.CreateCommand(string.Format(strDelTedious, ADB.GTTableName(GTDBConsts.GTTable.GT_MODELE_PROCEDURE))))
-            {
-                l_cmd.ExecuteNonQuery();
-            }
-            using (DBCommand l_cmd = ADB.CreateCommand(string.Format(strDelTedious, ADB.GTTableName(GTDBConsts.GTTable.GT_MODELE))))
+            // The action and procedure model tables of older versions are gone from this schema
+            // (ModeleUpgrader touches neither T_ACTION_ACT nor any procedure table).
+            using (DBCommand l_cmd = ADB.CreateCommand(string.Format(strDelTedious, ADB.GTTableName(GTDBConsts.GTTable.Modele))))
             {
                 l_cmd.ExecuteNonQuery();
             }
@@ -237,7 +229,7 @@ namespace Brarora
             List<Group> groups = new List<Group>();
 
             const string cstrCmd = "SELECT G.GRP_ID, G.GRP_NAME, G.GRP_RIGHTS, G.GRP_PRIVILEGE FROM {0} G";
-            using (DBCommand l_dbc = ADB.CreateCommand(string.Format(cstrCmd, ADB.GTTableName(GTDBConsts.GTTable.GT_GROUP))))
+            using (DBCommand l_dbc = ADB.CreateCommand(string.Format(cstrCmd, ADB.GTTableName(GTDBConsts.GTTable.Group))))
             {
                 using (DbDataReader l_dbr = l_dbc.ExecuteReader())
                 {
@@ -266,7 +258,7 @@ namespace Brarora
             {
                 using (DBCommand l_cmd = ADB.CreateCommand(string.Format(
                     "UPDATE {0} SET GRP_PRIVILEGE = {1} WHERE GRP_ID = {2}"
-                    , ADB.GTTableName(GTDBConsts.GTTable.GT_GROUP)
+                    , ADB.GTTableName(GTDBConsts.GTTable.Group)
                     , (int)g.Rights.Privilege(), g.Id)))
                 {
                     l_cmd.ExecuteNonQuery();
@@ -294,7 +286,7 @@ namespace Brarora
                     return;
                 }
                 // Only the first row's VER_VERSION is used.
-                string cmd_txt = string.Format("SELECT VER_VERSION FROM {0}", aDB.GTTableName(GTDBConsts.GTTable.GT_VERSION));
+                string cmd_txt = string.Format("SELECT VER_VERSION FROM {0}", aDB.GTTableName(GTDBConsts.GTTable.Version));
                 DBCommand _cmd = null;
                 try
                 {
@@ -486,7 +478,7 @@ namespace Brarora
             foreach (KeyValuePair<MessageType, DefaultMessage.DefMsgValues> pair in l_DictDefaultMessage)
             {
                 string s = string.Format("INSERT INTO {0}(DMSG_TYPE, DMSG_SUBJECT, DMSG_BODY) VALUES ({1}, {2}, {3})\r\n;\r\n\r\n"
-                    , GTDBConsts.GetTableName(GTDBConsts.GTTable.GT_DEFAULT_MESSAGE)
+                    , GTDBConsts.GetTableName(GTDBConsts.GTTable.DefaultMessage)
                     , (int)pair.Key
                     , GTQuoteAndRemoveCRLFForInsert(pair.Value.Subject)
                     , GTQuoteAndRemoveCRLFForInsert(pair.Value.Body)

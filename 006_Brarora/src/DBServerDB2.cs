@@ -21,8 +21,8 @@ namespace Brarora
             // GRP_ID comes from the sequence. The name has its quotes doubled, but the rights
             // string is put in as it is.
             return string.Format("INSERT INTO {0}(GRP_ID, GRP_NAME, GRP_RIGHTS, GRP_PRIVILEGE) VALUES (NEXTVAL FOR {1}, '{2}', '{3}', {4})\r\n;\r\n",
-                GTDBConsts.GetTableName(GTDBConsts.GTTable.GT_GROUP)
-                , GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.GRP_ID)
+                GTDBConsts.GetTableName(GTDBConsts.GTTable.Group)
+                , GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.Group)
                 , (AName ?? "").Replace("'", "''")
                 , ARights.ToString()
                 , (int)ARights.Privilege()

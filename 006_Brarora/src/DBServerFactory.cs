@@ -119,7 +119,7 @@ namespace Brarora
                     {
                         DBCommand _cmd = null;
                         string cmd_txt;
-                        cmd_txt = string.Format("SELECT VER_VERSION FROM {0}", aDB.GTTableName(GTDBConsts.GTTable.GT_VERSION));
+                        cmd_txt = string.Format("SELECT VER_VERSION FROM {0}", aDB.GTTableName(GTDBConsts.GTTable.Version));
                         try
                         {
                             _cmd = aDB.CreateCommand(cmd_txt);

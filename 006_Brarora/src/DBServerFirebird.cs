@@ -30,8 +30,8 @@ namespace Brarora
             // literal. The statement ends with a separate ";" line so it can be used as a script.
             return string.Format(
                         "INSERT INTO {0}(GRP_ID, GRP_NAME, GRP_RIGHTS, GRP_PRIVILEGE) VALUES (NEXT VALUE FOR {1}, '{2}', '{3}', {4})\r\n;\r\n",
-                                   GTDBConsts.GetTableName(GTDBConsts.GTTable.GROUPS),
-                                   GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.SEQ_GROUPS),
+                                   GTDBConsts.GetTableName(GTDBConsts.GTTable.Group),
+                                   GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.Group),
                                    (AName ?? "").Replace("'", "''"),
                                    ARights.ToString(),
                                    (int)ARights.Privilege());

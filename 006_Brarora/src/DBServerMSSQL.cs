@@ -57,7 +57,7 @@ namespace Brarora
 			return string.Format("DECLARE @NewIdForGroup D_N_ID\r\n" +
 				"EXEC @NewIdForGroup = NextVal_{0}\r\n" +
 				"INSERT INTO {1}(GRP_ID, GRP_NAME, GRP_RIGHTS, GRP_PRIVILEGE) VALUES (@NewIdForGroup, '{2}', '{3}', {4})\r\n;\r\n",
-				GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.IndGroupSeq), GTDBConsts.GetTableName(GTDBConsts.GTTable.GTIndGroup), SafeName, ARights, (int)ARights.Privilege());
+				GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.Group), GTDBConsts.GetTableName(GTDBConsts.GTTable.Group), SafeName, ARights, (int)ARights.Privilege());
 		}
 		public DBServerMSSQL()
 		{

@@ -25,7 +25,7 @@ namespace Brarora
 			// The sequence's NEXTVAL supplies the id within a single INSERT ... SELECT FROM DUAL.
 			// Quotes in the name are doubled, and null gives an empty literal.
 			return string.Format("INSERT INTO {0}(GRP_ID, GRP_NAME, GRP_RIGHTS, GRP_PRIVILEGE) SELECT {1}.NEXTVAL, '{2}', '{3}', {4} FROM DUAL\r\n;\r\n",
-				GTDBConsts.GetTableName(GTDBConsts.GTTable.GTIndGroup), GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.IndGroupSeq), SafeName, ARights, (int) ARights.Privilege());
+				GTDBConsts.GetTableName(GTDBConsts.GTTable.Group), GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.Group), SafeName, ARights, (int) ARights.Privilege());
 		}
 		public DBServerOracle()
 		{

@@ -49,7 +49,7 @@ namespace Brarora
 			// NEXTVAL takes the sequence name as a text literal. Quotes in the group name are
 			// doubled, and null gives an empty literal.
 			return string.Format("INSERT INTO {0}(GRP_ID, GRP_NAME, GRP_RIGHTS, GRP_PRIVILEGE) VALUES (NEXTVAL('{1}'), '{2}', '{3}', {4})\r\n;\r\n",
-				GTDBConsts.GetTableName(GTDBConsts.GTTable.GTIndGroup), GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.IndGroupSeq), SafeName, ARights, (int) ARights.Privilege());
+				GTDBConsts.GetTableName(GTDBConsts.GTTable.Group), GTDBConsts.GetSequenceName(GTDBConsts.GTSequence.Group), SafeName, ARights, (int) ARights.Privilege());
 		}
 		public DBServerPostgreSQL()
 		{

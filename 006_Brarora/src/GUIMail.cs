@@ -272,7 +272,7 @@ namespace Brarora {
 			ComboBox cb = (ComboBox) sender;
 			GTMailPopImapSmtp m = (GTMailPopImapSmtp) m_Mail;
 			if (this is GUIMailSMTP)
-				m.SSLMode = (cb.SelectedIndex > 0) ? GTMailPopImapSmtp.SecurityMode.TLS : GTMailPopImapSmtp.SecurityMode.NONE;
+				m.SSLMode = (cb.SelectedIndex > 0) ? GTMailPopImapSmtp.SecurityMode.TLS : GTMailPopImapSmtp.SecurityMode.None;
 			else
 				m.SSLMode = (GTMailPopImapSmtp.SecurityMode)cb.SelectedIndex;
 			ParamsCtrls[IDX_PORT].Edit.Text = m.DefaultPort().ToString();
@@ -308,7 +308,7 @@ namespace Brarora {
 			cmb.Items.Add(RM.GetString("strNone"));
 			if (this is GUIMailSMTP) {
 				cmb.Items.Add("TLS");
-				cmb.SelectedIndex = (m.SSLMode == GTMailPopImapSmtp.SecurityMode.NONE) ? 0 : 1;
+				cmb.SelectedIndex = (m.SSLMode == GTMailPopImapSmtp.SecurityMode.None) ? 0 : 1;
 			} else {
 				cmb.Items.Add("SSL/TLS");
 				cmb.Items.Add("STARTTLS");
@@ -349,7 +349,7 @@ namespace Brarora {
 			if (! int.TryParse(ParamsCtrls[IDX_PORT].Edit.Text, out m.Port))
 				return false;
 			if (this is GUIMailSMTP)
-				m.SSLMode = (((ComboBox)ParamsCtrls[IDX_PORT].AddCtrl).SelectedIndex > 0) ? GTMailPopImapSmtp.SecurityMode.TLS : GTMailPopImapSmtp.SecurityMode.NONE;
+				m.SSLMode = (((ComboBox)ParamsCtrls[IDX_PORT].AddCtrl).SelectedIndex > 0) ? GTMailPopImapSmtp.SecurityMode.TLS : GTMailPopImapSmtp.SecurityMode.None;
 			else
 				m.SSLMode = (GTMailPopImapSmtp.SecurityMode)((ComboBox)ParamsCtrls[IDX_PORT].AddCtrl).SelectedIndex;
 			if (! int.TryParse(ParamsCtrls[IDX_TIMEOUT].Edit.Text, out m.TimeOut))

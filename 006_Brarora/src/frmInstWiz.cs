@@ -1,6 +1,6 @@
 using Soldebex.GT;
 using Soldebex.GT.Database;
-using Soldebex.GT.Database.DB;
+using static Soldebex.GT.Database.DB;
 using Soldebex.GT.Processes;
 using System;
 using System.Collections.Generic;
@@ -554,76 +554,76 @@ namespace Brarora
 					Cursor cursor = frmMain.SetWaitCursor();
 					GTEnvConfig gTEnvConfig = new GTEnvConfig();
 					gTEnvConfig.LogLevel = Soldebex.GT.Logs.LogLevel.None;
-					// Item index to flag mapping: 0 Min, 1 UsrConx, 2 Cmds, 3 XIO, 4 Exceptions, 5
-					// Rich, 6 Console, 7 PerfAll. The order of the checks does not matter because
+					// Item index to flag mapping: 0 Error, 1 Warning, 2 Info, 3 Cmd, 4 SQL, 5
+					// Debug, 6 Timings, 7 Tcp. The order of the checks does not matter because
 					// the flags are ORed. The resource item order of clbLogLevel must keep this
 					// mapping.
 					if (this.clbLogLevel.GetItemChecked(0))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Min;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Error;
 					}
 					if (this.clbLogLevel.GetItemChecked(1))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.UsrConx;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Warning;
 					}
 					if (this.clbLogLevel.GetItemChecked(2))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Cmds;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Info;
 					}
 					if (this.clbLogLevel.GetItemChecked(3))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.XIO;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Cmd;
 					}
 					if (this.clbLogLevel.GetItemChecked(4))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Exceptions;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.SQL;
 					}
 					if (this.clbLogLevel.GetItemChecked(6))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Console;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Timings;
 					}
 					if (this.clbLogLevel.GetItemChecked(7))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.PerfAll;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Tcp;
 					}
 					if (this.clbLogLevel.GetItemChecked(5))
 					{
-						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Rich;
+						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Debug;
 					}
 					gTEnvConfig.EventLogLevel = Soldebex.GT.Logs.LogLevel.None;
 					// Same index to flag mapping as clbLogLevel, so clbEventLogLevel items must
 					// stay in the same order.
 					if (this.clbEventLogLevel.GetItemChecked(0))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Min;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Error;
 					}
 					if (this.clbEventLogLevel.GetItemChecked(1))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.UsrConx;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Warning;
 					}
 					if (this.clbEventLogLevel.GetItemChecked(2))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Cmds;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Info;
 					}
 					if (this.clbEventLogLevel.GetItemChecked(3))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.XIO;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Cmd;
 					}
 					if (this.clbEventLogLevel.GetItemChecked(4))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Exceptions;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.SQL;
 					}
 					if (this.clbEventLogLevel.GetItemChecked(6))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Console;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Timings;
 					}
 					if (this.clbEventLogLevel.GetItemChecked(7))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.PerfAll;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Tcp;
 					}
 					if (this.clbEventLogLevel.GetItemChecked(5))
 					{
-						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Rich;
+						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Debug;
 					}
 					gTEnvConfig.LogsMaxFiles = Convert.ToInt32(this.nudLogMax.Value);
 					gTEnvConfig.LogsMaxSizeKo = Convert.ToInt32(this.nudLogSize.Value);
@@ -717,7 +717,7 @@ namespace Brarora
 					gTEnvConfig.PasswordPolicy.Assign(this.Policy);
 					// All sign-in fields are reset first, so the method not chosen leaves empty
 					// values. GTBase is kept when neither LDAP nor OpenID Connect is selected.
-					gTEnvConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.GTBase;
+					gTEnvConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.NONE;
 					gTEnvConfig.Auth.LdapUrl = "";
 					gTEnvConfig.Auth.LdapUserDN = "";
 					gTEnvConfig.Auth.LdapUsernameAttribute = "";
@@ -761,7 +761,7 @@ namespace Brarora
 					}
 					else if (this.rbAuthOAuth.Checked)
 					{
-						gTEnvConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.OpenIdConnect;
+						gTEnvConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.OAUTH;
 						gTEnvConfig.Auth.OidcAccessTokenUrl = this.tbAccessTokenUrl.Text;
 						gTEnvConfig.Auth.OidcAuthorizationUrl = this.tbAuthUrl.Text;
 						gTEnvConfig.Auth.OidcClientIdentifier = this.tbClientID.Text;

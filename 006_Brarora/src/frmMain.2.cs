@@ -10,7 +10,7 @@ using System.Xml;
 using System.Diagnostics;
 using System.IO;
 using Soldebex.GT;
-using Soldebex.GT.Database.DB;
+using static Soldebex.GT.Database.DB;
 using System.Globalization;
 using System.Threading;
 using System.Resources;

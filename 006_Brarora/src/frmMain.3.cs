@@ -8,7 +8,7 @@ using System.Resources;
 using System.Security.Cryptography.X509Certificates;
 using Soldebex.GT;
 using Soldebex.GT.Database;
-using Soldebex.GT.Logs;
+using static Soldebex.GT.Logs;
 using System.ServiceProcess;
 
 namespace Brarora
@@ -148,26 +148,26 @@ namespace Brarora
                     cbCertificate.Checked = true;
                     cbDoSignMails.Checked = cConfig.DoSignMails;
                 }
-                // The checklist positions are fixed: 5 is Admin, 6 is Tasks and 7 is Frames.
+                // The checklist positions are fixed: 5 is Debug, 6 is Timings and 7 is Tcp.
                 // SaveInst reads the same positions, so reordering the list items means changing
                 // both methods.
-                clbLogLevel.SetItemChecked(0, ((cConfig.LogLevel & LogLevel.TraceExceptions) == LogLevel.TraceExceptions));
-                clbLogLevel.SetItemChecked(1, ((cConfig.LogLevel & LogLevel.TraceWarnings) == LogLevel.TraceWarnings));
-                clbLogLevel.SetItemChecked(2, ((cConfig.LogLevel & LogLevel.TraceInfos) == LogLevel.TraceInfos));
-                clbLogLevel.SetItemChecked(3, ((cConfig.LogLevel & LogLevel.TraceExceptionStack) == LogLevel.TraceExceptionStack));
-                clbLogLevel.SetItemChecked(4, ((cConfig.LogLevel & LogLevel.TraceMessages) == LogLevel.TraceMessages));
-                clbLogLevel.SetItemChecked(6, ((cConfig.LogLevel & LogLevel.TraceTasks) == LogLevel.TraceTasks));
-                clbLogLevel.SetItemChecked(7, ((cConfig.LogLevel & LogLevel.TraceFrames) == LogLevel.TraceFrames));
-                clbLogLevel.SetItemChecked(5, ((cConfig.LogLevel & LogLevel.TraceAdmin) == LogLevel.TraceAdmin));
+                clbLogLevel.SetItemChecked(0, ((cConfig.LogLevel & LogLevel.Error) == LogLevel.Error));
+                clbLogLevel.SetItemChecked(1, ((cConfig.LogLevel & LogLevel.Warning) == LogLevel.Warning));
+                clbLogLevel.SetItemChecked(2, ((cConfig.LogLevel & LogLevel.Info) == LogLevel.Info));
+                clbLogLevel.SetItemChecked(3, ((cConfig.LogLevel & LogLevel.Cmd) == LogLevel.Cmd));
+                clbLogLevel.SetItemChecked(4, ((cConfig.LogLevel & LogLevel.SQL) == LogLevel.SQL));
+                clbLogLevel.SetItemChecked(6, ((cConfig.LogLevel & LogLevel.Timings) == LogLevel.Timings));
+                clbLogLevel.SetItemChecked(7, ((cConfig.LogLevel & LogLevel.Tcp) == LogLevel.Tcp));
+                clbLogLevel.SetItemChecked(5, ((cConfig.LogLevel & LogLevel.Debug) == LogLevel.Debug));
 
-                clbEventLogLevel.SetItemChecked(0, ((cConfig.EventLogLevel & LogLevel.TraceExceptions) == LogLevel.TraceExceptions));
-                clbEventLogLevel.SetItemChecked(1, ((cConfig.EventLogLevel & LogLevel.TraceWarnings) == LogLevel.TraceWarnings));
-                clbEventLogLevel.SetItemChecked(2, ((cConfig.EventLogLevel & LogLevel.TraceInfos) == LogLevel.TraceInfos));
-                clbEventLogLevel.SetItemChecked(3, ((cConfig.EventLogLevel & LogLevel.TraceExceptionStack) == LogLevel.TraceExceptionStack));
-                clbEventLogLevel.SetItemChecked(4, ((cConfig.EventLogLevel & LogLevel.TraceMessages) == LogLevel.TraceMessages));
-                clbEventLogLevel.SetItemChecked(6, ((cConfig.EventLogLevel & LogLevel.TraceTasks) == LogLevel.TraceTasks));
-                clbEventLogLevel.SetItemChecked(7, ((cConfig.EventLogLevel & LogLevel.TraceFrames) == LogLevel.TraceFrames));
-                clbEventLogLevel.SetItemChecked(5, ((cConfig.EventLogLevel & LogLevel.TraceAdmin) == LogLevel.TraceAdmin));
+                clbEventLogLevel.SetItemChecked(0, ((cConfig.EventLogLevel & LogLevel.Error) == LogLevel.Error));
+                clbEventLogLevel.SetItemChecked(1, ((cConfig.EventLogLevel & LogLevel.Warning) == LogLevel.Warning));
+                clbEventLogLevel.SetItemChecked(2, ((cConfig.EventLogLevel & LogLevel.Info) == LogLevel.Info));
+                clbEventLogLevel.SetItemChecked(3, ((cConfig.EventLogLevel & LogLevel.Cmd) == LogLevel.Cmd));
+                clbEventLogLevel.SetItemChecked(4, ((cConfig.EventLogLevel & LogLevel.SQL) == LogLevel.SQL));
+                clbEventLogLevel.SetItemChecked(6, ((cConfig.EventLogLevel & LogLevel.Timings) == LogLevel.Timings));
+                clbEventLogLevel.SetItemChecked(7, ((cConfig.EventLogLevel & LogLevel.Tcp) == LogLevel.Tcp));
+                clbEventLogLevel.SetItemChecked(5, ((cConfig.EventLogLevel & LogLevel.Debug) == LogLevel.Debug));
 
                 // Assigning a NumericUpDown value outside Minimum..Maximum throws. Out-of-range
                 // stored values therefore fall back to 32 files and 1024 KB instead of aborting
@@ -333,9 +333,9 @@ namespace Brarora
                 }
 
                 // Authentication LDAP / OpenID Connect
-                rbAuthNone.Checked = cConfig.Auth.Type == GTEnvConfig.CAuthentication.AuthType.None;
+                rbAuthNone.Checked = cConfig.Auth.Type == GTEnvConfig.CAuthentication.AuthType.NONE;
                 rbAuthLDAP.Checked = cConfig.Auth.Type == GTEnvConfig.CAuthentication.AuthType.LDAP;
-                rbAuthOAuth.Checked = cConfig.Auth.Type == GTEnvConfig.CAuthentication.AuthType.OAuth;
+                rbAuthOAuth.Checked = cConfig.Auth.Type == GTEnvConfig.CAuthentication.AuthType.OAUTH;
 
                 // LDAP
                 textBoxLDAP.Text = cConfig.Auth.LdapUrl;
@@ -502,69 +502,69 @@ namespace Brarora
                     cConfig.LogLevel = 0;
                     if (clbLogLevel.GetItemChecked(0))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceExceptions;
+                        cConfig.LogLevel |= LogLevel.Error;
                     }
                     if (clbLogLevel.GetItemChecked(1))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceWarnings;
+                        cConfig.LogLevel |= LogLevel.Warning;
                     }
                     if (clbLogLevel.GetItemChecked(2))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceInfos;
+                        cConfig.LogLevel |= LogLevel.Info;
                     }
                     if (clbLogLevel.GetItemChecked(3))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceExceptionStack;
+                        cConfig.LogLevel |= LogLevel.Cmd;
                     }
                     if (clbLogLevel.GetItemChecked(4))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceMessages;
+                        cConfig.LogLevel |= LogLevel.SQL;
                     }
                     if (clbLogLevel.GetItemChecked(6))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceTasks;
+                        cConfig.LogLevel |= LogLevel.Timings;
                     }
                     if (clbLogLevel.GetItemChecked(7))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceFrames;
+                        cConfig.LogLevel |= LogLevel.Tcp;
                     }
                     if (clbLogLevel.GetItemChecked(5))
                     {
-                        cConfig.LogLevel |= LogLevel.TraceAdmin;
+                        cConfig.LogLevel |= LogLevel.Debug;
                     }
 
                     cConfig.EventLogLevel = 0;
                     if (clbEventLogLevel.GetItemChecked(0))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceExceptions;
+                        cConfig.EventLogLevel |= LogLevel.Error;
                     }
                     if (clbEventLogLevel.GetItemChecked(1))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceWarnings;
+                        cConfig.EventLogLevel |= LogLevel.Warning;
                     }
                     if (clbEventLogLevel.GetItemChecked(2))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceInfos;
+                        cConfig.EventLogLevel |= LogLevel.Info;
                     }
                     if (clbEventLogLevel.GetItemChecked(3))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceExceptionStack;
+                        cConfig.EventLogLevel |= LogLevel.Cmd;
                     }
                     if (clbEventLogLevel.GetItemChecked(4))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceMessages;
+                        cConfig.EventLogLevel |= LogLevel.SQL;
                     }
                     if (clbEventLogLevel.GetItemChecked(6))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceTasks;
+                        cConfig.EventLogLevel |= LogLevel.Timings;
                     }
                     if (clbEventLogLevel.GetItemChecked(7))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceFrames;
+                        cConfig.EventLogLevel |= LogLevel.Tcp;
                     }
                     if (clbEventLogLevel.GetItemChecked(5))
                     {
-                        cConfig.EventLogLevel |= LogLevel.TraceAdmin;
+                        cConfig.EventLogLevel |= LogLevel.Debug;
                     }
 
                     // 1-2 - taille max des logs
@@ -653,14 +653,14 @@ namespace Brarora
                     }
 
                     // 6 - Authentication
-                    cConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.None;
+                    cConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.NONE;
                     if (rbAuthLDAP.Checked)
                     {
                         cConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.LDAP;
                     }
                     else if (rbAuthOAuth.Checked)
                     {
-                        cConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.OAuth;
+                        cConfig.Auth.Type = GTEnvConfig.CAuthentication.AuthType.OAUTH;
                     }
                     // LDAP
                     cConfig.Auth.LdapUrl = textBoxLDAP.Text;

@@ -1,6 +1,3 @@
-using Soldebex.GT.IO;
-using Brarora.Extension;
-using Brarora.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

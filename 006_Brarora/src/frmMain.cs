@@ -343,7 +343,7 @@ namespace Brarora
             this.Text = frmMain.MsgBCap;
             // Lang is re-read from the effective culture, so it holds a two-letter code even when
             // no preference was stored.
-            this.Lang = System.Threading.Thread.CurrentThread.CurrentUICulture.Name.Substring(0, 2);
+            this.Lang = System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
             this.tsmiUIFrench.Checked = (this.Lang == this.tsmiUIFrench.Tag.ToString());
             this.tsmiUIEnglish.Checked = (this.Lang == this.tsmiUIEnglish.Tag.ToString());
             // The language menu is shown only when the French satellite assembly is deployed next

@@ -68,11 +68,11 @@ namespace Brarora
                 // ColPriv combo items, and fromPrivilege hands them back as cell values, so every
                 // value assigned to a ColPriv cell is one of the combo's items.
                 ResourceManager LocRM = new ResourceManager("Brarora.WiFoStrings", typeof(frmMain).Assembly);
-                m_ReplierPriv = new frmUser.PrivilegeWrapper(UserPrivilege.Replier,   LocRM.GetString("strReplier"));
-                m_ValidatorPriv = new frmUser.PrivilegeWrapper(UserPrivilege.Validator, LocRM.GetString("strValidator"));
-                m_ManagerPriv = new frmUser.PrivilegeWrapper(UserPrivilege.Manager,   LocRM.GetString("strManager"));
-                m_DevelPriv = new frmUser.PrivilegeWrapper(UserPrivilege.Developer, LocRM.GetString("strDev"));
-                m_AdminPriv = new frmUser.PrivilegeWrapper(UserPrivilege.Administrator, LocRM.GetString("strAdmin"));
+                m_ReplierPriv = new frmUser.PrivilegeWrapper(UserPrivilege.REPLIER,   LocRM.GetString("strReplier"));
+                m_ValidatorPriv = new frmUser.PrivilegeWrapper(UserPrivilege.VALIDATOR, LocRM.GetString("strValidator"));
+                m_ManagerPriv = new frmUser.PrivilegeWrapper(UserPrivilege.MANAGER,   LocRM.GetString("strManager"));
+                m_DevelPriv = new frmUser.PrivilegeWrapper(UserPrivilege.DEVELOPER, LocRM.GetString("strDev"));
+                m_AdminPriv = new frmUser.PrivilegeWrapper(UserPrivilege.ADMIN, LocRM.GetString("strAdmin"));
                 LocRM.ReleaseAllResources();
         }
 
@@ -83,15 +83,15 @@ namespace Brarora
         {
            switch (priv)
            {
-              case UserPrivilege.Administrator:
+              case UserPrivilege.ADMIN:
                  return m_AdminPriv;
-              case UserPrivilege.Developer:
+              case UserPrivilege.DEVELOPER:
                     return m_DevelPriv;
-              case UserPrivilege.Manager:
+              case UserPrivilege.MANAGER:
                  return m_ManagerPriv;
-              case UserPrivilege.Validator:
+              case UserPrivilege.VALIDATOR:
                  return m_ValidatorPriv;
-              case UserPrivilege.Replier:
+              case UserPrivilege.REPLIER:
               default:
                  return m_ReplierPriv;
            }
@@ -147,19 +147,19 @@ namespace Brarora
             string lic = "";
             switch (priv)
             {
-                case UserPrivilege.Administrator:
+                case UserPrivilege.ADMIN:
                     lic = LocRM.GetString("strAdmin");
                     break;
-                case UserPrivilege.Developer:
+                case UserPrivilege.DEVELOPER:
                     lic = LocRM.GetString("strDev");
                     break;
-                case UserPrivilege.Manager:
+                case UserPrivilege.MANAGER:
                     lic = LocRM.GetString("strManager");
                     break;
-                case UserPrivilege.Validator:
+                case UserPrivilege.VALIDATOR:
                     lic = LocRM.GetString("strValidator");
                     break;
-                case UserPrivilege.Replier:
+                case UserPrivilege.REPLIER:
                     break;
             }
             return lic;
@@ -297,13 +297,13 @@ namespace Brarora
                    strMessage = strMessage + "\r\n" + LocRM.GetString("strLicUserWarn2");
                 } else
                 {
-                   strMessage = strMessage + "\r\n" + LocRM.GetString("strLicUserWarnInstCheckKO2UserCreate");
+                   strMessage = strMessage + "\r\n" + LocRM.GetString("strLicUserWarnInstCheckKO2");
                 }
                 MessageBox.Show(strMessage, @"Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             else if (!m_InstCheckOk)
             {
-               strMessage = LocRM.GetString("strLicUserWarnInstCheckKO2UserCreate");
+               strMessage = LocRM.GetString("strLicUserWarnInstCheckKO2");
                MessageBox.Show(strMessage, @"Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
@@ -353,7 +353,7 @@ namespace Brarora
         private void DisplayUserCount()
         {
             m_DB.BeginTransaction();
-            User.GetUserCounts(m_DB, ref nbAdmin, ref nbDev, ref nbGest, ref nbVal, ref nbInactive);
+            User.GetUserCounts(m_DB, out nbAdmin, out nbDev, out nbGest, out nbVal, out nbInactive);
             m_DB.CommitTransaction();
 
             ResourceManager LocRM = new ResourceManager("Brarora.WiFoStrings", typeof(frmMain).Assembly);
@@ -420,11 +420,11 @@ namespace Brarora
                            m_Licence.CheckUsersVsLicence(m_DB);
                            var emailSender = new Soldebex.GT.SMTP.SMTPSender(m_Instance.Config.Mails.Sender);
                            Soldebex.GT.SMTP.SMTPSender.Item emailItem = new Soldebex.GT.SMTP.SMTPSender.Item();
-                           // Only the first message of type Welcome is used. If there is none, no
+                           // Only the first message of type AccountCreated is used. If there is none, no
                            // item is added before Send.
                            foreach (DefaultMessage defMessage in DefaultMessage.GetDefaultMessages(m_DB))
                            {
-                              if (defMessage.Type == MessageType.Welcome)
+                              if (defMessage.Type == MessageType.AccountCreated)
                               {
                                  emailItem.To = frmData.tbEmail.Text;
                                  emailItem.Subject = defMessage.Subject;
@@ -575,8 +575,8 @@ namespace Brarora
             Int64 userId = Convert.ToInt64(dgvUsers.Rows[Aindx].Cells["ColId"].Value);
             // right correct selected in dialog (convert from selected privilege iso column value
             UserPrivilege priv = ((frmUser.PrivilegeWrapper)dgvUsers.Rows[Aindx].Cells["ColPriv"].Value).Privilege;
-            bool isAdmin       = priv == UserPrivilege.Administrator;
-            bool isDevel       = priv == UserPrivilege.Developer;
+            bool isAdmin       = priv == UserPrivilege.ADMIN;
+            bool isDevel       = priv == UserPrivilege.DEVELOPER;
             // administrator row must be selectable if admin licence is not reached or exact but current priv in administrator
             bool bAdm_enabled  = (nbAdmin < m_Licence.nAdmin)  || (isAdmin  && nbAdmin == m_Licence.nAdmin);
             bool bDev_enabled  = (nbDev < m_Licence.nDev)  || (isDevel && nbDev == m_Licence.nDev);

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using Brarora;
+using Npgsql;
+using Soldebex.GT;
+using Soldebex.GT.Database;
+using DBFactory = Soldebex.GT.Database.DBFactory;
+
+namespace GT.Tests
+{
+    /// <summary>
+    /// A repository database on the local PostgreSQL (user postgres/postgres, as .ci/run sets it),
+    /// created through BraroRa's own DBServer code, and an instance folder whose Env.xml points at it.
+    /// </summary>
+    static class TestInstance
+    {
+        public const string PgHost = "127.0.0.1", PgPort = "5432", PgUser = "postgres", PgPassword = "postgres";
+
+        /// <summary>An empty database of that name, dropped first if it exists.</summary>
+        public static void CreateDatabase(string name)
+        {
+            using (var conn = new NpgsqlConnection($"Host={PgHost};Port={PgPort};Username={PgUser};Password={PgPassword};Database=postgres"))
+            {
+                conn.Open();
+                using (var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS {name}", conn)) cmd.ExecuteNonQuery();
+                using (var cmd = new NpgsqlCommand($"CREATE DATABASE {name}", conn)) cmd.ExecuteNonQuery();
+            }
+        }
+
+        public static DB.DBParams Params(string database)
+            => DBServerFactory.CreateDBServer(DBFactory.POSTGRESQL).BuildParams(PgHost, PgPort, false, PgUser, PgPassword, database, null, null);
+
+        /// <summary>A fresh database holding the repository, made as the "Init repository" button does.</summary>
+        public static DB.DBParams CreateRepository(string database)
+        {
+            CreateDatabase(database);
+            var p = Params(database);
+            DBServerFactory.CreateDBServer(DBFactory.POSTGRESQL).ReinitGTBase(p, out string err);
+            if (err != "") throw new Exception(err);
+            return p;
+        }
+
+        /// <summary>Writes &lt;instance&gt;/Env.xml with both databases on the given repository.</summary>
+        public static string WriteInstance(string instance, DB.DBParams repo, int port)
+        {
+            string dir = GTEnvironment.GetDefaultEnvDir(instance);
+            Directory.CreateDirectory(dir);
+            var cfg = new GTEnvConfig();
+            repo.CopyTo(cfg.calDBParams);
+            repo.CopyTo(cfg.cliDBParams);
+            cfg.ServerPort = port;
+            cfg.ServerInterface = "127.0.0.1";
+            string file = Path.Combine(dir, "Env.xml");
+            cfg.SaveToXml(file);
+            return file;
+        }
+
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}

@@ -17,11 +17,19 @@ namespace Soldebex.GT
         private long m_Freq;
         private int m_Current;
         
-        [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceCounter(out long lpPerformanceCount);
+        // Stopwatch reads the same high-resolution counter as Kernel32's QueryPerformanceCounter,
+        // and also where Kernel32 is not there (Mono).
+        private static bool QueryPerformanceCounter(out long lpPerformanceCount)
+        {
+            lpPerformanceCount = System.Diagnostics.Stopwatch.GetTimestamp();
+            return true;
+        }
 
-        [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceFrequency(out long lpFrequency);
+        private static bool QueryPerformanceFrequency(out long lpFrequency)
+        {
+            lpFrequency = System.Diagnostics.Stopwatch.Frequency;
+            return System.Diagnostics.Stopwatch.IsHighResolution;
+        }
 
         public PerfCounter()
 		{

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+// The tests share the registry, the instance folder and GTEnvironment: one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GT.Tests
 {
     /// <summary>Runs a program of the product the way the user does: under Mono, with MONO_IOMAP=all.</summary>

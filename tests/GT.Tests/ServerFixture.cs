@@ -1,0 +1,85 @@
+extern alias Automation;
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using Soldebex.GT;
+using Soldebex.GT.Database;
+using Xunit;
+
+namespace GT.Tests
+{
+    /// <summary>
+    /// The instance GTTEST on a fresh PostgreSQL repository, started the way GTServer's StartUp does
+    /// after its licence check (LoadConfig, then Start), with one administrator created through
+    /// 001's User code. GTEnvironment is one per process, so every test that needs it shares this.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        public const string Instance = "GTTEST", Login = "tadmin", Password = "Secret#Pwd1";
+        public readonly int Port = TestInstance.FreePort();
+        public readonly DB.DBParams Repo;
+
+        public ServerFixture()
+        {
+            Repo = TestInstance.CreateRepository("gt_server");
+            TestInstance.WriteInstance(Instance, Repo, Port);
+            string err = "";
+            if (!GTEnvironment.Instance.LoadConfig(Instance, null, true, false, ref err))
+                throw new Exception(err);
+            WithDB(db => User.InsertDB(db, Login, Password, UserPrivilege.ADMIN, "", "", "tadmin@example.org", false, "T", "Admin",
+                GTEnvironment.Instance.Config.PasswordPolicy));
+            GTEnvironment.Instance.Start();
+        }
+
+        public T WithDB<T>(Func<DB, T> f)
+        {
+            DB db = DB.CreateAndConnectDB(Repo, true, out string err);
+            try
+            {
+                db.BeginTransaction();
+                T r = f(db);
+                db.CommitTransaction();
+                return r;
+            }
+            finally { db.Disconnect(); }
+        }
+
+        /// <summary>One request on its own connection, framed as GtTcpServer reads it: int32 little-endian length, then UTF-8.</summary>
+        public string Send(string request)
+        {
+            using (var client = new TcpClient("127.0.0.1", Port))
+            using (var stream = client.GetStream())
+            {
+                byte[] body = Encoding.UTF8.GetBytes(request);
+                var frame = new MemoryStream();
+                frame.Write(BitConverter.GetBytes(body.Length), 0, 4);
+                frame.Write(body, 0, body.Length);
+                stream.Write(frame.ToArray(), 0, (int)frame.Length);
+                var r = new BinaryReader(stream);
+                int len = r.ReadInt32();
+                return Encoding.UTF8.GetString(r.ReadBytes(len));
+            }
+        }
+
+        /// <summary>
+        /// Logon request of a client code (100 GT client, 103 automation): protocol version 17, login,
+        /// the password AES-encrypted with the ECDH secret agreed on the server's key of 1142, its IV,
+        /// the kill-previous-session flag (set) and the client's public key, as Commands.ClientCommands reads them.
+        /// </summary>
+        public string Logon(int code, string login, string password)
+        {
+            string[] info = Send("1142").Split('\t');
+            string serverPem = Encoding.UTF8.GetString(Convert.FromBase64String(info[2]));
+            var secret = Automation::Soldebex.Automation.EncryptionHelper.ECDHDeriveSecret(serverPem);
+            Automation::Soldebex.Automation.Command.cypher(password, secret.secret, out string pwd, out string iv);
+            string clientKey = Automation::Soldebex.Automation.EncryptionHelper.ECDHPublicKeyToBase64(secret.privateKey);
+            return Send($"{code}\t17\t{login}\t{pwd}\t{iv}\t1\t{clientKey}");
+        }
+
+        public void Dispose() => GTEnvironment.Instance.Stop();
+    }
+
+    [CollectionDefinition("server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture> { }
+}

@@ -552,7 +552,7 @@ namespace Soldebex.GT
       CorrectAccordingToType();
       if (AUser == null)
       {
-        HtmlSanitizer htmlSanitizer = new HtmlSanitizer();
+        HtmlSanitizer htmlSanitizer = HTMLSanitizer.NewSanitizer();
         using (DBCommand cmd = ADB.CreateUpdateCommand(GTDBConsts.GTTable.Message, "MSG_ID", m_Id,
           new string[] { "MSG_NAME", "MSG_TYPE", "MSG_SUBJECT", "MSG_BODY", "MSG_CC", "MSG_BCC", "MSG_REPLYTO", "MSG_TO_AUTO", "MSG_CC_AUTO", "MSG_BCC_AUTO", "MSG_TO_OVERRIDE", "MSG_UPDATE_TIME" }))
         {

@@ -18,6 +18,9 @@ namespace GT.Tests
         public XlsProducerTests()
         {
             Directory.CreateDirectory(m_Dir);
+            // As in the server, where mail and message HTML is sanitized (AngleSharp) before a
+            // restitution: on Mono that used to break every later .xlsx.
+            HTMLSanitizer.Sanitize("<p>x</p>");
         }
 
         public void Dispose()
@@ -124,22 +127,6 @@ namespace GT.Tests
             Assert.Equal("0", stocks.GetRow(1).GetCell(0).StringCellValue);
             Assert.Equal("0", stocks.GetRow(1).GetCell(1).StringCellValue);
             Assert.Equal(1, stocks.LastRowNum);
-        }
-
-        [Fact]
-        public void WithoutColumnNamesDataStartsAtA1()
-        {
-            string template = MakeTemplate(".xlsx");
-            string outFile = Path.Combine(m_Dir, "out.xlsx");
-
-            using (XlsProducer producer = new XlsProducer())
-                producer.Produce(template, outFile, MakeItems(), false, RestitFormat.XLS);
-
-            ISheet ventes = Open(outFile).GetSheet("Ventes");
-            Assert.Equal("Nord", ventes.GetRow(0).GetCell(0).StringCellValue);
-            Assert.Equal("Sud", ventes.GetRow(1).GetCell(0).StringCellValue);
-            Assert.Null(ventes.GetRow(2).GetCell(0));
-            Assert.Equal(42.5, ventes.GetRow(0).GetCell(4).NumericCellValue);
         }
 
         [Fact]

@@ -7,6 +7,7 @@
 // Command line:  CalGetMail.exe -p="PARAMS.xml" [-log="LOG"]
 //   PARAMS.xml   written by CalGetMail.SaveToXml:
 //                <root><Account><ClassName>POP|IMAP</ClassName><EMailAddr/><Login/><Name/>[<Password/>]
+//                (Password encrypted as SoldebexGT's EncryptionHelper writes it: DPAPI, machine scope)
 //                <Server Port="" SSL="0..3" TimeOut="seconds">host</Server>[<MailBox/>]<PopDatPath/></Account>
 //                <StopOnError>0|1</StopOnError><DeleteMails>0|1</DeleteMails>
 //                <SubjectContains/><OutputDir/></root>
@@ -33,6 +34,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -198,7 +200,7 @@ namespace Soldebex.Stubs.CalGetMail
             p.ClassName = Str(account, "ClassName");
             p.EMailAddr = Str(account, "EMailAddr");
             p.Login = Str(account, "Login");
-            p.Password = Str(account, "Password");
+            p.Password = Decrypt(Str(account, "Password"));
             p.MailBox = Str(account, "MailBox");
             p.PopDatPath = Str(account, "PopDatPath");
             XElement server = account.Element("Server");
@@ -222,6 +224,20 @@ namespace Soldebex.Stubs.CalGetMail
         {
             XElement e = AParent.Element(AName);
             return e == null ? null : e.Value;
+        }
+
+        /// <summary>The reverse of SoldebexGT's EncryptionHelper.Encrypt (UTF-16 text, DPAPI machine scope).</summary>
+        private static string Decrypt(string AValue)
+        {
+            if (string.IsNullOrEmpty(AValue)) return AValue;
+            try
+            {
+                return Encoding.Unicode.GetString(ProtectedData.Unprotect(Convert.FromBase64String(AValue), null, DataProtectionScope.LocalMachine));
+            }
+            catch (Exception e)
+            {
+                throw new ExitException(Program.EXIT_PARAMS, "Cannot decrypt the account password: " + e.Message);
+            }
         }
 
         private static int Int(XAttribute AAttr, int ADefault)

@@ -32,7 +32,9 @@ namespace Brarora
         /// </summary>
         private void RefreshEnvList()
         {
-            sGTServerFile = IOUtils.GetDirectory(Assembly.GetEntryAssembly().Location) + "\\GTServer.exe";
+            // Path.Combine: Mono takes the folder of a program it starts from the path as given, and a
+            // '\' before its name would hide its SoldebexGT.dll beside it.
+            sGTServerFile = Path.Combine(IOUtils.GetDirectory(Assembly.GetEntryAssembly().Location), "GTServer.exe");
             GTSFound = File.Exists(sGTServerFile);
             lvMain.Items.Clear();
             InstList.Clear();

@@ -582,10 +582,10 @@ namespace Brarora
                 }
                 else
                 {
-                    // Any other id is passed as "id value", for example "5 C:\Logs". Mono splits the
-                    // command line as a Unix shell does, where '\' escapes: each one is doubled so
+                    // Any other id is passed as "id value", for example "5 C:\Logs". Mono on Unix splits
+                    // the command line as a shell does, where '\' escapes: there each one is doubled so
                     // GTUtils gets the value as given (the "\\" that removes a slot).
-                    str = id.ToString() + " " + sval.Replace("\\", "\\\\");
+                    str = id.ToString() + " " + (Path.DirectorySeparatorChar == '/' ? sval.Replace("\\", "\\\\") : sval);
                 }
                 System.Diagnostics.ProcessStartInfo psiInt = new ProcessStartInfo(exeFile, str);
                 System.Diagnostics.Process procInt = new Process();

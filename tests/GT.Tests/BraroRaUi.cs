@@ -45,16 +45,6 @@ namespace GT.Tests
         public static T Field<T>(object AObj, string AName)
             => (T)AObj.GetType().GetField(AName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(AObj);
 
-        /// <summary>
-        /// The xunit domain has no entry assembly, which BraroRa reads for its own folder: make the
-        /// test folder's GTUtils.exe (which returns at once without arguments) the entry assembly.
-        /// </summary>
-        public static void EnsureEntryAssembly()
-        {
-            if (Assembly.GetEntryAssembly() == null)
-                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(Run.BinDir, "GTUtils.exe"));
-        }
-
         /// <summary>BraroRa's message text (in the culture of the test).</summary>
         public static string Text(string AKey) => new ResourceManager("Brarora.WiFoStrings", typeof(frmMain).Assembly).GetString(AKey);
 
@@ -86,7 +76,7 @@ namespace GT.Tests
         /// </summary>
         public static frmMain OpenMain(string AInstance)
         {
-            EnsureEntryAssembly();
+            FormRunner.EnsureEntryAssembly();
             var f = new frmMain();
             Field<Form>(f, "afrmSplash").Close();
             Call(f, "InitDBServer");

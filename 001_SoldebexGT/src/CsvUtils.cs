@@ -325,6 +325,11 @@ namespace Soldebex.GT
 						if(m_EOF)
 							break;
 
+						// An LF right after the closing quote ends the record, as CRLF does below
+						// (WriteLine writes LF alone on Mono).
+						if(c == '\n')
+							break;
+
 						if(c != '\r')
 							builder.Append(c);
 

@@ -40,7 +40,9 @@ namespace Brarora
 				for (int i = 0; i < ins.Length; i++)
 				{
 					char c = ins[i];
-					result = (Convert.ToInt32(c) > 32) && (Convert.ToInt32(c) < 128);
+					// '\' is refused too: Mono's invalid file name characters lack it, and it
+					// separates the folders of every path built with the name.
+					result = (Convert.ToInt32(c) > 32) && (Convert.ToInt32(c) < 128) && (c != '\\');
 					if (!result)
 					{
 						break;

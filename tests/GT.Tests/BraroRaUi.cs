@@ -16,6 +16,9 @@ namespace GT.Tests
     /// <summary>Drives BraroRa's forms from a test: STA thread, private handlers, Mono's message boxes.</summary>
     static class BraroRaUi
     {
+        /// <summary>Texts of the message boxes shown during the last Run, in order.</summary>
+        public static readonly List<string> Messages = new List<string>();
+
         public static void RunSta(Action AAction)
         {
             Exception error = null;
@@ -68,6 +71,64 @@ namespace GT.Tests
             TestInstance.Params("gt_h13_cli").CopyTo(cfg.cliDBParams);
             cfg.SaveToXml(file);
             return file;
+        }
+
+        /// <summary>
+        /// Runs BraroRa's Program.Main on an STA thread, answers its message boxes with OK and hands
+        /// other dialogs to the caller from a timer, then runs the test's body on the main window once
+        /// the licence check is done and closes it.
+        /// </summary>
+        public static void Run(Action<frmMain> body, Func<Form, bool> dialog = null)
+        {
+            FormRunner.EnsureEntryAssembly();
+            Exception failure = null;
+            int exit = -1;
+            Messages.Clear();
+            var t = new Thread(() =>
+            {
+                // Two timers: Mono does not fire a timer again while its Tick runs, and the body's
+                // dialogs are answered while the body's own Tick is still running.
+                var dialogs = new System.Windows.Forms.Timer { Interval = 200 };
+                var start = new System.Windows.Forms.Timer { Interval = 300 };
+                dialogs.Tick += (s, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (f.GetType().Name.Contains("MessageBox"))
+                        {
+                            // Mono's message box paints its text, kept in a field; it is answered OK.
+                            Messages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
+                            f.DialogResult = DialogResult.OK;
+                        }
+                        else if (dialog != null && f.Visible && !(f is frmMain) && dialog(f))
+                            f.Close();
+                    }
+                };
+                start.Tick += (s, e) =>
+                {
+                    var main = Application.OpenForms.OfType<frmMain>().FirstOrDefault();
+                    // frmMain_Shown ends with the licence message (none is installed here); the
+                    // splash it fades out is gone then.
+                    if (main == null || !main.Visible || Messages.Count == 0 || Application.OpenForms.OfType<frmSplash>().Any()) return;
+                    start.Stop();
+                    try { body(main); }
+                    catch (Exception ex) { failure = ex is TargetInvocationException ? ex.InnerException : ex; }
+                    main.Close();
+                };
+                dialogs.Start();
+                start.Start();
+                try { exit = (int)typeof(frmMain).Assembly.GetType("Brarora.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null); }
+                catch (Exception ex) { failure = failure ?? ex; }
+                dialogs.Dispose();
+                start.Dispose();
+            });
+            t.SetApartmentState(ApartmentState.STA);
+            t.IsBackground = true;
+            t.Start();
+            if (!t.Join(TimeSpan.FromSeconds(90)))
+                throw new TimeoutException("BraroRa did not close; messages: " + string.Join(" | ", Messages));
+            if (failure != null) throw new Exception("BraroRa: " + failure.Message, failure);
+            Xunit.Assert.Equal(0, exit);
         }
 
         /// <summary>

@@ -901,7 +901,7 @@ namespace Brarora
 						}
 						else
 						{
-							MessageBox.Show(resourceManager.GetString("strCOkNoRepo") + text, "Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+							MessageBox.Show(string.Format(resourceManager.GetString("strCOkNoRepo"), text), "Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 						}
 						resourceManager.ReleaseAllResources();
 					}

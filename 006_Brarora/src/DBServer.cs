@@ -212,14 +212,8 @@ namespace Brarora
 
         private void UpdgradeGTModels(DB ADB)
         {
-            // Supprimer avant de mettre à jour la base 
-            const string strDelTedious = "DELETE FROM {0}";
-            // The action and procedure model tables of older versions are gone from this schema
-            // (ModeleUpgrader touches neither T_ACTION_ACT nor any procedure table).
-            using (DBCommand l_cmd = ADB.CreateCommand(string.Format(strDelTedious, ADB.GTTableName(GTDBConsts.GTTable.Modele))))
-            {
-                l_cmd.ExecuteNonQuery();
-            }
+            // The action and procedure model tables that older versions emptied here are gone from this
+            // schema, and T_MODELE_MDL holds the models ModeleUpgrader rewrites: nothing is deleted.
             ModeleUpgrader.ProcessUpgrade(ADB);
         }
 

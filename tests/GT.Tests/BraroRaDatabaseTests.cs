@@ -32,7 +32,7 @@ namespace GT.Tests
                         Text("strCOk"), Text("strDelConf"), Text("strRepoDeleted") }, mb.Texts);
                 }
             });
-            Assert.Equal(0L, Scalar("gt_h13_repo", "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'public'"));
+            Assert.Equal(0L, TestInstance.Scalar("gt_h13_repo", "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'public'"));
         }
     }
 }

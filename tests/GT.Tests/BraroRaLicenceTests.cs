@@ -32,20 +32,20 @@ namespace GT.Tests
             Func<int, string> b64 = n => { var b = new byte[n]; rnd.NextBytes(b); return Convert.ToBase64String(b); };
             string blob = "----- BEGIN GTLIC DATA2 RECV -----\r\n" + b64(32).TrimEnd('=') + b64(32).TrimEnd('=') + b64(96)
                 + "\r\n----- END GTLIC DATA2 RECV -----";
-            FormRunner.Sta(() =>
+            BraroRaUi.RunSta(() =>
             {
                 using (var man = new frmLicMan(frmMain.SuiteName))
                 using (var key = new frmKey("H14-FINGERPRINT", 0))
                 {
                     // frmKey.btnKey_Click's exchange: Next to the key step, the key pasted, then what it decodes.
-                    FormRunner.Call(man, "frmLicMan_Load", null, EventArgs.Empty);
-                    FormRunner.Call(man, "btnNext_Click", null, EventArgs.Empty);
-                    FormRunner.Field<System.Windows.Forms.TextBox>(man, "tbLicMan").Text = blob;
-                    string xml = FormRunner.Field<string>(man, "sxmlout");
+                    BraroRaUi.Call(man, "frmLicMan_Load", null, EventArgs.Empty);
+                    BraroRaUi.Call(man, "btnNext_Click", null, EventArgs.Empty);
+                    BraroRaUi.Field<System.Windows.Forms.TextBox>(man, "tbLicMan").Text = blob;
+                    string xml = BraroRaUi.Field<string>(man, "sxmlout");
                     Assert.NotNull(xml);
-                    Assert.Equal(FormRunner.Text("strLicNotFound"), FormRunner.Call(key, "ReadLicence", xml));
+                    Assert.Equal(BraroRaUi.Text("strLicNotFound"), BraroRaUi.Call(key, "ReadLicence", xml));
                     // OK stays off, so frmMain never writes a licence from it.
-                    Assert.False(FormRunner.Field<System.Windows.Forms.Button>(key, "btnOk").Enabled);
+                    Assert.False(BraroRaUi.Field<System.Windows.Forms.Button>(key, "btnOk").Enabled);
                 }
             });
         }
@@ -53,7 +53,7 @@ namespace GT.Tests
         [Fact]
         public void SlotAssignmentWritesInstanceSlotThroughGTUtils()
         {
-            FormRunner.EnsureEntryAssembly();
+            BraroRaUi.EnsureEntryAssembly();
             // What frmLicense.LicAffectInst runs once frmInstSel is OK, then what tsmiLicRemoveInst_Click runs.
             Assert.Equal(0, frmMain.UpdateReg(Slot, "H14A", IntPtr.Zero, out string err));
             Assert.Equal("H14A", SlotValue());

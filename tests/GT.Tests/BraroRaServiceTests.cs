@@ -27,11 +27,7 @@ namespace GT.Tests
         {
             Directory.Delete(GTEnvironment.GetDefaultEnvDir(Name).Replace('\\', '/'), true);
             Npgsql.NpgsqlConnection.ClearAllPools();
-            using (var conn = new Npgsql.NpgsqlConnection($"Host={TestInstance.PgHost};Username={TestInstance.PgUser};Password={TestInstance.PgPassword};Database=postgres"))
-            {
-                conn.Open();
-                using (var cmd = new Npgsql.NpgsqlCommand($"DROP DATABASE IF EXISTS {Database} WITH (FORCE)", conn)) cmd.ExecuteNonQuery();
-            }
+            TestInstance.Scalar("postgres", $"DROP DATABASE IF EXISTS {Database} WITH (FORCE)");
         }
     }
 
@@ -44,16 +40,16 @@ namespace GT.Tests
         /// <summary>frmMain loaded as frmMain_Load does it (instances listed, UDP listeners started), with H14A's row.</summary>
         static void WithMain(Action<frmMain, ListViewItem> action)
         {
-            FormRunner.EnsureEntryAssembly();
-            FormRunner.Sta(() =>
+            BraroRaUi.EnsureEntryAssembly();
+            BraroRaUi.RunSta(() =>
             {
                 var f = new frmMain();
                 try
                 {
                     // Handles as once shown: UDPListener invokes on the form, the list selects on its own.
                     Assert.NotEqual(IntPtr.Zero, f.Handle);
-                    FormRunner.Call(f, "frmMain_Load", null, EventArgs.Empty);
-                    var lv = FormRunner.Field<ListView>(f, "lvMain");
+                    BraroRaUi.Call(f, "frmMain_Load", null, EventArgs.Empty);
+                    var lv = BraroRaUi.Field<ListView>(f, "lvMain");
                     var item = lv.Items.Cast<ListViewItem>().Single(i => i.Text == H14Instance.Name);
                     Assert.NotEqual(IntPtr.Zero, lv.Handle);
                     lv.SelectedItems.Clear();   // frmMain_Load selected the first row
@@ -62,8 +58,8 @@ namespace GT.Tests
                 }
                 finally
                 {
-                    FormRunner.Call(f, "frmMain_FormClosed", null, null);
-                    FormRunner.Field<Form>(f, "afrmSplash").Dispose();
+                    BraroRaUi.Call(f, "frmMain_FormClosed", null, null);
+                    BraroRaUi.Field<Form>(f, "afrmSplash").Dispose();
                     f.Dispose();
                 }
             });
@@ -77,9 +73,9 @@ namespace GT.Tests
             WithMain((f, item) =>
             {
                 // No service is installed (service manager stand-in): remove runs GTServer.exe -u, which cannot reach one.
-                Assert.Equal(12, FormRunner.Call(f, "RemoveService", H14Instance.Name, null));
+                Assert.Equal(12, BraroRaUi.Call(f, "RemoveService", H14Instance.Name, null));
                 // Console start: GTServer.exe -c H14A, not waited on; with no licence it stops at the licence check.
-                FormRunner.Call(f, "tsmiConsoleStart_Click", null, EventArgs.Empty);
+                BraroRaUi.Call(f, "tsmiConsoleStart_Click", null, EventArgs.Empty);
             });
             string log = "";
             for (var sw = Stopwatch.StartNew(); !log.Contains("Invalid instance License Key") && sw.Elapsed.TotalSeconds < 60; Thread.Sleep(500))

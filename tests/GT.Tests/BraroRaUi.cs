@@ -8,7 +8,6 @@ using System.Threading;
 using System.Resources;
 using System.Windows.Forms;
 using Brarora;
-using Npgsql;
 using Soldebex.GT;
 
 namespace GT.Tests
@@ -33,7 +32,7 @@ namespace GT.Tests
         {
             try
             {
-                return AObj.GetType().GetMethod(AMethod, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(AObj, AArgs);
+                return AObj.GetType().GetMethod(AMethod, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(AObj, AArgs);
             }
             catch (TargetInvocationException e)
             {
@@ -46,24 +45,44 @@ namespace GT.Tests
         public static void Click(object AForm, string AHandler) => Call(AForm, AHandler, null, EventArgs.Empty);
 
         public static T Field<T>(object AObj, string AName)
-            => (T)AObj.GetType().GetField(AName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(AObj);
+            => (T)AObj.GetType().GetField(AName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(AObj);
+
+        /// <summary>BraroRa's output folder, where the build puts BraroRa.exe, GTUtils.exe and GTServer.exe.</summary>
+        public static string BinDir => Path.GetFullPath(Path.Combine(GT.Tests.Run.BinDir, "../../../../006_Brarora/bin", Path.GetFileName(GT.Tests.Run.BinDir.TrimEnd('/'))));
+
+        /// <summary>
+        /// BraroRa looks for GTUtils.exe and GTServer.exe beside its entry assembly, which the test host
+        /// has none of. GTUtils.exe with no argument exits 1 at once: run in this domain from BraroRa's
+        /// folder, it becomes the entry assembly there, beside BraroRa.exe.
+        /// </summary>
+        public static void EnsureEntryAssembly()
+        {
+            if (Assembly.GetEntryAssembly() != null) return;
+            var t = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(BinDir, "GTUtils.exe"), new string[0]));
+            t.Start();
+            t.Join();
+        }
+
+        /// <summary>
+        /// When AForm is one of Mono's message boxes on screen: keeps its text (Mono paints it from a
+        /// field) and presses OK, so OK/Cancel questions are accepted.
+        /// </summary>
+        public static bool AnswerMessageBox(Form AForm, List<string> ATexts)
+        {
+            if (AForm.GetType().Name != "MessageBoxForm" || !AForm.Visible)
+                return false;
+            ATexts.Add(Field<string>(AForm, "msgbox_text"));
+            Call(AForm, "OkClick", AForm, EventArgs.Empty);
+            return true;
+        }
 
         /// <summary>BraroRa's message text (in the culture of the test).</summary>
         public static string Text(string AKey) => new ResourceManager("Brarora.WiFoStrings", typeof(frmMain).Assembly).GetString(AKey);
 
-        public static object Scalar(string ADatabase, string ASql)
-        {
-            using (var conn = new NpgsqlConnection($"Host=127.0.0.1;Username=postgres;Password=postgres;Database={ADatabase}"))
-            {
-                conn.Open();
-                using (var cmd = new NpgsqlCommand(ASql, conn)) return cmd.ExecuteScalar();
-            }
-        }
-
         /// <summary>Instance H13A: Env.xml with the repository on gt_h13_repo, the client database on gt_h13_cli (both empty).</summary>
         public static string WriteH13A()
         {
-            NpgsqlConnection.ClearAllPools(); // pooled connections of an earlier test would stop the drop
+            Npgsql.NpgsqlConnection.ClearAllPools(); // pooled connections of an earlier test would stop the drop
             TestInstance.CreateDatabase("gt_h13_repo");
             TestInstance.CreateDatabase("gt_h13_cli");
             string file = TestInstance.WriteInstance("H13A", TestInstance.Params("gt_h13_repo"), TestInstance.FreePort());
@@ -80,7 +99,7 @@ namespace GT.Tests
         /// </summary>
         public static void Run(Action<frmMain> body, Func<Form, bool> dialog = null)
         {
-            FormRunner.EnsureEntryAssembly();
+            EnsureEntryAssembly();
             Exception failure = null;
             int exit = -1;
             Messages.Clear();
@@ -94,13 +113,9 @@ namespace GT.Tests
                 {
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                     {
-                        if (f.GetType().Name.Contains("MessageBox"))
-                        {
-                            // Mono's message box paints its text, kept in a field; it is answered OK.
-                            Messages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
-                            f.DialogResult = DialogResult.OK;
-                        }
-                        else if (dialog != null && f.Visible && !(f is frmMain) && dialog(f))
+                        if (AnswerMessageBox(f, Messages))
+                            continue;
+                        if (dialog != null && f.Visible && !(f is frmMain) && dialog(f))
                             f.Close();
                     }
                 };
@@ -137,7 +152,7 @@ namespace GT.Tests
         /// </summary>
         public static frmMain OpenMain(string AInstance)
         {
-            FormRunner.EnsureEntryAssembly();
+            EnsureEntryAssembly();
             var f = new frmMain();
             Field<Form>(f, "afrmSplash").Close();
             Call(f, "InitDBServer");
@@ -164,11 +179,7 @@ namespace GT.Tests
             m_Timer.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                {
-                    if (f.GetType().Name != "MessageBoxForm" || !f.Visible) continue;
-                    Texts.Add(BraroRaUi.Field<string>(f, "msgbox_text"));
-                    BraroRaUi.Call(f, "OkClick", f, EventArgs.Empty);
-                }
+                    BraroRaUi.AnswerMessageBox(f, Texts);
             };
             m_Timer.Start();
         }

@@ -68,7 +68,7 @@ namespace GT.Tests
                         db.Disconnect();
                     }
                 });
-                Assert.Equal(1L, Scalar("gt_h13_repo", "SELECT COUNT(*) FROM T_USER_USR WHERE USR_LOGIN = 'h13user' AND USR_EMAIL = 'h13user@test.local'"));
+                Assert.Equal(1L, TestInstance.Scalar("gt_h13_repo", "SELECT COUNT(*) FROM T_USER_USR WHERE USR_LOGIN = 'h13user' AND USR_EMAIL = 'h13user@test.local'"));
                 for (int i = 0; i < 100 && smtp.ReceivedEmailCount == 0; i++) Thread.Sleep(50);
                 SmtpMessage mail = smtp.ReceivedEmail.Single();
                 Assert.Equal("h13user@test.local", mail.ToAddresses.Single().Address);

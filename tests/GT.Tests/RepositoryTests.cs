@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Brarora;
-using Npgsql;
 using Soldebex.GT.Database;
 using Xunit;
 
@@ -10,15 +9,6 @@ namespace GT.Tests
     [Collection("database")]
     public class RepositoryTests
     {
-        static object Scalar(string database, string sql)
-        {
-            using (var conn = new NpgsqlConnection($"Host=127.0.0.1;Username=postgres;Password=postgres;Database={database}"))
-            {
-                conn.Open();
-                using (var cmd = new NpgsqlCommand(sql, conn)) return cmd.ExecuteScalar();
-            }
-        }
-
         [Fact]
         public void InitTestConnectThenDrop()
         {
@@ -32,21 +22,21 @@ namespace GT.Tests
 
             DBServerFactory.CreateDBServer(DBFactory.POSTGRESQL).DeleteGTBase(p, out List<string> errs);
             Assert.Empty(errs);
-            Assert.Equal(0L, Scalar("gt_repo_init", "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'public'"));
+            Assert.Equal(0L, TestInstance.Scalar("gt_repo_init", "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'public'"));
         }
 
         [Fact]
         public void UpgradeFrom29EndsAt30()
         {
             var p = TestInstance.CreateRepository("gt_repo_upg");
-            Scalar("gt_repo_upg", "UPDATE T_VERSION_VER SET VER_VERSION = 29");
-            Scalar("gt_repo_upg", "ALTER TABLE T_GROUP_GRP DROP COLUMN GRP_PRIVILEGE");
+            TestInstance.Scalar("gt_repo_upg", "UPDATE T_VERSION_VER SET VER_VERSION = 29");
+            TestInstance.Scalar("gt_repo_upg", "ALTER TABLE T_GROUP_GRP DROP COLUMN GRP_PRIVILEGE");
 
             DBServerFactory.CreateDBServer(DBFactory.POSTGRESQL).UpgradeGTBase(p, out string err);
             Assert.Equal("", err);
             Assert.Equal(30, DBServerFactory.TestDB(p, true, out err));
             // The upgrade below 30 recomputes each group's privilege from its rights.
-            Assert.Equal(0L, Scalar("gt_repo_upg", "SELECT COUNT(*) FROM T_GROUP_GRP WHERE GRP_PRIVILEGE IS NULL"));
+            Assert.Equal(0L, TestInstance.Scalar("gt_repo_upg", "SELECT COUNT(*) FROM T_GROUP_GRP WHERE GRP_PRIVILEGE IS NULL"));
         }
     }
 }

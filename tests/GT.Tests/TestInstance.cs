@@ -19,11 +19,17 @@ namespace GT.Tests
         /// <summary>An empty database of that name, dropped first if it exists.</summary>
         public static void CreateDatabase(string name)
         {
-            using (var conn = new NpgsqlConnection($"Host={PgHost};Port={PgPort};Username={PgUser};Password={PgPassword};Database=postgres"))
+            Scalar("postgres", $"DROP DATABASE IF EXISTS {name}");
+            Scalar("postgres", $"CREATE DATABASE {name}");
+        }
+
+        /// <summary>One SQL statement on a database of the local server, as the test's own check or setup.</summary>
+        public static object Scalar(string database, string sql)
+        {
+            using (var conn = new NpgsqlConnection($"Host={PgHost};Port={PgPort};Username={PgUser};Password={PgPassword};Database={database}"))
             {
                 conn.Open();
-                using (var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS {name}", conn)) cmd.ExecuteNonQuery();
-                using (var cmd = new NpgsqlCommand($"CREATE DATABASE {name}", conn)) cmd.ExecuteNonQuery();
+                using (var cmd = new NpgsqlCommand(sql, conn)) return cmd.ExecuteScalar();
             }
         }
 

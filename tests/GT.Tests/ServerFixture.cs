@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using Soldebex.GT;
 using Soldebex.GT.Database;
+using netDumbster.smtp;
 using Xunit;
 
 namespace GT.Tests
@@ -13,17 +14,19 @@ namespace GT.Tests
     /// The instance GTTEST on a fresh PostgreSQL repository, started the way GTServer's StartUp does
     /// after its licence check (LoadConfig, then Start), with one administrator created through
     /// 001's User code. GTEnvironment is one per process, so every test that needs it shares this.
+    /// Its mail sender is an SMTP server (netDumbster) on 127.0.0.1: tests clear Smtp before they look at what was sent.
     /// </summary>
     public class ServerFixture : IDisposable
     {
-        public const string Instance = "GTTEST", Login = "tadmin", Password = "Secret#Pwd1";
+        public const string Instance = "GTTEST", Database = "gt_server", Login = "tadmin", Password = "Secret#Pwd1";
         public readonly int Port = TestInstance.FreePort();
         public readonly DB.DBParams Repo;
+        public readonly SimpleSmtpServer Smtp = SimpleSmtpServer.Start(TestInstance.FreePort());
 
         public ServerFixture()
         {
-            Repo = TestInstance.CreateRepository("gt_server");
-            TestInstance.WriteInstance(Instance, Repo, Port);
+            Repo = TestInstance.CreateRepository(Database);
+            TestInstance.WriteInstance(Instance, Repo, Port, Smtp.Configuration.Port);
             string err = "";
             if (!GTEnvironment.Instance.LoadConfig(Instance, null, true, false, ref err))
                 throw new Exception(err);
@@ -31,6 +34,12 @@ namespace GT.Tests
                 GTEnvironment.Instance.Config.PasswordPolicy));
             GTEnvironment.Instance.Start();
         }
+
+        /// <summary>A logon-100 session of the administrator.</summary>
+        public string AdminSession() => Logon(100, Login, Password).Split('\t')[1];
+
+        /// <summary>One SQL statement on the repository, as the test's own setup or check.</summary>
+        public object Sql(string sql) => TestInstance.Scalar(Database, sql);
 
         public T WithDB<T>(Func<DB, T> f)
         {
@@ -77,7 +86,11 @@ namespace GT.Tests
             return Send($"{code}\t17\t{login}\t{pwd}\t{iv}\t1\t{clientKey}");
         }
 
-        public void Dispose() => GTEnvironment.Instance.Stop();
+        public void Dispose()
+        {
+            GTEnvironment.Instance.Stop();
+            Smtp.Stop();
+        }
     }
 
     [CollectionDefinition("server")]

@@ -4,6 +4,7 @@ using Brarora;
 using Npgsql;
 using Soldebex.GT;
 using Soldebex.GT.Database;
+using Soldebex.GT.Processes;
 using DBFactory = Soldebex.GT.Database.DBFactory;
 
 namespace GT.Tests
@@ -46,8 +47,8 @@ namespace GT.Tests
             return p;
         }
 
-        /// <summary>Writes &lt;instance&gt;/Env.xml with both databases on the given repository.</summary>
-        public static string WriteInstance(string instance, DB.DBParams repo, int port)
+        /// <summary>Writes &lt;instance&gt;/Env.xml with both databases on the given repository (and its mail sender on an SMTP port of 127.0.0.1).</summary>
+        public static string WriteInstance(string instance, DB.DBParams repo, int port, int smtpPort = 0)
         {
             string dir = GTEnvironment.GetDefaultEnvDir(instance);
             Directory.CreateDirectory(dir);
@@ -56,6 +57,8 @@ namespace GT.Tests
             repo.CopyTo(cfg.cliDBParams);
             cfg.ServerPort = port;
             cfg.ServerInterface = "127.0.0.1";
+            if (smtpPort != 0)
+                cfg.Mails.Sender = new GTMailSMTP { Server = "127.0.0.1", Port = smtpPort, TimeOut = 10, EMailAddr = "gt@test.local" };
             string file = Path.Combine(dir, "Env.xml");
             cfg.SaveToXml(file);
             return file;

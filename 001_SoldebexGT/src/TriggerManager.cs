@@ -95,36 +95,38 @@ namespace Soldebex.GT
 					var reducedAnswers = trigger.ReduceIncoming(Answers.Value);
 					GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "reduced answer count : {0}", reducedAnswers.Count);
   
-					foreach (var Answer in reducedAnswers)
-					{
-						// Every reduced answer queues a work item on the same trigger instance,
-						// and each one disposes it in finally, so a trigger can be disposed while
-						// its other work items are still running.
-						ThreadPool.QueueUserWorkItem(
-							unused =>
+					// One work item per trigger runs its reduced answers in turn, on the trigger's one
+					// repository connection, and disposes the trigger once they are all done.
+					ThreadPool.QueueUserWorkItem(
+						unused =>
+						{
+							try
 							{
-								GTEnvironment.Instance.AddToLog(Logs.LogLevel.Info, "------------START TRIGGER {0} : {1}-------------", trigger.Name, Answer.Key);
-								try
+								foreach (var Answer in reducedAnswers)
 								{
-									GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "source entity: {0}", Answer.Value.GetEntityString());
-									// Answer.Key is passed as the questionnaire id, so dictionary
-									// keys must be questionnaire ids.
-									trigger.Execute(Answer.Key, Answer.Value, Answers.Key.DateArrete);
+									GTEnvironment.Instance.AddToLog(Logs.LogLevel.Info, "------------START TRIGGER {0} : {1}-------------", trigger.Name, Answer.Key);
+									try
+									{
+										GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "source entity: {0}", Answer.Value.GetEntityString());
+										// Answer.Key is passed as the questionnaire id, so dictionary
+										// keys must be questionnaire ids.
+										trigger.Execute(Answer.Key, Answer.Value, Answers.Key.DateArrete);
+									}
+									catch (Exception ex)
+									{
+										GTEnvironment.Instance.AddToLog(Logs.LogLevel.Error, ex.ToString());
+										GTEnvironment.Instance.AddToLog(Logs.LogLevel.Error, ActionHelper.GetAllFootprints(ex));
+									}
+									GTEnvironment.Instance.AddToLog(Logs.LogLevel.Info, "------------END TRIGGER {0} : {1}-------------", trigger.Name, Answer.Key);
 								}
-								catch (Exception ex)
-								{
-									GTEnvironment.Instance.AddToLog(Logs.LogLevel.Error, ex.ToString());
-									GTEnvironment.Instance.AddToLog(Logs.LogLevel.Error, ActionHelper.GetAllFootprints(ex));
-								}
-								finally
-								{
-									GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "Disposing of the trigger");
-									trigger.Dispose();
-								}
-								GTEnvironment.Instance.AddToLog(Logs.LogLevel.Info, "------------END TRIGGER {0} : {1}-------------", trigger.Name, Answer.Key);
 							}
-						, null);
-					}
+							finally
+							{
+								GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "Disposing of the trigger");
+								trigger.Dispose();
+							}
+						}
+					, null);
 				}
 			}
 

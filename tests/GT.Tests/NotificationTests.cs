@@ -1,0 +1,68 @@
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using Soldebex.GT;
+using Xunit;
+
+namespace GT.Tests
+{
+    /// <summary>Issue 14 job 5: a user's notifications (1108, 1110, 1109, 1152) and sent restitutions (1132, 1133, 1134).</summary>
+    [Collection("server")]
+    public class NotificationTests
+    {
+        readonly ServerFixture m_Server;
+        public NotificationTests(ServerFixture server) { m_Server = server; }
+
+        /// <summary>One column of one row, the value as a parameter.</summary>
+        object Column(string sql, object value) => m_Server.WithDB(db =>
+        {
+            using (var cmd = db.CreateCommand(sql.Replace("@V", db.SQLMakeParam("V"))))
+            {
+                cmd.AddParameter(db.SQLMakeParam("V"), value);
+                return cmd.ExecuteScalar();
+            }
+        });
+
+        [Fact]
+        public void NotificationsAreListedMarkedAndDeletedByTheirOwnerOnly()
+        {
+            string other = "tntf" + DateTime.UtcNow.Ticks;
+            long adminId = Convert.ToInt64(Column("SELECT USR_ID FROM T_USER_USR WHERE USR_LOGIN = @V", ServerFixture.Login));
+            long otherId = m_Server.WithDB(db => User.InsertDB(db, other, ServerFixture.Password, UserPrivilege.MANAGER, "", "", other + "@example.org", false, "N", "Other",
+                GTEnvironment.Instance.Config.PasswordPolicy));
+            // Rows as a closed campaign or a posted answer leaves them (Notification.InsertDB).
+            long[] ids = m_Server.WithDB(db => new[] {
+                new Notification(NotificationType.NEW_ANSWER, adminId, otherId, 0, 0).InsertDB(db),
+                new Notification(NotificationType.CLOSED_PUBLICATION, adminId, otherId, 0, 0).InsertDB(db),
+                new Notification(NotificationType.NEW_ANSWER, otherId, adminId, 0, 0).InsertDB(db),
+                new Notification(NotificationType.NEW_DRAFT, otherId, adminId, 0, 0).InsertDB(db) });
+            string admin = m_Server.AdminSession(), session = m_Server.Logon(100, other, ServerFixture.Password).Split('\t')[1];
+            bool Read(long id) => Convert.ToBoolean(Column("SELECT NTF_READ FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V", id));
+
+            string[] list = m_Server.Send("1108\t" + session + "\t0\t10").Split('\t');
+            Assert.Equal("OK", list[0]);
+            Assert.Equal("2", list[1]);
+            var listed = XDocument.Parse(list[2]).Root.Elements("Item").Select(i => Convert.ToInt64(i.Element("Id").Value)).OrderBy(i => i);
+            Assert.Equal(new[] { ids[2], ids[3] }, listed);
+            Assert.StartsWith("ERR\t10005\t", m_Server.Send("1108\t" + session + "\t0"));  // EGtInvalidParams: one field of two
+
+            // 1110 marks one of the user's own; another's id changes nothing.
+            Assert.Equal("OK", m_Server.Send("1110\t" + admin + "\t" + ids[0]));
+            Assert.Equal("OK", m_Server.Send("1110\t" + admin + "\t" + ids[2]));
+            Assert.True(Read(ids[0]));
+            Assert.False(Read(ids[1]));
+            Assert.False(Read(ids[2]));
+            // 1109 marks all of the session user's.
+            Assert.Equal("OK", m_Server.Send("1109\t" + session));
+            Assert.True(Read(ids[2]) && Read(ids[3]));
+            Assert.False(Read(ids[1]));
+
+            // 1152: another's is refused (EGtCommandInsufficientRights), an unknown one not found (EGtCalDataNotFound), an own one deleted.
+            Assert.StartsWith("ERR\t10008\t", m_Server.Send("1152\t" + admin + "\t" + ids[2]));
+            Assert.StartsWith("ERR\t3001\t", m_Server.Send("1152\t" + admin + "\t" + (ids[3] + 1000)));
+            Assert.Equal("OK", m_Server.Send("1152\t" + admin + "\t" + ids[1]));
+            Assert.Equal(DBNull.Value, Column("SELECT NTF_ID FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V", ids[1]));
+            Assert.Equal(ids[2], Convert.ToInt64(Column("SELECT NTF_ID FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V", ids[2])));
+        }
+    }
+}

@@ -13,21 +13,11 @@ namespace GT.Tests
         readonly ServerFixture m_Server;
         public NotificationTests(ServerFixture server) { m_Server = server; }
 
-        /// <summary>One column of one row, the value as a parameter.</summary>
-        object Column(string sql, object value) => m_Server.WithDB(db =>
-        {
-            using (var cmd = db.CreateCommand(sql.Replace("@V", db.SQLMakeParam("V"))))
-            {
-                cmd.AddParameter(db.SQLMakeParam("V"), value);
-                return cmd.ExecuteScalar();
-            }
-        });
-
         [Fact]
         public void NotificationsAreListedMarkedAndDeletedByTheirOwnerOnly()
         {
             string other = "tntf" + DateTime.UtcNow.Ticks;
-            long adminId = Convert.ToInt64(Column("SELECT USR_ID FROM T_USER_USR WHERE USR_LOGIN = @V", ServerFixture.Login));
+            long adminId = Convert.ToInt64(m_Server.Sql("SELECT USR_ID FROM T_USER_USR WHERE USR_LOGIN = @V0", ServerFixture.Login));
             long otherId = m_Server.WithDB(db => User.InsertDB(db, other, ServerFixture.Password, UserPrivilege.MANAGER, "", "", other + "@example.org", false, "N", "Other",
                 GTEnvironment.Instance.Config.PasswordPolicy));
             // Rows as a closed campaign or a posted answer leaves them (Notification.InsertDB).
@@ -37,7 +27,7 @@ namespace GT.Tests
                 new Notification(NotificationType.NEW_ANSWER, otherId, adminId, 0, 0).InsertDB(db),
                 new Notification(NotificationType.NEW_DRAFT, otherId, adminId, 0, 0).InsertDB(db) });
             string admin = m_Server.AdminSession(), session = m_Server.Logon(100, other, ServerFixture.Password).Split('\t')[1];
-            bool Read(long id) => Convert.ToBoolean(Column("SELECT NTF_READ FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V", id));
+            bool Read(long id) => Convert.ToBoolean(m_Server.Sql("SELECT NTF_READ FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V0", id));
 
             string[] list = m_Server.Send("1108\t" + session + "\t0\t10").Split('\t');
             Assert.Equal("OK", list[0]);
@@ -61,8 +51,8 @@ namespace GT.Tests
             Assert.StartsWith("ERR\t10008\t", m_Server.Send("1152\t" + admin + "\t" + ids[2]));
             Assert.StartsWith("ERR\t3001\t", m_Server.Send("1152\t" + admin + "\t" + (ids[3] + 1000)));
             Assert.Equal("OK", m_Server.Send("1152\t" + admin + "\t" + ids[1]));
-            Assert.Equal(DBNull.Value, Column("SELECT NTF_ID FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V", ids[1]));
-            Assert.Equal(ids[2], Convert.ToInt64(Column("SELECT NTF_ID FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V", ids[2])));
+            Assert.Equal(DBNull.Value, m_Server.Sql("SELECT NTF_ID FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V0", ids[1]));
+            Assert.Equal(ids[2], Convert.ToInt64(m_Server.Sql("SELECT NTF_ID FROM T_NOTIFICATION_NTF WHERE NTF_ID = @V0", ids[2])));
         }
     }
 }

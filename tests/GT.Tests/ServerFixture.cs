@@ -41,6 +41,17 @@ namespace GT.Tests
         /// <summary>One SQL statement on the repository, as the test's own setup or check.</summary>
         public object Sql(string sql) => TestInstance.Scalar(Database, sql);
 
+        /// <summary>One SQL statement on the repository with its values as parameters @V0, @V1 ...: the first column of its first row (DBNull if none).</summary>
+        public object Sql(string sql, params object[] values) => WithDB(db =>
+        {
+            for (int i = values.Length - 1; i >= 0; i--) sql = sql.Replace("@V" + i, db.SQLMakeParam("V" + i));
+            using (var cmd = db.CreateCommand(sql))
+            {
+                for (int i = 0; i < values.Length; i++) cmd.AddParameter(db.SQLMakeParam("V" + i), values[i]);
+                return cmd.ExecuteScalar();
+            }
+        });
+
         public T WithDB<T>(Func<DB, T> f)
         {
             DB db = DB.CreateAndConnectDB(Repo, true, out string err);

@@ -45,9 +45,9 @@ namespace Soldebex.GT.GtOnline
         public DateTime createdAt;
         [JsonProperty("updated-at")]
         public DateTime updatedAt;
-        [JsonProperty("last-name")]
-        public string firstName;
         [JsonProperty("first-name")]
+        public string firstName;
+        [JsonProperty("last-name")]
         public string lastName;
         [JsonProperty("user-profile-id")]
         public string userProfileId;

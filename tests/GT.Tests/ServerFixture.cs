@@ -72,18 +72,34 @@ namespace GT.Tests
         }
 
         /// <summary>
-        /// Logon request of a client code (100 GT client, 103 automation): protocol version 17, login,
-        /// the password AES-encrypted with the ECDH secret agreed on the server's key of 1142, its IV,
-        /// the kill-previous-session flag (set) and the client's public key, as Commands.ClientCommands reads them.
+        /// Texts AES-encrypted as the clients send passwords: with the ECDH secret agreed on the server's key of 1142,
+        /// each text's cypher and IV, then the client's public key, tab-separated.
         /// </summary>
-        public string Logon(int code, string login, string password)
+        public string Cyphered(params string[] texts)
         {
             string[] info = Send("1142").Split('\t');
             string serverPem = Encoding.UTF8.GetString(Convert.FromBase64String(info[2]));
             var secret = Automation::Soldebex.Automation.EncryptionHelper.ECDHDeriveSecret(serverPem);
-            Automation::Soldebex.Automation.Command.cypher(password, secret.secret, out string pwd, out string iv);
-            string clientKey = Automation::Soldebex.Automation.EncryptionHelper.ECDHPublicKeyToBase64(secret.privateKey);
-            return Send($"{code}\t17\t{login}\t{pwd}\t{iv}\t1\t{clientKey}");
+            var fields = new System.Collections.Generic.List<string>();
+            foreach (string text in texts)
+            {
+                Automation::Soldebex.Automation.Command.cypher(text, secret.secret, out string cyphered, out string iv);
+                fields.Add(cyphered);
+                fields.Add(iv);
+            }
+            fields.Add(Automation::Soldebex.Automation.EncryptionHelper.ECDHPublicKeyToBase64(secret.privateKey));
+            return string.Join("\t", fields);
+        }
+
+        /// <summary>
+        /// Logon request of a client code (100 GT client, 103 automation): protocol version 17, login,
+        /// the password cyphered and its IV, the kill-previous-session flag (set unless told) and the
+        /// client's public key, as Commands.ClientCommands reads them.
+        /// </summary>
+        public string Logon(int code, string login, string password, bool kill = true)
+        {
+            string[] pwd = Cyphered(password).Split('\t');
+            return Send($"{code}\t17\t{login}\t{pwd[0]}\t{pwd[1]}\t{(kill ? 1 : 0)}\t{pwd[2]}");
         }
 
         public void Dispose()

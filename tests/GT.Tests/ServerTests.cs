@@ -1,3 +1,4 @@
+extern alias Automation;
 using System.Net.Sockets;
 using Soldebex.GT;
 using Xunit;
@@ -35,6 +36,41 @@ namespace GT.Tests
             Assert.StartsWith("OK", m_Server.Send("2\t" + session));
             Assert.StartsWith("OK", m_Server.Send("1\t" + session));
             Assert.StartsWith("ERR\t10003\t", m_Server.Send("1028\t" + session + "\t0\t0"));
+        }
+
+        [Fact]
+        public void LogonClientsShareOrKillTheirSessions()
+        {
+            const string login = "d1.sessions", pwd = "Sess#Pwd1";
+            m_Server.WithDB(db => User.InsertDB(db, login, pwd, UserPrivilege.MANAGER, "", "", login + "@example.org", false, "S", "Sessions", null));
+            Assert.StartsWith("ERR\t10005\t", m_Server.Send("100\t17\t" + login)); // EGtInvalidParams: fields missing
+
+            // 100 and 102 share one slot: without the kill flag the second is refused, with it the first ends.
+            string gtClient = m_Server.Logon(100, login, pwd).Split('\t')[1];
+            Assert.StartsWith("ERR\t3027\t", m_Server.Logon(102, login, pwd, kill: false));
+            string web = m_Server.Logon(102, login, pwd).Split('\t')[1];
+            Assert.Equal("ERR", m_Server.Send("2\t" + gtClient));
+            Assert.Equal("OK", m_Server.Send("2\t" + web));
+
+            // 101 (design client) has its own slot; its password comes in AES under the server's own design key, no ECDH.
+            var designKey = (byte[])typeof(GTEnvironment).Assembly.GetType("Soldebex.GT.AES")
+                .GetField("key", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Automation::Soldebex.Automation.Command.cypher(pwd, designKey, out string cyphered, out string iv);
+            Assert.StartsWith("OK\t", m_Server.Send($"101\t17\t{login}\t{cyphered}\t{iv}\t0"));
+            Assert.StartsWith("ERR\t3027\t", m_Server.Send($"101\t17\t{login}\t{cyphered}\t{iv}\t0"));
+            Assert.Equal("101,102", m_Server.Sql("SELECT string_agg(ses_clientcode::text, ',' ORDER BY ses_clientcode) FROM t_session_ses s " +
+                $"JOIN t_user_usr u ON u.usr_id = s.usr_id WHERE usr_login = '{login}'"));
+
+            Assert.StartsWith("ERR\t" + new EGtNoLicenceInstalled().ErrCode() + "\t", m_Server.Logon(103, login, pwd));
+
+            // Logout frees the slot and stamps the session log.
+            Assert.Equal("OK", m_Server.Send("1\t" + web));
+            Assert.IsType<System.DateTime>(m_Server.Sql($"SELECT sel_logout_time FROM t_sessionlog_sel WHERE ses_id = '{web}'"));
+            Assert.StartsWith("OK\t", m_Server.Logon(100, login, pwd, kill: false));
+
+            // 3: last refresh time of a client tab; an unknown tab answers 0.
+            Assert.True(System.DateTime.TryParse(m_Server.Send("3\t0").Split('\t')[1], out _));
+            Assert.Equal("OK\t0", m_Server.Send("3\t7"));
         }
 
         [Fact]

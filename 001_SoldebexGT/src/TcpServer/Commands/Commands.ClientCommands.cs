@@ -22,8 +22,8 @@ namespace Soldebex.GT.TcpServer.Commands
     internal abstract class GtCommandLogon : GtCommandNoSessionCheck
     {
 
-        protected const string BLOCKED_SUBJECT = "Compte d''utilisateur bloqué.";
-        protected const string BLOCKED_BODYTEXT = "Le compte de l''utilisateur {0} pour l''instance {1} a été bloqué après {2} tentatives.";
+        protected const string BLOCKED_SUBJECT = "Compte d'utilisateur bloqué.";
+        protected const string BLOCKED_BODYTEXT = "Le compte de l'utilisateur {0} pour l'instance {1} a été bloqué après {2} tentatives.";
 
         private const int DEFAULT_MAX_FAILED_ATTEMPTS = 10;
 

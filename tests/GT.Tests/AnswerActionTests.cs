@@ -34,10 +34,7 @@ namespace GT.Tests
         public void RemoveAnswerRightsDropsTheReplierLinksOfTheTablesAddresses()
         {
             string admin = m_Server.AdminSession(), tag = DateTime.UtcNow.Ticks.ToString(), table = "Rights" + tag;
-            // Two models' rows with a blob (the model's own commands are another job's).
-            long[] models = m_Server.WithDB(db => new[] { db.GetNextSequenceVal(GTDBConsts.GTSequence.Modele), db.GetNextSequenceVal(GTDBConsts.GTSequence.Modele) });
-            foreach (long m in models)
-                m_Server.Sql("INSERT INTO T_MODELE_MDL (MDL_ID, MDL_NAME, MDL_TYPE, MDL_BLOBNAME, MDL_BLOB, PJT_ID) VALUES (@V0, @V1, 1, @V2, @V3, -1)", m, "Rights" + m, m + ".xlsx", new byte[] { 1 });
+            long[] models = { Models.InsertXls(m_Server, "Rights" + tag), Models.InsertXls(m_Server, "Rights bis" + tag) };
             // Two repliers of both models and a manager, as a launch and the users' creation leave them.
             string Mail(string who) => who + tag + "@example.org";
             long[] users = m_Server.WithDB(db => new[] { "r1", "r2", "mgr" }.Select(who => User.InsertDB(db, who + tag, ServerFixture.Password,

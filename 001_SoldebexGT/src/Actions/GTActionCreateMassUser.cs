@@ -145,7 +145,7 @@ namespace Soldebex.GT.Actions
 
             // Identifiers come from configuration, so each is double-quoted with inner quotes
             // doubled to keep a column or table name from closing the quoted identifier early.
-            var sql = string.Format("SELECT \"{0}\", \"{1}\", \"{2}\", \"{3}\" FROM \"{4}\"", EscapeIdentifier(m_userCreationConfig.m_userNameCol), 
+            var sql = string.Format("SELECT \"{0}\", \"{1}\", \"{2}\", \"{3}\" FROM \"{4}\"", EscapeIdentifier(string.IsNullOrEmpty(m_userCreationConfig.m_userNameCol) ? m_userCreationConfig.m_emailCol : m_userCreationConfig.m_userNameCol), 
                 EscapeIdentifier(m_userCreationConfig.m_emailCol), EscapeIdentifier(m_userCreationConfig.m_firstNameCol), EscapeIdentifier(m_userCreationConfig.m_lastNameCol), EscapeIdentifier(m_userCreationConfig.m_sourceTable));
             using (var cmd = this.dbCli.CreateCommand(sql))
             {

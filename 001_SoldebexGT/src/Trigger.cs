@@ -231,7 +231,7 @@ namespace Soldebex.GT
 		static public List<ActionDiffusionAxis> GetActionDiffusionAxes(DB calDB, DB cliDB, long pjtId)
 		{
 			List<ActionDiffusionAxis> resList = new List<ActionDiffusionAxis> ();
-			string lQry = string.Format ("SELECT A.ACT_ID, A.ACT_CONFIG FROM {0} A, {1} M WHERE M.PJT_ID = {2} AND A.ACT_TYPE IN ({3},{4})",
+			string lQry = string.Format ("SELECT A.ACT_ID, A.ACT_CONFIG FROM {0} A, {1} M WHERE A.MDL_ID = M.MDL_ID AND M.PJT_ID = {2} AND A.ACT_TYPE IN ({3},{4})",
 				               calDB.GTTableName (GTDBConsts.GTTable.Action),
 				               calDB.GTTableName (GTDBConsts.GTTable.Modele),
 				               pjtId,

@@ -30,11 +30,15 @@ namespace GT.Tests
             var xls = list.Elements("Message").Single(m => m.Attribute("Type").Value == "6");
             string subject = xls.Element("Subject").Value;
             xls.Element("Subject").Value = "Restitution " + tag;
+            string model = "Msgs" + tag;
+            long mdl;
             try
             {
                 Assert.Equal("OK", m_Server.Send("1047\t" + admin + "\t" + new XElement("Messages", xls)));
-                Assert.Equal("Restitution " + tag, m_Server.Sql("SELECT DMSG_SUBJECT FROM T_DEFAULTMESSAGE_DMSG WHERE DMSG_TYPE = @V0", 6));
                 Assert.Contains("Restitution " + tag, m_Server.Send("1050\t" + admin));
+                // A new Excel model takes its restitution message from the defaults.
+                mdl = Models.InsertXls(m_Server, model);
+                Assert.Equal("Restitution " + tag, m_Server.Sql("SELECT MSG_SUBJECT FROM T_MESSAGE_MSG WHERE MDL_ID = @V0 AND MSG_TYPE = 6", mdl));
             }
             finally
             {
@@ -42,24 +46,19 @@ namespace GT.Tests
                 Assert.Equal("OK", m_Server.Send("1047\t" + admin + "\t" + new XElement("Messages", xls)));
             }
 
-            // An Excel model's row (the model's own commands are another job's).
-            string model = "Msgs" + tag;
-            long mdl = m_Server.WithDB(db => db.GetNextSequenceVal(GTDBConsts.GTSequence.Modele));
-            m_Server.Sql("INSERT INTO T_MODELE_MDL (MDL_ID, MDL_NAME, MDL_TYPE, MDL_BLOBNAME, PJT_ID) VALUES (@V0, @V1, 1, @V2, -1)", mdl, model, model + ".xlsx");
-
             // 1096 inserts, a duplicate name in the model refused.
             string[] first = m_Server.Send($"1096\t{admin}\t{mdl}\t{MessageXml("First", "Subject one")}").Split('\t');
             Assert.Equal("OK", first[0]);
-            long a = long.Parse(first[1]), b = long.Parse(m_Server.Send($"1096\t{admin}\t{mdl}\t{MessageXml("Second", "Subject two")}").Split('\t')[1]);
+            long a = long.Parse(first[1]), b = long.Parse(m_Server.Send($"1096\t{admin}\t{mdl}\t{MessageXml("Second", "Subject two", 0)}").Split('\t')[1]);
             Assert.StartsWith("ERR\t" + new EGtCalDataDuplicateName(GTDBConsts.GTTable.Message, "First").ErrCode() + "\t",
                 m_Server.Send($"1096\t{admin}\t{mdl}\t{MessageXml("First", "Again")}"));
-            Assert.Equal(2L, Convert.ToInt64(m_Server.Sql("SELECT COUNT(*) FROM T_MESSAGE_MSG WHERE MDL_ID = @V0", mdl)));
+            Assert.Equal(3L, Convert.ToInt64(m_Server.Sql("SELECT COUNT(*) FROM T_MESSAGE_MSG WHERE MDL_ID = @V0", mdl)));
 
             // 1092 lists them with their model.
             string[] listed = m_Server.Send("1092\t" + admin + "\t0\t100000").Split('\t');
             Assert.Equal("OK", listed[0]);
             var ours = XElement.Parse(listed[2]).Elements("Item").Where(i => i.Element("ModelId").Value == mdl.ToString());
-            Assert.Equal(new[] { "First", "Second" }, ours.Select(i => i.Element("Name").Value).OrderBy(n => n));
+            Assert.Equal(new[] { "First", "Restitution", "Second" }, ours.Select(i => i.Element("Name").Value).OrderBy(n => n));
 
             // 1094 views one with its model, 1100 finds one by model and message names.
             var view = XElement.Parse(m_Server.Send($"1094\t{admin}\t{a}").Split('\t')[1]);
@@ -75,10 +74,10 @@ namespace GT.Tests
             Assert.Equal("Subject one bis", m_Server.Sql("SELECT MSG_SUBJECT FROM T_MESSAGE_MSG WHERE MSG_ID = @V0 AND MSG_NAME = @V1", a, "First bis"));
             Assert.StartsWith("ERR\t3002\t", m_Server.Send($"1093\t{admin}\t{a}\t{MessageXml("Second", "Subject")}"));
 
-            // 1095 deletes one; the last one of its type stays (EGtCalDataCannotDeleteUniqueMessage).
+            // 1095 deletes one of the two restitution messages; the only launch message stays (EGtCalDataCannotDeleteUniqueMessage).
             Assert.Equal("OK", m_Server.Send($"1095\t{admin}\t{a}"));
             Assert.StartsWith("ERR\t3021\t", m_Server.Send($"1095\t{admin}\t{b}"));
-            Assert.Equal(b, Convert.ToInt64(m_Server.Sql("SELECT MSG_ID FROM T_MESSAGE_MSG WHERE MDL_ID = @V0", mdl)));
+            Assert.Equal(2L, Convert.ToInt64(m_Server.Sql("SELECT COUNT(*) FROM T_MESSAGE_MSG WHERE MDL_ID = @V0 AND MSG_ID <> @V1", mdl, a)));
         }
     }
 }

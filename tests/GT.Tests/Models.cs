@@ -107,14 +107,17 @@ namespace GT.Tests
         public static long InsertXls(ServerFixture server, string name, long projectId = -1)
             => Insert(server, ModelXml(name, name + ".xlsx", Workbook(), projectId));
 
-        /// <summary>A project inserted through 1116 by the administrator; gives its id.</summary>
-        public static long Project(ServerFixture server, string name)
+        /// <summary>A project inserted through 1116 on the caller's administrator session (a new logon would end it); gives its id.</summary>
+        public static long Project(ServerFixture server, string session, string name)
         {
-            string reply = server.Send("1116\t" + server.AdminSession() + "\t" + new XElement("Project", new XElement("Name", name)));
+            string reply = server.Send("1116\t" + session + "\t" + new XElement("Project", new XElement("Name", name)));
             if (!reply.StartsWith("OK\t"))
                 throw new Exception(reply);
             return long.Parse(reply.Split('\t')[1]);
         }
+
+        /// <summary>The same on a new administrator session: it ends the administrator's earlier sessions.</summary>
+        public static long Project(ServerFixture server, string name) => Project(server, server.AdminSession(), name);
 
         /// <summary>The recipients of <see cref="Recipients"/>: e-mail, entity, name.</summary>
         public static readonly string[][] People =

@@ -1,4 +1,6 @@
 using System;
+using System.Text;
+using Soldebex.GT;
 using Xunit;
 
 namespace GT.Tests
@@ -27,7 +29,22 @@ namespace GT.Tests
 
             m_Server.Smtp.ClearReceivedEmail();
             var c = Campaigns.Launch(m_Server, session, Unique("launch"), new DateTime(2026, 6, 30));
-            Assert.Equal(c.Date, ((DateTime)m_Server.Sql($"SELECT csnt_datearrete FROM t_campagne_lance_csnt WHERE csnt_id = {c.CampaignId} AND mdl_id = {c.ModelId}")).ToString("yyyy-MM-dd"));
+            AssertMailedPackages(c, false);
+        }
+
+        [Fact]
+        public void RestitutionLaunchMailsPreviewPackages()
+        {
+            m_Server.Smtp.ClearReceivedEmail();
+            var c = Campaigns.Launch(m_Server, m_Server.AdminSession(), Unique("restit"), new DateTime(2026, 6, 30), 1, 7);
+            AssertMailedPackages(c, true);
+        }
+
+        /// <summary>The campaign row (a restitution's or not), then one sent questionnaire and one mail per recipient,
+        /// with the package personalised for both (a restitution's opens as a preview).</summary>
+        void AssertMailedPackages(Campaigns.Campaign c, bool ARestitution)
+        {
+            Assert.Equal(ARestitution, m_Server.Sql($"SELECT csnt_restitution FROM t_campagne_lance_csnt WHERE csnt_id = {c.CampaignId} AND mdl_id = {c.ModelId} AND csnt_datearrete = '{c.Date}'"));
             var mails = m_Server.Smtp.ReceivedEmail;
             Assert.Equal(Models.People.Length, mails.Length);
             foreach (string[] p in Models.People)
@@ -36,12 +53,35 @@ namespace GT.Tests
                 var mail = Assert.Single(mails, m => m.ToAddresses[0].Address == p[0]);
                 Assert.Equal("Survey " + p[1], mail.Headers["Subject"]);
                 Assert.Contains("Hello " + p[2], mail.MessageParts[0].BodyData);
-                // The attached package is personalised for its recipient and its sent questionnaire.
                 var package = Ionic.Zip.ZipFile.Read(new System.IO.MemoryStream(Campaigns.Attachment(mail, ".qstx")));
                 var info = System.Xml.Linq.XElement.Load(package["gtserverinfo.xml"].OpenReader());
                 Assert.Equal(p[0], (string)info.Element("sentaddress"));
                 Assert.Equal(qsnt.ToString("X"), (string)info.Attribute("qsntId"));
+                Assert.Equal(ARestitution, package.ContainsEntry("preview.xml"));
             }
+        }
+
+        [Fact]
+        public void CombinedActionAnswersTheLicenceError()
+        {
+            string session = m_Server.AdminSession(), licence = new EGtNoLicenceInstalled().ErrCode().ToString();
+            long model = Models.InsertQst(m_Server, Unique("mdl"));
+            Assert.StartsWith($"ERR\t{licence}\t", m_Server.Send($"1033\t{session}\t8\t{Unique("comb")}\t\t{model}\t0\t1\t<Root><Action><List/></Action></Root>"));
+            // A combined action's row written by the test (its insert is licence-gated): its run ends in the licence error.
+            long act = m_Server.WithDB(db =>
+            {
+                long id = db.GetNextSequenceVal(GTDBConsts.GTSequence.Action);
+                using (var cmd = db.CreateInsertCommand(GTDBConsts.GTTable.Action, "ACT_ID", "ACT_NAME", "MDL_ID", "ACT_TYPE", "ACT_CONFIG", "ACT_NONEXEC", "ACT_VISIBLE"))
+                {
+                    object[] values = { id, Unique("comb"), model, 8, Encoding.UTF8.GetBytes("<Action><List/></Action>"), 0, 1 };
+                    for (int i = 0; i < values.Length; i++)
+                        cmd.Parameters[i].Value = values[i];
+                    cmd.ExecuteNonQuery();
+                }
+                return id;
+            });
+            string[] run = Campaigns.Run(m_Server, session, act, "<Root><DateArrete>2026-06-30</DateArrete></Root>");
+            Assert.Equal(new[] { "3", licence }, new[] { run[1], run[2] });
         }
 
         [Fact]

@@ -31,13 +31,14 @@ namespace GT.Tests
         /// A campaign of a new questionnaire model <paramref name="AName"/> (package version <paramref name="AVersion"/>)
         /// to <see cref="Models.People"/> (two entities, client table <paramref name="AName"/>_rcp): a type-0 launch
         /// action inserted by 1033, run by 1026 as a preview (prepared) and committed by 1056; each recipient gets
-        /// one sent questionnaire and one mail with the personalised package.
+        /// one sent questionnaire and one mail with the personalised package. <paramref name="AType"/> 7 launches a
+        /// restitution the same way.
         /// </summary>
-        public static Campaign Launch(ServerFixture AServer, string ASession, string AName, DateTime AStatementDate, int AVersion = 1)
+        public static Campaign Launch(ServerFixture AServer, string ASession, string AName, DateTime AStatementDate, int AVersion = 1, int AType = 0)
         {
             var c = new Campaign { StatementDate = AStatementDate.Date, Table = AName.ToLowerInvariant() + "_rcp" };
             c.ModelId = Models.InsertQst(AServer, AName, -1, AVersion);
-            c.ActionId = InsertAction(AServer, ASession, 0, AName, c.ModelId, LaunchAction(AServer, c.Table));
+            c.ActionId = InsertAction(AServer, ASession, AType, AName, c.ModelId, LaunchAction(AServer, c.Table));
             string[] prepared = Run(AServer, ASession, c.ActionId, $"<Root><DateArrete>{c.Date}</DateArrete><Preview>1</Preview>{LaunchMessage}</Root>");
             Assert.Equal("4", prepared[1]);
             c.AcsId = long.Parse(prepared[0]);

@@ -58,8 +58,7 @@ namespace GT.Tests
         public void SessionHistoryListsLogonsAndPurgeEmptiesIt()
         {
             string login = "i_replier_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            m_Server.WithDB(db => User.InsertDB(db, login, ServerFixture.Password, UserPrivilege.REPLIER, "", "", login + "@example.org", false, "I", "Replier",
-                GTEnvironment.Instance.Config.PasswordPolicy));
+            m_Server.NewUser(login, UserPrivilege.REPLIER);
             string replier = m_Server.Logon(100, login, ServerFixture.Password).Split('\t')[1];
             string admin = m_Server.AdminSession();
 

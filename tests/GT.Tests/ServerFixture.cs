@@ -35,6 +35,11 @@ namespace GT.Tests
             GTEnvironment.Instance.Start();
         }
 
+        /// <summary>A new user with the fixture's password (e-mail login@example.org unless given), inserted through 001's User code: its id.</summary>
+        public long NewUser(string login, UserPrivilege privilege, string email = null)
+            => WithDB(db => User.InsertDB(db, login, Password, privilege, "", "", email ?? login + "@example.org", false, "T", login,
+                GTEnvironment.Instance.Config.PasswordPolicy));
+
         /// <summary>A logon-100 session of the administrator.</summary>
         public string AdminSession() => Logon(100, Login, Password).Split('\t')[1];
 

@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
 using Soldebex.GT;
 using Xunit;
 
@@ -58,6 +63,49 @@ namespace GT.Tests
                 Assert.Equal(p[0], (string)info.Element("sentaddress"));
                 Assert.Equal(qsnt.ToString("X"), (string)info.Attribute("qsntId"));
                 Assert.Equal(ARestitution, package.ContainsEntry("preview.xml"));
+            }
+        }
+
+        [Fact]
+        public void ExcelCalculationMailsOneRecomputedWorkbookPerEntity()
+        {
+            string session = m_Server.AdminSession(), name = Unique("xlcal"), figures = name + "_fig";
+            // The template: sheet Data filled with the rows, sheet Calc summing their amounts (column D, after the recipients' three).
+            var template = new XSSFWorkbook();
+            template.CreateSheet("Data");
+            template.CreateSheet("Calc").CreateRow(0).CreateCell(0).SetCellFormula("SUM(Data!D2:D50)");
+            var ms = new MemoryStream();
+            template.Write(ms, true);
+            long model = Models.Insert(m_Server, Models.ModelXml(name, name + ".xlsx", ms.ToArray()));
+            m_Server.Sql($"CREATE TABLE {figures} (entity VARCHAR(50), amount INT)");
+            m_Server.Sql($"INSERT INTO {figures} VALUES ('North', 10), ('North', 20), ('South', 5)");
+            string config = Models.Recipients(m_Server, name + "_rcp") + $"<Tables><Table><Name>{figures}</Name><SheetName>Data</SheetName></Table></Tables>";
+            // The cutting axes of the files' path must be diffusion axes.
+            Assert.Contains("Invalid cutting axes", m_Server.Send($"1033\t{session}\t2\t{name}\t\t{model}\t0\t1\t<Root><Action>{config}<Params><FullGeneratedFilesPath>r_[[name]].xlsx</FullGeneratedFilesPath></Params></Action></Root>"));
+
+            long act = Campaigns.InsertAction(m_Server, session, 2, name, model, $"<Action>{config}<Params><FullGeneratedFilesPath>r_[[entity]].xlsx</FullGeneratedFilesPath><DoZipFiles>0</DoZipFiles></Params></Action>");
+            m_Server.Smtp.ClearReceivedEmail();
+            string[] run = Campaigns.Run(m_Server, session, act, "<Root><Preview>1</Preview>" + Campaigns.Message(6, "Figures [[entity]]", "For [[name]]") + "</Root>");
+            Assert.Equal("4", run[1]);
+            Assert.Empty(m_Server.Smtp.ReceivedEmail);
+            Assert.Equal("2", Campaigns.Commit(m_Server, session, long.Parse(run[0]), "<Root/>")[1]);
+
+            var mails = m_Server.Smtp.ReceivedEmail;
+            Assert.Equal(Models.People.Length, mails.Length);
+            foreach (string[] p in Models.People)
+            {
+                var mail = Assert.Single(mails, m => m.ToAddresses[0].Address == p[0]);
+                Assert.Equal("Figures " + p[1], mail.Headers["Subject"]);
+                var book = new XSSFWorkbook(new MemoryStream(Campaigns.Attachment(mail, $"r_{p[1]}.xlsx")));
+                ISheet data = book.GetSheet("Data");
+                var amounts = new List<double>();
+                for (int r = 1; r <= data.LastRowNum; r++)
+                {
+                    Assert.Equal(p[1], data.GetRow(r).GetCell(1).StringCellValue);
+                    amounts.Add(data.GetRow(r).GetCell(3).NumericCellValue);
+                }
+                Assert.Equal(p[1] == "North" ? new[] { 10.0, 20.0 } : new[] { 5.0 }, amounts.Distinct().OrderBy(a => a));
+                Assert.Equal(amounts.Sum(), book.GetSheet("Calc").GetRow(0).GetCell(0).NumericCellValue);
             }
         }
 

@@ -328,13 +328,11 @@ namespace Soldebex.GT
                     ADB.GTTableName(GTDBConsts.GTTable.Group),
                     p_GRP_NAME, p_GRP_RIGHTS, p_GRP_PRIVILEGE, p_GRP_ID, p_GRP_DEFAULT));
                 // The parameters are filled by index below, so the order added here must match the
-                // index used there. ID is added third but filled fourth, and privilege the other
-                // way round. Which value binds to which placeholder depends on how DBCommand
-                // matches them.
+                // index used there.
                 lUpdateCommand.AddParameter(p_GRP_NAME);
                 lUpdateCommand.AddParameter(p_GRP_RIGHTS);
-                lUpdateCommand.AddParameter(p_GRP_ID);
 				lUpdateCommand.AddParameter(p_GRP_PRIVILEGE);
+                lUpdateCommand.AddParameter(p_GRP_ID);
 				lUpdateCommand.AddParameter(p_GRP_DEFAULT);
 
                 lInsertLGMFCommand = ADB.CreateInsertCommand(GTDBConsts.GTTable.LGMF,

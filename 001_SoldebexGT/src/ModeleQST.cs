@@ -167,9 +167,8 @@ namespace Soldebex.GT
         {
           while (dr.Read())
           {
-            // For a model without a project, columns 3 and 4 are null, so Convert.ToInt64 and
-            // GetString throw for such rows.
-            SmallModel model = new SmallModel(Convert.ToInt64(dr.GetValue(0)), dr.GetString(1), Convert.ToInt32(dr.GetValue(2)), Convert.ToInt64(dr.GetValue(3)), dr.GetString(4));
+            // A model without a project has PJT_ID -1 and no PJT_NAME (read as "", as Modele.FromDB does).
+            SmallModel model = new SmallModel(Convert.ToInt64(dr.GetValue(0)), dr.GetString(1), Convert.ToInt32(dr.GetValue(2)), Convert.ToInt64(dr.GetValue(3)), dr.IsDBNull(4) ? "" : dr.GetString(4));
             res.Add(model);
           }
           return res;

@@ -26,19 +26,29 @@ namespace GT.Tests
         // ShowForm points the companion programs at BraroRa's folder: put back what other tests use.
         public void Dispose() => ExternProcess.ExeDirectory = m_ExeDirectory;
 
-        /// <summary>A POP3 mailbox on 127.0.0.1 holding one mail, for one session; keeps the commands it got.</summary>
-        sealed class Pop3Box : IDisposable
+        /// <summary>
+        /// A POP3 mailbox on 127.0.0.1 holding the mails given (one plain mail when none), numbered from 1,
+        /// for one session; keeps the commands it got. The server's poll uses it too.
+        /// </summary>
+        internal sealed class Pop3Box : IDisposable
         {
             const string Mail = "From: a@test.local\r\nTo: gt@test.local\r\nSubject: Soldebex answer\r\n\r\nbody\r\n";
             public readonly List<string> Commands = new List<string>();
+            readonly string[] m_Mails;
             readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
             public int Port => ((IPEndPoint)m_Listener.LocalEndpoint).Port;
 
-            public Pop3Box()
+            public Pop3Box(params string[] AMails)
             {
+                m_Mails = AMails.Length > 0 ? AMails : new[] { Mail };
                 m_Listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();
             }
+
+            /// <summary>"+OK" then one line per mail ("n text"), or "+OK n text" for the one asked.</summary>
+            string Listing(string AArg, Func<int, string> ALine)
+                => AArg != null ? "+OK " + AArg + " " + ALine(int.Parse(AArg))
+                    : "+OK\r\n" + string.Concat(Enumerable.Range(1, m_Mails.Length).Select(n => n + " " + ALine(n) + "\r\n")) + ".";
 
             void Serve()
             {
@@ -49,18 +59,19 @@ namespace GT.Tests
                     using (var w = new StreamWriter(c.GetStream()) { NewLine = "\r\n", AutoFlush = true })
                     {
                         w.WriteLine("+OK ready");
-                        // MailKit sends CAPA, USER, PASS, CAPA, STAT, RETR 1 (no TOP offered), QUIT.
+                        // MailKit sends CAPA, USER, PASS, CAPA, STAT, RETR n (no TOP offered), DELE n, QUIT.
                         for (string line; (line = r.ReadLine()) != null;)
                         {
                             lock (Commands) Commands.Add(line);
-                            bool one = line.Contains(' ');
-                            switch (line.Split(' ')[0].ToUpperInvariant())
+                            string[] words = line.Split(' ');
+                            string arg = words.Length > 1 ? words[1] : null;
+                            switch (words[0].ToUpperInvariant())
                             {
                                 case "CAPA": w.WriteLine("+OK\r\nUSER\r\nUIDL\r\n."); break;
-                                case "STAT": w.WriteLine("+OK 1 " + Mail.Length); break;
-                                case "LIST": w.WriteLine(one ? "+OK 1 " + Mail.Length : "+OK\r\n1 " + Mail.Length + "\r\n."); break;
-                                case "UIDL": w.WriteLine(one ? "+OK 1 m1" : "+OK\r\n1 m1\r\n."); break;
-                                case "RETR": w.WriteLine("+OK\r\n" + Mail + "."); break;
+                                case "STAT": w.WriteLine("+OK " + m_Mails.Length + " " + m_Mails.Sum(m => m.Length)); break;
+                                case "LIST": w.WriteLine(Listing(arg, n => m_Mails[n - 1].Length.ToString())); break;
+                                case "UIDL": w.WriteLine(Listing(arg, n => "m" + n)); break;
+                                case "RETR": w.WriteLine("+OK\r\n" + m_Mails[int.Parse(arg) - 1] + "."); break;
                                 case "QUIT": w.WriteLine("+OK"); return;
                                 case "TOP": w.WriteLine("-ERR"); break;
                                 default: w.WriteLine("+OK"); break; // USER, PASS, DELE, NOOP

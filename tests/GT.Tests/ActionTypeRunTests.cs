@@ -110,6 +110,34 @@ namespace GT.Tests
         }
 
         [Fact]
+        public void CloseCampaignClosesNotifiesAndMailsTheRecipients()
+        {
+            string session = m_Server.AdminSession(), name = Unique("close");
+            var c = Campaigns.Launch(m_Server, session, name, new DateTime(2026, 5, 31));
+            // A viewer of the model (group 4, Visualiseur), given by the test's own row.
+            long viewer = m_Server.NewUser(Unique("viewer"), UserPrivilege.VALIDATOR);
+            m_Server.Sql($"INSERT INTO t_l_mgu (usr_id, mdl_id, grp_id) VALUES ({viewer}, {c.ModelId}, 4)");
+            // The close action the model was inserted with.
+            long act = Convert.ToInt64(m_Server.Sql($"SELECT act_id FROM t_action_act WHERE mdl_id = {c.ModelId} AND act_type = 4"));
+            string run = $"<Root><DateArrete>{c.Date}</DateArrete>{Campaigns.Message(4, "Closed [[entity]]", "Thanks [[name]]")}</Root>";
+            m_Server.Smtp.ClearReceivedEmail();
+            Assert.Equal("2", Campaigns.Run(m_Server, session, act, run)[1]);
+
+            Assert.Equal((long)CampaignStatus.Closed, Convert.ToInt64(m_Server.Sql($"SELECT csnt_status FROM t_campagne_lance_csnt WHERE csnt_id = {c.CampaignId} AND csnt_closedtime IS NOT NULL")));
+            Assert.Equal(1L, Convert.ToInt64(m_Server.Sql($"SELECT COUNT(*) FROM t_notification_ntf WHERE ntf_cid = {c.CampaignId} AND usr_id_to = {viewer} AND ntf_type = {(int)NotificationType.CLOSED_PUBLICATION}")));
+            var mails = m_Server.Smtp.ReceivedEmail;
+            Assert.Equal(Models.People.Length, mails.Length);
+            foreach (string[] p in Models.People)
+                Assert.Equal("Closed " + p[1], Assert.Single(mails, m => m.ToAddresses[0].Address == p[0]).Headers["Subject"]);
+
+            // Closing it again is refused in the run's log, and sends nothing.
+            m_Server.Smtp.ClearReceivedEmail();
+            string[] again = Campaigns.Run(m_Server, session, act, run);
+            Assert.Contains("already closed", (string)m_Server.Sql($"SELECT acs_fulllog FROM t_actionstatus_acs WHERE acs_id = {again[0]}"));
+            Assert.Empty(m_Server.Smtp.ReceivedEmail);
+        }
+
+        [Fact]
         public void CombinedActionAnswersTheLicenceError()
         {
             string session = m_Server.AdminSession(), licence = new EGtNoLicenceInstalled().ErrCode().ToString();

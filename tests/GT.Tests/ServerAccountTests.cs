@@ -13,10 +13,10 @@ namespace GT.Tests
         readonly ServerFixture m_Server;
         public ServerAccountTests(ServerFixture server) { m_Server = server; }
 
-        /// <summary>A user of that login (mail login@example.org) and the instance's password policy, restored afterwards.</summary>
-        void WithUserAndPolicy(string login, string password, System.Action<PasswordPolicy> test)
+        /// <summary>A user of that login (mail login@example.org, the fixture's password) and the instance's password policy, restored afterwards.</summary>
+        void WithUserAndPolicy(string login, System.Action<PasswordPolicy> test)
         {
-            m_Server.WithDB(db => User.InsertDB(db, login, password, UserPrivilege.MANAGER, "", "", login + "@example.org", false, "F", "L", null));
+            m_Server.NewUser(login, UserPrivilege.MANAGER);
             PasswordPolicy policy = GTEnvironment.Instance.Config.PasswordPolicy, saved = new PasswordPolicy();
             saved.Assign(policy);
             try { test(policy); }
@@ -29,7 +29,7 @@ namespace GT.Tests
         public void ForgottenPasswordIsMailedThenChangedUnderThePolicy()
         {
             const string login = "d1.forgot", mail = login + "@example.org";
-            WithUserAndPolicy(login, "Forgot#Pwd1", policy =>
+            WithUserAndPolicy(login, policy =>
             {
                 Assert.StartsWith("ERR\t3026\t", m_Server.Send($"17\t{login}\t{mail}")); // EGtCalDataForgotPasswordFeatureDisabled
                 policy.EnableForgot = true;
@@ -42,7 +42,7 @@ namespace GT.Tests
                 string body = sent.MessageParts[0].BodyData.Trim();
                 string newPwd = body.Substring(body.LastIndexOf(": ") + 2);
 
-                Assert.StartsWith("ERR\t3001\t", m_Server.Logon(100, login, "Forgot#Pwd1"));
+                Assert.StartsWith("ERR\t3001\t", m_Server.Logon(100, login, ServerFixture.Password));
                 string[] logon = m_Server.Logon(100, login, newPwd).Split('\t');
                 Assert.Equal("1", logon[4]); // must change it
 
@@ -61,8 +61,8 @@ namespace GT.Tests
         [Fact]
         public void LockedAccountMailsAdminsAndStaysLockedUntilUnlocked()
         {
-            const string login = "d1.locked", pwd = "Locked#Pwd1";
-            WithUserAndPolicy(login, pwd, policy =>
+            const string login = "d1.locked", pwd = ServerFixture.Password;
+            WithUserAndPolicy(login, policy =>
             {
                 policy.EnableLockFailedAttempts = true;
                 policy.LockFailedAttemptsCount = 3;
@@ -88,23 +88,21 @@ namespace GT.Tests
         [Fact]
         public void ProfileChangesShowInUserInfo()
         {
-            const string login = "d1.profile", pwd = "Profile#Pwd1", mail = "d1.profile.new@example.org";
-            WithUserAndPolicy(login, pwd, policy =>
-            {
-                string session = m_Server.Logon(100, login, pwd).Split('\t')[1];
-                Assert.StartsWith("ERR\t" + new EGtCalDataDuplicateEmail(GTDBConsts.GTTable.User, "").ErrCode() + "\t",
-                    m_Server.Send($"1138\t{session}\t{ServerFixture.Login}@example.org"));
-                Assert.Equal("OK", m_Server.Send($"1138\t{session}\t{mail}"));
-                Assert.Equal("OK", m_Server.Send($"1140\t{session}\t0"));
-                Assert.Equal("OK", m_Server.Send($"1155\t{session}\tAnne\tDurand"));
+            const string login = "d1.profile", mail = "d1.profile.new@example.org";
+            m_Server.NewUser(login, UserPrivilege.MANAGER);
+            string session = m_Server.Logon(100, login, ServerFixture.Password).Split('\t')[1];
+            Assert.StartsWith("ERR\t" + new EGtCalDataDuplicateEmail(GTDBConsts.GTTable.User, "").ErrCode() + "\t",
+                m_Server.Send($"1138\t{session}\t{ServerFixture.Login}@example.org"));
+            Assert.Equal("OK", m_Server.Send($"1138\t{session}\t{mail}"));
+            Assert.Equal("OK", m_Server.Send($"1140\t{session}\t0"));
+            Assert.Equal("OK", m_Server.Send($"1155\t{session}\tAnne\tDurand"));
 
-                XElement user = XElement.Parse(m_Server.Send("1154\t" + session).Substring(3));
-                Assert.Equal(login, user.Element("Login").Value);
-                Assert.Equal(mail, user.Element("EMail").Value);
-                Assert.Equal("Anne", user.Element("Firstname").Value);
-                Assert.Equal("Durand", user.Element("Lastname").Value);
-                Assert.Equal(false, m_Server.Sql($"SELECT usr_emailnotifications FROM t_user_usr WHERE usr_login = '{login}'"));
-            });
+            XElement user = XElement.Parse(m_Server.Send("1154\t" + session).Substring(3));
+            Assert.Equal(login, user.Element("Login").Value);
+            Assert.Equal(mail, user.Element("EMail").Value);
+            Assert.Equal("Anne", user.Element("Firstname").Value);
+            Assert.Equal("Durand", user.Element("Lastname").Value);
+            Assert.Equal(false, m_Server.Sql($"SELECT usr_emailnotifications FROM t_user_usr WHERE usr_login = '{login}'"));
         }
     }
 }

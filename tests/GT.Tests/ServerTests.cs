@@ -41,8 +41,8 @@ namespace GT.Tests
         [Fact]
         public void LogonClientsShareOrKillTheirSessions()
         {
-            const string login = "d1.sessions", pwd = "Sess#Pwd1";
-            m_Server.WithDB(db => User.InsertDB(db, login, pwd, UserPrivilege.MANAGER, "", "", login + "@example.org", false, "S", "Sessions", null));
+            const string login = "d1.sessions", pwd = ServerFixture.Password;
+            m_Server.NewUser(login, UserPrivilege.MANAGER);
             Assert.StartsWith("ERR\t10005\t", m_Server.Send("100\t17\t" + login)); // EGtInvalidParams: fields missing
 
             // 100 and 102 share one slot: without the kill flag the second is refused, with it the first ends.

@@ -122,7 +122,7 @@ namespace GT.Tests
         {
             long project = Models.Project(m_Server, "d1.Project");
             string inProject = Models.InsertQst(m_Server, "d1.InProject", project).ToString(), alone = Models.InsertQst(m_Server, "d1.NoProject").ToString();
-            long user = m_Server.WithDB(db => User.InsertDB(db, "d1.rights", "Rights#Pwd1", UserPrivilege.MANAGER, "", "", "d1.rights@example.org", false, "R", "Rights", null));
+            long user = m_Server.NewUser("d1.rights", UserPrivilege.MANAGER);
             m_Server.Sql($"INSERT INTO t_l_mgu (usr_id, mdl_id, grp_id) SELECT {user}, mdl_id, grp_id FROM t_modele_mdl, t_group_grp " +
                 $"WHERE mdl_id IN ({inProject}, {alone}) AND grp_name = '{Soldebex.GT.Group.DEF_GESTIONNAIRE}'");
             string admin = m_Server.AdminSession();
@@ -137,6 +137,35 @@ namespace GT.Tests
             XElement rights = XElement.Parse(m_Server.Send($"1061\t{admin}\t{user}").Substring(3));
             Assert.Equal("", ProjectOf(rights, alone));
             Assert.Equal(new[] { inProject, alone }.OrderBy(long.Parse), rights.Element("UserRights").Elements().Select(m => m.Attribute("MId").Value));
+        }
+
+        [Fact]
+        public void EntityMembershipOfSentQuestionnaires()
+        {
+            var campaign = Campaigns.Launch(m_Server, m_Server.AdminSession(), "D1Entity", DateTime.Today);
+            string ann = Models.People[0][0], bob = Models.People[1][0], eve = Models.People[2][0];
+            // A user of Ann's address (a replier of every campaign sent to her): removed at the end, as other tests launch to her too.
+            long annId = m_Server.NewUser("d1.ann", UserPrivilege.REPLIER, ann);
+            try
+            {
+                string Qst(string mail) => m_Server.Sql($"SELECT qsnt_id FROM t_qst_envoye_qsnt WHERE csnt_id = {campaign.CampaignId} AND qsnt_email = '{mail}'").ToString();
+                string session = m_Server.Logon(100, "d1.ann", ServerFixture.Password).Split('\t')[1];
+
+                // 1121: Ann is in the entity of Bob's questionnaire (North), not of Eve's (South).
+                Assert.Equal($"OK\t1\t1\t{campaign.ModelId}\t{campaign.Date}", m_Server.Send($"1121\t{session}\t{Qst(bob)}"));
+                Assert.Equal($"OK\t0\t0\t{campaign.ModelId}\t{campaign.Date}", m_Server.Send($"1121\t{session}\t{Qst(eve)}"));
+                Assert.StartsWith("ERR\t10005\t", m_Server.Send($"1121\t{session}\t-1")); // EGtInvalidParams: no such questionnaire
+
+                // 1141: the users of the entity, Ann by her login, Bob (no user) by his address.
+                string[] list = m_Server.Send($"1141\t{session}\t{Qst(bob)}").Split('\t');
+                Assert.Equal("2", list[1]);
+                Assert.Equal(new[] { bob, "d1.ann" }, XElement.Parse(list[2]).Elements("Item").Select(i => i.Element("Login").Value).OrderBy(l => l));
+                Assert.StartsWith("ERR\t10005\t", m_Server.Send($"1141\t{session}\t{Qst(bob)}\t1")); // EGtInvalidParams: one field expected
+            }
+            finally
+            {
+                m_Server.WithDB(db => { Session.DeleteUserSessions(db, annId, 100); User.DeleteMGUDB(db, annId); User.DeleteDB(db, annId); return 0; });
+            }
         }
     }
 }

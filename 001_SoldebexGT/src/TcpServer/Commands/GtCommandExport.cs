@@ -186,7 +186,7 @@ namespace Soldebex.GT.TcpServer.Commands
               lWriter.Close();
             }
 
-            lActionData.Config = lMemStream.GetBuffer();
+            lActionData.Config = lMemStream.ToArray();
           }
         }
 
@@ -233,7 +233,7 @@ namespace Soldebex.GT.TcpServer.Commands
             lWriter.Close();
           }
 
-          lTriggerData.Config = lMemStream.GetBuffer();
+          lTriggerData.Config = lMemStream.ToArray();
         }
       }
 

@@ -229,7 +229,7 @@ namespace Soldebex.GT.TcpServer.Commands
                         lWriter.WriteEndElement();
                         lWriter.Close();
                     }
-                    tgg.Config = lOutStream.GetBuffer();
+                    tgg.Config = lOutStream.ToArray();
                 }
             }
         }
@@ -328,7 +328,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 "ACT_CONFIG"
                 ))
             {
-                lUpdCmd.Parameters[0].Value = lOutStream.GetBuffer();
+                lUpdCmd.Parameters[0].Value = lOutStream.ToArray();
                 lUpdCmd.ExecuteNonQuery();
             }
         }

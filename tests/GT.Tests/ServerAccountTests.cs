@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>The server's password and profile jobs over TCP (17, 1101, 1105, locking and 1106, 1138, 1140, 1154, 1155).</summary>
+    /// <summary>The server's password and profile jobs over TCP (17, 1101, 1105, 1138, 1140, 1154, 1155; locking and 1106).</summary>
     [Collection("server")]
     public class ServerAccountTests
     {
@@ -23,12 +23,10 @@ namespace GT.Tests
             finally { policy.Assign(saved); }
         }
 
-        static string Text(SmtpMessage mail) => mail.Subject + "\n" + mail.MessageParts[0].BodyData;
-
         [Fact]
-        public void ForgottenPasswordIsMailedThenChangedUnderThePolicy()
+        public void ForgottenPasswordChangedUnderThePolicyThenProfileEdited()
         {
-            const string login = "d1.forgot", mail = login + "@example.org";
+            const string login = "d1.forgot", mail = login + "@example.org", newMail = "d1.forgot.new@example.org";
             WithUserAndPolicy(login, policy =>
             {
                 Assert.StartsWith("ERR\t3026\t", m_Server.Send($"17\t{login}\t{mail}")); // EGtCalDataForgotPasswordFeatureDisabled
@@ -53,7 +51,19 @@ namespace GT.Tests
                 Assert.StartsWith("ERR\t3001\t", m_Server.Send($"1101\t{logon[1]}\t{m_Server.Cyphered("Wrong#Pwd3", "Chosen#Pwd2")}"));
                 Assert.StartsWith("ERR\t3031\t", m_Server.Send($"1101\t{logon[1]}\t{m_Server.Cyphered(newPwd, "weakpwd")}")); // EGtCalDataInvalidPasswordSyntax
                 Assert.Equal("OK", m_Server.Send($"1101\t{logon[1]}\t{m_Server.Cyphered(newPwd, "Chosen#Pwd2")}"));
-                Assert.Equal("0", m_Server.Logon(100, login, "Chosen#Pwd2").Split('\t')[4]);
+                string[] changed = m_Server.Logon(100, login, "Chosen#Pwd2").Split('\t');
+                Assert.Equal("0", changed[4]);
+
+                // Profile: e-mail (another user's refused), notifications, names; 1154 shows them.
+                string session = changed[1];
+                Assert.StartsWith("ERR\t" + new EGtCalDataDuplicateEmail(GTDBConsts.GTTable.User, "").ErrCode() + "\t",
+                    m_Server.Send($"1138\t{session}\t{ServerFixture.Login}@example.org"));
+                Assert.Equal("OK", m_Server.Send($"1138\t{session}\t{newMail}"));
+                Assert.Equal("OK", m_Server.Send($"1140\t{session}\t0"));
+                Assert.Equal("OK", m_Server.Send($"1155\t{session}\tAnne\tDurand"));
+                XElement user = XElement.Parse(m_Server.Send("1154\t" + session).Substring(3));
+                Assert.Equal(new[] { login, newMail, "Anne", "Durand" }, new[] { "Login", "EMail", "Firstname", "Lastname" }.Select(e => user.Element(e).Value));
+                Assert.Equal(false, m_Server.Sql($"SELECT usr_emailnotifications FROM t_user_usr WHERE usr_login = '{login}'"));
             });
         }
 
@@ -83,26 +93,6 @@ namespace GT.Tests
                 Assert.Equal("OK", m_Server.Send($"1106\t{admin}\t{id}"));
                 Assert.StartsWith("OK\t", m_Server.Logon(100, login, pwd));
             });
-        }
-
-        [Fact]
-        public void ProfileChangesShowInUserInfo()
-        {
-            const string login = "d1.profile", mail = "d1.profile.new@example.org";
-            m_Server.NewUser(login, UserPrivilege.MANAGER);
-            string session = m_Server.Logon(100, login, ServerFixture.Password).Split('\t')[1];
-            Assert.StartsWith("ERR\t" + new EGtCalDataDuplicateEmail(GTDBConsts.GTTable.User, "").ErrCode() + "\t",
-                m_Server.Send($"1138\t{session}\t{ServerFixture.Login}@example.org"));
-            Assert.Equal("OK", m_Server.Send($"1138\t{session}\t{mail}"));
-            Assert.Equal("OK", m_Server.Send($"1140\t{session}\t0"));
-            Assert.Equal("OK", m_Server.Send($"1155\t{session}\tAnne\tDurand"));
-
-            XElement user = XElement.Parse(m_Server.Send("1154\t" + session).Substring(3));
-            Assert.Equal(login, user.Element("Login").Value);
-            Assert.Equal(mail, user.Element("EMail").Value);
-            Assert.Equal("Anne", user.Element("Firstname").Value);
-            Assert.Equal("Durand", user.Element("Lastname").Value);
-            Assert.Equal(false, m_Server.Sql($"SELECT usr_emailnotifications FROM t_user_usr WHERE usr_login = '{login}'"));
         }
     }
 }

@@ -167,13 +167,15 @@ namespace GT.Tests
             long model = Models.InsertQst(m_Server, Unique("mdl"));
             string table = Unique("sqlrows");
             m_Server.Sql($"CREATE TABLE {table} (id INT, label VARCHAR(20))");
-            // The config check of the SQL action: an empty statement is refused at insert.
-            Assert.StartsWith("ERR\t", m_Server.Send($"1033\t{session}\t5\t{Unique("sql")}\t\t{model}\t0\t1\t<Root><Action><SQL></SQL></Action></Root>"));
-
+            // A statement that fails on an unknown table ends the run in error, and what it did before is rolled back.
             long act = Campaigns.InsertAction(m_Server, session, 5, Unique("sql"), model,
+                $"<Action><SQL>INSERT INTO {table} VALUES (0, 'zero'); INSERT INTO {table}_none VALUES (0)</SQL></Action>");
+            Assert.Equal("3", Campaigns.Run(m_Server, session, act, "<Root/>")[1]);
+            Assert.Equal(0L, Convert.ToInt64(m_Server.Sql($"SELECT COUNT(*) FROM {table}")));
+
+            act = Campaigns.InsertAction(m_Server, session, 5, Unique("sql"), model,
                 $"<Action><SQL>INSERT INTO {table} VALUES (1, 'one'), (2, 'two')</SQL></Action>");
-            string[] run = Campaigns.Run(m_Server, session, act, "<Root/>");
-            Assert.Equal("2", run[1]);
+            Assert.Equal("2", Campaigns.Run(m_Server, session, act, "<Root/>")[1]);
             Assert.Equal(2L, Convert.ToInt64(m_Server.Sql($"SELECT COUNT(*) FROM {table} WHERE (id = 1 AND label = 'one') OR (id = 2 AND label = 'two')")));
         }
 

@@ -57,7 +57,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 doc.Load(ms);
 
                 XmlNode taggedName = doc.DocumentElement.SelectSingleNode("TaggedQstName");
-                if (taggedName.ChildNodes.Count >= 1)
+                if (taggedName != null && taggedName.ChildNodes.Count >= 1)
                 {
                     string s = taggedName.ChildNodes[0].Value;
                     s = Path.ChangeExtension(s, ".xlsx");

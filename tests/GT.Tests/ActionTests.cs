@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Soldebex.GT;
+using Soldebex.GT.Actions;
+using Xunit;
+
+namespace GT.Tests
+{
+    /// <summary>Actions over TCP behind the licence check (issue 15 jobs 1, 2 and 4): their records, their run, a restitution action from a launch.</summary>
+    [Collection("server")]
+    public class ActionTests
+    {
+        readonly ServerFixture m_Server;
+        public ActionTests(ServerFixture server) { m_Server = server; }
+
+        static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        static string SqlConfig(string sql) => $"<root><Action><SQL>{sql}</SQL></Action></root>";
+
+        string Insert(string session, int type, string name, long mdl, string xml)
+            => m_Server.Send($"1033\t{session}\t{type}\t{name}\tby the test\t{mdl}\t0\t1\t{xml}");
+
+        string Licence => "ERR\t" + new EGtNoLicenceInstalled().ErrCode() + "\t";
+
+        /// <summary>The XML of an OK answer's last field.</summary>
+        static XElement Xml(string reply)
+        {
+            Assert.StartsWith("OK\t", reply);
+            return XElement.Parse(reply.Substring(reply.LastIndexOf('\t') + 1));
+        }
+
+        [Fact]
+        public void ActionRecordsInsertEditViewCopyListAndDelete()
+        {
+            string s = m_Server.AdminSession();
+            // A model with its default follow-up (3) and close (4) actions, and a launch of it that made a campaign.
+            var c = Campaigns.Launch(m_Server, s, Unique("frec"), new DateTime(2026, 3, 31));
+            long mdl = c.ModelId;
+            string name = Unique("frec sql ");
+
+            Assert.Equal("ERR\t7001\tEmpty SQL", Insert(s, 5, name, mdl, SqlConfig("")));
+            Assert.Equal("ERR\t3018\tUnknown action type 42", Insert(s, 42, name, mdl, SqlConfig("SELECT 1")));
+            Assert.Equal("ERR\t7001\tNo addressbook found.", Insert(s, 0, name, mdl, "<root><Action><Compartments/></Action></root>"));
+            string[] ok = Insert(s, 5, name, mdl, SqlConfig("SELECT 1")).Split('\t');
+            Assert.Equal("OK", ok[0]);
+            long id = long.Parse(ok[1]);
+            Assert.StartsWith("ERR\t3002\t", Insert(s, 5, name, mdl, SqlConfig("SELECT 2")));
+            Assert.Equal(1L, m_Server.Sql($"SELECT COUNT(*) FROM T_ACTION_ACT WHERE ACT_NAME = '{name}'"));
+
+            Assert.Equal("OK", m_Server.Send($"1036\t{s}\t{id}\t{name} v2\tedited\t0\t1\t{SqlConfig("SELECT 2")}"));
+            Assert.Equal("edited", m_Server.Sql($"SELECT ACT_DESCRIPTION FROM T_ACTION_ACT WHERE ACT_ID = {id} AND ACT_NAME = '{name} v2'"));
+            Assert.Equal("SELECT 2", (string)Xml(m_Server.Send($"1037\t{s}\t{id}")).Element("Action").Element("SQL"));
+
+            string[] copy = m_Server.Send($"1089\t{s}\t{id}").Split('\t');
+            Assert.Equal("OK", copy[0]);
+            Assert.Equal($"{name} v2 (1)", m_Server.Sql($"SELECT ACT_NAME FROM T_ACTION_ACT WHERE ACT_ID = {copy[1]}"));
+
+            // The model's follow-up and close actions can be neither copied nor deleted, nor a launch that made a campaign.
+            string[] followUp = m_Server.Send($"1051\t{s}\t{mdl}\t3").Split('\t');
+            Assert.Equal("OK", followUp[0]);
+            Assert.Equal("ERR\t10005\tCannot copy an action of type 3", m_Server.Send($"1089\t{s}\t{followUp[1]}"));
+            Assert.Equal($"ERR\t3001\tCannot find action of type 7 for model {mdl}", m_Server.Send($"1051\t{s}\t{mdl}\t7"));
+            string close = m_Server.Send($"1051\t{s}\t{mdl}\t4").Split('\t')[1];
+            Assert.Equal("ERR\t3000\tCannot delete close campaign action", m_Server.Send($"1038\t{s}\t{close}"));
+            Assert.Equal("ERR\t3000\tCannot delete action: at least one publication has been launched by this action", m_Server.Send($"1038\t{s}\t{c.ActionId}"));
+
+            var listed = Xml(m_Server.Send($"14\t{m_Server.Sql($"SELECT MDL_NAME FROM T_MODELE_MDL WHERE MDL_ID = {mdl}")}"))
+                .Elements("Item").Select(i => (string)i.Element("AId")).ToList();
+            Assert.Equal(new[] { id.ToString(), copy[1], followUp[1], close, c.ActionId.ToString() }.OrderBy(a => a), listed.OrderBy(a => a));
+
+            Assert.Equal("OK", m_Server.Send($"1038\t{s}\t{copy[1]}"));
+            Assert.Equal(0L, m_Server.Sql($"SELECT COUNT(*) FROM T_ACTION_ACT WHERE ACT_ID = {copy[1]}"));
+            Assert.Equal(1L, m_Server.Sql($"SELECT COUNT(*) FROM T_ACTION_ACT WHERE ACT_ID = {c.ActionId}"));
+
+            Assert.StartsWith(Licence, m_Server.Send($"1024\t{s}\t0\t0"));
+            Assert.StartsWith(Licence, m_Server.Send($"1123\t{s}\t{mdl}"));
+        }
+    
+        [Fact]
+        public void RestitutionActionFromLaunchWithAndWithoutTaggedName()
+        {
+            string s = m_Server.AdminSession();
+            string model = Unique("frst");
+            long mdl = Models.InsertQst(m_Server, model);
+            string launch = Campaigns.LaunchAction(m_Server, model + "_rcp");
+            long plain = Campaigns.InsertAction(m_Server, s, 0, model + " plain", mdl, launch);
+            long tagged = Campaigns.InsertAction(m_Server, s, 0, model + " tagged", mdl,
+                launch.Replace("<Action>", "<Action><TaggedQstName>Survey [[entity]].qstx</TaggedQstName><PublicationFlags>0</PublicationFlags>"));
+
+            // Issue 12 item 6: the launch without TaggedQstName (it is optional) threw NullReferenceException.
+            foreach (var (launchId, tag) in new[] { (plain, (string)null), (tagged, "Survey [[entity]].xlsx") })
+            {
+                string[] ok = m_Server.Send($"1104\t{s}\t{launchId}").Split('\t');
+                Assert.Equal("OK", ok[0]);
+                Assert.Equal(6, m_Server.Sql($"SELECT ACT_TYPE FROM T_ACTION_ACT WHERE ACT_ID = {ok[1]} AND MDL_ID = {mdl} AND ACT_NAME = 'Restit {m_Server.Sql($"SELECT ACT_NAME FROM T_ACTION_ACT WHERE ACT_ID = {launchId}")}'"));
+                var config = XElement.Parse(System.Text.Encoding.UTF8.GetString((byte[])m_Server.Sql($"SELECT ACT_CONFIG FROM T_ACTION_ACT WHERE ACT_ID = {ok[1]}")));
+                Assert.Equal(tag, (string)config.Element("TaggedQstName"));
+                Assert.Null(config.Element("PublicationFlags"));
+                Assert.Equal(new[] { "1", "1" }, new[] { (string)config.Element("Params").Element("DoSendMails"), (string)config.Element("Params").Element("DoZipFiles") });
+                Assert.Equal(model + "_rcp", (string)config.Element("AddressBook").Element("TableName"));
+            }
+            // Only a launch gives one.
+            string followUp = m_Server.Send($"1051\t{s}\t{mdl}\t3").Split('\t')[1];
+            Assert.Equal("ERR\t10005\tCannot copy params from an action of type 3 to type 6", m_Server.Send($"1104\t{s}\t{followUp}"));
+        }
+    }
+}

@@ -70,10 +70,20 @@ namespace GT.Tests
             finally { db.Disconnect(); }
         }
 
+        /// <summary>GtTcpServer listens from its producer thread, which Start only starts: a first request may come before it.</summary>
+        TcpClient Connect()
+        {
+            for (int i = 0; ; i++)
+            {
+                try { return new TcpClient("127.0.0.1", Port); }
+                catch (SocketException) when (i < 50) { System.Threading.Thread.Sleep(100); }
+            }
+        }
+
         /// <summary>One request on its own connection, framed as GtTcpServer reads it: int32 little-endian length, then UTF-8.</summary>
         public string Send(string request)
         {
-            using (var client = new TcpClient("127.0.0.1", Port))
+            using (var client = Connect())
             using (var stream = client.GetStream())
             {
                 byte[] body = Encoding.UTF8.GetBytes(request);

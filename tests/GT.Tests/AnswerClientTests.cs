@@ -23,6 +23,90 @@ namespace GT.Tests
         readonly ServerFixture m_Server;
         public AnswerClientTests(ServerFixture server) { m_Server = server; }
 
+        /// <summary>
+        /// 8 posts an answer (empty data refused), 10 too with the repository id and campaign (another
+        /// repository's refused): the package is saved for the poller, which loads it into the repository;
+        /// 15 gives the model's last answer date of the statement date.
+        /// </summary>
+        [Fact]
+        public void PostedAnswersAreLoadedByThePoller()
+        {
+            string name = Unique("post");
+            var camp = Campaigns.Launch(m_Server, m_Server.AdminSession(), name, new DateTime(2026, 12, 31));
+            var sent = Answers.Sent(m_Server, camp.CampaignId);
+            long ann = sent["ann@north.example.org"], eve = sent["eve@south.example.org"];
+            DateTime first = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc), second = first.AddHours(2);
+            var values = new Dictionary<string, string> { ["amount"] = "12.5", ["comment"] = "fine" };
+
+            Assert.StartsWith(InvalidParams, m_Server.Send("8\t<Answer><Data></Data></Answer>"));
+            long annAnswer = Answers.Answer(m_Server, ann, "ann@north.example.org", values, "from Ann", ASentUtc: first);
+
+            byte[] package = Answers.Package(m_Server, eve, "eve@south.example.org", values, "from Eve", ASentUtc: second);
+            Assert.StartsWith(InvalidRepo, Answers.Post(m_Server, package, 10, "other-repository"));
+            // After saving the answer, 10 starts a poll, which stops at its licence read.
+            Assert.StartsWith("ERR\t" + new EGtNoLicenceInstalled().ErrCode() + "\t", Answers.Post(m_Server, package, 10));
+            string posted = GTEnvironment.Instance.EnvDir.Replace('\\', '/') + "/Polling/PostedAnswers";
+            Assert.Contains(Directory.GetFiles(posted), f => File.ReadAllBytes(f).SequenceEqual(package));
+            Answers.Load(m_Server);
+
+            Assert.Equal("ann@north.example.org|from Ann|" + first.ToString("s"), m_Server.Sql(
+                $"SELECT qans_effective_address || '|' || qans_repcomment || '|' || to_char(qans_sent, 'YYYY-MM-DD\"T\"HH24:MI:SS') FROM t_qst_reponse_qans WHERE qans_id = {annAnswer}"));
+            Assert.Equal("eve@south.example.org|from Eve", m_Server.Sql($"SELECT qans_effective_address || '|' || qans_repcomment FROM t_qst_reponse_qans WHERE qsnt_id = {eve}"));
+
+            Assert.Equal("OK\t" + second.ToString("s"), m_Server.Send($"15\t{name}\t2026-12-31"));
+            Assert.Equal("OK\t" + DateTime.MinValue.ToString("s"), m_Server.Send($"15\t{name}\t2026-11-30"));
+            Assert.StartsWith(InvalidParams, m_Server.Send($"15\t{name}"));
+        }
+
+        /// <summary>
+        /// 4 tells the questionnaire's state (ok, or its package again when asked for a newer one; an unknown
+        /// campaign is deleted); 18 and 20 give the pattern's rows of the questionnaire's entity only, from the
+        /// campaign's synchronisation action (set by the test: its publication flag needs a publication URL).
+        /// </summary>
+        [Fact]
+        public void SyncGivesTheEntitysRowsOnly()
+        {
+            string lines = "lines" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            m_Server.Sql($"CREATE TABLE {lines} (entity VARCHAR(50), line VARCHAR(50))");
+            m_Server.Sql($"INSERT INTO {lines} VALUES ('North', 'n1'), ('South', 's1'), ('North', 'n2')");
+            // The launch of Campaigns.Launch with the pattern's compartment on that table.
+            string session = m_Server.AdminSession(), name = Unique("sync");
+            long action = Campaigns.InsertAction(m_Server, session, 0, name, Models.InsertQst(m_Server, name, -1, 2), Campaigns.LaunchAction(m_Server, name + "_rcp")
+                .Replace("<Compartments/>", $"<Compartments><Compartment><TableName>{lines}</TableName><MO></MO><PB>Lines</PB><TR></TR></Compartment></Compartments>"));
+            Assert.Equal("2", Campaigns.Run(m_Server, session, action, "<Root><DateArrete>2026-12-31</DateArrete></Root>")[1]);
+            long cid = Convert.ToInt64(m_Server.Sql($"SELECT csnt_id FROM t_campagne_lance_csnt WHERE act_id = {action}"));
+            m_Server.Sql($"UPDATE t_campagne_lance_csnt SET act_sync_id = {action} WHERE csnt_id = {cid}");
+            string repo = (string)m_Server.Sql("SELECT VER_REPO_GUID FROM T_VERSION_VER");
+            long ann = Answers.Sent(m_Server, cid)["ann@north.example.org"];
+
+            Assert.Equal("OK\t1000", m_Server.Send($"4\t{repo}\t{cid}\t{ann}"));
+            Assert.Equal("OK\t1002", m_Server.Send($"4\t{repo}\t987654321\t{ann}"));
+            string[] again = m_Server.Send($"4\t{repo}\t{cid}\t{ann}\t1").Split('\t');
+            Assert.Equal(new[] { "OK", "1003" }, again.Take(2));
+            Assert.Equal((byte[])m_Server.Sql($"SELECT qsnt_blob FROM t_qst_envoye_qsnt WHERE qsnt_id = {ann}"),
+                Convert.FromBase64String(XElement.Parse(again[2]).Element("Data").Value));
+            Assert.StartsWith(InvalidRepo, m_Server.Send($"4\tother-repository\t{cid}\t{ann}"));
+
+            string items = Convert.ToBase64String(Encoding.UTF8.GetBytes("<Sync><items><item>Lines</item></items></Sync>"));
+            Assert.Equal(new[] { "line", "n1", "n2" }, SyncFile(m_Server.Send(
+                $"18\t<Sync><RepoID>{repo}</RepoID><CId>{cid}</CId><QId>{ann}</QId><Data>{items}</Data></Sync>"), "Lines"));
+            Assert.Equal(new[] { "email;entity;name;line;Date_Arrete", "ann@north.example.org;North;Ann;n1;12/31/2026", "ann@north.example.org;North;Ann;n2;12/31/2026" },
+                SyncFile(m_Server.Send($"20\t<Sync><RepoID>{repo}</RepoID><CId>{cid}</CId><QId>{ann}</QId></Sync>"), "patterns/Lines"));
+            Assert.StartsWith(InvalidParams, m_Server.Send($"20\t<Sync><RepoID>{repo}</RepoID><CId>{cid}</CId></Sync>"));
+        }
+
+        /// <summary>The lines of one file of a sync answer's zip.</summary>
+        static string[] SyncFile(string AReply, string AName)
+        {
+            Assert.StartsWith("OK\t", AReply);
+            using (var zip = ZipFile.Read(new MemoryStream(Convert.FromBase64String(AReply.Split('\t')[1]))))
+            using (var file = new MemoryStream())
+            {
+                zip[AName].Extract(file);
+                return Encoding.UTF8.GetString(file.ToArray()).TrimStart('\uFEFF').Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
         /// <summary>12: the client's Answer.checkmail file (sentinel, version 2, date, language, RC4 address) is mailed back to its address.</summary>
         [Fact]
         public void ValidationAddressMailGoesToTheFilesAddress()

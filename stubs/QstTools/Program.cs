@@ -12,9 +12,10 @@
 //   QstTools.exe -i="IN.qstx" -o="OUT.qstx" -perso -c="PERSO.xml"
 //       OUT = IN with its entry gtserverinfo.xml replaced from PERSO.xml's ManagerID (CampID and UID
 //       as hexadecimal csntId and qsntId, RepoGUID as repo, SentAddress as sentaddress,
-//       UseAddrValidation as RequiresValidationAddress) and DOCUMENTNAME, ConsoAddr, URLPublication;
-//       an empty entry preview.xml is added when ForcePreview is 1. These are what the server reads
-//       back from an answer (GTServerSentQstInfo). The Csv files listed are read and counted only.
+//       UseAddrValidation as RequiresValidationAddress, ForcePreview as ForcePreview) and DOCUMENTNAME,
+//       ConsoAddr, URLPublication (no entry preview.xml: the server adds that one itself when it shows a
+//       package as a preview, 1133/1059). These are what the server reads back from an answer
+//       (GTServerSentQstInfo). The Csv files listed are read and counted only.
 //   QstTools.exe -i="IN.qstx" -o="OUT.xlsx" -perso -c="PERSO.xml" -xlsx
 //       OUT = an Excel workbook with one sheet per Csv element of PERSO.xml (named MO-PB, or Data),
 //       holding that CSV file's header and rows as text.
@@ -118,6 +119,7 @@ namespace Soldebex.Stubs.QstTools
                 new XAttribute("csntId", APrm.CampId.ToString("X", CultureInfo.InvariantCulture)),
                 new XAttribute("qsntId", APrm.QId.ToString("X", CultureInfo.InvariantCulture)),
                 new XAttribute("RequiresValidationAddress", APrm.UseAddrValidation ? "1" : "0"),
+                new XAttribute("ForcePreview", APrm.ForcePreview ? "1" : "0"),
                 new XElement("repo", APrm.RepoGUID ?? ""),
                 new XElement("sentaddress", APrm.SentAddress ?? ""),
                 new XElement("DocumentName", APrm.DocumentName ?? ""),
@@ -128,8 +130,6 @@ namespace Soldebex.Stubs.QstTools
                 using (ZipArchive zip = ZipFile.Open(APackage, ZipArchiveMode.Update))
                 {
                     WriteEntry(zip, "gtserverinfo.xml", Encoding.UTF8.GetBytes(info.ToString(SaveOptions.DisableFormatting)));
-                    if (APrm.ForcePreview)
-                        WriteEntry(zip, "preview.xml", new byte[0]);
                 }
             }
             catch (InvalidDataException e)

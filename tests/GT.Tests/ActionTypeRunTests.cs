@@ -57,7 +57,7 @@ namespace GT.Tests
                 var info = System.Xml.Linq.XElement.Load(package["gtserverinfo.xml"].OpenReader());
                 Assert.Equal(p[0], (string)info.Element("sentaddress"));
                 Assert.Equal(qsnt.ToString("X"), (string)info.Attribute("qsntId"));
-                Assert.Equal(ARestitution, package.ContainsEntry("preview.xml"));
+                Assert.Equal(ARestitution ? "1" : "0", (string)info.Attribute("ForcePreview"));
             }
         }
 

@@ -24,11 +24,11 @@ namespace GT.Tests
 
         string Licence => "ERR\t" + new EGtNoLicenceInstalled().ErrCode() + "\t";
 
-        /// <summary>The XML of an OK answer's last field.</summary>
+        /// <summary>The XML of an OK answer: its first field that is XML, to the end (a log's text holds tabs).</summary>
         static XElement Xml(string reply)
         {
             Assert.StartsWith("OK\t", reply);
-            return XElement.Parse(reply.Substring(reply.LastIndexOf('\t') + 1));
+            return XElement.Parse(reply.Substring(reply.IndexOf("\t<") + 1));
         }
 
         [Fact]
@@ -77,7 +77,7 @@ namespace GT.Tests
             Assert.StartsWith(Licence, m_Server.Send($"1024\t{s}\t0\t0"));
             Assert.StartsWith(Licence, m_Server.Send($"1123\t{s}\t{mdl}"));
         }
-    
+
         [Fact]
         public void RestitutionActionFromLaunchWithAndWithoutTaggedName()
         {
@@ -104,6 +104,72 @@ namespace GT.Tests
             // Only a launch gives one.
             string followUp = m_Server.Send($"1051\t{s}\t{mdl}\t3").Split('\t')[1];
             Assert.Equal("ERR\t10005\tCannot copy params from an action of type 3 to type 6", m_Server.Send($"1104\t{s}\t{followUp}"));
+        }
+
+        [Fact]
+        public void ActionRunPrepareExecuteStatusLogPreviewCommitAndRollback()
+        {
+            string s = m_Server.AdminSession();
+            string name = Unique("frun");
+            long mdl = Models.InsertQst(m_Server, name);
+            long act = Campaigns.InsertAction(m_Server, s, 0, name, mdl, Campaigns.LaunchAction(m_Server, name + "_rcp"));
+            string preview = $"<Root><DateArrete>2026-04-30</DateArrete><Preview>1</Preview>{Campaigns.LaunchMessage}</Root>";
+            string[] emails = Models.People.Select(p => p[0]).OrderBy(e => e).ToArray();
+
+            // 1034 stops at its licence read; the action it loads next prepares the run: the recipients to choose from.
+            Assert.StartsWith(Licence, m_Server.Send($"1034\t{s}\t{act}"));
+            var factory = typeof(GTAction).Assembly.GetType("Soldebex.GT.Actions.GTActionFactory");
+            using (var action = (GTAction)factory.GetMethod("GetAction", new[] { typeof(Soldebex.GT.Database.DB.DBParams), typeof(Soldebex.GT.Database.DB.DBParams), typeof(long) })
+                .Invoke(null, new object[] { GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, act }))
+            {
+                string prepared = action.Prepare("");
+                foreach (string e in emails)
+                    Assert.Contains(e, prepared);
+            }
+
+            // A preview run: its list, one personalised package, then rolled back with its folder and no campaign.
+            string[] run = Campaigns.Run(m_Server, s, act, preview);
+            Assert.Equal(new[] { "4", "0", "0", "" }, run.Skip(1));
+            string run1 = run[0];
+            var items = Xml(m_Server.Send($"1058\t{s}\t{run1}")).Element("Items").Elements("Item").ToList();
+            Assert.Equal(emails, items.Select(i => (string)i.Element("EMail")).OrderBy(e => e));
+            var blob = Xml(m_Server.Send($"1059\t{s}\t{run1}\t{items[0].Element("Id").Value}"));
+            var package = Ionic.Zip.ZipFile.Read(new MemoryStream(Convert.FromBase64String((string)blob.Element("Data"))));
+            Assert.Equal(items[0].Element("EMail").Value, (string)XElement.Load(package["gtserverinfo.xml"].OpenReader()).Element("sentaddress"));
+            string folder = ((string)m_Server.Sql($"SELECT ACS_TMPLOCATION FROM T_ACTIONSTATUS_ACS WHERE ACS_ID = {run1}")).Replace('\\', '/');
+            Assert.True(Directory.Exists(folder));
+            Assert.Equal("OK", m_Server.Send($"1057\t{s}\t{run1}"));
+            Assert.False(Directory.Exists(folder));
+            Assert.Equal($"ERR\t3001\tCannot find AcsId = {run1}", m_Server.Send($"1053\t{s}\t{run1}"));
+            Assert.Equal(0L, m_Server.Sql($"SELECT COUNT(*) FROM T_CAMPAGNE_LANCE_CSNT WHERE ACT_ID = {act}"));
+
+            // The same run by name, committed: the campaign and its sent questionnaires; the run's log (Info too for this run).
+            Assert.Equal("ERR\t3001\tCannot find action no such action", m_Server.Send($"1099\t{s}\tno such action\t{preview}"));
+            var config = GTEnvironment.Instance.Config;
+            Logs.LogLevel level = config.LogLevel;
+            config.LogLevel |= Logs.LogLevel.Info;
+            string run2;
+            try
+            {
+                run = Campaigns.WaitEnd(m_Server, s, m_Server.Send($"1099\t{s}\t{name}\t{preview}"), "0");
+                Assert.Equal("4", run[1]);
+                run2 = run[0];
+                Assert.Equal("2", Campaigns.Commit(m_Server, s, long.Parse(run2), Campaigns.LaunchMessage)[1]);
+            }
+            finally { config.LogLevel = level; }
+            Assert.Equal(string.Join(",", emails), m_Server.Sql(
+                $"SELECT STRING_AGG(Q.QSNT_EMAIL, ',' ORDER BY Q.QSNT_EMAIL) FROM T_QST_ENVOYE_QSNT Q JOIN T_CAMPAGNE_LANCE_CSNT C ON C.CSNT_ID = Q.CSNT_ID WHERE C.ACT_ID = {act}"));
+            Assert.Equal($"ERR\t3000\tCannot preview non prepared/diagnostic action {act}", m_Server.Send($"1058\t{s}\t{run2}"));
+
+            string log = (string)Xml(m_Server.Send($"1052\t{s}\t{run2}")).Element("Text");
+            Assert.Contains($"START  ACTION GTActionLancementCampagne: {name}", log);
+            Assert.Contains($"START COMMIT ACTION GTActionLancementCampagne: {name}", log);
+            foreach (string list in new[] { $"1029\t{s}\t0\t0", $"1137\t{s}\t{mdl}" })
+            {
+                var runs = Xml(m_Server.Send(list)).Elements("Item").Where(i => (string)i.Element("AId") == act.ToString()).ToList();
+                Assert.Equal(run2, (string)Assert.Single(runs).Element("ACSId"));
+                Assert.Equal("2", (string)runs[0].Element("Status"));
+            }
         }
     }
 }

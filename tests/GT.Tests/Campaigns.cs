@@ -68,7 +68,7 @@ namespace GT.Tests
             => WaitEnd(AServer, ASession, AServer.Send($"1056\t{ASession}\t{AAcsId}\t{AMessageXml}"), "4");
 
         /// <summary>1053 until the status is neither in progress nor <paramref name="AStartStatus"/>, the one the run starts from.</summary>
-        static string[] WaitEnd(ServerFixture AServer, string ASession, string AAck, string AStartStatus)
+        public static string[] WaitEnd(ServerFixture AServer, string ASession, string AAck, string AStartStatus)
         {
             Assert.StartsWith("ACK\t", AAck);
             string acsId = AAck.Split('\t')[1];

@@ -1239,6 +1239,8 @@ namespace Soldebex.GT.Actions
                 foreach (var item in threadsDB.Values)
                 {
                     item.RollbackTransaction();
+                    item.cli.Disconnect();
+                    item.cal.Disconnect();
                 }
                 dbCli.RollbackTransaction();
                 dbCal.RollbackTransaction();

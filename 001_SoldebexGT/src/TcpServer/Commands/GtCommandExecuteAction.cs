@@ -258,8 +258,9 @@ namespace Soldebex.GT.TcpServer.Commands
             {
                 calConnection.BeginTransaction();
                 this.SetParamsId(param, calConnection);
-                if (GTActionFactory.GetAction(GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, param.AId).NonExec && !this.Session.IsAutomation())
-                    throw new EGtActionNonExecutable();
+                using (Soldebex.GT.Actions.GTAction action = GTActionFactory.GetAction(GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, param.AId))
+                    if (action.NonExec && !this.Session.IsAutomation())
+                        throw new EGtActionNonExecutable();
                 this.AcsId = this.InsertActionStatus(calConnection, param.AId);
                 calConnection.CommitTransaction();
                 return this.AcsId;

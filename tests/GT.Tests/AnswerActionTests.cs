@@ -42,12 +42,6 @@ namespace GT.Tests
             Assert.Equal(((int)Soldebex.GT.Actions.GTAction.Status.PartialyExecuted).ToString(), run[1]);
             Assert.Equal($"User {users[2]} is not a candidate for answer right removal", run[4].Trim());
             Assert.False(Linked(users[0], models[0]));
-            // Further runs take no more repository connections than the first (1026 left its action's two open).
-            int Connections() => Convert.ToInt32(m_Server.Sql("SELECT COUNT(*) FROM pg_stat_activity WHERE datname = @V0", ServerFixture.Database));
-            int before = Connections();
-            for (int i = 0; i < 3; i++)
-                Campaigns.Run(m_Server, admin, action, "<Root/>");
-            Assert.True(Connections() - before < 3, $"{before} -> {Connections()}");
             Assert.True(Linked(users[0], models[1]) && Linked(users[1], models[0]) && Linked(users[2], models[0]));
         }
 

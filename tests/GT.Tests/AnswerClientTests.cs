@@ -26,19 +26,22 @@ namespace GT.Tests
         /// <summary>
         /// 8 posts an answer (empty data refused), 10 too with the repository id and campaign (another
         /// repository's refused): the package is saved for the poller, which loads it into the repository;
-        /// 15 gives the model's last answer date of the statement date.
+        /// 15 gives the model's last answer date of the statement date. The poller acknowledges the first answer.
         /// </summary>
         [Fact]
         public void PostedAnswersAreLoadedByThePoller()
         {
             string name = Unique("post");
             var camp = Campaigns.Launch(m_Server, m_Server.AdminSession(), name, new DateTime(2026, 12, 31));
+            // The model acknowledges first answers (its flag set by the test's own SQL).
+            m_Server.Sql($"UPDATE t_modele_mdl SET mdl_poll_sendfirst = 1 WHERE mdl_id = {camp.ModelId}");
             var sent = Answers.Sent(m_Server, camp.CampaignId);
             long ann = sent["ann@north.example.org"], eve = sent["eve@south.example.org"];
             DateTime first = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc), second = first.AddHours(2);
             var values = new Dictionary<string, string> { ["amount"] = "12.5", ["comment"] = "fine" };
 
             Assert.StartsWith(InvalidParams, m_Server.Send("8\t<Answer><Data></Data></Answer>"));
+            m_Server.Smtp.ClearReceivedEmail();
             long annAnswer = Answers.Answer(m_Server, ann, "ann@north.example.org", values, "from Ann", ASentUtc: first);
 
             byte[] package = Answers.Package(m_Server, eve, "eve@south.example.org", values, "from Eve", ASentUtc: second);
@@ -48,6 +51,8 @@ namespace GT.Tests
             string posted = GTEnvironment.Instance.EnvDir.Replace('\\', '/') + "/Polling/PostedAnswers";
             Assert.Contains(Directory.GetFiles(posted), f => File.ReadAllBytes(f).SequenceEqual(package));
             Answers.Load(m_Server);
+            // That poll sent the acknowledgement the previous one queued.
+            Assert.Contains(m_Server.Smtp.ReceivedEmail, m => m.ToAddresses.Single().Address == "ann@north.example.org" && m.Subject == "Réception de votre première réponse");
 
             Assert.Equal("ann@north.example.org|from Ann|" + first.ToString("s"), m_Server.Sql(
                 $"SELECT qans_effective_address || '|' || qans_repcomment || '|' || to_char(qans_sent, 'YYYY-MM-DD\"T\"HH24:MI:SS') FROM t_qst_reponse_qans WHERE qans_id = {annAnswer}"));

@@ -18,7 +18,8 @@ namespace GT.Tests
     /// package it was sent (T_QST_ENVOYE_QSNT.QSNT_BLOB) with its answer files added and posts it (8, or 10
     /// with the repository id and campaign); the poller's StartThread reads the licence, then inserts its
     /// poll row and runs ThreadProc: Load runs those lines. Its per-answer trigger call reads the licence
-    /// again and ends the poll after the answer it stored, so post and load one answer at a time.
+    /// again and ends the poll after the answer it stored, so post and load one answer at a time. That poll
+    /// queues the mails it builds for the answer (acknowledgements), and the next poll sends them first.
     /// </summary>
     static class Answers
     {

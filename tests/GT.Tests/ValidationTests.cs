@@ -28,7 +28,7 @@ namespace GT.Tests
         /// 1041 validates an answer with its comment (tags a mail must not carry stripped), validates the
         /// other answers of its entity and mails the entity's answerers with the model's validation message;
         /// its validation triggers then read the licence, so 1041 and 1042 answer its error after their
-        /// commit. 1042 invalidates, 1072 edits one's own validation comment, 1055 clears the validations of
+        /// commit. 1042 invalidates (mailing that answer's answerer), 1072 edits one's own validation comment, 1055 clears the validations of
         /// an answer's entity, 1153 sets many, 1054 clears the campaign's.
         /// </summary>
         [Fact]
@@ -46,11 +46,14 @@ namespace GT.Tests
             for (int i = 0; i < 100 && m_Server.Smtp.ReceivedEmailCount < 2; i++) Thread.Sleep(50);
             Assert.Equal(new[] { "ann@north.example.org", "bob@north.example.org" },
                 m_Server.Smtp.ReceivedEmail.Where(m => m.Subject == "Validation d'une réponse").Select(m => m.ToAddresses.Single().Address).OrderBy(a => a));
+            m_Server.Smtp.ClearReceivedEmail();
             Assert.StartsWith(licence, m_Server.Send($"1042\t{session}\t{eve}\t<V><Comment>Missing</Comment></V>"));
             Assert.Equal("2|tadmin|Missing", Validation(eve)[0]);
+            for (int i = 0; i < 100 && m_Server.Smtp.ReceivedEmailCount < 1; i++) Thread.Sleep(50);
+            Assert.Equal("eve@south.example.org", m_Server.Smtp.ReceivedEmail.Single().ToAddresses.Single().Address);
             Assert.StartsWith("ERR\t3001\t", m_Server.Send($"1041\t{session}\t987654321\t<V><Comment/></V>"));
 
-            Assert.Equal("OK", m_Server.Send($"1072\t{session}\t{eve}\t<V><Comment>&lt;b onclick=\"x()\"&gt;Late&lt;/b&gt;</Comment></V>"));
+            Assert.Equal("OK", m_Server.Send($"1072\t{session}\t{eve}\t<V><Comment>&lt;b onclick=\"x()\"&gt;Late&lt;/b&gt;&lt;script&gt;x()&lt;/script&gt;</Comment></V>"));
             Assert.Equal("2|tadmin|<b>Late</b>", Validation(eve)[0]);
 
             Assert.Equal("OK", m_Server.Send($"1055\t{session}\t{bob}"));

@@ -64,8 +64,8 @@ namespace GT.Tests
         }
 
         /// <summary>
-        /// 4 tells the questionnaire's state (ok, or its package again when asked for a newer one; an unknown
-        /// campaign is deleted); 18 and 20 give the pattern's rows of the questionnaire's entity only, from the
+        /// 4 tells the questionnaire's state (ok; an unknown campaign is deleted; the newer questionnaire of a
+        /// later run); 18 and 20 give the pattern's rows of the questionnaire's entity only, from the
         /// campaign's synchronisation action (set by the test: its publication flag needs a publication URL).
         /// </summary>
         [Fact]
@@ -78,8 +78,10 @@ namespace GT.Tests
             string session = m_Server.AdminSession(), name = Unique("sync");
             long action = Campaigns.InsertAction(m_Server, session, 0, name, Models.InsertQst(m_Server, name, -1, 2), Campaigns.LaunchAction(m_Server, name + "_rcp")
                 .Replace("<Compartments/>", $"<Compartments><Compartment><TableName>{lines}</TableName><MO></MO><PB>Lines</PB><TR></TR></Compartment></Compartments>"));
-            Assert.Equal("2", Campaigns.Run(m_Server, session, action, "<Root><DateArrete>2026-12-31</DateArrete></Root>")[1]);
-            long cid = Convert.ToInt64(m_Server.Sql($"SELECT csnt_id FROM t_campagne_lance_csnt WHERE act_id = {action}"));
+            // Run twice: the second run sends Ann a new questionnaire, which 4 gives when asked for a newer one.
+            for (int run = 0; run < 2; run++)
+                Assert.Equal("2", Campaigns.Run(m_Server, session, action, "<Root><DateArrete>2026-12-31</DateArrete></Root>")[1]);
+            long cid = Convert.ToInt64(m_Server.Sql($"SELECT MIN(csnt_id) FROM t_campagne_lance_csnt WHERE act_id = {action}"));
             m_Server.Sql($"UPDATE t_campagne_lance_csnt SET act_sync_id = {action} WHERE csnt_id = {cid}");
             string repo = (string)m_Server.Sql("SELECT VER_REPO_GUID FROM T_VERSION_VER");
             long ann = Answers.Sent(m_Server, cid)["ann@north.example.org"];
@@ -88,8 +90,8 @@ namespace GT.Tests
             Assert.Equal("OK\t1002", m_Server.Send($"4\t{repo}\t987654321\t{ann}"));
             string[] again = m_Server.Send($"4\t{repo}\t{cid}\t{ann}\t1").Split('\t');
             Assert.Equal(new[] { "OK", "1003" }, again.Take(2));
-            Assert.Equal((byte[])m_Server.Sql($"SELECT qsnt_blob FROM t_qst_envoye_qsnt WHERE qsnt_id = {ann}"),
-                Convert.FromBase64String(XElement.Parse(again[2]).Element("Data").Value));
+            Assert.Equal((byte[])m_Server.Sql($"SELECT qsnt_blob FROM t_qst_envoye_qsnt WHERE qsnt_email = 'ann@north.example.org' AND csnt_id = " +
+                $"(SELECT csnt_id FROM t_campagne_lance_csnt WHERE act_id = {action} AND csnt_id <> {cid})"), Convert.FromBase64String(XElement.Parse(again[2]).Element("Data").Value));
             Assert.StartsWith(InvalidRepo, m_Server.Send($"4\tother-repository\t{cid}\t{ann}"));
 
             string items = Convert.ToBase64String(Encoding.UTF8.GetBytes("<Sync><items><item>Lines</item></items></Sync>"));

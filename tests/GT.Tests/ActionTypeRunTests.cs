@@ -144,18 +144,8 @@ namespace GT.Tests
             long model = Models.InsertQst(m_Server, Unique("mdl"));
             Assert.StartsWith($"ERR\t{licence}\t", m_Server.Send($"1033\t{session}\t8\t{Unique("comb")}\t\t{model}\t0\t1\t<Root><Action><List/></Action></Root>"));
             // A combined action's row written by the test (its insert is licence-gated): its run ends in the licence error.
-            long act = m_Server.WithDB(db =>
-            {
-                long id = db.GetNextSequenceVal(GTDBConsts.GTSequence.Action);
-                using (var cmd = db.CreateInsertCommand(GTDBConsts.GTTable.Action, "ACT_ID", "ACT_NAME", "MDL_ID", "ACT_TYPE", "ACT_CONFIG", "ACT_NONEXEC", "ACT_VISIBLE"))
-                {
-                    object[] values = { id, Unique("comb"), model, 8, Encoding.UTF8.GetBytes("<Action><List/></Action>"), 0, 1 };
-                    for (int i = 0; i < values.Length; i++)
-                        cmd.Parameters[i].Value = values[i];
-                    cmd.ExecuteNonQuery();
-                }
-                return id;
-            });
+            long act = m_Server.Row(GTDBConsts.GTTable.Action, GTDBConsts.GTSequence.Action, "ACT_ID", ("ACT_NAME", Unique("comb")), ("MDL_ID", model),
+                ("ACT_TYPE", 8), ("ACT_CONFIG", Encoding.UTF8.GetBytes("<Action><List/></Action>")), ("ACT_NONEXEC", 0), ("ACT_VISIBLE", 1));
             string[] run = Campaigns.Run(m_Server, session, act, "<Root><DateArrete>2026-06-30</DateArrete></Root>");
             Assert.Equal(new[] { "3", licence }, new[] { run[1], run[2] });
         }

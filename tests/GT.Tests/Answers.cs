@@ -77,18 +77,8 @@ namespace GT.Tests
         public static long Load(ServerFixture AServer)
         {
             object poll = Activator.CreateInstance(PollingType, new object[] { null });
-            long pollId = AServer.WithDB(db =>
-            {
-                long id = db.GetNextSequenceVal(GTDBConsts.GTSequence.Poller);
-                using (DBCommand cmd = db.CreateInsertCommand(GTDBConsts.GTTable.Poller, "POL_ID", "POL_START", "POL_STATUS"))
-                {
-                    cmd.Parameters[0].Value = id;
-                    cmd.Parameters[1].Value = DateTime.UtcNow;
-                    cmd.Parameters[2].Value = 4; // PollerStatus.Running
-                    cmd.ExecuteNonQuery();
-                }
-                return id;
-            });
+            long pollId = AServer.Row(GTDBConsts.GTTable.Poller, GTDBConsts.GTSequence.Poller, "POL_ID",
+                ("POL_START", DateTime.UtcNow), ("POL_STATUS", 4)); // PollerStatus.Running
             PollingType.GetField("m_PollId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(poll, pollId);
             PollingType.GetMethod("ThreadProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(poll, null);
             return pollId;

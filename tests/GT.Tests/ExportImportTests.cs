@@ -46,7 +46,8 @@ namespace GT.Tests
         /// TriggerConfig writes it, under 256 bytes (a MemoryStream's first capacity, which GetBuffer gave whole).
         /// </summary>
         byte[] InsertTrigger(long model, string name)
-            => m_Server.WithDB(db =>
+        {
+            byte[] config = m_Server.WithDB(db =>
             {
                 var cfg = new TriggerConfig { FilteringValuesTable = "answers" };
                 cfg.SelectedDiffusionAxis.Add(Models.Entity);
@@ -58,18 +59,12 @@ namespace GT.Tests
                     w.WriteEndElement();
                     w.Close();
                 }
-                using (var cmd = db.CreateInsertCommand(GTDBConsts.GTTable.Trigger, "TGG_ID", "MDL_ID", "TGG_NAME", "TGG_TYPE", "TGG_ACTIVATED", "TGG_CONFIG"))
-                {
-                    cmd.Parameters[0].Value = db.GetNextSequenceVal(GTDBConsts.GTSequence.Trigger);
-                    cmd.Parameters[1].Value = model;
-                    cmd.Parameters[2].Value = name;
-                    cmd.Parameters[3].Value = (int)TriggerType.ON_ALL_ANSWER;
-                    cmd.Parameters[4].Value = false;
-                    cmd.Parameters[5].Value = ms.ToArray();
-                    cmd.ExecuteNonQuery();
-                }
                 return ms.ToArray();
             });
+            m_Server.Row(GTDBConsts.GTTable.Trigger, GTDBConsts.GTSequence.Trigger, "TGG_ID", ("MDL_ID", model), ("TGG_NAME", name),
+                ("TGG_TYPE", (int)TriggerType.ON_ALL_ANSWER), ("TGG_ACTIVATED", false), ("TGG_CONFIG", config));
+            return config;
+        }
 
         [Fact]
         public void ExportGivesAnArchiveThatOpensWithItsPasswordOnly()

@@ -14,21 +14,7 @@ namespace GT.Tests
         readonly ServerFixture m_Server;
         public HistoryTests(ServerFixture server) { m_Server = server; }
 
-        /// <summary>A row of the test's own in a repository table, its id from the table's sequence, values as parameters.</summary>
-        internal static long Row(ServerFixture AServer, GTDBConsts.GTTable ATable, GTDBConsts.GTSequence ASeq, string AIdColumn, params (string col, object val)[] AValues)
-            => AServer.WithDB(db =>
-            {
-                long id = db.GetNextSequenceVal(ASeq);
-                using (DBCommand cmd = db.CreateInsertCommand(ATable, new[] { AIdColumn }.Concat(AValues.Select(v => v.col)).ToArray()))
-                {
-                    cmd.Parameters[0].Value = id;
-                    for (int i = 0; i < AValues.Length; i++) cmd.Parameters[i + 1].Value = AValues[i].val;
-                    cmd.ExecuteNonQuery();
-                }
-                return id;
-            });
-
-        long History(int AStatus, string ATmpLocation) => Row(m_Server, GTDBConsts.GTTable.ActionStatus, GTDBConsts.GTSequence.ActionStatus, "ACS_ID",
+        long History(int AStatus, string ATmpLocation) => m_Server.Row(GTDBConsts.GTTable.ActionStatus, GTDBConsts.GTSequence.ActionStatus, "ACS_ID",
             ("ACS_STATUS", AStatus), ("MDL_ID", 0L), ("ACT_NAME", "I history"), ("ACS_TMPLOCATION", ATmpLocation));
 
         long Count(string ATable, string AWhere) => Convert.ToInt64(m_Server.Sql($"SELECT COUNT(*) FROM {ATable} WHERE {AWhere}"));

@@ -15,7 +15,7 @@ namespace GT.Tests
         readonly ServerFixture m_Server;
         public PollingTests(ServerFixture server) { m_Server = server; }
 
-        long Poll(int AStatus, string AText) => HistoryTests.Row(m_Server, GTDBConsts.GTTable.Poller, GTDBConsts.GTSequence.Poller, "POL_ID",
+        long Poll(int AStatus, string AText) => m_Server.Row(GTDBConsts.GTTable.Poller, GTDBConsts.GTSequence.Poller, "POL_ID",
             ("POL_START", (object)DateTime.UtcNow), ("POL_END", DateTime.UtcNow), ("POL_STATUS", AStatus), ("POL_TEXT", AText));
 
         long Count(string AWhere) => Convert.ToInt64(m_Server.Sql("SELECT COUNT(*) FROM T_POLLER_POL WHERE " + AWhere));

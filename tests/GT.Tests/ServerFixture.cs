@@ -1,6 +1,7 @@
 extern alias Automation;
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using Soldebex.GT;
@@ -56,6 +57,20 @@ namespace GT.Tests
                 return cmd.ExecuteScalar();
             }
         });
+
+        /// <summary>A row of the test's own in a repository table, its id from the table's sequence, values as parameters.</summary>
+        public long Row(GTDBConsts.GTTable table, GTDBConsts.GTSequence sequence, string idColumn, params (string col, object val)[] values)
+            => WithDB(db =>
+            {
+                long id = db.GetNextSequenceVal(sequence);
+                using (DBCommand cmd = db.CreateInsertCommand(table, new[] { idColumn }.Concat(values.Select(v => v.col)).ToArray()))
+                {
+                    cmd.Parameters[0].Value = id;
+                    for (int i = 0; i < values.Length; i++) cmd.Parameters[i + 1].Value = values[i].val;
+                    cmd.ExecuteNonQuery();
+                }
+                return id;
+            });
 
         public T WithDB<T>(Func<DB, T> f)
         {

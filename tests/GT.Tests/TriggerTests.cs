@@ -20,7 +20,7 @@ namespace GT.Tests
         public TriggerTests(ServerFixture server) { m_Server = server; }
 
         /// <summary>A launch action row (type 0) whose configuration holds the recipients' address book and affectation rule table.</summary>
-        long Launch(long AModel, string ARecipients) => HistoryTests.Row(m_Server, GTDBConsts.GTTable.Action, GTDBConsts.GTSequence.Action, "ACT_ID",
+        long Launch(long AModel, string ARecipients) => m_Server.Row(GTDBConsts.GTTable.Action, GTDBConsts.GTSequence.Action, "ACT_ID",
             ("MDL_ID", AModel), ("ACT_NAME", "I launch " + Guid.NewGuid().ToString("N")), ("ACT_TYPE", 0), ("ACT_CONFIG", Encoding.UTF8.GetBytes("<Action>" + ARecipients + "</Action>")));
 
         /// <summary>A trigger's configuration as TriggerConfig writes it: source action and the diffusion axis entity.</summary>
@@ -38,7 +38,7 @@ namespace GT.Tests
             return sb.ToString();
         }
 
-        long Trigger(long AModel, string AName, TriggerType AType, bool AActivated, string AConfig) => HistoryTests.Row(m_Server, GTDBConsts.GTTable.Trigger, GTDBConsts.GTSequence.Trigger, "TGG_ID",
+        long Trigger(long AModel, string AName, TriggerType AType, bool AActivated, string AConfig) => m_Server.Row(GTDBConsts.GTTable.Trigger, GTDBConsts.GTSequence.Trigger, "TGG_ID",
             ("MDL_ID", AModel), ("TGG_NAME", AName), ("TGG_TYPE", (int)AType), ("TGG_DESCRIPTION", "I trigger"), ("TGG_ACTIVATED", AActivated),
             ("TGG_CONFIG", Encoding.UTF8.GetBytes(AConfig)), ("TGG_CREATE_TIME", DateTime.UtcNow), ("USR_ID_CREATE", 1L));
 

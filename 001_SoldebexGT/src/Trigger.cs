@@ -664,6 +664,9 @@ namespace Soldebex.GT
 						// Rethrowing stops the remaining entries. The finally still releases the
 						// mutex.
 						throw ex;
+					} finally {
+						if (action != null)
+							action.Dispose ();
 					}
 					GTEnvironment.Instance.AddToLog (LogLevel.Info, "end trigger entry {0}", entry.Entry.ExecutionOrder);
 				}

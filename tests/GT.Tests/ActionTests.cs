@@ -106,9 +106,6 @@ namespace GT.Tests
             Assert.Equal("ERR\t10005\tCannot copy params from an action of type 3 to type 6", m_Server.Send($"1104\t{s}\t{followUp}"));
         }
 
-        /// <summary>The repository's open connections (the pool keeps the idle ones).</summary>
-        long Connections() => Convert.ToInt64(m_Server.Sql($"SELECT COUNT(*) FROM pg_stat_activity WHERE datname = '{ServerFixture.Database}'"));
-
         [Fact]
         public void ActionRunPrepareExecuteStatusLogPreviewCommitAndRollback()
         {
@@ -134,7 +131,7 @@ namespace GT.Tests
             string[] run = Campaigns.Run(m_Server, s, act, preview);
             Assert.Equal(new[] { "4", "0", "0", "" }, run.Skip(1));
             string run1 = run[0];
-            long connections = Connections();
+            long connections = m_Server.Connections();
             var items = Xml(m_Server.Send($"1058\t{s}\t{run1}")).Element("Items").Elements("Item").ToList();
             Assert.Equal(emails, items.Select(i => (string)i.Element("EMail")).OrderBy(e => e));
             var blob = Xml(m_Server.Send($"1059\t{s}\t{run1}\t{items[0].Element("Id").Value}"));
@@ -165,7 +162,7 @@ namespace GT.Tests
                 $"SELECT STRING_AGG(Q.QSNT_EMAIL, ',' ORDER BY Q.QSNT_EMAIL) FROM T_QST_ENVOYE_QSNT Q JOIN T_CAMPAGNE_LANCE_CSNT C ON C.CSNT_ID = Q.CSNT_ID WHERE C.ACT_ID = {act}"));
             Assert.Equal($"ERR\t3000\tCannot preview non prepared/diagnostic action {act}", m_Server.Send($"1058\t{s}\t{run2}"));
             // The later runs kept no connection of their own: the pool's idle ones served them again.
-            Assert.InRange(Connections(), 0, connections + 2);
+            Assert.InRange(m_Server.Connections(), 0, connections + 2);
 
             string log = (string)Xml(m_Server.Send($"1052\t{s}\t{run2}")).Element("Text");
             Assert.Contains($"START  ACTION GTActionLancementCampagne: {name}", log);

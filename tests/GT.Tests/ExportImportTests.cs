@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
 using Ionic.Zip;
@@ -110,6 +111,54 @@ namespace GT.Tests
             string[] c = m_Server.Cyphered(Password).Split('\t');
             return m_Server.Send(code + "\t" + session + "\t" + c[2] + "\t" + new XElement("Import", new XElement("Data", Convert.ToBase64String(archive)),
                 new XElement("CypheredPwd", c[0]), new XElement("CypheredInit", c[1])).ToString(SaveOptions.DisableFormatting));
+        }
+
+        /// <summary>
+        /// A model's combined action and trigger: each export, and each run of the import logic that follows 1045/1074's
+        /// licence check (the combined action's config updated, then the trigger's, up to its licence-gated UpdateDB),
+        /// closes the connections that they open.
+        /// </summary>
+        [Fact]
+        public void ExportAndImportOfCombinedActionsAndTriggersKeepNoConnection()
+        {
+            string session = m_Server.AdminSession();
+            string u = Guid.NewGuid().ToString("N").Substring(0, 8);
+            long qst = Models.InsertQst(m_Server, "ConQst" + u, Models.Project(m_Server, session, "ConPrj" + u));
+            long combined = m_Server.Row(GTDBConsts.GTTable.Action, GTDBConsts.GTSequence.Action, "ACT_ID", ("ACT_NAME", "ConComb" + u), ("MDL_ID", qst),
+                ("ACT_TYPE", 8), ("ACT_CONFIG", Encoding.UTF8.GetBytes("<Action><List/></Action>")), ("ACT_NONEXEC", 0), ("ACT_VISIBLE", 1));
+            InsertTrigger(qst, "ConTgg" + u);
+
+            string reply = null;
+            long connections = 0;
+            for (int i = 0; i < 4; i++)
+            {
+                reply = m_Server.Send("1073\t" + session + "\t" + Request(true, qst));
+                Assert.StartsWith("OK\t", reply);
+                if (i == 0) connections = m_Server.Connections();
+            }
+            Assert.Equal(connections, m_Server.Connections());
+
+            XElement model = Open(Convert.FromBase64String(XElement.Parse(reply.Split('\t')[1]).Element("Data").Value), Password).Element("Datas").Element("Models").Element("Model");
+            byte[] config = Convert.FromBase64String(model.Element("ModelActions").Elements("Action").Single(a => a.Element("Type").Value == "8").Element("Config").Value);
+            var assembly = typeof(Modele).Assembly;
+            Type importType = assembly.GetType("Soldebex.GT.TcpServer.Commands.GtCommandImport");
+            object import = Activator.CreateInstance(importType, true);
+            importType.GetMethod("SetAndCheckSession").Invoke(import, new object[] { session });
+            object triggers = assembly.GetType("Soldebex.GT.TcpServer.Commands.GtCommandExport+TriggerData").GetMethod("LoadFromXml").Invoke(null, new object[] { model.Element("ModelTriggers") });
+            Modele existing = Modele.FromXml(model, qst, true);
+            object Run(string method, params object[] args) => importType.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(import, args);
+            m_Server.WithDB(db =>
+            {
+                for (int i = 0; i < 4; i++)
+                {
+                    Run("UpdateCombined", db, combined, config);
+                    var refused = Assert.Throws<TargetInvocationException>(() => Run("ProcessUpdateTriggers", db, existing, triggers));
+                    Assert.IsType<EGtNoLicenceInstalled>(refused.InnerException);
+                    if (i == 0) connections = m_Server.Connections();
+                }
+                Assert.Equal(connections, m_Server.Connections());
+                return 0;
+            });
         }
 
         [Fact]

@@ -58,6 +58,9 @@ namespace GT.Tests
             }
         });
 
+        /// <summary>The repository's open connections (the pool keeps the idle ones).</summary>
+        public long Connections() => Convert.ToInt64(Sql($"SELECT COUNT(*) FROM pg_stat_activity WHERE datname = '{Database}'"));
+
         /// <summary>A row of the test's own in a repository table, its id from the table's sequence, values as parameters.</summary>
         public long Row(GTDBConsts.GTTable table, GTDBConsts.GTSequence sequence, string idColumn, params (string col, object val)[] values)
             => WithDB(db =>

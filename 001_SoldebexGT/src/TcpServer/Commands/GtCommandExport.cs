@@ -150,7 +150,7 @@ namespace Soldebex.GT.TcpServer.Commands
       foreach (ActionData lActionData in lData)
         if (lActionData.Type == 8)
         {
-          GTAction lAction = GTActionFactory.GetAction(GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, lActionData.Id);
+          using (GTAction lAction = GTActionFactory.GetAction(GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, lActionData.Id))
           if (lAction is GTActionCombined)
           {
             GTActionCombined lActionSeq = (GTActionCombined)lAction;
@@ -222,7 +222,8 @@ namespace Soldebex.GT.TcpServer.Commands
           XElement lRoot = XElement.Load(lReader);
 
           TriggerConfig lCfg = new TriggerConfig();
-          lCfg.FromXml(lRoot, GetCliConnection());
+          DB lCliDB = GetCliConnection();
+          try { lCfg.FromXml(lRoot, lCliDB); } finally { lCliDB.Disconnect(); }
 
           MemoryStream lMemStream;
           using (XmlWriter lWriter = XmlUtils.GetNewWriter(out lMemStream, false))

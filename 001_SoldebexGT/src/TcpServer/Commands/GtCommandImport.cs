@@ -157,7 +157,8 @@ namespace Soldebex.GT.TcpServer.Commands
                 {
                     XElement lXmlDoc = XElement.Load(lReader);
                     TriggerConfig lCurrentConfig = new TriggerConfig();
-                    lCurrentConfig.FromXml(lXmlDoc, GetCliConnection());
+                    DB lCliDB = GetCliConnection();
+                    try { lCurrentConfig.FromXml(lXmlDoc, lCliDB); } finally { lCliDB.Disconnect(); }
 
                     if (!string.IsNullOrEmpty(lCurrentConfig.SourceActionName))
                     {
@@ -239,7 +240,7 @@ namespace Soldebex.GT.TcpServer.Commands
             foreach (GtCommandExport.TriggerData tgg in ATriggers)
             {
                 UpdateTriggerConfigActions(ADB, tgg);
-                Trigger lTrigger = TriggerFactory.CreateTrigger((TriggerType)tgg.Type, 0, tgg.Name, tgg.Description, AModel.Id, tgg.Config, tgg.Activated);
+                using (Trigger lTrigger = TriggerFactory.CreateTrigger((TriggerType)tgg.Type, 0, tgg.Name, tgg.Description, AModel.Id, tgg.Config, tgg.Activated))
                 lTrigger.InsertDB(ADB, Session.User.Id);
             }
         }
@@ -268,14 +269,14 @@ namespace Soldebex.GT.TcpServer.Commands
                 UpdateTriggerConfigActions(ADB, tgg);
                 CurrentSmallTrigger lTrig = lDic[tgg.Name];
 
-                Trigger lTrigger = TriggerFactory.CreateTrigger((TriggerType)tgg.Type, lTrig.Id, tgg.Name, tgg.Description, AModel.Id, tgg.Config, tgg.Activated);
+                using (Trigger lTrigger = TriggerFactory.CreateTrigger((TriggerType)tgg.Type, lTrig.Id, tgg.Name, tgg.Description, AModel.Id, tgg.Config, tgg.Activated))
                 lTrigger.UpdateDB(ADB, Session.User.Id);
             }
 
             foreach (GtCommandExport.TriggerData tgg in lToIns)
             {
                 UpdateTriggerConfigActions(ADB, tgg);
-                Trigger lTrigger = TriggerFactory.CreateTrigger((TriggerType)tgg.Type, 0, tgg.Name, tgg.Description, AModel.Id, tgg.Config, tgg.Activated);
+                using (Trigger lTrigger = TriggerFactory.CreateTrigger((TriggerType)tgg.Type, 0, tgg.Name, tgg.Description, AModel.Id, tgg.Config, tgg.Activated))
                 lTrigger.InsertDB(ADB, Session.User.Id);
             }
         }
@@ -283,8 +284,9 @@ namespace Soldebex.GT.TcpServer.Commands
         private void UpdateCombined(DB ADB, long ActionId, byte[] AConfig)
         {
             GTEnvironment.Instance.AddToLog(LogLevel.Debug, "Updating combined action: {0}", ActionId);
-            GTActionCombined lAct = new GTActionCombined(ADB, GetCliConnection(), ActionId);
-            lAct.LoadConfig(ActionId, AConfig);
+            DB lCliDB = GetCliConnection();
+            GTActionCombined lAct = new GTActionCombined(ADB, lCliDB, ActionId);
+            try { lAct.LoadConfig(ActionId, AConfig); } finally { lCliDB.Disconnect(); }
 
             MemoryStream lOutStream;
             using (XmlWriter lWriter = XmlUtils.GetNewWriter(out lOutStream, false))

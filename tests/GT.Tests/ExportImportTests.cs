@@ -79,9 +79,7 @@ namespace GT.Tests
             byte[] config = InsertTrigger(qst, "ExpTgg" + u);
 
             Assert.StartsWith("ERR\t10005\t", m_Server.Send("1073\t" + session + "\t" + Request(true, qst).Split('\t')[1]));
-            string reply = m_Server.Send("1073\t" + session + "\t" + Request(true, qst, xls));
-            Assert.StartsWith("OK\t", reply);
-            byte[] archive = Convert.FromBase64String(XElement.Parse(reply.Split('\t')[1]).Element("Data").Value);
+            byte[] archive = Export(session, true, true, qst, xls);
 
             Assert.Throws<BadPasswordException>(() => Open(archive, "wrong"));
             Assert.Throws<BadPasswordException>(() => Open(archive, null));
@@ -98,9 +96,9 @@ namespace GT.Tests
             Assert.Equal("answers", XElement.Parse(Encoding.UTF8.GetString(exported)).Element("Source").Element("Table").Value);
         }
     
-        byte[] Export(string session, bool models, params long[] ids)
+        byte[] Export(string session, bool models, bool actions, params long[] ids)
         {
-            string reply = m_Server.Send("1073\t" + session + "\t" + Request(models, false, ids));
+            string reply = m_Server.Send("1073\t" + session + "\t" + Request(models, actions, ids));
             Assert.StartsWith("OK\t", reply);
             return Convert.FromBase64String(XElement.Parse(reply.Split('\t')[1]).Element("Data").Value);
         }
@@ -128,17 +126,16 @@ namespace GT.Tests
                 ("ACT_TYPE", 8), ("ACT_CONFIG", Encoding.UTF8.GetBytes("<Action><List/></Action>")), ("ACT_NONEXEC", 0), ("ACT_VISIBLE", 1));
             InsertTrigger(qst, "ConTgg" + u);
 
-            string reply = null;
+            byte[] archive = null;
             long connections = 0;
             for (int i = 0; i < 4; i++)
             {
-                reply = m_Server.Send("1073\t" + session + "\t" + Request(true, qst));
-                Assert.StartsWith("OK\t", reply);
+                archive = Export(session, true, true, qst);
                 if (i == 0) connections = m_Server.Connections();
             }
             Assert.Equal(connections, m_Server.Connections());
 
-            XElement model = Open(Convert.FromBase64String(XElement.Parse(reply.Split('\t')[1]).Element("Data").Value), Password).Element("Datas").Element("Models").Element("Model");
+            XElement model = Open(archive, Password).Element("Datas").Element("Models").Element("Model");
             byte[] config = Convert.FromBase64String(model.Element("ModelActions").Elements("Action").Single(a => a.Element("Type").Value == "8").Element("Config").Value);
             var assembly = typeof(Modele).Assembly;
             Type importType = assembly.GetType("Soldebex.GT.TcpServer.Commands.GtCommandImport");
@@ -169,7 +166,7 @@ namespace GT.Tests
             long project = Models.Project(m_Server, session, "ImpPrj" + u);
             long id = Models.InsertQst(m_Server, name, project);
             byte[] blob = (byte[])m_Server.Sql($"SELECT MDL_BLOB FROM T_MODELE_MDL WHERE MDL_ID = {id}");
-            byte[] withModel = Export(session, true, id), defaultsOnly = Export(session, false);
+            byte[] withModel = Export(session, true, false, id), defaultsOnly = Export(session, false, false);
             string subject = (string)m_Server.Sql("SELECT DMSG_SUBJECT FROM T_DEFAULTMESSAGE_DMSG WHERE DMSG_TYPE = 4");
             m_Server.Sql("UPDATE T_DEFAULTMESSAGE_DMSG SET DMSG_SUBJECT = 'changed' WHERE DMSG_TYPE = 4");
 

@@ -214,6 +214,10 @@ namespace Soldebex.GT.Actions
                     reader.Dispose();
                     cmd.Dispose();
                     cmd = ADB.CreateCommand(strSQLFull);
+                    if (!string.IsNullOrEmpty(this.paramIdent))
+                    {
+                        cmd.AddParameter(this.paramIdent, AUser.Identifier);
+                    }
                     KernelUtils.CreateParameters(ADB, cmd, prms);
                     reader = cmd.ExecuteReader();
                     AHasNoRows = true;
@@ -566,6 +570,8 @@ namespace Soldebex.GT.Actions
             }
             string strParamIdent;
             string strSQLDL = GetKernelSelect(ACalDB, AUser, ABit, out strParamIdent);
+            this.m_SQL = strSQLDL;
+            this.m_ParamIdent = strParamIdent;
             using (DBCommand cmd = this.m_DB.CreateCommand(strSQLDL))
             {
                 if (!string.IsNullOrEmpty(strParamIdent) && (AUser != null))
@@ -777,9 +783,8 @@ namespace Soldebex.GT.Actions
                     strSQLFull = string.Format("SELECT {0} FROM ({1}) {2} {3}", strSelColsFull.ToString(), this.m_SQL, KERNEL_ALIAS, strKernelWhere);
                 }
                 cmd = db.CreateCommand(strSQLNoNull);
-                // The user parameter is bound only when the rows come from ARow or from all kernel
-                // rows, not from AKVValues.
-                if (AKVValues == null && !string.IsNullOrEmpty(this.m_ParamIdent))
+                // The user parameter is bound whenever the kernel SQL holds one.
+                if (!string.IsNullOrEmpty(this.m_ParamIdent))
                 {
                     if (AUser == null)
                     {
@@ -794,6 +799,10 @@ namespace Soldebex.GT.Actions
                     reader.Dispose();
                     cmd.Dispose();
                     cmd = db.CreateCommand(strSQLFull);
+                    if (!string.IsNullOrEmpty(this.m_ParamIdent))
+                    {
+                        cmd.AddParameter(this.m_ParamIdent, AUser.Identifier);
+                    }
                     CreateParameters(cmd, prms);
                     reader = cmd.ExecuteReader();
                     AHasNoRows = true;

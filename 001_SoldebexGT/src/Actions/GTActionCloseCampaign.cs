@@ -186,8 +186,10 @@ namespace Soldebex.GT.Actions
 		public override void Prepare(string AParams, XmlWriter AWriter)
 		{
 			// The transaction covers the existence check and the XML output, and is committed only
-			// if both succeed; an exception leaves it open.
+			// if both succeed; an exception rolls it back.
 			dbCal.BeginTransaction();
+			try
+			{
 			using (XmlReader reader = XmlReader.Create(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(AParams))))
 			{
 				XElement node = XElement.Load(reader);
@@ -204,6 +206,13 @@ namespace Soldebex.GT.Actions
 			Model.SaveCompartmentsXML(AWriter);
 			GetKernelAxesToXml(AWriter);
 			dbCal.CommitTransaction();
+			}
+			finally
+			{
+				// Rolls back whatever was not committed; after a successful commit it has nothing
+				// left to undo.
+				dbCal.RollbackTransaction();
+			}
 		}
 
 		//===========================================================================

@@ -415,7 +415,7 @@ namespace Soldebex.GT.Actions
 
                     // An action's own date source takes precedence over the combined statement
                     // date.
-                    if (statmentDateSrc.Table == null)
+                    if (statmentDateSrc == null || statmentDateSrc.Table == null)
                     {
                         XmlUtils.WriteStringToXml(writer, "DateArrete", ConvertUtils.ToDateArreteFmt(m_DateArrete, false));
                     }

@@ -786,8 +786,8 @@ namespace Soldebex.GT.Actions
                     XmlPath = persoFilepath
                 },
                 out persoResult);
-            // Any non-zero result other than 500 is neither logged nor thrown, and the line
-            // continues as if it had succeeded.
+            // RunQstTools logs and throws for any non-zero result other than 500, so only 500
+            // (personalization errors) reaches this branch.
             if (lRes != 0)      //currently, what could be issues from the perso process are: If there is a perso error which stop everything (html chart)                
             {
                 // A result of 500 means personalization errors. They either fail the whole launch
@@ -1385,9 +1385,9 @@ namespace Soldebex.GT.Actions
                         });
                     if(existingItems.Count>0)                    
                     {
-                        // This assumes a session with a user. A preview commit without a session
-                        // would fail here.
-                        ChatItem lNewItem = new ChatItem(lExCamp.Id, this.Session.User.Id, lQst.KVValues, lQst.QId, Message.RemoveFooter(existingItems[0].OriginalBody), ChatItem.ChatItemType.LancementPublication);
+                        // Without a session user, the chat item source is user 0.
+                        long lChatUsrId = ((this.m_Session != null) && (this.m_Session.User != null)) ? this.m_Session.User.Id : 0;
+                        ChatItem lNewItem = new ChatItem(lExCamp.Id, lChatUsrId, lQst.KVValues, lQst.QId, Message.RemoveFooter(existingItems[0].OriginalBody), ChatItem.ChatItemType.LancementPublication);
                         lCeTeMe.Add(lNewItem.InsertDB(this.dbCal));
                         lCVs.Add(lQst.KVValues.GetSortedValidation());
                     }

@@ -137,7 +137,8 @@ namespace Soldebex.GT.Actions {
                             long mId = Convert.ToInt64(reader.GetValue(1));
                             // Rights are checked for every row, including rows later skipped as
                             // outside the kernel selection.
-                            CheckRights(mId, ActionBit());
+                            if (Session != null)
+                                CheckRights(mId, ActionBit());
                             AxesValues kv = AxesValues.GetNewFromXml((byte[])reader.GetValue(2));
                             // Values are sorted by column name before the usage sort so the
                             // comparison with kernel lines does not depend on the stored column
@@ -145,9 +146,8 @@ namespace Soldebex.GT.Actions {
                             kv.SortByColumnNames(true);
                             if (!filtredKernel.Contains(kv.GetSortedByUsage(ColumnUsage.cuAxeDiffusion)))
                                 continue;
-                            // Session is dereferenced here although the kernel calls above allow a
-                            // null Session.
-                            ItemFilter filter = Session.User.GetFilterForModelAndBit(dbCal, mId, ActionBit());
+                            // Without a session, as in the kernel calls above, no user filter applies.
+                            ItemFilter filter = (Session != null) ? Session.User.GetFilterForModelAndBit(dbCal, mId, ActionBit()) : null;
                             if (filter != null)
                                 filter.CheckRightsForKVValues(dbCli, Session.User.Identifier, kv);
                             qstId.Add(qstsId);

@@ -275,9 +275,9 @@ namespace Soldebex.GT.Actions
             Model.SaveCompartmentsXML(AWriter);
             GetKernelAxesToXml(AWriter);
             AWriter.WriteStartElement("Columns");
-            // Column nodes are written for every value of every entity, so each entity repeats the
-            // same columns; an empty list writes an empty Columns node.
-            for (int i = 0; i < m_ValuesMetaInfo.Count; i++)
+            // Column nodes are written from the first entity's values only; an empty list writes an
+            // empty Columns node.
+            for (int i = 0; i < Math.Min(1, m_ValuesMetaInfo.Count); i++)
             {
                 AxesValues vals = m_ValuesMetaInfo[i].Values.GetSortedValidation();
                 for (int j = 0; j < vals.Count; j++)
@@ -515,11 +515,11 @@ namespace Soldebex.GT.Actions
                             var to1 = User.GetUserIdFromEmail(dbCal, to);
                             // Each user found by address is notified once per entity, never the
                             // current user; unknown addresses return 0 and are skipped.
-                            if ((to1 != 0) && (to1 != m_Session.User.Id) && !alreadyNotifyIds.Contains(to1))
+                            if ((to1 != 0) && (to1 != senderId) && !alreadyNotifyIds.Contains(to1))
                             {
                                 alreadyNotifyIds.Add(to1);
                                 Notification noti = new Notification(NotificationType.FOLLOW_UP,
-                                    to1, m_Session.User.Id, datas.CSntId, datas.QId);
+                                    to1, senderId, datas.CSntId, datas.QId);
                                 noticationIds.Add(noti.InsertDB(dbCal));
                             }
                         }
@@ -528,18 +528,17 @@ namespace Soldebex.GT.Actions
                         foreach (string cc in ccs)
                         {
                             var cc1 = User.GetUserIdFromEmail(dbCal, cc);
-                            if ((cc1 != 0) && (cc1 != m_Session.User.Id) && !alreadyNotifyIds.Contains(cc1))
+                            if ((cc1 != 0) && (cc1 != senderId) && !alreadyNotifyIds.Contains(cc1))
                             {
                                 alreadyNotifyIds.Add(cc1);
                                 Notification noti = new Notification(NotificationType.FOLLOW_UP,
-                                    cc1, m_Session.User.Id, datas.CSntId, datas.QId);
+                                    cc1, senderId, datas.CSntId, datas.QId);
                                 noticationIds.Add(noti.InsertDB(dbCal));
                             }
                         }
 
-                        // Second pass compares with senderId instead of the session user; since
-                        // ids already notified are in alreadyNotifyIds, it adds a recipient only
-                        // when the two ids differ.
+                        // The second pass repeats the first over the To addresses; the ids it would
+                        // add are already in alreadyNotifyIds.
                         foreach (string to in tos)
                         {
                             var to1 = User.GetUserIdFromEmail(dbCal, to);

@@ -66,7 +66,7 @@ namespace Soldebex.GT.Actions
 
                 // A database NULL raises the no-date error, kept separate from a value that cannot
                 // be converted.
-                if (Convert.IsDBNull(ooo))
+                if (ooo == null || Convert.IsDBNull(ooo))
                 {
                     throw new EGtCliDataNoDateArrete("DateArrete from table {0} column {1} is null", m_Table.Name, m_Column.Name);
                 }

@@ -418,11 +418,11 @@ namespace Soldebex.GT
         AxisValue _val = this.Find(axis => axis.ColName == col);
         AxisValue _o_val = values.Find(axis => axis.ColName == col);
 
-        // When both values are null, the mismatch is only logged and the comparison goes on to the
-        // checks below.
+        // When both values are null, the case is logged and the column is treated as matching.
         if (_val.Value == null && _o_val.Value == null)
         {
           GTEnvironment.Instance.AddToLog(LogLevel.Error, "No axis named {0} in the diffusion axes", col);
+          continue;
         }
         if (_val.Value == null && _o_val.Value != null)
         {

@@ -225,8 +225,8 @@ namespace Soldebex.GT
 						if (!Convert.IsDBNull(ob)) {
 							p.m_QstClosed = Convert.ToInt32(ob) == 0 ? false : true;
 						}
-						p.m_FileName = reader.GetString(8);
-						p.m_UserFromLogin = reader.GetString(9) ;
+						p.m_FileName = reader.IsDBNull(8) ? String.Empty : reader.GetString(8);
+						p.m_UserFromLogin = reader.IsDBNull(9) ? String.Empty : reader.GetString(9) ;
 						object temp = reader.GetValue(10);
 						if ((temp != null) && (!Convert.IsDBNull(temp)))
 						{
@@ -279,11 +279,12 @@ namespace Soldebex.GT
 
 			foreach (ChatItem c in ci)
 			{
-				// The answer flags keep their default of true unless a ViewA or ViewAForModif
-				// filter sets them.
+				// Every flag starts from the model right and may then be narrowed by a filter.
 				c.m_HasQViewRight = queryViewRight;
 				c.m_HasQViewForModifRight = queryViewRightForModif;
 				c.m_HasCloseQstRight = queryCloseRight;
+				c.m_HasAViewRight = answerViewRight;
+				c.m_HasAViewForModifRight = answerViewRightForModif;
 
 				FilteredAnswers.FilterHashDic fhd = new FilteredAnswers.FilterHashDic();
 				fhd.InitFilterAxePos(c.m_KVValues);

@@ -422,7 +422,7 @@ namespace Soldebex.GT
             for ( int i = 0; i < ACsv.m_Columns.Count; i++ )
             {
                 CsvColumn<T> col = ACsv.GetColumn( i );
-                if ( !copied.Contains( col.Header ) )
+                if ( !copied.Contains( col.Header ) && !ContainsColumn( col.Header ) )
                 {
                     CsvColumn<T> newCol = new CsvColumn<T>( col.Header );
                     newCol.Tag = col.Tag;

@@ -1561,7 +1561,7 @@ namespace Soldebex.GT.Database
                 }
                 catch (System.Exception ex)
                 {
-                    GTEnvironment.Instance.AddToLog(LogLevel.Info, "Skipping table {0}: {1}\n{2}", LTableDB.DDLTableName(), ex.Message);
+                    GTEnvironment.Instance.AddToLog(LogLevel.Info, "Skipping table {0}: {1}\n{2}", LTableDB.DDLTableName(), ex.Message, ex.StackTrace);
                     continue;
                 }
                 LList.Add(LTableDB);

@@ -56,28 +56,35 @@ namespace Soldebex.GT.Database
             string s = m_Command.CommandText;
             foreach (string name in LstNoneNull2)
             {
-                int i = s.IndexOf(name);
-                // Only a match at index 2 or later is replaced, and only its first occurrence.
-                if (i > 1)
+                int i = name.Length > 0 ? s.IndexOf(name) : -1;
+                // Only matches at index 2 or later are replaced, each occurrence in turn.
+                while (i >= 0)
                 {
-                    char x = s[i - 1];
-                    if (i + name.Length < s.Length)
+                    int next = i + 1;
+                    if (i > 1)
                     {
-                        int o = i + name.Length;
-                        char y = s[o];
-                        // Replace only a whole token, so a name that prefixes another parameter
-                        // name is left alone; e.g. ",@A)" becomes ",NULL)" but "@AB" is untouched.
-                        if (AuthCharsBegin.Contains(x) && AuthCharsEnd.Contains(y))
+                        char x = s[i - 1];
+                        if (i + name.Length < s.Length)
                         {
-                            s = s.Remove(i) + "NULL" + s.Substring(o);
+                            int o = i + name.Length;
+                            char y = s[o];
+                            // Replace only a whole token, so a name that prefixes another parameter
+                            // name is left alone; e.g. ",@A)" becomes ",NULL)" but "@AB" is untouched.
+                            if (AuthCharsBegin.Contains(x) && AuthCharsEnd.Contains(y))
+                            {
+                                s = s.Remove(i) + "NULL" + s.Substring(o);
+                                next = i + 4;
+                            }
+                        }
+                        else
+                        {
+                            // At the end of the text there is no following character to check, so
+                            // this last occurrence is replaced.
+                            s = s.Remove(i) + "NULL";
+                            break;
                         }
                     }
-                    else
-                    {
-                        // At the end of the text there is no following character to check, so
-                        // every occurrence is replaced.
-                        s = s.Replace(name, "NULL");
-                    }
+                    i = s.IndexOf(name, next);
                 }
             }
 

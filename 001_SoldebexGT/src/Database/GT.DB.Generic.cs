@@ -90,15 +90,10 @@ namespace Soldebex.GT.Database
 
 		public override string SQLTransformToFirstRows(string ASelect, int ARowCount)
 		{
-			// The test finds any " WHERE ", including one inside a subquery, so it assumes the
-			// first one found belongs to the outer query.
-			int pos = ASelect.IndexOf(" WHERE ");
+			// The select is wrapped as a subquery so that its own WHERE, GROUP BY and ORDER BY
+			// stay intact and the row limit applies to its result.
 			string countStr = ARowCount.ToString();
-			if (pos < 0)
-			{
-				return ASelect + " WHERE ROWNUM <= " + countStr;
-			}
-			return ASelect + " AND ROWNUM <= " + countStr;
+			return "SELECT * FROM (" + ASelect + ") WHERE ROWNUM <= " + countStr;
 		}
 
 		public override string SQLSUBSTRING(string AFIELD, int AFROM, int AFOR)

@@ -55,6 +55,8 @@ namespace Soldebex.GT.Database
 				GTEnvironment.Instance.AddToLog(LogLevel.Debug, "Cleaning intermediate table took {0:0.00} ms.", pc.GetMSec());
 			}
 
+			try
+			{
 			// Prépare la liste des colonnes
 			List<string> LstColumnNames = new List<string>();
 			List<int> ColIndex = new List<int>();
@@ -198,6 +200,19 @@ namespace Soldebex.GT.Database
 				pc.Point();
 				GTEnvironment.Instance.AddToLog(LogLevel.Debug, "END: {0} lines inserted in {1:0.00} ms.", k, pc.GetMSec());
                 return Temporary;
+			}
+			}
+			catch
+			{
+				if (ACreateTmp)
+				{
+					try
+					{
+						Db.ExecDropTable(Temporary.Name);
+					}
+					catch { }
+				}
+				throw;
 			}
 		}
 

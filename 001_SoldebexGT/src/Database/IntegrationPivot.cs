@@ -97,7 +97,15 @@ namespace Soldebex.GT.Database
             Result.FetchColumns(true);
 
             // The check runs before the unique index is created.
-            CheckNullPivotValue(Result, AAxes);
+            try
+            {
+                CheckNullPivotValue(Result, AAxes);
+            }
+            catch
+            {
+                Db.ExecDropTable(Result.Name);
+                throw;
+            }
 
 			// Create a unique index
 			// - Pour l'unicité des entrées de la table pivot et la recherche efficace dans la jointure

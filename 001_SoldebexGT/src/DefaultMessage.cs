@@ -319,7 +319,7 @@ namespace Soldebex.GT
                 // added there needs its index shifted here as well.
                 vInsertCommand.Parameters[0].Value = (int)m_Type;
                 vInsertCommand.Parameters[1].Value = m_Subject;
-                vInsertCommand.Parameters[2].Value = m_BodyText;
+                vInsertCommand.Parameters[2].Value = HTMLSanitizer.Sanitize(m_BodyText);
                 vInsertCommand.Parameters[3].Value = m_CC;
                 vInsertCommand.Parameters[4].Value = m_BCC;
                 vInsertCommand.Parameters[5].Value = m_ReplyTo;

@@ -140,7 +140,7 @@ namespace Soldebex.GT
             while ((AValue.EndsWith("/")) || (AValue.EndsWith(@"\")))
                 AValue = AValue.Remove(AValue.Length - 1);
             AValue = AValue + "\\";
-            return String.Compare(System.IO.Path.GetPathRoot(ADirectory), AValue, true) == 0;
+            return String.Compare(System.IO.Path.GetPathRoot(AValue), AValue, true) == 0;
         }
 
         /// <summary>

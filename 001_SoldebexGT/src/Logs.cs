@@ -196,15 +196,18 @@ namespace Soldebex.GT
 
         /// <summary>
         /// Registers a capture buffer under its ThreadId. If that thread already has one, the
-        /// existing buffer is kept and the new one is ignored. The dictionary is not locked here,
-        /// while AddToLog reads it under lockThis.
+        /// existing buffer is kept and the new one is ignored. The dictionary is updated under
+        /// lockThis, the same lock AddToLog reads it under.
         /// </summary>
         public void StartLogLogging(LogStringBuilder ABuilder)
         {
-            LogStringBuilder lb;
-            if (m_ThreadBuilderDic.TryGetValue(ABuilder.ThreadId, out lb))
-                return;
-            m_ThreadBuilderDic.Add(ABuilder.ThreadId, ABuilder);
+            lock (lockThis)
+            {
+                LogStringBuilder lb;
+                if (m_ThreadBuilderDic.TryGetValue(ABuilder.ThreadId, out lb))
+                    return;
+                m_ThreadBuilderDic.Add(ABuilder.ThreadId, ABuilder);
+            }
         }
 
         /// <summary>
@@ -212,8 +215,11 @@ namespace Soldebex.GT
         /// </summary>
         public void EndLogLogging(int AThreadId)
         {
-            if (m_ThreadBuilderDic.ContainsKey(AThreadId))
-                m_ThreadBuilderDic.Remove(AThreadId);
+            lock (lockThis)
+            {
+                if (m_ThreadBuilderDic.ContainsKey(AThreadId))
+                    m_ThreadBuilderDic.Remove(AThreadId);
+            }
         }
 
         public Logs(int AMaxFiles, int AFileSizesKo, string ABaseFileName, bool AEchoToConsole)

@@ -536,7 +536,7 @@ namespace Soldebex.GT
         ADB.GTTableName(GTDBConsts.GTTable.Message), m_Id)) )
       {
         Object val = cmd.ExecuteScalar();
-        if( Convert.IsDBNull( val ) )
+        if( val == null || Convert.IsDBNull( val ) )
         {
           throw new EGtCalDataNotFound("Cannot find message {0}", m_Id);
         }

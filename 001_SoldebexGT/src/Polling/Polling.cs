@@ -1087,6 +1087,12 @@ namespace Soldebex.GT.Polling
                         // any transaction. A failure there does not undo the inserted answer.
                         ADB.CommitTransaction();
 
+                        if (data.KVValues == null)
+                        {
+                            m_AnswerIds.Add(data.AId);
+                            continue;
+                        }
+
                         SMTPSender sender = new SMTPSender();
                         long fromUserId = -1;
                         if (!string.IsNullOrEmpty(data.EffectiveAddress))
@@ -1727,11 +1733,10 @@ namespace Soldebex.GT.Polling
                         sender.Items.Add(item);
                         long correspondantId = User.GetUserIdFromEmail(ADB, data.EffectiveAddress);
                         List<long> notifiedUsers = new List<long>();
-                        // This scans every item queued so far in the sender, not only the one just
-                        // added, so recipients of earlier mails can be notified again for this
-                        // answer. Within one answer, notifiedUsers keeps each user to one
-                        // notification, and the answer's own correspondent is excluded.
-                        foreach (Soldebex.GT.SMTP.SMTPSender.Item emailItem in sender.Items)
+                        // This scans only the item just added for this answer. Within one answer,
+                        // notifiedUsers keeps each user to one notification, and the answer's own
+                        // correspondent is excluded.
+                        foreach (Soldebex.GT.SMTP.SMTPSender.Item emailItem in new[] { item })
                         {
                             foreach (string addr in emailItem.To.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                             {
@@ -1971,12 +1976,12 @@ namespace Soldebex.GT.Polling
                     t1.Point();
                     GTEnvironment.Instance.AddToLog(LogLevel.Timings,
                                        "Processing precedents took {0:0.00} ms.", t1.GetMSec());
-                    string NewPostedAnswerPath = GTEnvironment.Instance.EnvDir + POLLING_DIR_ANSWERS;
+                    string NewPostedAnswerPath = IOUtils.GetNextDirName(GTEnvironment.Instance.EnvDir + POLLING_DIR_ANSWERS);
                     if (Directory.Exists(postDir))
                     {
                         // The lock keeps the posting side from writing into PostedAnswers while
-                        // the directory is renamed away. This method moves to a fixed Answers
-                        // path, while SoftPoll picks a fresh numbered one.
+                        // the directory is renamed away. Like SoftPoll, this method moves to a
+                        // fresh numbered Answers path.
                         lock (PollingManager.postAnswerLock)
                         {
                             Directory.Move(postDir, NewPostedAnswerPath);
@@ -2046,6 +2051,8 @@ namespace Soldebex.GT.Polling
                         pollerStatus = PollerStatus.Stopped;
                 }
                 MigrationRequest.MigrateNewReply(m_AnswerIds.ToArray(), m_NotificationIds.ToArray(), null);
+                m_AnswerIds.Clear();
+                m_NotificationIds.Clear();
                 t2.Point();
                 GTEnvironment.Instance.AddToLog(LogLevel.Timings,
                                    "Complete polling took {0:0.00} ms.", t2.GetMSec());
@@ -2153,6 +2160,8 @@ namespace Soldebex.GT.Polling
                         pollerStatus = PollerStatus.Stopped;
                 }
                 MigrationRequest.MigrateNewReply(m_AnswerIds.ToArray(), m_NotificationIds.ToArray(), null);
+                m_AnswerIds.Clear();
+                m_NotificationIds.Clear();
                 t2.Point();
                 GTEnvironment.Instance.AddToLog(LogLevel.Timings,
                                    "Complete Soft polling took {0:0.00} ms.", t2.GetMSec());

@@ -201,7 +201,11 @@ namespace Soldebex.GT.Polling
         {
             lock (thisLock)
             {
-                m_Polling = null;
+                // un polling suivi est encore en cours: il redemarrera le timer a sa fin
+                if (m_Polling != null)
+                {
+                    return;
+                }
             }
             // on redemarre le timer
             m_Timer.Start();

@@ -136,7 +136,8 @@ namespace Soldebex.GT.Processes
             // Asynchronous reading keeps a full stdout pipe from blocking the child while this
             // thread waits.
             proc.BeginOutputReadLine(); // at least one line asynchroneously
-            proc.WaitForExit(WaitSecs * 1000);
+            if (proc.WaitForExit(WaitSecs * 1000))
+               proc.WaitForExit();
 
             if (proc.HasExited)
             {

@@ -37,6 +37,14 @@ public class GTMailVIM : GTMail, IMailSender, IMailRetriever
     
     return VimDir == MailSrv.VimDir;
   }
+
+  /// <summary>Copies the settings of another mail account into this one</summary>
+  public override void Assign(GTMail AMail)
+  {
+    base.Assign(AMail);
+    GTMailVIM MailSrv = (GTMailVIM) AMail;
+    VimDir = MailSrv.VimDir;
+  }
   
   /// <summary>Reads this mail account from Xml</summary>
   public override void FromXml(XElement ARoot)
@@ -83,6 +91,14 @@ public class GTMailNotes : GTMail, IMailSender, IMailRetriever
     GTMailNotes MailSrv = (GTMailNotes) AMail;
     
     return NotesDir == MailSrv.NotesDir;
+  }
+
+  /// <summary>Copies the settings of another mail account into this one</summary>
+  public override void Assign(GTMail AMail)
+  {
+    base.Assign(AMail);
+    GTMailNotes MailSrv = (GTMailNotes) AMail;
+    NotesDir = MailSrv.NotesDir;
   }
 
   /// <summary>Reads this mail account from Xml</summary>

@@ -155,6 +155,15 @@ public class GTMailIMAP : GTMailPopImapSmtp, IMailRetriever
   public String MailBox = "INBOX"; // imap retriever only
 
   public override string ClassName() { return "IMAP"; }
+
+  /// <summary>Affecte cette source avec les données de ASource, il faut que ASource soit de même classe</summary>
+  public override void Assign(GTMail AMail)
+  {
+    base.Assign(AMail);
+    GTMailIMAP ImapMail = (GTMailIMAP) AMail;
+
+    MailBox = ImapMail.MailBox;
+  }
     
   public override bool Equals(GTMail AMail)
   { 

@@ -50,7 +50,7 @@ namespace Soldebex.GT.QstX {
       }
       int result = 0;
       for (int idx = 0; idx < AStrColumn.Length; idx++) {
-        char ch = char.ToUpper(AStrColumn[idx]);
+        char ch = char.ToUpperInvariant(AStrColumn[idx]);
         if (!isAZaz(ch)) {
           throw new Exception("DecodeColumnLabelText: invalid call");
         }

@@ -40,8 +40,8 @@ namespace Soldebex.GT.QstX {
         return false;
       }
       // Both halves must parse, for example "B2:D5". The second half writes its fixed-row flag
-      // into AAttr.Right.
-      return Point.DecodeCellRef(AStr.Substring(0, idxColon), out ARect.TopLeft, out AAttr.Left, out AAttr.Top) && Point.DecodeCellRef(AStr.Substring(idxColon + 1), out ARect.BottomRight, out AAttr.Right, out AAttr.Right);
+      // into AAttr.Bottom.
+      return Point.DecodeCellRef(AStr.Substring(0, idxColon), out ARect.TopLeft, out AAttr.Left, out AAttr.Top) && Point.DecodeCellRef(AStr.Substring(idxColon + 1), out ARect.BottomRight, out AAttr.Right, out AAttr.Bottom);
     }
 
     public void setNull() {

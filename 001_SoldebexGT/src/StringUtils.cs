@@ -15,16 +15,18 @@ namespace Soldebex.GT
         private static int m_TmpCounter = 0;
         /// <summary>
         /// The UTC time to the millisecond plus a process-wide counter, so names made within the
-        /// same millisecond still differ. The counter is read outside the lock.
+        /// same millisecond still differ. The counter is read inside the lock.
         /// </summary>
         public static string GetTmpName()
         {
+            int counter;
             lock (lockThis)
             {
                 m_TmpCounter += 1;
+                counter = m_TmpCounter;
             }
 #pragma warning disable S3878 // Arrays should not be created for params at calls
-            return $"T{DateTime.UtcNow.ToString("yyyyMMddTHHmmssfffZ")}{m_TmpCounter.ToString()}";
+            return $"T{DateTime.UtcNow.ToString("yyyyMMddTHHmmssfffZ")}{counter.ToString()}";
 #pragma warning restore S3878 // Arrays should not be created for params at calls
         }
 

@@ -67,7 +67,10 @@ namespace GT.Tests
             });
         }
 
-        /// <summary>Issue 12 item 4: the account-locked mail to the administrators read "d''utilisateur".</summary>
+        /// <summary>
+        /// Issue 12 item 4: the account-locked mail to the administrators read "d''utilisateur". The user's
+        /// password has expired: a wrong one is refused all the same, the right one logs on.
+        /// </summary>
         [Fact]
         public void LockedAccountMailsAdminsAndStaysLockedUntilUnlocked()
         {
@@ -76,6 +79,7 @@ namespace GT.Tests
             {
                 policy.EnableLockFailedAttempts = true;
                 policy.LockFailedAttemptsCount = 3;
+                m_Server.Sql($"UPDATE t_password_pwd SET pwd_expired = 1 WHERE usr_id = (SELECT usr_id FROM t_user_usr WHERE usr_login = '{login}')");
                 m_Server.Smtp.ClearReceivedEmail();
                 for (int i = 0; i < 3; i++)
                     Assert.StartsWith("ERR\t3001\t", m_Server.Logon(100, login, "Wrong#Pwd" + i));

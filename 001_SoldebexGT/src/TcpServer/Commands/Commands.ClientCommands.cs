@@ -484,12 +484,14 @@ namespace Soldebex.GT.TcpServer.Commands
                         return null;
                     }
 
-                    if (pwdData.Expired)
+                    bool pwdOk = String.Compare(User.GetSHA(pwd, pwdData.Salt), pwdData.Hash, StringComparison.InvariantCultureIgnoreCase) == 0;
+
+                    if (pwdOk && pwdData.Expired)
                     {
                         return new User(ADB, user.Id, user.login, String.Empty, user.priv, user.identifier, user.email, true);
                     }
 
-                    if (pwdPolicy.CheckExpired(pwdData.CreationTime, out expirationDt))
+                    if (pwdOk && pwdPolicy.CheckExpired(pwdData.CreationTime, out expirationDt))
                     {
                         using (var cmd = ADB.CreateUpdateCommand(GTDBConsts.GTTable.Password, "PWD_ID", pwdData.Id, new[] { "PWD_EXPIRED" }))
                         {
@@ -501,7 +503,7 @@ namespace Soldebex.GT.TcpServer.Commands
                     }
 
 
-                    if (String.Compare(User.GetSHA(pwd, pwdData.Salt), pwdData.Hash, StringComparison.InvariantCultureIgnoreCase) == 0)
+                    if (pwdOk)
                     {
                         //Password OK
                         user.failedattempts = 0;

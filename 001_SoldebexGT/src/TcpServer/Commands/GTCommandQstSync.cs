@@ -98,12 +98,19 @@ namespace Soldebex.GT.TcpServer.Commands
                 cmd.AddParameter(pd2, ASentAddress);
                 using (DbDataReader reader = cmd.ExecuteReader())
                 {
-                    if (!reader.Read()) return false;
-                    ANewQId = Convert.ToInt64(reader.GetValue(0));
-                    AxesValues vals = AxesValues.GetNewFromXml((byte[]) reader.GetValue(1), 
-                        ColumnUsage.cuEMail | ColumnUsage.cuAxeDiffusion | ColumnUsage.cuAddValidationAxis);
-                    vals.SortByColumnNames();
-                    if (vals.Equals(AOrig)) return true;
+                    while (reader.Read())
+                    {
+                        object axes = reader.GetValue(1);
+                        if (Convert.IsDBNull(axes)) continue;
+                        AxesValues vals = AxesValues.GetNewFromXml((byte[]) axes, 
+                            ColumnUsage.cuEMail | ColumnUsage.cuAxeDiffusion | ColumnUsage.cuAddValidationAxis);
+                        vals.SortByColumnNames();
+                        if (vals.Equals(AOrig))
+                        {
+                            ANewQId = Convert.ToInt64(reader.GetValue(0));
+                            return true;
+                        }
+                    }
                 }
             }
             return false;

@@ -103,7 +103,7 @@ namespace Soldebex.GT.TcpServer.Commands
                     {
                         ActionData data = new ActionData();
                         data.Name = Iterator.GetString(0);
-                        data.Config = Iterator.GetValue(1);
+                        data.Config = Iterator.IsDBNull(1) ? null : Iterator.GetValue(1);
                         data.Type = Iterator.GetInt32(2);
                         data.Id = Iterator.GetInt64(3);
                         object SyncId = Iterator.GetValue(4);
@@ -207,7 +207,7 @@ namespace Soldebex.GT.TcpServer.Commands
                         data.Id = Iterator.GetInt64(1);
                         data.Description = Convert.ToString(Iterator.GetValue(2));
                         data.Type = Iterator.GetInt32(3);
-                        data.Config = Iterator.GetValue(4);
+                        data.Config = Iterator.IsDBNull(4) ? null : Iterator.GetValue(4);
                         if (data.Config != null)
                         {
                             TriggerConfig TriggerConfig = Trigger.GetConfig(cliDB, (byte[])data.Config);

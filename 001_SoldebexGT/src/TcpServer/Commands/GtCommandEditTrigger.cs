@@ -59,7 +59,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 CliDB.BeginTransaction();
                 // Model id 0 is passed, so the update does not rely on the model id of the created
                 // trigger.
-                Trigger Trigger = TriggerFactory.CreateTrigger(Params.Type, Params.Id, Params.Name, Params.Desc, 0, Params.Config, Params.Activated);
+                using (Trigger Trigger = TriggerFactory.CreateTrigger(Params.Type, Params.Id, Params.Name, Params.Desc, 0, Params.Config, Params.Activated))
                 Trigger.UpdateDB(CalDB, Session.User.Id);
                 CalDB.CommitTransaction();
                 CliDB.CommitTransaction();
@@ -67,6 +67,8 @@ namespace Soldebex.GT.TcpServer.Commands
             } finally {
 				CalDB.RollbackTransaction();
 				CalDB.Disconnect();
+				CliDB.RollbackTransaction();
+				CliDB.Disconnect();
 			}
 		}
 	}

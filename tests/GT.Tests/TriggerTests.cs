@@ -11,7 +11,8 @@ namespace GT.Tests
 {
     /// <summary>
     /// The trigger jobs over TCP: 1150 list by model, 1143 view, 1148 edit info; 1145 insert, 1146 edit,
-    /// 1144 delete and 1147 activate answer the licence error (the rows they would change are the test's own).
+    /// 1144 delete and 1147 activate answer the licence error (the rows they would change are the test's own);
+    /// 1145 and 1146 close both connections they open.
     /// </summary>
     [Collection("server")]
     public class TriggerTests
@@ -89,8 +90,14 @@ namespace GT.Tests
             // Writes read the licence before they change anything.
             string licence = "ERR\t" + new EGtNoLicenceInstalled().ErrCode() + "\t";
             Assert.StartsWith("ERR\t10005\t", m_Server.Send($"1145\t{session}\tI new {u}\t\t0\t1\t{config}"));
-            Assert.StartsWith(licence, m_Server.Send($"1145\t{session}\tI new {u}\tdesc\t0\t1\t{model}\t{config}"));
-            Assert.StartsWith(licence, m_Server.Send($"1146\t{session}\t{onAnswer}\tI renamed {u}\tdesc\t0\t1\t{config}"));
+            long connections = 0;
+            for (int i = 0; i < 4; i++)
+            {
+                Assert.StartsWith(licence, m_Server.Send($"1145\t{session}\tI new {u}\tdesc\t0\t1\t{model}\t{config}"));
+                Assert.StartsWith(licence, m_Server.Send($"1146\t{session}\t{onAnswer}\tI renamed {u}\tdesc\t0\t1\t{config}"));
+                if (i == 0) connections = m_Server.Connections();
+            }
+            Assert.Equal(connections, m_Server.Connections());
             Assert.StartsWith(licence, m_Server.Send($"1144\t{session}\t{onAnswer}"));
             Assert.StartsWith(licence, m_Server.Send($"1147\t{session}\t{onValidation}\t1"));
             Assert.Equal("2", Sql($"SELECT COUNT(*) FROM T_TRIGGER_TGG WHERE MDL_ID = {model}"));

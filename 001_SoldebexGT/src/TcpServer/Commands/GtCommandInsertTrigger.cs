@@ -54,16 +54,21 @@ namespace Soldebex.GT.TcpServer.Commands
 			try {
                 CalDB.BeginTransaction();
                 CliDB.BeginTransaction();
-                Trigger Trigger = TriggerFactory.CreateTrigger(Params.Type, 0, Params.Name, Params.Desc, Params.MdlId, Params.Config, Params.Activated);
+                long NewTriggerId;
+                using (Trigger Trigger = TriggerFactory.CreateTrigger(Params.Type, 0, Params.Name, Params.Desc, Params.MdlId, Params.Config, Params.Activated))
+                {
                 // Name duplication is checked before insert, inside the transaction.
                 Trigger.CheckDuplicateName(CalDB, Params.Name);
-				long NewTriggerId = Trigger.InsertDB(CalDB, Session.User.Id);
+				NewTriggerId = Trigger.InsertDB(CalDB, Session.User.Id);
+                }
                 CalDB.CommitTransaction();
                 CliDB.CommitTransaction();
 				return BuildResponse("OK", NewTriggerId.ToString());
 			} finally {
 				CalDB.RollbackTransaction();
                 CalDB.Disconnect();
+				CliDB.RollbackTransaction();
+				CliDB.Disconnect();
             }
 		}
 	}

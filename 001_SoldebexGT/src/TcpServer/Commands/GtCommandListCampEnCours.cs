@@ -99,7 +99,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
                 return String.Format(@"WITH relaunch_cte as ( " + subquery + " )" +
                                         @"SELECT   M.MDL_ID AS ""MDL_ID"", M.MDL_NAME AS ""MDL_NAME"", C.CSNT_DATEARRETE AS ""DATEARRETE"", MAX(C.CSNT_EXEC) AS ""DATEEXEC"" " +
-                                        @", MAX(C.CSNT_STATUS) AS ""STATUS"" , MAX(C.CSNT_CLOSEDTIME) AS ""CLOSEDTIME"" , COUNT(C.CSNT_ID) AS ""NBLAUNCH"" , M.PJT_ID " +
+                                        @", MAX(C.CSNT_STATUS) AS ""STATUS"" , MAX(C.CSNT_CLOSEDTIME) AS ""CLOSEDTIME"" , COUNT(DISTINCT C.CSNT_ID) AS ""NBLAUNCH"" , M.PJT_ID " +
                                         @", C.ACT_ID AS ""ACT_ID"" , C.CSNT_RESTITUTION AS ""RESTITUTION"" " +
                                         @", MAX(C.CSNT_ID) AS ""CID"" " +
                                         @", MAX(relaunch_cte.ACS_START_TIME) AS ""LAST_RELAUNCH"" " +
@@ -116,7 +116,7 @@ namespace Soldebex.GT.TcpServer.Commands
             else {
                 return String.Format(@"WITH relaunch_cte as ( " + subquery + " )" +
                                         @"SELECT   M.MDL_ID AS ""MDL_ID"", M.MDL_NAME AS ""MDL_NAME"", C.CSNT_DATEARRETE AS ""DATEARRETE"", MAX(C.CSNT_EXEC) AS ""DATEEXEC"" " +
-                                        @", MAX(C.CSNT_STATUS) AS ""STATUS"" , MAX(C.CSNT_CLOSEDTIME) AS ""CLOSEDTIME"" , COUNT(C.CSNT_ID) AS ""NBLAUNCH"" , M.PJT_ID " +
+                                        @", MAX(C.CSNT_STATUS) AS ""STATUS"" , MAX(C.CSNT_CLOSEDTIME) AS ""CLOSEDTIME"" , COUNT(DISTINCT C.CSNT_ID) AS ""NBLAUNCH"" , M.PJT_ID " +
                                         @", C.ACT_ID AS ""ACT_ID"" , C.CSNT_RESTITUTION AS ""RESTITUTION"" " +
                                         @", MAX(C.CSNT_ID) AS ""CID"" " +
                                         @", MAX(relaunch_cte.ACS_START_TIME) AS ""LAST_RELAUNCH"" " + 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Linq;
 using System.Xml;
 
 using Soldebex.GT.Database;
@@ -116,7 +117,8 @@ namespace Soldebex.GT.TcpServer.Commands
             object bytes             = reader.GetValue(10);
             if (bytes != null && !Convert.IsDBNull(bytes)) rest.UserFromPhoto = (byte[])bytes;
             if (Session.User.Privilege >= UserPrivilege.ADMIN ||
-                rest.Email.Contains(Session.User.EMail))
+                (!string.IsNullOrEmpty(Session.User.EMail) &&
+                 rest.Email.Split(new char[] { ';', ',' }).Any(e => string.Equals(e.Trim(), Session.User.EMail.Trim(), StringComparison.OrdinalIgnoreCase))))
             {
               result.Add(rest);
             }

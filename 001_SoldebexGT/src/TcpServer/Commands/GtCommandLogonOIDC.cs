@@ -74,12 +74,17 @@ namespace Soldebex.GT.TcpServer.Commands {
                         lastname = profileObject["family_name"].ToString();
                     }
 
-                    GtCommandLogon.DBUser dbUser = GetUserByLoginOrEmail(ADB, login, email, false);
+                    // A provider that says the e-mail is not verified does not log on to an
+                    // existing account; one that sends no such claim does.
+                    bool emailVerified = !profileObject.ContainsKey("email_verified")
+                            || string.Equals(profileObject["email_verified"].ToString(), "true", StringComparison.OrdinalIgnoreCase);
+
+                    GtCommandLogon.DBUser dbUser = GetUserByLoginOrEmail(ADB, email, email, false);
 
                     // IF user exist.
                     if(dbUser != null) {
-                        // IF user is locked.
-                        if(dbUser.locked) {
+                        // IF user is locked or the email is not verified.
+                        if(dbUser.locked || !emailVerified) {
                             return null;
                         }
                         // Create user for current token

@@ -34,8 +34,9 @@ namespace Soldebex.GT.TcpServer.Commands {
                 // The model id is fetched first so rights are checked before the status or comment
                 // is read.
                 long modId;
+                object kvValue;
                 using (var cmd = dbCal.CreateCommand(
-                    String.Format("SELECT M.MDL_ID FROM {0} M INNER JOIN {1} C ON M.MDL_ID = C.MDL_ID "
+                    String.Format("SELECT M.MDL_ID, A.QANS_KV_AXES_VALUES FROM {0} M INNER JOIN {1} C ON M.MDL_ID = C.MDL_ID "
                     + "INNER JOIN {2} Q ON Q.CSNT_ID = C.CSNT_ID INNER JOIN {3} A ON A.QSNT_ID = Q.QSNT_ID "
                     + "WHERE A.QANS_ID = {4}", dbCal.GTTableName(GTDBConsts.GTTable.Modele), dbCal.GTTableName(GTDBConsts.GTTable.CampagneSent),
                     dbCal.GTTableName(GTDBConsts.GTTable.QstSent), dbCal.GTTableName(GTDBConsts.GTTable.Answer), id)))
@@ -43,6 +44,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                     if (!reader.Read())
                         throw new EGtCalDataNotFound("Cannot find answer {0}", id);
                     modId = Convert.ToInt64(reader.GetValue(0));
+                    kvValue = reader.GetValue(1);
                 }
                 // Unlike the answer view, being a replier in the model does not bypass this check.
                 CheckRights(modId, GetCommandBit());
@@ -65,9 +67,9 @@ namespace Soldebex.GT.TcpServer.Commands {
                         throw new EGtCalDataNotFound("Cannot find answer {0}", id);
                     var retVal = XmlUtils.ReaderToXml(reader, "root");
                     if (filter != null) {
-                        // This reads column 3 after ReaderToXml has run, so it relies on the
-                        // reader still sitting on the single answer row.
-                        var kv = AxesValues.GetNewFromXml((byte[])reader.GetValue(3));
+                        // The kv-values were read with the model id, since ReaderToXml
+                        // consumes this reader.
+                        var kv = AxesValues.GetNewFromXml((byte[])kvValue);
                         filter.CheckRightsForKVValues(dbCli, Session.User.Identifier, kv);
                     }
                     // The XML is built before the filter check, but it is returned only if that

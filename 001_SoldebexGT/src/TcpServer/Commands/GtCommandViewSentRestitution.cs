@@ -50,7 +50,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                     qstData = (byte[])dr.GetValue(1);
                     preview = AxesValues.GetNewFromXml((byte[])dr.GetValue(3));
                     ABlobName = dr.GetString(4);
-                    email = dr.GetString(5); //#38763
+                    email = dr.IsDBNull(5) ? "" : dr.GetString(5); //#38763
                 }
             }
 
@@ -60,7 +60,8 @@ namespace Soldebex.GT.TcpServer.Commands {
             }
 
             string userEmail = Session.User.EMail;
-            bool sentToUser = !string.IsNullOrEmpty(userEmail) && email.Contains(userEmail);
+            bool sentToUser = !string.IsNullOrEmpty(userEmail)
+                && email.Split(new char[] { ';', ',' }).Any(e => string.Equals(e.Trim(), userEmail.Trim(), StringComparison.OrdinalIgnoreCase));
             if (Session.User.Privilege < UserPrivilege.ADMIN && !sentToUser) {  //#41087
                 ItemFilter filtre = Session.User.GetFilterForModelAndBit(ACalDB, mdlId, GetCommandBit());
                 if (filtre != null) {

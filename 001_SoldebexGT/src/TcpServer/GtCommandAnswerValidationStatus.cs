@@ -291,9 +291,9 @@ namespace Soldebex.GT.TcpServer
 
                                 if (User.WantsEmailNotifications(ADB, userid))
                                 {
-                                    // The whole foreTo string is passed, not the single address,
-                                    // so every recipient of that group appears on the email.
-                                    SMTPSender.Item item = n.CreateEmail(id, foreTo, m_MdlName, m_DateArrete, m_qsntFileName, senderName);
+                                    // Only this user's address is passed, so each notified user
+                                    // receives a single email.
+                                    SMTPSender.Item item = n.CreateEmail(id, mail, m_MdlName, m_DateArrete, m_qsntFileName, senderName);
                                     sender.Items.Add(item);
                                     id++;
                                 }

@@ -19,6 +19,17 @@ namespace GT.Tests
             Assert.Equal("OK", reply[0]);
             Assert.Equal("0", reply[1]);
             Assert.Contains("BEGIN PUBLIC KEY", System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(reply[2])));
+
+            // The same request reaching the server in two parts, the command number cut in two.
+            using (var client = new TcpClient("127.0.0.1", m_Server.Port))
+            using (var stream = client.GetStream())
+            {
+                stream.Write(new byte[] { 4, 0, 0, 0, (byte)'1', (byte)'1' }, 0, 6);
+                System.Threading.Thread.Sleep(300);
+                stream.Write(new byte[] { (byte)'4', (byte)'2' }, 0, 2);
+                var r = new System.IO.BinaryReader(stream);
+                Assert.StartsWith("OK\t0\t", System.Text.Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32())));
+            }
         }
 
         [Fact]

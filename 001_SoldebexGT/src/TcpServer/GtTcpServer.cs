@@ -592,6 +592,12 @@ namespace Soldebex.GT.TcpServer
 				if (nb==0) {
 					break;
 				} else {
+					while (cmdNum == -1 && nb < headSize) {
+						int more = clientStream.Read(buf, nb, headSize - nb);
+						if (more == 0)
+							break;
+						nb += more;
+					}
 					if (cmdNum == -1 && nb >= headSize) {
 						cmdNum = GetCommandNumber( buf, headSize, out cmdTabPos );
 						if (cmdNum == -1) {

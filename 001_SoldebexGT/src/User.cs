@@ -1416,7 +1416,7 @@ namespace Soldebex.GT
       long GrpIdReplier = GrpIdFromPrivilege(ADB, UserPrivilege.REPLIER);
       List<long> ModelIds = new List<long>();
       string ParamEmail = ADB.SQLMakeParam("EMAIL");
-      string Query = string.Format(" SELECT M.MDL_ID FROM {0} Q, {1} C, {2} M WHERE Q.QSNT_EMAIL LIKE {3} AND Q.CSNT_ID = C.CSNT_ID AND C.MDL_ID = M.MDL_ID",
+      string Query = string.Format(" SELECT M.MDL_ID, Q.QSNT_EMAIL FROM {0} Q, {1} C, {2} M WHERE Q.QSNT_EMAIL LIKE {3} AND Q.CSNT_ID = C.CSNT_ID AND C.MDL_ID = M.MDL_ID",
             ADB.GTTableName(GTDBConsts.GTTable.QstSent),
             ADB.GTTableName(GTDBConsts.GTTable.CampagneSent),
             ADB.GTTableName(GTDBConsts.GTTable.Modele),
@@ -1428,6 +1428,14 @@ namespace Soldebex.GT
         {
           while (Reader.Read())
           {
+            bool exactMatch = false;
+            foreach (string part in Convert.ToString(Reader.GetValue(1)).Split(new char[] { ',', ';' }))
+            {
+              if (string.Equals(part.Trim(), this.m_EMail, StringComparison.OrdinalIgnoreCase))
+                exactMatch = true;
+            }
+            if (!exactMatch)
+              continue;
             long modelId = Convert.ToInt64(Reader.GetValue(0));
             if (!ModelIds.Contains(modelId))
               ModelIds.Add(modelId);
@@ -1591,9 +1599,9 @@ namespace Soldebex.GT
 
           CmdSelectModelId.Parameters[0].Value = elt.ModelName;
           object result = CmdSelectModelId.ExecuteScalar();
-          // ExecuteScalar gives null when no row matches. Convert.IsDBNull(null) is false, so a
-          // missing model would only fail later in Convert.ToInt64.
-          if (Convert.IsDBNull(result))
+          // ExecuteScalar gives null when no row matches. Convert.IsDBNull(null) is false, so
+          // null is tested as well.
+          if (result == null || Convert.IsDBNull(result))
           {
             throw new EGtCalDataNotFound("Cannot find model {0}", elt.ModelName);
           }
@@ -1602,7 +1610,7 @@ namespace Soldebex.GT
 
           CmdSelectGroupId.Parameters[0].Value = elt.GroupName;
           result = CmdSelectGroupId.ExecuteScalar();
-          if (Convert.IsDBNull(result))
+          if (result == null || Convert.IsDBNull(result))
           {
             throw new EGtCalDataNotFound("Cannot find group {0}", elt.GroupName);
           }

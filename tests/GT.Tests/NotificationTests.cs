@@ -68,6 +68,12 @@ namespace GT.Tests
             Assert.Equal(Models.People.Select(p => p[0]).OrderBy(m => m), items.Keys.OrderBy(m => m));
             Assert.StartsWith("ERR\t10005\t", m_Server.Send($"1132\t{admin}\t{model}"));  // EGtInvalidParams: no statement date
             Assert.Equal(new[] { "OK", "0" }, m_Server.Send($"1132\t{admin}\t{model}\t2026-01-31").Split('\t').Take(2));
+            // A user whose address is part of Ann's is not made a replier of her model, nor listed what was sent to her.
+            string login = "nn" + DateTime.UtcNow.Ticks;
+            long user = m_Server.NewUser(login, UserPrivilege.REPLIER, "nn@north.example.org");
+            Assert.Equal(0L, m_Server.Sql("SELECT COUNT(*) FROM T_L_MGU WHERE USR_ID = @V0", user));
+            string replier = m_Server.Logon(100, login, ServerFixture.Password).Split('\t')[1];
+            Assert.Equal(new[] { "OK", "0" }, m_Server.Send($"1132\t{replier}\t{model}\t2026-02-28").Split('\t').Take(2));
 
             // 1133 gives the sent package as a preview.
             long ann = items[Models.People[0][0]];

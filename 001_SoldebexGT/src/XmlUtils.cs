@@ -414,11 +414,11 @@ namespace Soldebex.GT
             // is dropped.
             if (ARemoveRoot1)
             {
-                // Appending takes each child out of lNodeTmp, so the loop walks backwards; this
-                // way the children end up in reverse order under the new root.
+                // Appending takes each child out of lNodeTmp, so the loop always takes the first
+                // remaining child; this way the children keep their order under the new root.
                 for (int p = lNodeTmp.ChildNodes.Count - 1; p >= 0; p--)
                 {
-                    XmlNode lChild = lNodeTmp.ChildNodes[p];
+                    XmlNode lChild = lNodeTmp.ChildNodes[0];
                     lDoc.DocumentElement.AppendChild(lChild);
                 }
             }
@@ -439,7 +439,7 @@ namespace Soldebex.GT
             {
                 for (int p = lNodeTmp.ChildNodes.Count - 1; p >= 0; p--)
                 {
-                    XmlNode lChild = lNodeTmp.ChildNodes[p];
+                    XmlNode lChild = lNodeTmp.ChildNodes[0];
                     lDoc.DocumentElement.AppendChild(lChild);
                 }
             }

@@ -299,7 +299,7 @@ namespace Soldebex.GT
                     {
                         throw new EGtCalDataNotFound("Cannot find model {0}", AMId);
                     }
-                    this.FromDB(ADB, reader.GetInt32(0), ALoadImage);
+                    this.FromDB(ADB, Convert.ToInt64(reader.GetValue(0)), ALoadImage);
                 }
             }
         }

@@ -67,8 +67,8 @@ namespace Soldebex.Automation
             lCampaign.m_NbInvalid = XmlUtils.ReadXmlEltInt32(ARoot, XmlConsts.XML_NBINVALID);
             lCampaign.m_NbEnAttente = XmlUtils.ReadXmlEltInt32(ARoot, XmlConsts.XML_NBENATTENTE);
             lCampaign.m_NbLaunch = XmlUtils.ReadXmlEltInt32(ARoot, XmlConsts.XML_NBLAUNCH);
-            // The action id is read as a 32-bit value and widened to long.
-            lCampaign.m_ActId = XmlUtils.ReadXmlEltInt32(ARoot, XmlConsts.XML_AID);
+            // The action id is read as a 64-bit value.
+            lCampaign.m_ActId = XmlUtils.ReadXmlEltInt64(ARoot, XmlConsts.XML_AID);
             return lCampaign;
         }
 

@@ -110,7 +110,7 @@ namespace Soldebex.Automation
         {
             byte[] buffer = System.IO.File.ReadAllBytes(AFileName);
 
-            return BytesToString(buffer, AEncoding);
+            return BytesToString(buffer, AEncoding).TrimStart('\uFEFF').TrimStart();
         }
 
         public static string StreamToString(MemoryStream AStream)

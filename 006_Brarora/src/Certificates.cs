@@ -345,15 +345,15 @@ namespace Brarora
                                         // The commands are chained with && so that a failing
                                         // certutil stops the remaining ones and the failure shows
                                         // up in the exit code. Intermediates go before the root.
-                                        if (cmdstr == "") cmdstr = cmdstr + "certutil.exe " + cmdopt + "-addstore CA " + string.Format(TempDir + "\\caint{0}.crt", i);
-                                        else cmdstr = cmdstr + " && certutil.exe " + cmdopt + "-addstore CA " + string.Format(TempDir + "\\caint{0}.crt", i);
+                                        if (cmdstr == "") cmdstr = cmdstr + "certutil.exe " + cmdopt + "-addstore CA \"" + string.Format(TempDir + "\\caint{0}.crt", i) + "\"";
+                                        else cmdstr = cmdstr + " && certutil.exe " + cmdopt + "-addstore CA \"" + string.Format(TempDir + "\\caint{0}.crt", i) + "\"";
                                     }
                                 }
 
                                 if (addroot && Done)
                                 {
-                                    if (cmdstr == "") cmdstr = cmdstr + "certutil.exe " + cmdopt + "-addstore ROOT " + TempDir + "\\ca.crt\r\n";
-                                    else cmdstr = cmdstr + " && certutil.exe " + cmdopt + "-addstore ROOT " + TempDir + "\\ca.crt\r\n";
+                                    if (cmdstr == "") cmdstr = cmdstr + "certutil.exe " + cmdopt + "-addstore ROOT \"" + TempDir + "\\ca.crt\"\r\n";
+                                    else cmdstr = cmdstr + " && certutil.exe " + cmdopt + "-addstore ROOT \"" + TempDir + "\\ca.crt\"\r\n";
                                 }
 
                                 // If nothing was missing, cmdstr is empty and cmd runs an empty

@@ -42,6 +42,11 @@ namespace Brarora
 				if (BraroRaAllreadyCreated)
 					BraroRaMutex.WaitOne();
 			}
+			catch (UnauthorizedAccessException)
+			{
+				// The mutex exists already and its access list only grants Synchronize.
+				BraroRaAllreadyCreated = false;
+			}
 			catch (System.Exception e)
 			{
 				Console.WriteLine(

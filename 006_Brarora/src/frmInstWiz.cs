@@ -545,6 +545,7 @@ namespace Brarora
 					catch (Exception ex)
 					{
 						text = string.Format(resourceManager.GetString("strCreInstKO"), this.sInstName, ex.Message);
+						MessageBox.Show(text, "Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					}
 				}
 				// The config is built and saved only when both database types are selected and no

@@ -67,7 +67,6 @@ namespace Brarora
                         {
                         }
 
-                        InstList.Add(inst);
                         ListViewItem item = new ListViewItem(info.Name);
                         item.SubItems.Add(sxml);
                         int state = IsServiceInstalledAndRunning(info.Name);
@@ -106,6 +105,7 @@ namespace Brarora
                         UDPListener udpListener = new UDPListener(this, info.Name, Env.ServerPort);
                         udpListener.StartListener();
                         item.Tag = udpListener;
+                        InstList.Add(inst);
                         lvMain.Items.Add(item);
                     }
                     catch (Exception e)
@@ -252,6 +252,12 @@ namespace Brarora
                     mInstMutex.ReleaseMutex();
                     mInstMutex.Close();
                     return false;
+                }
+                if (!createdNew)
+                {
+                    if (IsLocked)
+                        mInstMutex.ReleaseMutex();
+                    mInstMutex.Close();
                 }
                 // Success means this call created the mutex; opening an existing one returns false
                 // even when the wait succeeded.

@@ -763,6 +763,11 @@ namespace Brarora
                         // Ok !!
                         bRes = true;
                     }
+                    else
+                    {
+                        // Deverrouiller
+                        LockUnlockGt(EditedInstName, false);
+                    }
                 }
                 else
                 {

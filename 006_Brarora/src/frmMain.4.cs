@@ -199,9 +199,9 @@ namespace Brarora
                     Lang = ((ToolStripMenuItem)sender).Tag.ToString();
 
                     // The chosen language is saved under HKCU\SOFTWARE\Soldebex\BraroRa\Lang.
-                    // OpenSubKey returns null if SOFTWARE\Soldebex does not exist yet, and the next
-                    // line would then throw.
-                    Microsoft.Win32.RegistryKey keyHKLMSW = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Soldebex", true);
+                    // CreateSubKey opens SOFTWARE\Soldebex for writing, creating it if it does not
+                    // exist yet.
+                    Microsoft.Win32.RegistryKey keyHKLMSW = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Soldebex");
                     Microsoft.Win32.RegistryKey keyCalApp = keyHKLMSW.CreateSubKey("BraroRa");
                     keyCalApp.SetValue("Lang", Lang);
                     keyCalApp.Close();

@@ -254,13 +254,13 @@ namespace Soldebex.GT
             string sql = String.Format("SELECT Q.QSNT_KV_AXES_VALUES FROM {0} Q INNER JOIN {1} C ON Q.CSNT_ID = C.CSNT_ID WHERE C.MDL_ID = {2} AND C.CSNT_DATEARRETE = {3}",
                 ADB.GTTableName(GTDBConsts.GTTable.QstSent), ADB.GTTableName(GTDBConsts.GTTable.CampagneSent), AMId, p1);
 
-            // ExecuteScalar on a query with no row returns null rather than DBNull, so that case
-            // reaches the cast below.
+            // ExecuteScalar on a query with no row returns null rather than DBNull; both give no
+            // axes.
             using (Database.DBCommand qry = ADB.CreateCommand(ADB.SQLTransformToFirstRow(sql)))
             {
                 qry.AddParameter(p1, ADateArrete);
                 object res = qry.ExecuteScalar();
-                if (Convert.IsDBNull(res))
+                if (res == null || Convert.IsDBNull(res))
                     return new List<string>();
                 else
                     return AxesValues.GetNewFromXml((byte[])res).GetColumns().ToList();

@@ -306,15 +306,14 @@ namespace Soldebex.GT.TcpServer
   abstract class GtCommandMessage : GtCommand
   {
     /// <summary>
-    /// Throws when the message's MDL_ID is DBNull; a missing row returns null from ExecuteScalar,
-    /// which is not DBNull.
+    /// Throws when the message is missing (ExecuteScalar returns null) or its MDL_ID is DBNull.
     /// </summary>
     protected Int64 GetModelId(DB ADB, Int64 AMsgId)
     {
       using (DBCommand Command = ADB.CreateCommand("SELECT MDL_ID FROM {0} WHERE MSG_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.Message), AMsgId))
       {
         object RetValue = Command.ExecuteScalar();
-        if (Convert.IsDBNull(RetValue))
+        if (RetValue == null || Convert.IsDBNull(RetValue))
           throw new EGtCalDataNotFound("Cannot find model for message {0}", AMsgId);
         return Convert.ToInt64(RetValue);
       }

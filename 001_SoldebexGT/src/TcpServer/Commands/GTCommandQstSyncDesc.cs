@@ -79,7 +79,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 ADB.GTTableName(GTDBConsts.GTTable.QstSent), AQId))
             {
                 object val = cmd.ExecuteScalar();
-                if (!Convert.IsDBNull(val)) return AxesValues.GetNewFromXml((byte[]) val);
+                if (val != null && !Convert.IsDBNull(val)) return AxesValues.GetNewFromXml((byte[]) val);
                 throw new EGtCalDataNotFound("Cannot found QstSent {0}", AQId);
             }
         }

@@ -89,7 +89,7 @@ namespace Soldebex.GT.TcpServer.Commands
       using (DBCommand cmd = ADB.CreateCommand($"SELECT QSNT_KV_AXES_VALUES FROM {ADB.GTTableName(GTDBConsts.GTTable.QstSent)} WHERE QSNT_ID = {AQId}"))
       {
         object axesKVs = cmd.ExecuteScalar();
-        if (Convert.IsDBNull(axesKVs)) throw new EGtCalDataNotFound("Cannot found QstSent {0}", AQId);
+        if (axesKVs == null || Convert.IsDBNull(axesKVs)) throw new EGtCalDataNotFound("Cannot found QstSent {0}", AQId);
         return AxesValues.GetNewFromXml((byte[])axesKVs);
       }
     }

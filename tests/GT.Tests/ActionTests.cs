@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Actions over TCP behind the licence check (issue 15 jobs 1, 2 and 4): their records, their run, a restitution action from a launch.</summary>
+    /// <summary>Actions over TCP behind the licence check: their records, their run, a restitution action from a launch.</summary>
     [Collection("server")]
     public class ActionTests
     {
@@ -89,7 +89,7 @@ namespace GT.Tests
             long tagged = Campaigns.InsertAction(m_Server, s, 0, model + " tagged", mdl,
                 launch.Replace("<Action>", "<Action><TaggedQstName>Survey [[entity]].qstx</TaggedQstName><PublicationFlags>0</PublicationFlags>"));
 
-            // Issue 12 item 6: the launch without TaggedQstName (it is optional) threw NullReferenceException.
+            // A launch runs with or without TaggedQstName (it is optional).
             foreach (var (launchId, tag) in new[] { (plain, (string)null), (tagged, "Survey [[entity]].xlsx") })
             {
                 string[] ok = m_Server.Send($"1104\t{s}\t{launchId}").Split('\t');

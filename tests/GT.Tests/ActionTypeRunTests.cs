@@ -12,7 +12,7 @@ namespace GT.Tests
 {
     /// <summary>
     /// Action types run through 1026 (and 1056 where they preview) behind the licence check
-    /// (issue 15 job 3: launch, Excel calculation, close campaign, SQL, restitution launch, combined, mass users).
+    /// (launch, Excel calculation, close campaign, SQL, restitution launch, combined, mass users).
     /// </summary>
     [Collection("server")]
     public class ActionTypeRunTests
@@ -192,7 +192,7 @@ namespace GT.Tests
             Assert.Equal(2, mails.Length);
             Assert.Contains(mails, m => m.ToAddresses[0].Address == $"{tag}b@example.org" && m.Headers["Subject"] == $"Account {tag}b");
 
-            // Issue 12 item 7: with no login column the login is the e-mail.
+            // With no login column the login is the e-mail.
             m_Server.Sql($"UPDATE {table} SET email = '{tag}d@example.org' WHERE login = '{tag}c'");
             act = Campaigns.InsertAction(m_Server, session, 9, Unique("mass"), model,
                 $"<Action><UserCreation><Table>{table}</Table><Login></Login><EMail>email</EMail><Firstname>first</Firstname><Lastname>last</Lastname>{message}</UserCreation></Action>");

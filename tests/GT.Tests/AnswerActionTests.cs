@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 15 job 3, the action types on answers and answer rights: each inserted by 1033 and run through 1026.</summary>
+    /// <summary>The action types on answers and answer rights: each inserted by 1033 and run through 1026.</summary>
     [Collection("server")]
     public class AnswerActionTests
     {

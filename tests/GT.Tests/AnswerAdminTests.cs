@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 16 job 2: campaigns and answers on the administrator's side (1039, 1040, 1027/1102, 1043, 1044/1103).</summary>
+    /// <summary>Campaigns and answers on the administrator's side (1039, 1040, 1027/1102, 1043, 1044/1103).</summary>
     [Collection("server")]
     public class AnswerAdminTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 16 job 1: the questionnaire client's commands (no session: post, sync, last answer date, address mail; 1129 with one).</summary>
+    /// <summary>The questionnaire client's commands (no session: post, sync, last answer date, address mail; 1129 with one).</summary>
     [Collection("server")]
     public class AnswerClientTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 14 job 8: the data views of the client database and a model's compartments.</summary>
+    /// <summary>The data views of the client database and a model's compartments.</summary>
     [Collection("server")]
     public class DataViewTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 14 job 9: export (1073) and import (1045, 1074) of models and default messages.</summary>
+    /// <summary>Export (1073) and import (1045, 1074) of models and default messages.</summary>
     [Collection("server")]
     public class ExportImportTests
     {
@@ -90,7 +90,7 @@ namespace GT.Tests
             Assert.Equal((byte[])m_Server.Sql($"SELECT MDL_BLOB FROM T_MODELE_MDL WHERE MDL_ID = {qst}"), Convert.FromBase64String(model.Element("Data").Value));
             Assert.Equal(new[] { "3", "4" }, model.Element("ModelActions").Elements("Action").Select(a => a.Element("Type").Value).OrderBy(t => t));
             Assert.Contains(project, datas.Element("Projects").Elements("Project").Select(p => p.Element("Name").Value));
-            // The trigger's config is exported as stored (issue 12 item 5: it carried the writer buffer's trailing NULs).
+            // The trigger's config is exported as stored, without the writer buffer's trailing NULs.
             byte[] exported = Convert.FromBase64String(model.Element("ModelTriggers").Element("Trigger").Element("Config").Value);
             Assert.Equal(config, exported);
             Assert.Equal("answers", XElement.Parse(Encoding.UTF8.GetString(exported)).Element("Source").Element("Table").Value);

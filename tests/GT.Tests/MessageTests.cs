@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 14 job 4: default messages (1050, 1047) and a model's messages (1096, 1092, 1094, 1100, 1093, 1095).</summary>
+    /// <summary>Default messages (1050, 1047) and a model's messages (1096, 1092, 1094, 1100, 1093, 1095).</summary>
     [Collection("server")]
     public class MessageTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 14 job 7: the models' commands, through the instance as GTServer joins it.</summary>
+    /// <summary>The models' commands, through the instance as GTServer joins it.</summary>
     [Collection("server")]
     public class ModelTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 14 job 5: a user's notifications (1108, 1110, 1109, 1152) and sent restitutions (1132, 1133, 1134).</summary>
+    /// <summary>A user's notifications (1108, 1110, 1109, 1152) and sent restitutions (1132, 1133, 1134).</summary>
     [Collection("server")]
     public class NotificationTests
     {

@@ -68,7 +68,7 @@ namespace GT.Tests
         }
 
         /// <summary>
-        /// Issue 12 item 4: the account-locked mail to the administrators read "d''utilisateur". The user's
+        /// The account-locked mail to the administrators (with "d'utilisateur", not "d''utilisateur"). The user's
         /// password has expired: a wrong one is refused all the same, the right one logs on.
         /// </summary>
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>The instance's TCP protocol behind the licence check (issue: GTServer serves TCP clients).</summary>
+    /// <summary>The instance's TCP protocol behind the licence check: GTServer serves TCP clients.</summary>
     [Collection("server")]
     public class ServerTests
     {

@@ -40,7 +40,7 @@ namespace GT.Tests
 
             EditGroups(add);
             long id = Convert.ToInt64(m_Server.Sql("SELECT grp_id FROM t_group_grp WHERE grp_name = 'd1.Auditeurs'"));
-            // Issue 12 item 1: the update bound the privilege to GRP_ID and renamed nothing.
+            // The update renames the group and stores its rights and privilege.
             var manager = new RightsDefaultGestionnaire();
             EditGroups(Groups("", GroupXml(id, "d1.Reviewers", manager)));
             Assert.Equal("d1.Reviewers", m_Server.Sql($"SELECT grp_name FROM t_group_grp WHERE grp_id = {id}"));
@@ -116,7 +116,7 @@ namespace GT.Tests
             Assert.Equal(0L, m_Server.Sql($"SELECT COUNT(*) FROM t_user_usr WHERE usr_id = {id}"));
         }
 
-        /// <summary>Issue 12 item 2: 1061 and 1066 answered "Column is null" as soon as one model had no project.</summary>
+        /// <summary>1061 and 1066 list the models when one of them has no project.</summary>
         [Fact]
         public void RightsAndGroupsListModelsWithAndWithoutProject()
         {

@@ -44,7 +44,7 @@ namespace GT.Tests
             string email = "gto" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.org";
             using (var services = new OnlineServicesProcess($"tok-{email}\t{email}\tignored\tClaire\tDurand"))
             {
-                // GT Online's users log on with their e-mail; first and last name as GT Online gives them (issue 12 item 3).
+                // GT Online's users log on with their e-mail; first and last name as GT Online gives them.
                 XElement user = LogonWithToken(106, "tok-" + email, email);
                 Assert.Equal((email, "Claire", "Durand"), ((string)user.Element("EMail"), (string)user.Element("Firstname"), (string)user.Element("Lastname")));
                 // The new user is announced to GT Online.

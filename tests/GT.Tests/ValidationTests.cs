@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GT.Tests
 {
-    /// <summary>Issue 16 job 3: validation and comments (1041/1042, 1153, 1055/1054, 1072, 1136, 1070, 1076, 1128).</summary>
+    /// <summary>Validation and comments (1041/1042, 1153, 1055/1054, 1072, 1136, 1070, 1076, 1128).</summary>
     [Collection("server")]
     public class ValidationTests
     {

@@ -32,7 +32,7 @@ namespace Soldebex.GT.TcpServer.Commands {
             string email = "";
             using (DBCommand cmd = ACalDB.CreateCommand(
                 string.Format("SELECT S.QSNT_ID, S.QSNT_BLOB, R.MDL_ID, S.QSNT_KV_AXES_VALUES, S.QSNT_ATTACHFILENAME, "
-                    + " S.QSNT_EMAIL" //#38763
+                    + " S.QSNT_EMAIL"
                     + " FROM {0} S "
                     + " INNER JOIN {1} R ON R.CSNT_ID = S.CSNT_ID "
                     + " WHERE S.QSNT_ID = {2}",
@@ -50,7 +50,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                     qstData = (byte[])dr.GetValue(1);
                     preview = AxesValues.GetNewFromXml((byte[])dr.GetValue(3));
                     ABlobName = dr.GetString(4);
-                    email = dr.IsDBNull(5) ? "" : dr.GetString(5); //#38763
+                    email = dr.IsDBNull(5) ? "" : dr.GetString(5);
                 }
             }
 
@@ -62,7 +62,7 @@ namespace Soldebex.GT.TcpServer.Commands {
             string userEmail = Session.User.EMail;
             bool sentToUser = !string.IsNullOrEmpty(userEmail)
                 && email.Split(new char[] { ';', ',' }).Any(e => string.Equals(e.Trim(), userEmail.Trim(), StringComparison.OrdinalIgnoreCase));
-            if (Session.User.Privilege < UserPrivilege.ADMIN && !sentToUser) {  //#41087
+            if (Session.User.Privilege < UserPrivilege.ADMIN && !sentToUser) {
                 ItemFilter filtre = Session.User.GetFilterForModelAndBit(ACalDB, mdlId, GetCommandBit());
                 if (filtre != null) {
                     filtre.CheckRightsForKVValues(ACliDB, Session.User.Identifier, preview);

@@ -31,18 +31,18 @@ namespace Soldebex.GT.TcpServer.Commands
                 CmdParams params1 = new CmdParams();
                 string[] strArray = AParams.Split(new char[1] { '\t' }, 6);
                 if (strArray.Length != 6)
-                    return (CmdParams)null;
+                    return null;
                 int result;
                 if (!long.TryParse(strArray[0], out params1.AId))
-                    return (CmdParams)null;
+                    return null;
                 params1.Name = strArray[1];
                 params1.Description = strArray[2];
                 if (!int.TryParse(strArray[3], out result))
-                    return (CmdParams)null;
+                    return null;
                 // Any non-zero integer counts as true, so "2" and "-1" both set the flag.
                 params1.NonExec = result != 0;
                 if (!int.TryParse(strArray[4], out result))
-                    return (CmdParams)null;
+                    return null;
                 params1.Visible = result != 0;
                 params1.DataXml = strArray[5];
                 return params1;
@@ -94,7 +94,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 // The commits run in sequence: the cal database first, then the cli database.
                 action.dbCal.CommitTransaction();
                 action.dbCli.CommitTransaction();
-                GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, " action id {0} {1}", (object)action.AcsId, (object)cmdParams.AId);
+                GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, " action id {0} {1}", action.AcsId, cmdParams.AId);
                 // The migration request runs only after both commits succeed.
                 GtOnline.MigrationRequest.MigrationNewAction(cmdParams.AId, null);
             }

@@ -25,9 +25,9 @@ namespace Soldebex.GT.TcpServer.Commands
                 CmdParams cmdParams = new CmdParams();
                 int index = AParams.IndexOf('\t');
                 if (index < 0)
-                    return (CmdParams)null;
+                    return null;
                 if (!long.TryParse(AParams.Remove(index), out cmdParams.MId))
-                    return (CmdParams)null;
+                    return null;
                 cmdParams.DataXml = AParams.Substring(index + 1);
                 return cmdParams;
             }

@@ -26,9 +26,9 @@ namespace Soldebex.GT.TcpServer.Commands
             GtCommandExecuteAction.CmdParams cmdParams = new GtCommandExecuteAction.CmdParams();
             int index = AParams.IndexOf('\t');
             if (index < 0)
-                return (GtCommandExecuteAction.CmdParams)null;
+                return null;
             if (!long.TryParse(AParams.Remove(index), out cmdParams.AId))
-                return (GtCommandExecuteAction.CmdParams)null;
+                return null;
             cmdParams.Params = AParams.Substring(index + 1);
             return cmdParams;
         }
@@ -54,13 +54,13 @@ namespace Soldebex.GT.TcpServer.Commands
                 string result2 = "";
                 int result3 = 0;
                 // The id is a long, so formatting it straight into the SQL gives a plain number.
-                DBCommand dbCommand = ADB.CreateCommand(string.Format("SELECT MDL_ID, ACT_NAME, ACT_TYPE FROM {0} WHERE ACT_ID = {1}", (object)ADB.GTTableName(GTDBConsts.GTTable.Action), (object)AId));
+                DBCommand dbCommand = ADB.CreateCommand(string.Format("SELECT MDL_ID, ACT_NAME, ACT_TYPE FROM {0} WHERE ACT_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.Action), AId));
                 try
                 {
                     using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
                     {
                         if (!dbDataReader.Read())
-                            throw new EGtException("Unknown action id = {0}", (object)AId);
+                            throw new EGtException("Unknown action id = {0}", AId);
                         result1 = Convert.ToInt64(dbDataReader.GetValue(0));
                         result2 = Convert.ToString(dbDataReader.GetValue(1));
                         result3 = Convert.ToInt32(dbDataReader.GetValue(2));
@@ -76,14 +76,14 @@ namespace Soldebex.GT.TcpServer.Commands
                 DBCommand insertCommand = ADB.CreateInsertCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", "ACS_STATUS", "ACT_ID", "ACS_QUEUED_TIME", "MDL_ID", "ACT_NAME", "ACT_TYPE");
                 try
                 {
-                    insertCommand.Parameters[0].Value = (object)nextSequenceVal;
-                    insertCommand.Parameters[1].Value = (object)0;
-                    insertCommand.Parameters[2].Value = (object)AId;
+                    insertCommand.Parameters[0].Value = nextSequenceVal;
+                    insertCommand.Parameters[1].Value = 0;
+                    insertCommand.Parameters[2].Value = AId;
                     // Every timestamp in the status rows is written in UTC.
-                    insertCommand.Parameters[3].Value = (object)DateTime.UtcNow;
-                    insertCommand.Parameters[4].Value = (object)result1;
-                    insertCommand.Parameters[5].Value = (object)result2;
-                    insertCommand.Parameters[6].Value = (object)result3;
+                    insertCommand.Parameters[3].Value = DateTime.UtcNow;
+                    insertCommand.Parameters[4].Value = result1;
+                    insertCommand.Parameters[5].Value = result2;
+                    insertCommand.Parameters[6].Value = result3;
                     insertCommand.ExecuteNonQuery();
                 }
                 finally
@@ -95,7 +95,7 @@ namespace Soldebex.GT.TcpServer.Commands
             }
             catch (Exception ex)
             {
-                throw new EGtException("Cannot insert action {0} status: {1}", (object)AId, (object)ex.Message);
+                throw new EGtException("Cannot insert action {0} status: {1}", AId, ex.Message);
             }
         }
 
@@ -113,12 +113,12 @@ namespace Soldebex.GT.TcpServer.Commands
             DBCommand updateCommand = AAction.dbCal.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", AAction.AcsId, "ACS_STATUS", "ACS_START_TIME", "ACS_TMPLOCATION", "ACT_TYPE", "ACT_NAME", "ACT_CONFIG");
             try
             {
-                updateCommand.Parameters[0].Value = (object)1;
-                updateCommand.Parameters[1].Value = (object)actStartTime;
-                updateCommand.Parameters[2].Value = (object)path;
-                updateCommand.Parameters[3].Value = (object)AAction.ActionType();
-                updateCommand.Parameters[4].Value = (object)AAction.Name;
-                updateCommand.Parameters[5].Value = (object)AAction.LoadedConfig;
+                updateCommand.Parameters[0].Value = 1;
+                updateCommand.Parameters[1].Value = actStartTime;
+                updateCommand.Parameters[2].Value = path;
+                updateCommand.Parameters[3].Value = AAction.ActionType();
+                updateCommand.Parameters[4].Value = AAction.Name;
+                updateCommand.Parameters[5].Value = AAction.LoadedConfig;
                 updateCommand.ExecuteNonQuery();
             }
             finally
@@ -143,9 +143,9 @@ namespace Soldebex.GT.TcpServer.Commands
                 DBCommand updateCommand = calConnection.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", this.AcsId, "ACS_STATUS", "ACS_ERRORTEXT", "ACS_ERRORCODE");
                 try
                 {
-                    updateCommand.Parameters[0].Value = (object)3;
-                    updateCommand.Parameters[1].Value = (object)AErrMsg;
-                    updateCommand.Parameters[2].Value = (object)AErrCode;
+                    updateCommand.Parameters[0].Value = 3;
+                    updateCommand.Parameters[1].Value = AErrMsg;
+                    updateCommand.Parameters[2].Value = AErrCode;
                     updateCommand.ExecuteNonQuery();
                 }
                 finally
@@ -193,24 +193,24 @@ namespace Soldebex.GT.TcpServer.Commands
             string sqlParam6 = AAction.dbCal.SQLMakeParam("ACS_ERRORTEXT");
             string str1 = "";
             if (AException != null)
-                str1 = string.Format(", ACS_ERRORCODE = {0}, ACS_ERRORTEXT = {1} ", (object)sqlParam5, (object)sqlParam6);
+                str1 = string.Format(", ACS_ERRORCODE = {0}, ACS_ERRORTEXT = {1} ", sqlParam5, sqlParam6);
             long userId = 0;
             if (AAction.Session != null)
             {
                 if (AAction.Session.User != null)
                     userId = AAction.Session.User.Id;
             }
-            DBCommand dbCommand1 = AAction.dbCal.CreateCommand(string.Format("UPDATE {0} SET  USR_ID = {1}, ACS_STATUS = {2}, {3} = {4}, ACS_HASWARNING = {5} " + str1 + "WHERE ACS_ID = {6}", (object)AAction.dbCal.GTTableName(GTDBConsts.GTTable.ActionStatus), (object)userId, (object)sqlParam2, (object)timeColumn, (object)sqlParam1, (object)sqlParam4, (object)AAction.AcsId));
+            DBCommand dbCommand1 = AAction.dbCal.CreateCommand(string.Format("UPDATE {0} SET  USR_ID = {1}, ACS_STATUS = {2}, {3} = {4}, ACS_HASWARNING = {5} " + str1 + "WHERE ACS_ID = {6}", AAction.dbCal.GTTableName(GTDBConsts.GTTable.ActionStatus), userId, sqlParam2, timeColumn, sqlParam1, sqlParam4, AAction.AcsId));
             try
             {
-                dbCommand1.AddParameter(sqlParam2, (object)(int)AStatus);
-                dbCommand1.AddParameter(sqlParam1, (object)DateTime.UtcNow);
-                dbCommand1.AddParameter(sqlParam4, (object)(int)(ABuilder.HasWarning ? 1 : 0));
+                dbCommand1.AddParameter(sqlParam2, (int)AStatus);
+                dbCommand1.AddParameter(sqlParam1, DateTime.UtcNow);
+                dbCommand1.AddParameter(sqlParam4, ABuilder.HasWarning ? 1 : 0);
                 if (AException != null)
                 {
                     // Only EGtException carries a code, so every other exception is stored as -1.
-                    dbCommand1.AddParameter(sqlParam5, (object)(AException is EGtException ? ((EGtException)AException).ErrCode() : -1));
-                    dbCommand1.AddParameter(sqlParam6, (object)AException.Message);
+                    dbCommand1.AddParameter(sqlParam5, AException is EGtException ? ((EGtException)AException).ErrCode() : -1);
+                    dbCommand1.AddParameter(sqlParam6, AException.Message);
                 }
                 dbCommand1.ExecuteNonQuery();
             }
@@ -222,19 +222,19 @@ namespace Soldebex.GT.TcpServer.Commands
             // The log is appended rather than overwritten. COALESCE makes a null log start from a
             // blank, because a null concatenation would drop the text. Oracle needs a CLOB operand
             // and SQL Server needs NVARCHAR(MAX) to avoid truncation.
-            DBCommand dbCommand2 = AAction.dbCal.CreateCommand(string.Format("UPDATE {0} SET ACS_FULLLOG = " + (AAction.dbCal is DBOracle ? "COALESCE(ACS_FULLLOG, TO_CLOB(' ')) " : "COALESCE(ACS_FULLLOG, '') ") + AAction.dbCal.SQLConcatOperator() + (AAction.dbCal is DBSQLServer ? " CAST({1} AS NVARCHAR(MAX)) " : " {1} ") + "WHERE ACS_ID = {2}", (object)AAction.dbCal.GTTableName(GTDBConsts.GTTable.ActionStatus), (object)sqlParam3, (object)AAction.AcsId));
+            DBCommand dbCommand2 = AAction.dbCal.CreateCommand(string.Format("UPDATE {0} SET ACS_FULLLOG = " + (AAction.dbCal is DBOracle ? "COALESCE(ACS_FULLLOG, TO_CLOB(' ')) " : "COALESCE(ACS_FULLLOG, '') ") + AAction.dbCal.SQLConcatOperator() + (AAction.dbCal is DBSQLServer ? " CAST({1} AS NVARCHAR(MAX)) " : " {1} ") + "WHERE ACS_ID = {2}", AAction.dbCal.GTTableName(GTDBConsts.GTTable.ActionStatus), sqlParam3, AAction.AcsId));
             try
             {
                 try
                 {
-                    dbCommand2.AddParameter(sqlParam3, (object)ABuilder.Builder.ToString());
+                    dbCommand2.AddParameter(sqlParam3, ABuilder.Builder.ToString());
                     dbCommand2.ExecuteNonQuery();
                 }
                 catch (Exception ex)
                 {
                     // A log write failure is only logged, so the status written just above is
                     // kept.
-                    GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "Cannot write log for '{0}' exec {1} to database: \n{2}", (object)AAction.Name, (object)AAction.AcsId, (object)ex.Message);
+                    GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "Cannot write log for '{0}' exec {1} to database: \n{2}", AAction.Name, AAction.AcsId, ex.Message);
                 }
             }
             finally
@@ -279,7 +279,7 @@ namespace Soldebex.GT.TcpServer.Commands
             Soldebex.GT.Database.DB calConnection = this.GetCalConnection();
             try
             {
-                DBCommand dbCommand = calConnection.CreateCommand("DELETE FROM {0} WHERE ACS_ID = {1}", (object)calConnection.GTTableName(GTDBConsts.GTTable.ActionStatus), (object)this.AcsId);
+                DBCommand dbCommand = calConnection.CreateCommand("DELETE FROM {0} WHERE ACS_ID = {1}", calConnection.GTTableName(GTDBConsts.GTTable.ActionStatus), this.AcsId);
                 try
                 {
                     dbCommand.ExecuteNonQuery();
@@ -298,14 +298,14 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            Soldebex.GT.Actions.GTAction GTAction = (Soldebex.GT.Actions.GTAction)null;
+            Soldebex.GT.Actions.GTAction GTAction = null;
             try
             {
                 GtCommandExecuteAction.CmdParams param = this.ParseParams(RemoveSession(AParams));
                 if (param == null)
                     throw new EGtInvalidParams();
                 // A null connection makes the by-name lookup open and close its own connection.
-                this.SetParamsId(param, (Soldebex.GT.Database.DB)null);
+                this.SetParamsId(param, null);
                 try
                 {
                     GTAction = GTActionFactory.GetAction(GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, param.AId);
@@ -353,18 +353,18 @@ namespace Soldebex.GT.TcpServer.Commands
                 GTEnvironment.Instance.EndLogLogging();
                 // The precedence is diagnostic first, then preview, then normal termination.
                 if (GTAction.DiagMode)
-                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.Diagnostic, (Exception)null, startLogLogging);
+                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.Diagnostic, null, startLogLogging);
                 else if (GTAction.Preview)
-                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.Prepared, (Exception)null, startLogLogging);
+                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.Prepared, null, startLogLogging);
                 else
-                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.Terminated, (Exception)null, startLogLogging);
+                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.Terminated, null, startLogLogging);
                 return "OK";
             }
             finally
             {
                 if (GTAction != null)
                     GTAction.Dispose();
-                GTAction = (Soldebex.GT.Actions.GTAction)null;
+                GTAction = null;
                 // A collection is forced after each run, once the action has been disposed.
                 GC.Collect();
             }

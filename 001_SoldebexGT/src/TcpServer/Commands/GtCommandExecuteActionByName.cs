@@ -17,7 +17,7 @@ namespace Soldebex.GT.TcpServer.Commands
             GtCommandExecuteActionByName.CmdParamsByName cmdParamsByName = new GtCommandExecuteActionByName.CmdParamsByName();
             int index = AParams.IndexOf('\t');
             if (index < 0)
-                return (GtCommandExecuteAction.CmdParams)null;
+                return null;
             cmdParamsByName.Name = AParams.Remove(index);
             cmdParamsByName.Params = AParams.Substring(index + 1);
             return (GtCommandExecuteAction.CmdParams)cmdParamsByName;
@@ -31,7 +31,7 @@ namespace Soldebex.GT.TcpServer.Commands
         protected override void SetParamsId(GtCommandExecuteAction.CmdParams AParams, Soldebex.GT.Database.DB ACalDB)
         {
             if (!(AParams is GtCommandExecuteActionByName.CmdParamsByName))
-                throw new EGtException("Internal error: AParams of type {0}", (object)((object)AParams).GetType().ToString());
+                throw new EGtException("Internal error: AParams of type {0}", AParams.GetType().ToString());
             GtCommandExecuteActionByName.CmdParamsByName cmdParamsByName = (GtCommandExecuteActionByName.CmdParamsByName)AParams;
             if (string.IsNullOrEmpty(cmdParamsByName.Name))
                 throw new EGtCalDataNotFound("Empty action name");
@@ -41,14 +41,14 @@ namespace Soldebex.GT.TcpServer.Commands
             try
             {
                 string sqlParam = calConnection.SQLMakeParam("ACT_NAME");
-                using (DBCommand dbCommand = calConnection.CreateCommand("SELECT ACT_ID FROM {0} WHERE ACT_NAME = {1}", (object)calConnection.GTTableName(GTDBConsts.GTTable.Action), (object)sqlParam))
+                using (DBCommand dbCommand = calConnection.CreateCommand("SELECT ACT_ID FROM {0} WHERE ACT_NAME = {1}", calConnection.GTTableName(GTDBConsts.GTTable.Action), sqlParam))
                 {
-                    dbCommand.AddParameter(sqlParam, (object)cmdParamsByName.Name);
+                    dbCommand.AddParameter(sqlParam, cmdParamsByName.Name);
                     object actionId = dbCommand.ExecuteScalar();
                     // ExecuteScalar returns null when there are no rows and DBNull when the column
                     // is null. Both mean the name was not found.
                     if (actionId == null || Convert.IsDBNull(actionId))
-                        throw new EGtCalDataNotFound("Cannot find action {0}", (object)cmdParamsByName.Name);
+                        throw new EGtCalDataNotFound("Cannot find action {0}", cmdParamsByName.Name);
                     AParams.AId = Convert.ToInt64(actionId);
                 }
             }

@@ -47,7 +47,7 @@ namespace Soldebex.GT.TcpServer.Commands
           long AMdlId)
         {
             List<DBTable> tables = ACliDB.GetTables(GTEnvironment.Instance.Config.cliDBParams.Schema);
-            Modele AModel = (Modele)null;
+            Modele AModel = null;
             if (AMdlId > 0L)
             {
                 AModel = new Modele();

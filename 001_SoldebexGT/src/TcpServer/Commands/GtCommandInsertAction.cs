@@ -25,20 +25,20 @@ namespace Soldebex.GT.TcpServer.Commands
             GtCommandInsertAction.CmdParams params1 = new GtCommandInsertAction.CmdParams();
             string[] strArray = AParams.Split(new char[1] { '\t' }, 7);
             if (strArray.Length != 7)
-                return (GtCommandInsertAction.CmdParams)null;
+                return null;
             if (!int.TryParse(strArray[0], out params1.Type))
-                return (GtCommandInsertAction.CmdParams)null;
+                return null;
             params1.Name = strArray[1];
             params1.Description = strArray[2];
             if (!long.TryParse(strArray[3], out params1.MdlId))
-                return (GtCommandInsertAction.CmdParams)null;
+                return null;
             int result1 = 0;
             if (!int.TryParse(strArray[4], out result1))
-                return (GtCommandInsertAction.CmdParams)null;
+                return null;
             params1.NonExec = result1 != 0;
             int result2 = 0;
             if (!int.TryParse(strArray[5], out result2))
-                return (GtCommandInsertAction.CmdParams)null;
+                return null;
             params1.Visible = result2 != 0;
             params1.XmlData = strArray[6];
             return params1;
@@ -54,11 +54,11 @@ namespace Soldebex.GT.TcpServer.Commands
           out long ASyncActId)
         {
             ASyncActId = 0L;
-            byte[] bytes = (byte[])null;
+            byte[] bytes = null;
             using (XmlReader xmlReader = XmlReader.Create((Stream)new MemoryStream(Encoding.UTF8.GetBytes(AXmlString))))
             {
                 XElement xelement = XElement.Load(xmlReader);
-                AMessages = (MessageList)null;
+                AMessages = null;
                 if (xelement.Element((XName)"Messages") != null)
                 {
                     AMessages = new MessageList();

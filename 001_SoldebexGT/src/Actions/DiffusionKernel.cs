@@ -111,7 +111,7 @@ namespace Soldebex.GT.Actions
             List<object> prms = new List<object>();
             if (AKVValues != null)
             {
-                List<string> values = AKVValues.GetColumns().ToList();
+                List<string> colNames = AKVValues.GetColumns().ToList();
                 List<object> row = AKVValues.GetValues().ToList();
                 int iCol = 0;
                 // Only key columns (link column and diffusion axes) that AKVValues contains go
@@ -122,7 +122,7 @@ namespace Soldebex.GT.Actions
                     DBColumn col = this.tableColumns[i];
                     if (col.Name == this.relationAffectation.AxeLinkAddrbook || this.relationAffectation.AxesDiffusions.Contains(col.Name))
                     {
-                        int v = values.IndexOf(col.Name);
+                        int v = colNames.IndexOf(col.Name);
                         if (v >= 0)
                         {
                             prms.Add(row[v]);
@@ -714,14 +714,14 @@ namespace Soldebex.GT.Actions
                 }
                 else
                 {
-                    List<string> values = AKVValues.GetColumns().ToList();
+                    List<string> colNames = AKVValues.GetColumns().ToList();
                     List<object> row = AKVValues.GetValues().ToList();
                     for(int i = 0; i < this.m_TableColumns.Count; i++)
                     {
                         DBColumn col = this.m_TableColumns[i];
                         if (col.Name == this.m_RelAff.AxeLinkAddrbook || this.m_RelAff.AxesDiffusions.Contains(col.Name))
                         {
-                            int v = values.IndexOf(col.Name);
+                            int v = colNames.IndexOf(col.Name);
                             if (v >= 0)
                             {
                                 prms.Add(row[v]);

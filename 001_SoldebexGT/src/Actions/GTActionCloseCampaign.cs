@@ -29,7 +29,7 @@ namespace Soldebex.GT.Actions
 		//===========================================================================
 		public override int ActionBit()
 		{
-			return 44;
+			return GtCommandConsts.BIT_EXECUTE_ACTION_CLOSECAMP;
 		}
 
 		//===========================================================================
@@ -69,21 +69,21 @@ namespace Soldebex.GT.Actions
 			// The date and the restitution flag go in as bound parameters, while the status and
 			// model id are formatted into the SQL text.
 			var colDate = ADB.SQLMakeParam("CSNT_DATEARRETE");
-			var colDd = ADB.SQLMakeParam("CSNT_CLOSEDTIME");
+			var closedTimeParam = ADB.SQLMakeParam("CSNT_CLOSEDTIME");
 			var booleanParam = ADB.SQLMakeParam("BOOLEANPARAM");
 			using (DBCommand cmd = ADB.CreateCommand(string.Format(
 					"UPDATE {0} SET CSNT_STATUS = {1}, CSNT_CLOSEDTIME = {2} " +
 					"WHERE MDL_ID = {3} AND CSNT_DATEARRETE = {4} AND CSNT_RESTITUTION = {5}",
 					ADB.GTTableName(GTDBConsts.GTTable.CampagneSent), 
 					(int)CampaignStatus.Closed,
-					colDd,
+					closedTimeParam,
 					Model.Id,
 					colDate,
 					booleanParam
 					)))
 			{
 				// The close time is recorded in UTC.
-				cmd.AddParameter(colDd, DateTime.UtcNow);
+				cmd.AddParameter(closedTimeParam, DateTime.UtcNow);
 				// Only the date part is compared, so a time of day in m_DateArrete cannot miss the
 				// row.
 				cmd.AddParameter(colDate, m_DateArrete.Date);
@@ -299,7 +299,7 @@ namespace Soldebex.GT.Actions
 				Dictionary<object[], List<FilteredAnswers.AnswerData>> dicByValidation = GetListByValidation(null, false);
 				IOUtils.CreateDirectory(ATmpLocation, true);
 
-				Dictionary<long, bool> destinataires;
+				Dictionary<long, bool> sendResults;
 				// The mail list is saved to disk before sending, so it remains in the temp
 				// directory if not every mail goes out.
 				string SendingLocation = ATmpLocation + @"\Sending.xml";
@@ -370,7 +370,7 @@ namespace Soldebex.GT.Actions
  					return;
 				}
 				// Mails are sent outside the transaction, after the commit.
-				int sent = sender.Send(out destinataires);
+				int sent = sender.Send(out sendResults);
 				GTEnvironment.Instance.AddToLog(LogLevel.Info, "{0}/{1} mails sent.", sent, sender.Items.Count);
 
 				// The temp directory is removed only when every item was sent, e.g. 3/3; with 2/3

@@ -39,7 +39,7 @@ namespace Soldebex.GT.Actions
         //===========================================================================
         public override int ActionBit()
         {
-            return 47;
+            return GtCommandConsts.BIT_EXECUTE_ACTION_COMBINED;
         }
 
         //===========================================================================
@@ -242,8 +242,8 @@ namespace Soldebex.GT.Actions
 
                 result.StatusId = refAction.AcsId;
 
-                DateTime lastStatusUpd = DateTime.MaxValue;
-                string tmpDirName = GTAction.UpdateActionStatusInProgress(refAction, out lastStatusUpd);
+                DateTime actStartTime;
+                string tmpDirName = GTAction.UpdateActionStatusInProgress(refAction, out actStartTime);
 
                 refAction.Execute(tmpDirName, executionParams, startTime);
 

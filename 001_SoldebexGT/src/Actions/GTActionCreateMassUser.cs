@@ -26,12 +26,12 @@ namespace Soldebex.GT.Actions
 
         public override int ActionBit()
         {
-            return 48;
+            return GtCommandConsts.BIT_EXECUTE_ACTION_CREATE_MASS_USER;
         }
 
         public override int ActionType()
         {
-            return 9;
+            return ACT_CREATE_USER;
         }
 
         public override void Execute(string ATmpLocation, string AAddParams, DateTime startTime)

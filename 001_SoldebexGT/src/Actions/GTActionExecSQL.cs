@@ -33,12 +33,12 @@ namespace Soldebex.GT.Actions
 
         public override int ActionType()
         {
-            return 5;
+            return ACT_EXEC_SQL;
         }
 
         public override int ActionBit()
         {
-            return 45;
+            return GtCommandConsts.BIT_EXECUTE_ACTION_EXEC_SQL;
         }
 
         public override string Prepare(string AParams)

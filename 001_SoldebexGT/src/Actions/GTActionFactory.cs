@@ -26,18 +26,18 @@ namespace Soldebex.GT.Actions
             // so the flag keeps the table from being filled a second time.
             if (m_Initialized) return;
 
-            m_ActionClasses.Add(0, typeof(GTActionLancementCampagne));
-            m_ActionClasses.Add(1, typeof(GTActionIntegrationCampagne));
-            m_ActionClasses.Add(2, typeof(GTActionXlCalSimple));
-            m_ActionClasses.Add(3, typeof(GTActionRelance));
-            m_ActionClasses.Add(4, typeof(GTActionCloseCampaign));
-            m_ActionClasses.Add(5, typeof(GTActionExecSQL));
-            m_ActionClasses.Add(6, typeof(GTActionRestitutionQst));
-            m_ActionClasses.Add(7, typeof(GTActionLancementRestitution));
-            m_ActionClasses.Add(8, typeof(GTActionCombined));
-            m_ActionClasses.Add(9, typeof(GTActionCreateMassUser));
-            m_ActionClasses.Add(10, typeof(GTActionRemoveAnswerRights));
-            m_ActionClasses.Add(11, typeof(GTActionOpenCloseQst));
+            m_ActionClasses.Add(GTAction.ACT_LAUNCH_CAMP, typeof(GTActionLancementCampagne));
+            m_ActionClasses.Add(GTAction.ACT_INTEGR_CAMP, typeof(GTActionIntegrationCampagne));
+            m_ActionClasses.Add(GTAction.ACT_XLCAL_SIMPLE, typeof(GTActionXlCalSimple));
+            m_ActionClasses.Add(GTAction.ACT_RELANCE_CAMP, typeof(GTActionRelance));
+            m_ActionClasses.Add(GTAction.ACT_CLOSE_CAMP, typeof(GTActionCloseCampaign));
+            m_ActionClasses.Add(GTAction.ACT_EXEC_SQL, typeof(GTActionExecSQL));
+            m_ActionClasses.Add(GTAction.ACT_RESTITUTION_QST, typeof(GTActionRestitutionQst));
+            m_ActionClasses.Add(GTAction.ACT_LAUNCH_RST, typeof(GTActionLancementRestitution));
+            m_ActionClasses.Add(GTAction.ACT_COMBINED, typeof(GTActionCombined));
+            m_ActionClasses.Add(GTAction.ACT_CREATE_USER, typeof(GTActionCreateMassUser));
+            m_ActionClasses.Add(GTAction.ACT_REMOVE_ANS_RIGHTS, typeof(GTActionRemoveAnswerRights));
+            m_ActionClasses.Add(GTAction.ACT_OPEN_CLOSE_QST, typeof(GTActionOpenCloseQst));
 
             m_Initialized = true;
         }

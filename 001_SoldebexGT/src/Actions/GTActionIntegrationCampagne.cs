@@ -313,11 +313,11 @@ namespace Soldebex.GT.Actions
                 if (newCD.EEF == ExportErrorFormat.eefStringOverride)
                     newCD.EEFStringOverride = XmlUtils.ReadXmlEltStr(compartment, "eefString");
 
-                var integraditon = compartment.Element("Integration");
-                if (integraditon != null)
+                var integrationNode = compartment.Element("Integration");
+                if (integrationNode != null)
                 {
-                    newCD.ImportMethod = IntegrationMethod.GetNewMethod(XmlUtils.ReadXmlAttrInt32(integraditon, "type"), dbCli);
-                    newCD.ImportMethod.LoadFromXml(integraditon, m_ExportParams.Mode);
+                    newCD.ImportMethod = IntegrationMethod.GetNewMethod(XmlUtils.ReadXmlAttrInt32(integrationNode, "type"), dbCli);
+                    newCD.ImportMethod.LoadFromXml(integrationNode, m_ExportParams.Mode);
                 }
                 else
                     throw new EGtActionInvalidConfig("No integration method for compartment {0}", newCD.Compartment.ToString());
@@ -355,7 +355,7 @@ namespace Soldebex.GT.Actions
 
         public override int ActionBit()
         {
-            return 41;
+            return GtCommandConsts.BIT_EXECUTE_ACTION_INTEGRATION;
         }
 
         public override string Prepare(string AParams)
@@ -594,7 +594,7 @@ namespace Soldebex.GT.Actions
                                   @"AND A.QANS_VALIDATIONSTATUS <> {5}",
                                   dbCal.GTTableName(GTDBConsts.GTTable.Answer), dbCal.GTTableName(GTDBConsts.GTTable.QstSent),
                                   dbCal.GTTableName(GTDBConsts.GTTable.CampagneSent),
-                                  Model.Id, CSntId, 3);
+                                  Model.Id, CSntId, (int)AnswerValidationStatus.Draft);
                 GTEnvironment.Instance.AddToLog(LogLevel.Debug, "Integration: all answers");
             }
 
@@ -730,7 +730,7 @@ namespace Soldebex.GT.Actions
         List<CampaignSentData> GetCampaignSent()
         {
             GTEnvironment.Instance.AddToLog(LogLevel.Debug, "GetCampaignSent");
-            string sqlName;
+            string modelName;
 
             string statement;
             byte[] qstBlob;
@@ -742,9 +742,9 @@ namespace Soldebex.GT.Actions
                 {
                     if (!mdlReader.Read())
                         throw new EGtCalDataNotFound("Cannot find model {0}", Model.Id);
-                    sqlName = Convert.ToString(mdlReader.GetValue(0));
+                    modelName = Convert.ToString(mdlReader.GetValue(0));
                     if (Convert.ToInt32(mdlReader.GetValue(1)) != Modele.MODELE_QST)
-                        throw new EGtCalDataTypeMismatch("Model '{0}' is not a questionnaire", sqlName);
+                        throw new EGtCalDataTypeMismatch("Model '{0}' is not a questionnaire", modelName);
                     qstBlob = (byte[])mdlReader.GetValue(2);
                 }
             }
@@ -1003,7 +1003,7 @@ namespace Soldebex.GT.Actions
         CsvColumnOrganized<object> BuildCompartementCsv(CampaignSentData ACmpData, ExportErrorFormat AEEF, string AErrorStringOverride, out string AColDateSentName, List<string> AListSavedPJPath, List<string> ADestinationColumns, DateTime actStartTime)
         {
             AColDateSentName = "";
-            string sqlSoldebexDateArreteCol = null;
+            string soldebexDateArreteColName = null;
             const string DATESENT_PREFIX = SOLDEBEX_COL_DATESENT;
             CsvColumnOrganized<string> csv = new CsvColumnOrganized<string>(false);//main sert à fusionner, l'ordre des colonnes dans le fichier csv n'est donc pas important.
             Dictionary<string, Component> branchComponents = new Dictionary<string, Component>();
@@ -1114,7 +1114,7 @@ namespace Soldebex.GT.Actions
                 csvCol.Tag += COL_TYPE_SOLDEBEX;
 
                 if (kvp.Key == SoldebexColumn.DateArrete)
-                    sqlSoldebexDateArreteCol = csvCol.Header;
+                    soldebexDateArreteColName = csvCol.Header;
             }
             #endregion
 
@@ -1465,9 +1465,9 @@ namespace Soldebex.GT.Actions
             colDateArrete = csv.GetColumn("Date_Arrete");
             TagDateFormatToCsvColumn(colDateArrete, true);
 
-            if (!string.IsNullOrEmpty(sqlSoldebexDateArreteCol))
+            if (!string.IsNullOrEmpty(soldebexDateArreteColName))
             {
-                var col = csv.GetColumn(sqlSoldebexDateArreteCol);
+                var col = csv.GetColumn(soldebexDateArreteColName);
                 if (col != colDateArrete)
                 {
                     col.ClearValues();
@@ -1531,15 +1531,15 @@ namespace Soldebex.GT.Actions
 
         CsvColumnOrganized<object> ProcessLastAnswerAxes(CsvColumnOrganized<object> ACsv, List<string> ALastResponseAxes, string AColDateSentName)
         {
-            var colDateSentName = ACsv.GetColumn(AColDateSentName);
-            List<int> idxInttList = new List<int>();
+            var colDateSent = ACsv.GetColumn(AColDateSentName);
+            List<int> axisColIndexes = new List<int>();
 
             foreach (var axeName in ALastResponseAxes)
             {
                 var colIdx = ACsv.GetColumnIndex(axeName);
                 if (colIdx < 0)
                     throw new EGtException("Last answer axis {0} not in CSV", axeName);
-                idxInttList.Add(colIdx);
+                axisColIndexes.Add(colIdx);
             }
 
             // Rows are grouped by the values of the last-answer axes only; the comparer compares
@@ -1550,17 +1550,17 @@ namespace Soldebex.GT.Actions
             Dictionary<object[], DateSentWithLinesIndicies> map = new Dictionary<object[], DateSentWithLinesIndicies>(ComparerUtils.ObjectArrayComparer);
 
             int totalLines = ACsv.GetRowCount();
-            int wholeAxisCount = idxInttList.Count;
+            int wholeAxisCount = axisColIndexes.Count;
             for (int line = 0; line < totalLines; line++)
             {
                 // A new array is built for every line because it becomes the dictionary key;
                 // reusing one array would change keys already stored in the map.
                 var row = new object[wholeAxisCount];
-                var dateSent = Convert.ToDateTime(colDateSentName.GetValue(line));
+                var dateSent = Convert.ToDateTime(colDateSent.GetValue(line));
 
                 for (int i = 0; i < wholeAxisCount; i++)
                 {
-                    var colIdx = idxInttList[i];
+                    var colIdx = axisColIndexes[i];
                     row[i] = ACsv.Columns[colIdx].GetValue(line);
                 }
 

@@ -788,11 +788,11 @@ namespace Soldebex.GT.Actions
                 out persoResult);
             // RunQstTools logs and throws for any non-zero result other than 500, so only 500
             // (personalization errors) reaches this branch.
-            if (lRes != 0)      //currently, what could be issues from the perso process are: If there is a perso error which stop everything (html chart)                
+            if (lRes != ExternProcess.RUN_SUCCESS)      //currently, what could be issues from the perso process are: If there is a perso error which stop everything (html chart)                
             {
                 // A result of 500 means personalization errors. They either fail the whole launch
                 // or are only logged as a warning, depending on persoErrorsAsErrors.
-                if (lRes == 500)        //if there are perso errors which could be just some empty value in some place
+                if (lRes == ExternProcess.RUN_WARNING_PERSO_ERRORS)        //if there are perso errors which could be just some empty value in some place
                 {
                     StringBuilder sbWarningErreurPerso = new StringBuilder(string.Format("Personalization errors for item {0}: \n", lEntity));
                     var list = ExtractPersoErrors(persoResult);
@@ -991,17 +991,17 @@ namespace Soldebex.GT.Actions
         public bool IsRestitution()
         {
             // The base action type is 0, so this is false unless a subclass overrides ActionType.
-            return this.ActionType() == 7;
+            return this.ActionType() == ACT_LAUNCH_RST;
         }
 
         public override int ActionType()
         {
-            return 0;
+            return ACT_LAUNCH_CAMP;
         }
 
         public override int ActionBit()
         {
-            return 40; //1 no transpo, 2 qst transpo, 8 xlsx transpo
+            return GtCommandConsts.BIT_EXECUTE_ACTION_LCTCAMP; //1 no transpo, 2 qst transpo, 8 xlsx transpo
         }
 
         /// <summary>
@@ -1284,8 +1284,8 @@ namespace Soldebex.GT.Actions
                 ExecutionCampagne lExCamp = new ExecutionCampagne();
                 SMTPSender lSender = new SMTPSender();
 
-                List<long> lQTePo = new List<long>();
-                List<long> lCeTeMe = new List<long>();
+                List<long> lQstSentIds = new List<long>();
+                List<long> lChatItemIds = new List<long>();
                 List<long> lNoti = new List<long>();
 
                 //Loading
@@ -1311,12 +1311,12 @@ namespace Soldebex.GT.Actions
                 lExCamp.InsertIntoDB(this.dbCal);
 
                 // Qsts sent
-                HashSet<long> lPprvUsrs = new HashSet<long>();
+                HashSet<long> lProcessedUsrIds = new HashSet<long>();
                 foreach (KeyValuePair<long, QstToSend> lPair in lQstList)
                 {
                     QstToSend lQst = lPair.Value;
                     lQst.InsertIntoDB(this.dbCal, lExCamp);
-                    lQTePo.Add(lQst.QId);
+                    lQstSentIds.Add(lQst.QId);
                     string modelMailRightFound = String.Empty;
                     foreach (string email in lQst.EMail.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
@@ -1325,9 +1325,9 @@ namespace Soldebex.GT.Actions
                         // Each user is handled once per campaign, even if they appear on several
                         // questionnaires or addresses. Unknown addresses, with id 0 or less, get
                         // no rights or notification.
-                        if ((user > 0) && (!lPprvUsrs.Contains(user)))
+                        if ((user > 0) && (!lProcessedUsrIds.Contains(user)))
                         {
-                            lPprvUsrs.Add(user);
+                            lProcessedUsrIds.Add(user);
                             if (!User.hasPrivilegeForModel(this.dbCal, user, this.Model.Id, UserPrivilege.REPLIER))
                             {
                                 using (GT.Database.DBCommand lcmd = this.dbCal.CreateInsertCommand(GTDBConsts.GTTable.LMGU ,new string[]{"USR_ID", "MDL_ID", "GRP_ID"}))
@@ -1388,12 +1388,12 @@ namespace Soldebex.GT.Actions
                         // Without a session user, the chat item source is user 0.
                         long lChatUsrId = ((this.m_Session != null) && (this.m_Session.User != null)) ? this.m_Session.User.Id : 0;
                         ChatItem lNewItem = new ChatItem(lExCamp.Id, lChatUsrId, lQst.KVValues, lQst.QId, Message.RemoveFooter(existingItems[0].OriginalBody), ChatItem.ChatItemType.LancementPublication);
-                        lCeTeMe.Add(lNewItem.InsertDB(this.dbCal));
+                        lChatItemIds.Add(lNewItem.InsertDB(this.dbCal));
                         lCVs.Add(lQst.KVValues.GetSortedValidation());
                     }
                 }
             }
-                Soldebex.GT.GtOnline.MigrationRequest.MigrateNewPublication(lExCamp.Id, lCeTeMe.ToArray(), lNoti.ToArray(), lQTePo.ToArray(), null);
+                Soldebex.GT.GtOnline.MigrationRequest.MigrateNewPublication(lExCamp.Id, lChatItemIds.ToArray(), lNoti.ToArray(), lQstSentIds.ToArray(), null);
 
                 Dictionary<long, bool> lResults;
                 int lRes = lSender.Send(out lResults);

@@ -37,14 +37,14 @@ namespace Soldebex.GT.Actions {
         /// <summary>
         /// Retourne le mot de 32 bits répresentant les droits nécessaires pour exécuter l'action.
         /// </summary>
-        /// <returns>Valeur correspondant au bit ubCalQstOpenClose</returns>
-        public override int ActionBit() { return 62; }
+        /// <returns>Valeur correspondant au bit GtCommandConsts.BIT_CLOSE_QST</returns>
+        public override int ActionBit() { return GtCommandConsts.BIT_CLOSE_QST; }
 
         /// <summary>
         /// Retourne le type de l'action.
         /// </summary>
         /// <returns>Valeur correspondant au type d'action d'ouverture/fermeture de questionnaires</returns>
-        public override int ActionType() { return 11; }
+        public override int ActionType() { return ACT_OPEN_CLOSE_QST; }
 
         /// <summary>
         /// Charge la configuration de l'action spécifique en provenance de la base de données. Appelle ensuite la méthode LoadConfig
@@ -108,20 +108,20 @@ namespace Soldebex.GT.Actions {
                     if ((m_SelectedValues == null) || m_SelectedValues.Contains(line))
                         filtredKernel.Add(line.GetSortedByUsage(ColumnUsage.cuAxeDiffusion));
                 }
-                string sqlKVA = dbCal.SQLMakeParam("CSNT_DATEARRETE");
-                List<long> campNum = new List<long>();
+                string dateArreteParam = dbCal.SQLMakeParam("CSNT_DATEARRETE");
+                List<long> campaignIds = new List<long>();
                 using (var cmd = dbCal.CreateCommand(String.Format("SELECT CSNT_ID FROM {0} WHERE MDL_ID = {1} AND CSNT_DATEARRETE = {2}",
-                    dbCal.GTTableName(GTDBConsts.GTTable.CampagneSent), Model.Id, sqlKVA))) {
+                    dbCal.GTTableName(GTDBConsts.GTTable.CampagneSent), Model.Id, dateArreteParam))) {
                     // The date is passed as a bound parameter, truncated to the day to match the
                     // day-only values in CSNT_DATEARRETE.
-                    cmd.AddParameter(sqlKVA, m_DateArrete.Date);
+                    cmd.AddParameter(dateArreteParam, m_DateArrete.Date);
                     using (DbDataReader reader = cmd.ExecuteReader()) {
                         while (reader.Read()) {
-                            campNum.Add(Convert.ToInt64(reader.GetValue(0)));
+                            campaignIds.Add(Convert.ToInt64(reader.GetValue(0)));
                         }
                         // No campaign for that model and date is an error, which also keeps the IN
                         // list below from being empty.
-                        if (campNum.Count == 0)
+                        if (campaignIds.Count == 0)
                             throw new EGtAction("No campaign for the Model {0} and statment date {1}",
                                 Model.Name, m_DateArrete);
                     }
@@ -130,7 +130,7 @@ namespace Soldebex.GT.Actions {
                 using (DBCommand cmd = dbCal.CreateCommand(String.Format("SELECT Q.QSNT_ID, C.MDL_ID, Q.QSNT_KV_AXES_VALUES " +
                     "FROM {0} Q INNER JOIN {1} C ON C.CSNT_ID = Q.CSNT_ID WHERE C.CSNT_ID IN ({2})",
                     dbCal.GTTableName(GTDBConsts.GTTable.QstSent), dbCal.GTTableName(GTDBConsts.GTTable.CampagneSent),
-                    String.Join(",", campNum.ConvertAll<String>(delegate(long i) { return i.ToString(); }))))) {
+                    String.Join(",", campaignIds.ConvertAll<String>(delegate(long i) { return i.ToString(); }))))) {
                     using (DbDataReader reader = cmd.ExecuteReader()) {
                         while (reader.Read()) {
                             long qstsId = Convert.ToInt64(reader.GetValue(0));

@@ -468,7 +468,6 @@ namespace Soldebex.GT.Actions
 
             DiagnosticLancement.CheckAddValAxesFormOrEdit(m_Kernel, Qst);
             DiagnosticLancement.CheckDiffusionCase(m_Kernel, m_SelectedValues);
-            // 1 - 4 End
             foreach (CompartmentData data in m_CompartmentsDatas)
                 Diagnostic.CheckTableContainsAtLeastOneSpecificAxis(data.Compartment, data.SrcTable);
 

@@ -174,12 +174,12 @@ namespace Soldebex.GT.Actions
 
         public override int ActionType()
         {
-            return 3;
+            return ACT_RELANCE_CAMP;
         }
 
         public override int ActionBit()
         {
-            return 43;
+            return GtCommandConsts.BIT_EXECUTE_ACTION_RELANCE;
         }
 
         public static byte[] EmptyConfig()
@@ -246,7 +246,7 @@ namespace Soldebex.GT.Actions
                 = FilteredAnswers.ToValItemsDictionary(answers.GetAnswerDatas(m_DateArrete, 
                     FilteredAnswers.FilterStatus.Accepted, false, false, true, false));
 
-            List<EntiteInfo> m_ValuesMetaInfo = new List<EntiteInfo>();
+            List<EntiteInfo> valuesMetaInfo = new List<EntiteInfo>();
 
             foreach (KeyValuePair<object[], List<FilteredAnswers.AnswerData>> pair in ADic)
             {
@@ -262,7 +262,7 @@ namespace Soldebex.GT.Actions
                         EntiteInfo ei = new EntiteInfo(FilteredAnswers.GetGlobalStatus(pair.Value),
                             datas.KVValues, FilteredAnswers.HasAnswers(pair.Value),
                             lastChange.ValidationStatus, lastChange.ValidationTime);
-                        m_ValuesMetaInfo.Add(ei);
+                        valuesMetaInfo.Add(ei);
                     }
                 }
             }
@@ -277,9 +277,9 @@ namespace Soldebex.GT.Actions
             AWriter.WriteStartElement("Columns");
             // Column nodes are written from the first entity's values only; an empty list writes an
             // empty Columns node.
-            for (int i = 0; i < Math.Min(1, m_ValuesMetaInfo.Count); i++)
+            for (int i = 0; i < Math.Min(1, valuesMetaInfo.Count); i++)
             {
-                AxesValues vals = m_ValuesMetaInfo[i].Values.GetSortedValidation();
+                AxesValues vals = valuesMetaInfo[i].Values.GetSortedValidation();
                 for (int j = 0; j < vals.Count; j++)
                 {
                     AxisValue val = vals[j];
@@ -294,10 +294,10 @@ namespace Soldebex.GT.Actions
             AWriter.WriteFullEndElement();
 
             AWriter.WriteStartElement("List");
-            for (int idx = 0; idx < m_ValuesMetaInfo.Count; idx++)
+            for (int idx = 0; idx < valuesMetaInfo.Count; idx++)
             {
                 // The index written as Idx is the entity's position in this list.
-                m_ValuesMetaInfo[idx].SaveToXml(AWriter, idx);
+                valuesMetaInfo[idx].SaveToXml(AWriter, idx);
             }
             AWriter.WriteFullEndElement();
             #endregion
@@ -395,9 +395,9 @@ namespace Soldebex.GT.Actions
                             }
                         }
 
-                        foreach (XElement aIdElt in xelIdList.Elements("QId"))
+                        foreach (XElement qIdElt in xelIdList.Elements("QId"))
                         {
-                            long qid = Convert.ToInt64(aIdElt.Value);
+                            long qid = Convert.ToInt64(qIdElt.Value);
                             if (!m_QIds.Contains(qid))
                             {
                                 m_QIds.Add(qid);
@@ -564,8 +564,8 @@ namespace Soldebex.GT.Actions
                     return;
                 }
 
-                string intmpZip = ATmpLocation + "\\Sending.xml";
-                sender.SaveItemsToXml(intmpZip);
+                string sendingPath = ATmpLocation + "\\Sending.xml";
+                sender.SaveItemsToXml(sendingPath);
 
                 // Commit happens before sending, so the recorded chat items and notifications
                 // remain even when mail delivery fails.

@@ -54,10 +54,10 @@ namespace Soldebex.GT.Actions
         /// </summary>
         public override int ActionBit()
         {
-            return 49;
+            return GtCommandConsts.BIT_EXECUTE_ACTION_REMOVE_ANSWER_RIGHTS;
         }
 
-        public override int ActionType() { return 10; }
+        public override int ActionType() { return ACT_REMOVE_ANS_RIGHTS; }
 
         /// <summary>
         /// retrait des droits de saisie de réponses

@@ -123,12 +123,12 @@ namespace Soldebex.GT.Actions
 
         public override int ActionType()
         {
-            return 6;
+            return ACT_RESTITUTION_QST;
         }
 
         public override int ActionBit()
         {
-            return 46;
+            return GtCommandConsts.BIT_EXECUTE_ACTION_RESTITUTION_QST;
         }
 
         public override void Execute(string ATmpLocation, string AAddParams, DateTime actStartTime)
@@ -347,11 +347,11 @@ namespace Soldebex.GT.Actions
             prms.DoXLSX = true;
             string ansMsg;
             int ret = ExternProcess.RunQstTools(QstToolsAction.taPerso, prms, out ansMsg);
-            if (ret != 0)
+            if (ret != RUN_SUCCESS)
             {
                 // Only exit code 500 is reported as a list of personalisation errors; other
                 // non-zero codes pass on without a message or an exception.
-                if (ret == 500)
+                if (ret == RUN_WARNING_PERSO_ERRORS)
                 {
                     StringBuilder sb = new StringBuilder(string.Format("Personalization errors for item {0}: \n", entity));
                     var errors = ExtractPersoErrors(ansMsg);
@@ -429,15 +429,15 @@ namespace Soldebex.GT.Actions
             bool exists = false;
             var strBld = new StringBuilder();
             // initialize hashtable
-            foreach (var grenItem in AGeneratedFiles.Values)
+            foreach (var generatedFile in AGeneratedFiles.Values)
             {
                 List<GeneratedFile> itemList;
-                if (!hash.TryGetValue(grenItem.DestFileName, out itemList))
+                if (!hash.TryGetValue(generatedFile.DestFileName, out itemList))
                 {
                     itemList = new List<GeneratedFile>();
-                    hash.Add(grenItem.DestFileName, itemList);
+                    hash.Add(generatedFile.DestFileName, itemList);
                 }
-                itemList.Add(grenItem);
+                itemList.Add(generatedFile);
             }
             // more than one item in list => duplicate
             foreach (var kvPair in hash)
@@ -526,32 +526,32 @@ namespace Soldebex.GT.Actions
                 {
                     // parcours liste.
                     var doneFiles = new HashSet<long>();
-                    foreach (var danyrFile in generatedFiles.Values)
+                    foreach (var generatedFile in generatedFiles.Values)
                     {
-                        if (!doneFiles.Contains(danyrFile.Id))
+                        if (!doneFiles.Contains(generatedFile.Id))
                         {
-                            doneFiles.Add(danyrFile.Id);
+                            doneFiles.Add(generatedFile.Id);
                             totalCpAtt++;
-                            string attFile = danyrFile.GetSrcFilePath(tmpLocation);
+                            string attFile = generatedFile.GetSrcFilePath(tmpLocation);
                             if (m_DoZipCopiedFiles)
                             {
                                 attFile = Path.ChangeExtension(attFile, ZIP_EXT);
                                 // The destination takes the .zip extension to match the archive
                                 // that is being copied.
-                                danyrFile.DestFileName = Path.ChangeExtension(danyrFile.DestFileName, ZIP_EXT);
+                                generatedFile.DestFileName = Path.ChangeExtension(generatedFile.DestFileName, ZIP_EXT);
                             }
                             try
                             {
-                                var destDir = IOUtils.GetDirectory(danyrFile.DestFileName);
+                                var destDir = IOUtils.GetDirectory(generatedFile.DestFileName);
                                 if (!Directory.Exists(destDir))
                                     IOUtils.CreateDirectory(destDir, false);
-                                File.Copy(attFile, danyrFile.DestFileName, true);
+                                File.Copy(attFile, generatedFile.DestFileName, true);
                                 totalCpFile++;
-                                GTEnvironment.Instance.AddToLog(Logs.LogLevel.Info, "File {0} copied to {1}", IOUtils.GetFileName(danyrFile.DestFileName), danyrFile.DestFileName);
+                                GTEnvironment.Instance.AddToLog(Logs.LogLevel.Info, "File {0} copied to {1}", IOUtils.GetFileName(generatedFile.DestFileName), generatedFile.DestFileName);
                             }
                             catch
                             {
-                                GTEnvironment.Instance.AddToLog(Logs.LogLevel.Warning, "Cannot copy file {0} to {1}", IOUtils.GetFileName(danyrFile.DestFileName), danyrFile.DestFileName);
+                                GTEnvironment.Instance.AddToLog(Logs.LogLevel.Warning, "Cannot copy file {0} to {1}", IOUtils.GetFileName(generatedFile.DestFileName), generatedFile.DestFileName);
                             }
                         }
                     }
@@ -582,7 +582,7 @@ namespace Soldebex.GT.Actions
 
         public override string GetPreviewXml(string ATmpLocation)
         {
-            var fullPath = ATmpLocation + @"\GeneratedFiles.xml";
+            var fullPath = ATmpLocation + @"\" + GENERATEDFILES_FILENAME;
             if (!File.Exists(fullPath))
                 throw new EGtCalDataCantFindFile(fullPath);
             return StringUtils.FileToString(fullPath);
@@ -590,7 +590,7 @@ namespace Soldebex.GT.Actions
 
         public override string GetPreviewItemXml(string ATmpLocation, long AId)
         {
-            var genFilesPath = ATmpLocation + @"\GeneratedFiles.xml";
+            var genFilesPath = ATmpLocation + @"\" + GENERATEDFILES_FILENAME;
             if (!File.Exists(genFilesPath))
                 throw new EGtCalDataCantFindFile(genFilesPath);
             GeneratedFileList genFileList = new GeneratedFileList();

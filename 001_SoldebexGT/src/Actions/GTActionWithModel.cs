@@ -110,7 +110,7 @@ namespace Soldebex.GT.Actions
         protected Message GetMessageDefault(MessageType AType)
         {
             Message msg;
-            msg = msg = Message.GetFirstMessage(this.dbCal, AType, this.Model.Id);
+            msg = Message.GetFirstMessage(this.dbCal, AType, this.Model.Id);
             if (msg == null)
                 throw new EGtCalDataNotFound("No message for action {0}", this.Name);
 

@@ -135,12 +135,12 @@ namespace Soldebex.GT.Actions
 
 		public override int ActionType()
 		{
-			return 2;
+			return ACT_XLCAL_SIMPLE;
 		}
 
 		public override int ActionBit()
 		{
-			return 42;
+			return GtCommandConsts.BIT_EXECUTE_ACTION_SIMPLEXLCAL;
 		}
 
         #region Prepare
@@ -339,13 +339,13 @@ namespace Soldebex.GT.Actions
                 AxesValues axes = m_Kernel.LineToKeyAxesValues(i);
                 if ((m_SelectedValues != null) && !m_SelectedValues.ContainsKey(axes))
                     continue;
-                object[] adiLine = m_Kernel.Lines[i];
+                object[] kernelLine = m_Kernel.Lines[i];
                 string[] key = new string[c];
                 for (int j = 0; j < c; ++j)
                 {
                     // Throws if a cutting axis is not a kernel column; LoadFromXml only checks
                     // that the axes are diffusion axes.
-                    object o = adiLine[dctIndAxis[m_AxeDecoupeXLS[j]] ];
+                    object o = kernelLine[dctIndAxis[m_AxeDecoupeXLS[j]] ];
                     if (o == null)
                         key[j] = "";
                     else
@@ -541,7 +541,7 @@ namespace Soldebex.GT.Actions
 					return;
 				}
 
-				SMTPSender res = new SMTPSender();
+				SMTPSender sender = new SMTPSender();
 				GeneratedFileList newGenFiles = new GeneratedFileList();
 
 				string[] cols = m_Kernel.TableColumns.ToStrings().ToArray();
@@ -611,7 +611,7 @@ namespace Soldebex.GT.Actions
 							genFileName
 							);
 
-						res.Items.Add(item);
+						sender.Items.Add(item);
 
 						// Update AttachName
 						GeneratedFile newGenFile = new GeneratedFile();
@@ -628,9 +628,9 @@ namespace Soldebex.GT.Actions
 					}
 				}
 
-				res.TestAddresses();
+				sender.TestAddresses();
 
-				res.SaveItemsToXml(ATmpLocation + @"\Sending.xml");
+				sender.SaveItemsToXml(ATmpLocation + @"\Sending.xml");
 
 				// When mails are sent, this list replaces the per-file list, holding one entry per
 				// recipient instead of one per combination.
@@ -736,8 +736,8 @@ namespace Soldebex.GT.Actions
 				{
 					sender.LoadItemsFromXml(sendFile);
 
-                    Dictionary<long, bool> RedirectedTo;
-					mailsSended = sender.Send(out RedirectedTo);
+                    Dictionary<long, bool> sendResults;
+					mailsSended = sender.Send(out sendResults);
 					GTEnvironment.Instance.AddToLog(LogLevel.Info, "{0}/{1} mails sent.", mailsSended, sender.Items.Count);
 				}
 
@@ -833,7 +833,7 @@ namespace Soldebex.GT.Actions
             m_DoWriteFiles = XmlUtils.ReadXmlEltBool(paramsNode, "DoWriteFiles");
             m_DoZipMailFiles = XmlUtils.ReadXmlEltBool(paramsNode, "DoZipFiles", true);
             m_DoZipCopiedFiles = XmlUtils.ReadXmlEltBool(paramsNode, "DoZipCopiedFiles");
-            m_Format = (RestitFormat)XmlUtils.ReadXmlEltInt32(paramsNode, "Format", 1);
+            m_Format = (RestitFormat)XmlUtils.ReadXmlEltInt32(paramsNode, "Format", (int)RestitFormat.XLS);
 
             if (m_AxeDecoupeXLS == null)
                 throw new EGtActionInvalidConfig("Invalid path: {0}", m_FullGeneratedFilesPath);

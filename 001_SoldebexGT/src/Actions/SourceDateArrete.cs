@@ -62,11 +62,11 @@ namespace Soldebex.GT.Actions
 
             using (var cmd = m_Table.DB.CreateCommand(String.Format("SELECT {0} FROM {1}", m_Table.DDLColName(m_Column.Name), m_Table.DDLTableName()))) {
 
-                object ooo = cmd.ExecuteScalar();
+                object rawDate = cmd.ExecuteScalar();
 
                 // A database NULL raises the no-date error, kept separate from a value that cannot
                 // be converted.
-                if (ooo == null || Convert.IsDBNull(ooo))
+                if (rawDate == null || Convert.IsDBNull(rawDate))
                 {
                     throw new EGtCliDataNoDateArrete("DateArrete from table {0} column {1} is null", m_Table.Name, m_Column.Name);
                 }
@@ -74,7 +74,7 @@ namespace Soldebex.GT.Actions
                 DateTime da;
                 try
                 {
-                    da = Convert.ToDateTime(ooo);
+                    da = Convert.ToDateTime(rawDate);
                     da = da.Date;
                     return da;
                 }

@@ -321,30 +321,30 @@ namespace Soldebex.GT
     /// </summary>
     public static Message FromXml(XElement AElement, long ANewId)
     {
-      Message huh = new Message((MessageType)XmlUtils.ReadXmlAttrInt32(AElement, "Type"));
-      huh.m_Id = ANewId > 0 ? ANewId : XmlUtils.ReadXmlAttrInt64(AElement, "Id");
-      huh.Name = XmlUtils.ReadXmlAttrStr(AElement, "Name");
-      huh.m_Subject = XmlUtils.ReadXmlEltStr(AElement, "Subject");
-      huh.m_BodyText = XmlUtils.ReadXmlEltStr(AElement, "BodyText");
-      huh.m_CC = XmlUtils.ReadXmlEltStr(AElement, "CC");
-      huh.m_BCC = XmlUtils.ReadXmlEltStr(AElement, "BCC");
-      huh.m_ReplyTo = XmlUtils.ReadXmlEltStr(AElement, "ReplyTo");
-      huh.m_To_Override = XmlUtils.ReadXmlEltStr(AElement, "ToOverride");
-      XElement automadchin = AElement.Element("Auto");
-      if( automadchin != null )
+      Message msg = new Message((MessageType)XmlUtils.ReadXmlAttrInt32(AElement, "Type"));
+      msg.m_Id = ANewId > 0 ? ANewId : XmlUtils.ReadXmlAttrInt64(AElement, "Id");
+      msg.Name = XmlUtils.ReadXmlAttrStr(AElement, "Name");
+      msg.m_Subject = XmlUtils.ReadXmlEltStr(AElement, "Subject");
+      msg.m_BodyText = XmlUtils.ReadXmlEltStr(AElement, "BodyText");
+      msg.m_CC = XmlUtils.ReadXmlEltStr(AElement, "CC");
+      msg.m_BCC = XmlUtils.ReadXmlEltStr(AElement, "BCC");
+      msg.m_ReplyTo = XmlUtils.ReadXmlEltStr(AElement, "ReplyTo");
+      msg.m_To_Override = XmlUtils.ReadXmlEltStr(AElement, "ToOverride");
+      XElement autoElt = AElement.Element("Auto");
+      if( autoElt != null )
       {
-        huh.m_AutoTo  = (MessageAutoTo)XmlUtils.ReadXmlAttrInt32(automadchin, "To");
-        huh.m_AutoCC  = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(automadchin, "CC");
-        huh.m_AutoBCC = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(automadchin, "BCC");
+        msg.m_AutoTo  = (MessageAutoTo)XmlUtils.ReadXmlAttrInt32(autoElt, "To");
+        msg.m_AutoCC  = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(autoElt, "CC");
+        msg.m_AutoBCC = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(autoElt, "BCC");
       }
       // The check must run after the correction. The correction may clear ToOverride, and only an
       // Overrided AutoTo that is left without an address is rejected.
-      huh.CorrectAccordingToType();
+      msg.CorrectAccordingToType();
 
-      if( huh.AutoTo == MessageAutoTo.Overrided && string.IsNullOrEmpty(huh.ToOverride) )
-        throw new EGtCalDataMessageNullOverrideTo("Invalid message {0}: ToOverride field empty", huh.Name);
+      if( msg.AutoTo == MessageAutoTo.Overrided && string.IsNullOrEmpty(msg.ToOverride) )
+        throw new EGtCalDataMessageNullOverrideTo("Invalid message {0}: ToOverride field empty", msg.Name);
 
-      return huh;
+      return msg;
     }
 	
     public class CCInfo {
@@ -410,21 +410,21 @@ namespace Soldebex.GT
     /// </summary>
     public SMTPSender.Item CreateItem(String[] AColNames, Object[] AValues, List<SysVar> ASysVars, bool ACheckPubURL)
     {
-      SMTPSender.Item huh = new SMTPSender.Item();
+      SMTPSender.Item item = new SMTPSender.Item();
       Boolean subCheck;
-      huh.Subject = TagUtils.UnTag(m_Subject, AColNames, AValues, ASysVars, out subCheck);
+      item.Subject = TagUtils.UnTag(m_Subject, AColNames, AValues, ASysVars, out subCheck);
       Boolean exists;
-      huh.BodyText = TagUtils.UnTag(m_BodyText, AColNames, AValues, ASysVars, out exists);
+      item.BodyText = TagUtils.UnTag(m_BodyText, AColNames, AValues, ASysVars, out exists);
       // Keeps the unencoded body text apart from BodyText.
-      huh.OriginalBody = String.Copy(huh.BodyText); // for encoding
+      item.OriginalBody = String.Copy(item.BodyText); // for encoding
       // The flag checked here comes from the body, so a PUBLISH_URL tag that appears only in the
       // subject does not count.
       if (ACheckPubURL && !exists)
         throw new EGtActionInvalidConfig( "Launch message body does not contains {0}", TagUtils.Tag( "PUBLISH_URL" ));
-      huh.CC = CleanRecipients(TagUtils.UnTag(m_CC, AColNames, AValues, ASysVars, out exists));
-      huh.BCC = CleanRecipients(TagUtils.UnTag(m_BCC, AColNames, AValues, ASysVars, out exists));
-      huh.ReplyTo = CleanRecipients(TagUtils.UnTag(m_ReplyTo, AColNames, AValues, ASysVars, out exists));
-      return huh;
+      item.CC = CleanRecipients(TagUtils.UnTag(m_CC, AColNames, AValues, ASysVars, out exists));
+      item.BCC = CleanRecipients(TagUtils.UnTag(m_BCC, AColNames, AValues, ASysVars, out exists));
+      item.ReplyTo = CleanRecipients(TagUtils.UnTag(m_ReplyTo, AColNames, AValues, ASysVars, out exists));
+      return item;
     }
     
     public SMTPSender.Item CreateItemWithAuto(String ACorres, String AAnswerer, CCInfo ACCInfo, AxesValues ASent, AxesValues AReceived, List<SysVar> ASysVars)
@@ -432,11 +432,11 @@ namespace Soldebex.GT
       // The merge order here is Sent then Received, while CreateItemWithAutoForEach uses Received
       // then Sent.
       AxesValues axV = AxesValues.Merge(ASent, AReceived);
-      SMTPSender.Item huh = CreateItem(axV.GetColumns(), axV.GetValues(), ASysVars, false);
+      SMTPSender.Item item = CreateItem(axV.GetColumns(), axV.GetValues(), ASysVars, false);
 
       HashSet<String> toDest = ProcessTo(ACorres, AAnswerer, m_AutoTo);
-      SetToAndCCAndBCC(huh, ACCInfo, toDest);
-      return huh;
+      SetToAndCCAndBCC(item, ACCInfo, toDest);
+      return item;
     }
 
     /// <summary>
@@ -445,12 +445,12 @@ namespace Soldebex.GT
     public SMTPSender.Item CreateItemWithAutoForEach(String ATo, CCInfo ACCInfo, AxesValues ASent, AxesValues AReceived, List<SysVar> ASysVars)
     {
       AxesValues axV = AxesValues.Merge(AReceived, ASent);
-      SMTPSender.Item huh = CreateItem(axV.GetColumns(), axV.GetValues(), ASysVars, false);
+      SMTPSender.Item item = CreateItem(axV.GetColumns(), axV.GetValues(), ASysVars, false);
 
       HashSet<String> toDest = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
       toDest.Add(ATo);
-      SetToAndCCAndBCC(huh, ACCInfo, toDest);
-      return huh;
+      SetToAndCCAndBCC(item, ACCInfo, toDest);
+      return item;
     }
     /* ____________________________________________ Readers ____________________________________________ */
 

@@ -568,14 +568,14 @@ public const char AXESFILTRANTS_SEP = ';';
             string arg = String.Format("Relance {0}", this.Name);
             // Action type 3 is the follow-up action. DeleteDB removes this type together with type
             // 4.
-            Actions.GTAction.InsertDB(ADB, AUser, arg, "", this.m_Id, 3, Actions.GTActionRelance.EmptyConfig(), 0L, false, false);
+            Actions.GTAction.InsertDB(ADB, AUser, arg, "", this.m_Id, Actions.GTAction.ACT_RELANCE_CAMP, Actions.GTActionRelance.EmptyConfig(), 0L, false, false);
         }
 
         public void InsertDefaultCloseCampAction(DB ADB, User AUser)
         {
             string arg = String.Format("Fermeture {0}", this.Name);
             // Action type 4 is the closing action created alongside the follow-up.
-            Actions.GTAction.InsertDB(ADB, AUser, arg, "", this.m_Id, 4, Actions.GTActionCloseCampaign.EmptyConfig(), 0L, false, false);
+            Actions.GTAction.InsertDB(ADB, AUser, arg, "", this.m_Id, Actions.GTAction.ACT_CLOSE_CAMP, Actions.GTActionCloseCampaign.EmptyConfig(), 0L, false, false);
         }
         public virtual void FromDB(DB ADB, long AMId, bool ALoadBlob, bool ALoadMessages, bool ALoadExcel)
         {
@@ -847,7 +847,7 @@ public const char AXESFILTRANTS_SEP = ';';
                 cmd.Parameters[p++].Value = this.Name;
                 cmd.Parameters[p++].Value = (m_PollSendFirst ? 1 : 0);
                 cmd.Parameters[p++].Value = (m_PollSendNext ? 1 : 0);
-                cmd.Parameters[p++].Value = (Object)iPollSendRefus;
+                cmd.Parameters[p++].Value = iPollSendRefus;
                 cmd.Parameters[p++].Value = AUser.Id;
                 cmd.Parameters[p++].Value = DateTime.UtcNow;
                 cmd.Parameters[p++].Value = (m_UserAddrValidation ? 1 : 0);
@@ -857,16 +857,16 @@ public const char AXESFILTRANTS_SEP = ';';
                     cmd.Parameters[p++].Value = m_BlobName;
                     cmd.Parameters[p++].Value = m_Blob;
                     cmd.Parameters[p++].Value = DateTime.UtcNow;
-                    cmd.Parameters[p++].Value = (Object)m_CompartmentsXML;
+                    cmd.Parameters[p++].Value = m_CompartmentsXML;
                     if( m_Preview != null)
                     {
-                        cmd.Parameters[p++].Value = (Object)m_Preview;
+                        cmd.Parameters[p++].Value = m_Preview;
                     }
                 }
 
                 if (m_Excel != null )
                 {
-                    cmd.Parameters[p++].Value = (Object)m_ExcelName;
+                    cmd.Parameters[p++].Value = m_ExcelName;
                     cmd.Parameters[p++].Value = m_Excel;
                     cmd.Parameters[p++].Value = DateTime.UtcNow;
                 }
@@ -918,17 +918,17 @@ public const char AXESFILTRANTS_SEP = ';';
                 cmd.Parameters[5].Value = UTCNow;
                 cmd.Parameters[6].Value = (m_PollSendFirst ? 1 : 0);
                 cmd.Parameters[7].Value = (m_PollSendNext ? 1 : 0);
-                cmd.Parameters[8].Value = (Object)iPollSendRefus;
-                cmd.Parameters[9].Value = (Object)m_CompartmentsXML;
+                cmd.Parameters[8].Value = iPollSendRefus;
+                cmd.Parameters[9].Value = m_CompartmentsXML;
                 cmd.Parameters[10].Value =AUser.Id;
                 cmd.Parameters[11].Value = UTCNow;
                 cmd.Parameters[12].Value = AUser.Id;
                 cmd.Parameters[13].Value = (m_UserAddrValidation ? 1 : 0);
-                cmd.Parameters[14].Value = (Object)m_ProjectId;
-                cmd.Parameters[15].Value = (Object)m_Preview;
-                cmd.Parameters[16].Value = (Object)m_Description;
-                cmd.Parameters[17].Value = (Object)m_ExcelName;
-                cmd.Parameters[18].Value = (Object)m_Excel;
+                cmd.Parameters[14].Value = m_ProjectId;
+                cmd.Parameters[15].Value = m_Preview;
+                cmd.Parameters[16].Value = m_Description;
+                cmd.Parameters[17].Value = m_ExcelName;
+                cmd.Parameters[18].Value = m_Excel;
                 // The Excel and file timestamps are set to the insert time, not to
                 // m_ExcelTimeStamp or m_FileTimeStamp.
                 cmd.Parameters[19].Value = DateTime.UtcNow;
@@ -959,7 +959,7 @@ public const char AXESFILTRANTS_SEP = ';';
         {
             // The default action types 4 and 3 are deleted first, so only other actions count as a
             // dependency in the check below.
-            using (DBCommand cmdAction = ADB.CreateCommand("DELETE FROM {0} WHERE (ACT_TYPE = {1} OR ACT_TYPE = {2}) AND MDL_ID = {3}", ADB.GTTableName(GTDBConsts.GTTable.Action), 4, 3, AMId))
+            using (DBCommand cmdAction = ADB.CreateCommand("DELETE FROM {0} WHERE (ACT_TYPE = {1} OR ACT_TYPE = {2}) AND MDL_ID = {3}", ADB.GTTableName(GTDBConsts.GTTable.Action), Actions.GTAction.ACT_CLOSE_CAMP, Actions.GTAction.ACT_RELANCE_CAMP, AMId))
             {
                 cmdAction.ExecuteNonQuery();
             }

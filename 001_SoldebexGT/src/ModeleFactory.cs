@@ -16,9 +16,9 @@ namespace Soldebex.GT
 		{
 			if (m_Initialized)
 				return;
-			m_ModelClasses.Add(-1,                                 typeof (Modele));
-			m_ModelClasses.Add(0,                                  typeof (ModeleQST));
-			m_ModelClasses.Add(1,                                  typeof (ModeleXLS));
+			m_ModelClasses.Add(Modele.MODELE_UKN,                  typeof (Modele));
+			m_ModelClasses.Add(Modele.MODELE_QST,                  typeof (ModeleQST));
+			m_ModelClasses.Add(Modele.MODELE_XL,                   typeof (ModeleXLS));
 			m_Initialized = true;
 		}
 

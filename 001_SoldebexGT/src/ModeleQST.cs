@@ -102,14 +102,14 @@ namespace Soldebex.GT
 
     public ModeleQST()
     {
-      m_Type = 0;
+      m_Type = MODELE_QST;
     }
 
     public override void FromDB(DB ADB, long AMId, bool ALoadBlob, bool ALoadMessages, bool ALoadExcel)
     {
       base.FromDB(ADB, AMId, ALoadBlob, ALoadMessages, ALoadExcel);
-      if (m_Type != 0)
-        throw new EGtCalDataTypeMismatch("Model type mismatch: {0} vs {1}", m_Type, 0);
+      if (m_Type != MODELE_QST)
+        throw new EGtCalDataTypeMismatch("Model type mismatch: {0} vs {1}", m_Type, MODELE_QST);
     }
 
     /// <summary>

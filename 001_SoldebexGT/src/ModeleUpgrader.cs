@@ -16,7 +16,7 @@ namespace Soldebex.GT
       // All ids are read first so the reader is closed before any update runs on the same
       // connection.
       List<long> mids = new List<long>();
-      using (DBCommand cmd = ADB.CreateCommand(string.Format("SELECT MDL_ID FROM {0} WHERE MDL_TYPE = {1}", ADB.GTTableName(GTDBConsts.GTTable.Modele), 0)))
+      using (DBCommand cmd = ADB.CreateCommand(string.Format("SELECT MDL_ID FROM {0} WHERE MDL_TYPE = {1}", ADB.GTTableName(GTDBConsts.GTTable.Modele), Modele.MODELE_QST)))
       {
         using (System.Data.Common.DbDataReader dr = cmd.ExecuteReader())
         {
@@ -26,7 +26,7 @@ namespace Soldebex.GT
       }
       foreach (long mid in mids)
       {
-        Modele m = ModeleFactory.GetNewModele(0);
+        Modele m = ModeleFactory.GetNewModele(Modele.MODELE_QST);
         m.FromDB(ADB, mid, true, true, false);
         m.PostProcessBlobFromXml();
         using (DBCommand cmd = ADB.CreateUpdateCommand(GTDBConsts.GTTable.Modele, "MDL_ID", mid,

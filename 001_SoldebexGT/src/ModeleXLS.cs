@@ -6,7 +6,7 @@ namespace Soldebex.GT
   {
     public ModeleXLS()
     {
-      m_Type = 1;
+      m_Type = MODELE_XL;
     }
 
     /// <summary>
@@ -16,8 +16,8 @@ namespace Soldebex.GT
     public override void FromDB(DB ADB, long AMId, bool ALoadBlob, bool ALoadMessages, bool ALoadExcel)
     {
       base.FromDB(ADB, AMId, ALoadBlob, ALoadMessages, ALoadExcel);
-      if (m_Type != 1)
-        throw new EGtCalDataTypeMismatch("Model type mismatch: {0} vs {1}", m_Type, 1);
+      if (m_Type != MODELE_XL)
+        throw new EGtCalDataTypeMismatch("Model type mismatch: {0} vs {1}", m_Type, MODELE_XL);
     }
   }
 }

@@ -63,7 +63,7 @@ namespace Soldebex.GT
 
     public bool IsAutomation()
     {
-      return m_ClientCode == 103;
+      return m_ClientCode == GtCommandConsts.CMD_SYS_LOGON_AUTOMATION;
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ namespace Soldebex.GT
           string userEMail = Convert.ToString(dr.GetValue(5));
           bool mustChangePwd = Convert.ToInt32(dr.GetValue(6)) != 0;
           int clientCode = Convert.ToInt32(dr.GetValue(7));
-          if ((BlockMustChangePwd && clientCode != 105) && mustChangePwd)
+          if ((BlockMustChangePwd && clientCode != GtCommandConsts.CMD_SYS_LOGON_OAUTH_GTCLIENT) && mustChangePwd)
             throw new EGtInvalidSession("User must change password first");
 
           // The reader is closed before the User is built, since the User constructor receives
@@ -284,24 +284,24 @@ namespace Soldebex.GT
     protected static bool CheckExistingSessionForUser(DB ADB, long userId, IPEndPoint AEndPoint, int AClientCode)
     {
       // Client codes 103 and 106 may always open one more session.
-      if ((AClientCode == 103) || (AClientCode == 106))
+      if ((AClientCode == GtCommandConsts.CMD_SYS_LOGON_AUTOMATION) || (AClientCode == GtCommandConsts.CMD_SYS_LOGON_GTONLINE))
         return false;
       bool userAlreadyConnected;
       // Codes 100, 102 and 105 share one slot: any open session with one of these codes blocks the
       // others.
-      if ((AClientCode == 102) || (AClientCode == 100) || (AClientCode == 105))
+      if ((AClientCode == GtCommandConsts.CMD_SYS_LOGON_GTWEB) || (AClientCode == GtCommandConsts.CMD_SYS_LOGON_GTCLIENT) || (AClientCode == GtCommandConsts.CMD_SYS_LOGON_OAUTH_GTCLIENT))
       {
         // Le bureau ENA et Ethnos peuvent partager une session ?
-        using (DBCommand cmd = ADB.CreateCommand(string.Format("SELECT COUNT(*) FROM {0} WHERE USR_ID = {1} AND (SES_CLIENTCODE = {2} OR SES_CLIENTCODE = {3} OR SES_CLIENTCODE = {4})", ADB.GTTableName(GTDBConsts.GTTable.Session), userId, 102, 100, 105)))
+        using (DBCommand cmd = ADB.CreateCommand(string.Format("SELECT COUNT(*) FROM {0} WHERE USR_ID = {1} AND (SES_CLIENTCODE = {2} OR SES_CLIENTCODE = {3} OR SES_CLIENTCODE = {4})", ADB.GTTableName(GTDBConsts.GTTable.Session), userId, GtCommandConsts.CMD_SYS_LOGON_GTWEB, GtCommandConsts.CMD_SYS_LOGON_GTCLIENT, GtCommandConsts.CMD_SYS_LOGON_OAUTH_GTCLIENT)))
         {
           object oCount = cmd.ExecuteScalar();
           userAlreadyConnected = !Convert.IsDBNull(oCount) && Convert.ToInt64(oCount) != 0;
         }
       }
-      else if (AClientCode == 101)
+      else if (AClientCode == GtCommandConsts.CMD_SYS_LOGON_DESIGN)
       {
         // L'administrtion ne partage sa session avec personne
-        using (DBCommand cmd = ADB.CreateCommand(String.Format("SELECT COUNT(*) FROM {0} WHERE USR_ID = {1} AND SES_CLIENTCODE = {2}", ADB.GTTableName(GTDBConsts.GTTable.Session), userId, 101)))
+        using (DBCommand cmd = ADB.CreateCommand(String.Format("SELECT COUNT(*) FROM {0} WHERE USR_ID = {1} AND SES_CLIENTCODE = {2}", ADB.GTTableName(GTDBConsts.GTTable.Session), userId, GtCommandConsts.CMD_SYS_LOGON_DESIGN)))
         {
           object oCount = cmd.ExecuteScalar();
           userAlreadyConnected = !Convert.IsDBNull(oCount) && Convert.ToInt64(oCount) != 0;
@@ -316,17 +316,17 @@ namespace Soldebex.GT
     public static void DeleteUserSessions(DB ADB, long AUsrId, int AClientCode)
     {
       // Les automatismes n'ont pas de session à nettoyer
-      if (AClientCode == 103)
+      if (AClientCode == GtCommandConsts.CMD_SYS_LOGON_AUTOMATION)
         return;
 
       string cmdStr;
-      if (AClientCode == 101)
+      if (AClientCode == GtCommandConsts.CMD_SYS_LOGON_DESIGN)
       {
         cmdStr = string.Format("DELETE FROM {0} WHERE USR_ID = {1} AND SES_CLIENTCODE = {2}", ADB.GTTableName(GTDBConsts.GTTable.Session), AUsrId, AClientCode);
       }
-      else if ((AClientCode == 100) || (AClientCode == 102) || (AClientCode == 105) || (AClientCode == 106))
+      else if ((AClientCode == GtCommandConsts.CMD_SYS_LOGON_GTCLIENT) || (AClientCode == GtCommandConsts.CMD_SYS_LOGON_GTWEB) || (AClientCode == GtCommandConsts.CMD_SYS_LOGON_OAUTH_GTCLIENT) || (AClientCode == GtCommandConsts.CMD_SYS_LOGON_GTONLINE))
       {
-        cmdStr = String.Format("DELETE FROM {0} WHERE USR_ID = {1} AND (SES_CLIENTCODE = {2} OR SES_CLIENTCODE = {3} OR SES_CLIENTCODE = {4} OR SES_CLIENTCODE = {5})", ADB.GTTableName(GTDBConsts.GTTable.Session), AUsrId, 100, 102, 105, 106);
+        cmdStr = String.Format("DELETE FROM {0} WHERE USR_ID = {1} AND (SES_CLIENTCODE = {2} OR SES_CLIENTCODE = {3} OR SES_CLIENTCODE = {4} OR SES_CLIENTCODE = {5})", ADB.GTTableName(GTDBConsts.GTTable.Session), AUsrId, GtCommandConsts.CMD_SYS_LOGON_GTCLIENT, GtCommandConsts.CMD_SYS_LOGON_GTWEB, GtCommandConsts.CMD_SYS_LOGON_OAUTH_GTCLIENT, GtCommandConsts.CMD_SYS_LOGON_GTONLINE);
       }
       else
         throw new EGtException("Invalid client code {0}", AClientCode);

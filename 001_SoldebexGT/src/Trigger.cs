@@ -685,16 +685,16 @@ namespace Soldebex.GT
 			return GetConfig (m_dbCli, m_Config);
 		}
 		static public TriggerConfig GetConfig (DB cliDB, byte[] config){
-			TriggerConfig resTrigger = new TriggerConfig ();
+			TriggerConfig resConfig = new TriggerConfig ();
 			using (var memStream = new System.IO.MemoryStream(config))
 			{
 				using (var xmlReader = System.Xml.XmlReader.Create(memStream))
 				{
 					XElement xmlConfig = XElement.Load (xmlReader);
-					resTrigger.FromXml (xmlConfig, cliDB);
+					resConfig.FromXml (xmlConfig, cliDB);
 				}
 			}
-			return resTrigger;
+			return resConfig;
 		}
 		#region IDisposable implementation
 

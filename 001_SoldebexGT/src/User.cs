@@ -551,8 +551,8 @@ namespace Soldebex.GT
     private static byte[] ConcatArrays(byte[] x, byte[] y)
     {
       byte[] xy = new byte[x.Length + y.Length];
-      ((Array)x).CopyTo(xy, 0);
-      ((Array)y).CopyTo(xy, x.Length);
+      x.CopyTo(xy, 0);
+      y.CopyTo(xy, x.Length);
       return xy;
     }
 
@@ -755,12 +755,12 @@ namespace Soldebex.GT
       // either bit, or with no rights on the model, the result is REPLIER.
       if (user.ModeleTotalRights.TryGetValue(modelId, out rights)) //managers or validators
       {
-        if (rights[70])
+        if (rights[GtCommandConsts.BIT_DELETE_CAMPAIGN])
         {
           GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "MANAGER");
           return UserPrivilege.MANAGER;
         }
-        if (rights[60])
+        if (rights[GtCommandConsts.BIT_VALIDATION])
         {
           GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "VALIDATOR");
           return UserPrivilege.VALIDATOR;
@@ -946,7 +946,7 @@ namespace Soldebex.GT
         {
           GTEnvironment.Instance.AddToLog(Logs.LogLevel.Debug, "{0}", user.EMail);
           Rights r = user.GetTotalRightsForModel(ModelId);
-          if (r != null && r[60])
+          if (r != null && r[GtCommandConsts.BIT_VALIDATION])
           {
             result.Add(user);
           }
@@ -971,7 +971,7 @@ namespace Soldebex.GT
         Rights r = user.GetTotalRightsForModel(ModelId);
         // Bit 20 in the combined rights for the model selects the user. Users without rights on
         // the model are skipped.
-        if (r != null && r[20])
+        if (r != null && r[GtCommandConsts.BIT_VIEW_ANSWER])
         {
           result.Add(user);
         }
@@ -1061,11 +1061,11 @@ namespace Soldebex.GT
       Cmd.AddParameter(paramDateArrete, dateArrete);
       Cmd.AddParameter(paramEmail, string.Format("%{0}%", email));
 
-      using (DbDataReader This = Cmd.ExecuteReader())
+      using (DbDataReader reader = Cmd.ExecuteReader())
       {
-        while (This.Read())
+        while (reader.Read())
         {
-          object o = This.GetValue(0);
+          object o = reader.GetValue(0);
           if (!Convert.IsDBNull(o))
           {
             AxesValues v = AxesValues.GetNewFromXml((byte[])o, ColumnUsage.cuAxeDiffusion | ColumnUsage.cuAddValidationAxis);
@@ -1129,11 +1129,11 @@ namespace Soldebex.GT
         Cmd.AddParameter(paramDateArrete, dateArrete);
         Cmd.AddParameter(paramEmail, string.Format("%{0}%", user.EMail));
 
-        using (DbDataReader This = Cmd.ExecuteReader())
+        using (DbDataReader reader = Cmd.ExecuteReader())
         {
-          while (This.Read())
+          while (reader.Read())
           {
-            object o = This.GetValue(0);
+            object o = reader.GetValue(0);
             if (!Convert.IsDBNull(o))
             {
               AxesValues v = AxesValues.GetNewFromXml((byte[])o, ColumnUsage.cuAxeDiffusion | ColumnUsage.cuAddValidationAxis);
@@ -1194,11 +1194,11 @@ namespace Soldebex.GT
         paramDateArrete));
       Cmd.AddParameter(paramDateArrete, dateArrete);
 
-      using (DbDataReader This = Cmd.ExecuteReader())
+      using (DbDataReader reader = Cmd.ExecuteReader())
       {
-        while (This.Read())
+        while (reader.Read())
         {
-          object o = This.GetValue(0);
+          object o = reader.GetValue(0);
           if (!Convert.IsDBNull(o))
           {
             AxesValues v = AxesValues.GetNewFromXml((byte[])o, ColumnUsage.cuAxeDiffusion | ColumnUsage.cuAddValidationAxis);
@@ -1206,7 +1206,7 @@ namespace Soldebex.GT
             if (kvAxesVals.Equals(v))
             {
               //Get emails from current qst sent
-              string[] parts = This.GetString(1).Split(new char[] { ',', ';' });
+              string[] parts = reader.GetString(1).Split(new char[] { ',', ';' });
               emailsFoundSent.AddRange(parts);
             }
           }
@@ -1511,7 +1511,7 @@ namespace Soldebex.GT
     {
       // The id is taken from the sequence before the duplicate checks run, so a check that throws
       // still uses up a sequence value.
-      long privId = ADB.GetNextSequenceVal(GTDBConsts.GTSequence.User);
+      long newUserId = ADB.GetNextSequenceVal(GTDBConsts.GTSequence.User);
       passwordId = -1;
 
       m_grpId = GrpIdFromPrivilege(ADB, m_Privilege);
@@ -1524,7 +1524,7 @@ namespace Soldebex.GT
       using (DBCommand Cmd = ADB.CreateInsertCommand(GTDBConsts.GTTable.User,
                                                      new string[] { "USR_ID", "USR_LOGIN", "USR_IDENTIFIER", "USR_PRIVILEGE", "USR_EMAIL", "USR_MUSTCHANGE_PWD", "GRP_ID", "USR_FIRSTNAME", "USR_LASTNAME" }))
       {
-        Cmd.Parameters[0].Value = privId;
+        Cmd.Parameters[0].Value = newUserId;
         Cmd.Parameters[1].Value = m_Login;
         Cmd.Parameters[2].Value = m_Identifier;
         Cmd.Parameters[3].Value = (int)m_Privilege;
@@ -1539,13 +1539,13 @@ namespace Soldebex.GT
       // forceNoPolicy skips storing a password at all, not just the policy checks. In that case
       // passwordId stays -1.
       if (!forceNoPolicy)
-        passwordId = InsertNewPassword(ADB, privId, m_Privilege, m_MustChangePwd, m_Password, APolicy);
+        passwordId = InsertNewPassword(ADB, newUserId, m_Privilege, m_MustChangePwd, m_Password, APolicy);
 
       // Developers and above get no model/group links, and users with no imported GroupModel list
       // stop here after the user row and password have been written.
       if (m_Privilege >= UserPrivilege.DEVELOPER || m_NewGroupModels == null || m_NewGroupModels.Count == 0)
       {
-        return privId;
+        return newUserId;
       }
 
       //create new rights
@@ -1616,15 +1616,15 @@ namespace Soldebex.GT
           }
           long grpId = Convert.ToInt64(result);
 
-          // The link row is keyed by the new sequence id (privId), not by m_Id. InsertDB therefore
+          // The link row is keyed by the new sequence id (newUserId), not by m_Id. InsertDB therefore
           // works on objects that do not yet have an id.
-          CmdInsert.Parameters[0].Value = privId;
+          CmdInsert.Parameters[0].Value = newUserId;
           CmdInsert.Parameters[1].Value = mdlId;
           CmdInsert.Parameters[2].Value = grpId;
           CmdInsert.ExecuteNonQuery();
         }
 
-        return privId;
+        return newUserId;
       }
       finally
       {

@@ -271,7 +271,6 @@ namespace Soldebex.GT.Database
         {
             if (m_Connection != null)
             {
-                string name = m_Connection.Database;
                 // A pending transaction is rolled back, never committed, before the connection is
                 // closed.
                 RollbackTransaction();
@@ -1254,16 +1253,16 @@ namespace Soldebex.GT.Database
             // destination rows with a matching source row change.
             string LwhereClause = SQLWhereClause(ASrcTable, false, ADestTable, false, AKeys);
             
-            StringBuilder LSetware = new StringBuilder();
+            StringBuilder LSetClause = new StringBuilder();
             foreach (string LUpd in AUpdates)
             {
                 string LSelect = string.Format("SELECT {0} FROM {1} WHERE {2}",
                     DDLName(LUpd), DDLTableName(ASrcTable), LwhereClause);
                 // Each column takes the first matching source row, so several matches do not raise
                 // an error.
-                LSetware.Append(string.Format("{0} = ({1}) ,", DDLName(LUpd), SQLTransformToFirstRow(LSelect)));
+                LSetClause.Append(string.Format("{0} = ({1}) ,", DDLName(LUpd), SQLTransformToFirstRow(LSelect)));
             }
-            string LUpdates = StringUtils.RemoveLastChar(LSetware.ToString(), ',');
+            string LUpdates = StringUtils.RemoveLastChar(LSetClause.ToString(), ',');
             return string.Format("UPDATE {0} SET {1} WHERE EXISTS (SELECT * FROM {2} WHERE {3})",
                     DDLTableName(ADestTable), LUpdates, DDLTableName(ASrcTable), LwhereClause);
         }
@@ -1420,10 +1419,10 @@ namespace Soldebex.GT.Database
                 }
                 // Oracle takes owner and table as restrictions. Other providers take catalog,
                 // schema, table and column, with null meaning any.
-                string[] LResctrictions = (this is DBOracle)
+                string[] LRestrictions = (this is DBOracle)
                     ? new string[] { ASchemaName, ATableName }
                     : new string[] { null, ASchemaName, ATableName, null};
-                DataTable LDataTable = m_Connection.GetSchema(SCHEMA_COLUMNS, LResctrictions);
+                DataTable LDataTable = m_Connection.GetSchema(SCHEMA_COLUMNS, LRestrictions);
                 if (LDataTable == null)
                 {
                     throw new Exception(string.Format("Failed to get schema for {0}", this.DDLTableName(ATableName)));
@@ -1547,12 +1546,12 @@ namespace Soldebex.GT.Database
         /// <returns></returns>
         public virtual List<DBTable> GetTables(string ASchemaName)
         {
-            List<TableInfo> LTable = GetTableNames(ASchemaName);
+            List<TableInfo> LTableInfos = GetTableNames(ASchemaName);
             List<DBTable> LList = new List<DBTable>();
-            foreach (TableInfo LTable2 in LTable)
+            foreach (TableInfo LTableInfo in LTableInfos)
             {
-                DBTable LTableDB = new DBTable(this, LTable2.Name);
-                LTableDB.TableType = LTable2.TableType;
+                DBTable LTableDB = new DBTable(this, LTableInfo.Name);
+                LTableDB.TableType = LTableInfo.TableType;
                 // A table whose columns cannot be read is logged and left out of the result
                 // instead of failing the whole listing.
                 try

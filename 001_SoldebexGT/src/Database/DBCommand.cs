@@ -16,8 +16,8 @@ namespace Soldebex.GT.Database
         private DbCommand m_OldCommand;
         private DB m_DB;
 
-        private readonly char[] AuthCharsEnd = new[] { ',', ')', ' ', '\r', '\n', '\t' };
-        private readonly char[] AuthCharsBegin = new[] { ',', '(', ' ', '\r', '\n', '\t'};
+        private readonly char[] AllowedCharsAfter = new[] { ',', ')', ' ', '\r', '\n', '\t' };
+        private readonly char[] AllowedCharsBefore = new[] { ',', '(', ' ', '\r', '\n', '\t'};
 
         /// <summary>
         /// Returns null when no parameter is null; otherwise builds a new command where each null
@@ -39,22 +39,22 @@ namespace Soldebex.GT.Database
                 return null;
 
             DbParameterCollection Lst = m_Command.Parameters;
-            List<string> LstNoneNull2 = new List<string>();
-            List<string> LstNoneNull3 = new List<string>();
-            List<object> LstObj = new List<object>();
+            List<string> LstNullNames = new List<string>();
+            List<string> LstNotNullNames = new List<string>();
+            List<object> LstNotNullValues = new List<object>();
             foreach (DbParameter prm in Lst)
             {
                 if (prm.Value == null || Convert.IsDBNull(prm.Value))
                 {
-                    LstNoneNull2.Add(prm.ParameterName);
+                    LstNullNames.Add(prm.ParameterName);
                 }else
                 {
-                    LstNoneNull3.Add(prm.ParameterName);
-                    LstObj.Add(prm.Value);
+                    LstNotNullNames.Add(prm.ParameterName);
+                    LstNotNullValues.Add(prm.Value);
                 }
             }
             string s = m_Command.CommandText;
-            foreach (string name in LstNoneNull2)
+            foreach (string name in LstNullNames)
             {
                 int i = name.Length > 0 ? s.IndexOf(name) : -1;
                 // Only matches at index 2 or later are replaced, each occurrence in turn.
@@ -70,7 +70,7 @@ namespace Soldebex.GT.Database
                             char y = s[o];
                             // Replace only a whole token, so a name that prefixes another parameter
                             // name is left alone; e.g. ",@A)" becomes ",NULL)" but "@AB" is untouched.
-                            if (AuthCharsBegin.Contains(x) && AuthCharsEnd.Contains(y))
+                            if (AllowedCharsBefore.Contains(x) && AllowedCharsAfter.Contains(y))
                             {
                                 s = s.Remove(i) + "NULL" + s.Substring(o);
                                 next = i + 4;
@@ -90,13 +90,13 @@ namespace Soldebex.GT.Database
 
             DbCommand cmd = m_DB.CreateSimpleCommand();
             // The new command must join the same transaction or it would run outside it.
-            cmd.Transaction = (DbTransaction)m_Command.Transaction;
+            cmd.Transaction = m_Command.Transaction;
             cmd.CommandText = s;
-            for (int i = 0; i < LstNoneNull3.Count; i++)
+            for (int i = 0; i < LstNotNullNames.Count; i++)
             {
                 DbParameter prm = cmd.CreateParameter();
-                prm.ParameterName = LstNoneNull3[i];
-                prm.Value = LstObj[i];
+                prm.ParameterName = LstNotNullNames[i];
+                prm.Value = LstNotNullValues[i];
                 cmd.Parameters.Add(prm);
             }
             return cmd;

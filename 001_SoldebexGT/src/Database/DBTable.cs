@@ -116,17 +116,17 @@ namespace Soldebex.GT.Database
     /// </remarks>
     public void CheckContainColumns(List<string> AColList)
     {
-      string ret_value = "";
-      List<string> res_list = GetListColumns();
+      string missingCols = "";
+      List<string> tableCols = GetListColumns();
       foreach (string colname in AColList)
       {
-        if (!res_list.Contains(colname))
-          ret_value += colname + ",";
+        if (!tableCols.Contains(colname))
+          missingCols += colname + ",";
       }
 
-      if (!String.IsNullOrEmpty(ret_value))
+      if (!String.IsNullOrEmpty(missingCols))
       {
-        throw new EGtCliDataNoFieldInTable("Cannot find the following columns in table {0}: {1}", Name, StringUtils.RemoveLastChar(ret_value, ','));
+        throw new EGtCliDataNoFieldInTable("Cannot find the following columns in table {0}: {1}", Name, StringUtils.RemoveLastChar(missingCols, ','));
       }
     }
 

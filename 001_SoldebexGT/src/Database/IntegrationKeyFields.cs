@@ -74,7 +74,7 @@ namespace Soldebex.GT.Database
 		{
 			string whereKeys;
 			string colNames;
-			IEnumerable<string> missingColumns;
+			IEnumerable<string> nonKeyColumns;
 
 			// On nettoye d'abord si pas vide
 			if (ADeleteFirst)
@@ -94,10 +94,10 @@ namespace Soldebex.GT.Database
 			colNames = Db.DDLColNameList("A", m_KeyAxes, true);
 
 			// Colonnes absentes
-			missingColumns = ATmpTable.GetListColumns().Except(m_KeyAxes);
+			nonKeyColumns = ATmpTable.GetListColumns().Except(m_KeyAxes);
 
 			// Pour chaque colonne hors cl, on prend la valeur du premier enregistrement de chaque cl unique
-			foreach (string column in missingColumns)
+			foreach (string column in nonKeyColumns)
 			{
 				// The correlated subquery joins source row B to the current group A on every key
 				// axis and reads this column from the matching rows.
@@ -112,7 +112,7 @@ namespace Soldebex.GT.Database
 			colNames = string.Format(
 				"INSERT INTO {0}({1}) (SELECT {2} FROM {3} A GROUP BY {4})",
 				ATmpTable.DDLTableName(), 
-				Db.DDLColNameList(m_KeyAxes) + "," + Db.DDLColNameList(missingColumns),
+				Db.DDLColNameList(m_KeyAxes) + "," + Db.DDLColNameList(nonKeyColumns),
 				colNames,
 				ASrcTable.DDLTableName(),
 				Db.DDLColNameList(m_KeyAxes)

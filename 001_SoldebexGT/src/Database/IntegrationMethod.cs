@@ -37,10 +37,10 @@ namespace Soldebex.GT.Database
 
 			GTEnvironment.Instance.AddToLog(LogLevel.Debug, "BEGIN: filling intermediate/temporary table");
 
-			List<string> LstColumnsName = AModelTable.GetListColumns();
+			List<string> LstModelColumns = AModelTable.GetListColumns();
             if (ACreateTmp)
 			{
-				Temporary = AModelTable.CreateTableFrom(LstColumnsName);
+				Temporary = AModelTable.CreateTableFrom(LstModelColumns);
 				pc.Point();
 				GTEnvironment.Instance.AddToLog(LogLevel.Debug, "Temporary table creation took {0:0.00} ms.", pc.GetMSec());
 			}
@@ -58,44 +58,44 @@ namespace Soldebex.GT.Database
 			try
 			{
 			// Prépare la liste des colonnes
-			List<string> LstColumnNames = new List<string>();
+			List<string> LstCommonColumns = new List<string>();
 			List<int> ColIndex = new List<int>();
 			// CSV columns absent from the table are skipped, and table columns absent from the CSV
 			// are left out of the insert.
-			for (int i = 0, j; i < LstColumnsName.Count; i++)
+			for (int i = 0, j; i < LstModelColumns.Count; i++)
 			{
-                string sColName = LstColumnsName[i];
+                string sColName = LstModelColumns[i];
                 j = ACsv.GetColumnIndex(sColName);
                 if (j >= 0)
 				{
 					ColIndex.Add(j);
-					LstColumnNames.Add(sColName);
+					LstCommonColumns.Add(sColName);
 				}
 			}
-            if (LstColumnNames.Count == 0)
+            if (LstCommonColumns.Count == 0)
             {
                 throw new EGtException("No common column between CSV and {0}", AModelTable.Name);
             }
-			Dictionary<int, DBColumn> DBColNames = new Dictionary<int, DBColumn>();
-			for (int i = 0; i < LstColumnNames.Count; i++)
+			Dictionary<int, DBColumn> DBColumns = new Dictionary<int, DBColumn>();
+			for (int i = 0; i < LstCommonColumns.Count; i++)
 			{
-				string ColName = LstColumnNames[i];
-				DBColumn Col = Temporary.GetFromName(LstColumnNames[i]);
+				string ColName = LstCommonColumns[i];
+				DBColumn Col = Temporary.GetFromName(LstCommonColumns[i]);
 				if (Col == null)
                 {
                     throw new EGtException("Cannot find column {0}", ColName);
                 }
-                DBColNames.Add(i, Col);
+                DBColumns.Add(i, Col);
 			}
 
 			// ----------------------------
-			using (DBCommand Command = m_DB.CreateInsertCommand(Temporary.Name, LstColumnNames.ToArray()))
+			using (DBCommand Command = m_DB.CreateInsertCommand(Temporary.Name, LstCommonColumns.ToArray()))
 			{
                 int RowCount = ACsv.GetRowCount();
 
                 // ---------------
                 // Première passe : initialise chaque paramètre avec la première valeur non nulle de sa colonne
-                for (int GtCol = 0; GtCol < LstColumnNames.Count; GtCol++)
+                for (int GtCol = 0; GtCol < LstCommonColumns.Count; GtCol++)
                 {
                     for (int Row = 0; Row < RowCount; Row++)
                     {
@@ -109,15 +109,15 @@ namespace Soldebex.GT.Database
                         {
                             try
                             {
-                                Value = Convert.ChangeType(Value, DBColNames[GtCol].Type);
+                                Value = Convert.ChangeType(Value, DBColumns[GtCol].Type);
                                 Command.Parameters[GtCol].Value = Value;
                                 break;
                             }
                             catch
                             {
                                 throw new EGtCliDataCannotConvert("Table='{3}'  Column='{4}'  Csv='{5}'  Line={6}\r\nCannot convert value {0} from {1} to {2}",
-                                            Value.ToString(), Value.GetType().ToString(), DBColNames[GtCol].Type.ToString(), Temporary.Name,
-                                            LstColumnNames[GtCol], ACsvName, Row);
+                                            Value.ToString(), Value.GetType().ToString(), DBColumns[GtCol].Type.ToString(), Temporary.Name,
+                                            LstCommonColumns[GtCol], ACsvName, Row);
                             }
 
                         }
@@ -132,7 +132,7 @@ namespace Soldebex.GT.Database
 				for (int Row = RowCount - 1; Row >= 0; Row--)
 				{
 					// Met à jour les colonnes
-					for (int GtCol = 0; GtCol < LstColumnNames.Count; GtCol++)
+					for (int GtCol = 0; GtCol < LstCommonColumns.Count; GtCol++)
 					{
                         object Value = ACsv.GetValueAt(ColIndex[GtCol], Row);
                         if (Value != null && Value is string && string.IsNullOrEmpty((string)Value))
@@ -143,13 +143,13 @@ namespace Soldebex.GT.Database
                         {
                             try
                             {
-                                Value = Convert.ChangeType(Value, DBColNames[GtCol].Type);
+                                Value = Convert.ChangeType(Value, DBColumns[GtCol].Type);
                             }
                             catch
                             {
                                 throw new EGtCliDataCannotConvert("Table='{3}'  Column='{4}'  Csv='{5}'  Line={6}\r\nCannot convert value {0} from {1} to {2}",
-                                            Value.ToString(), Value.GetType().ToString(), DBColNames[GtCol].Type.ToString(), Temporary.Name,
-                                            LstColumnNames[GtCol], ACsvName, Row);
+                                            Value.ToString(), Value.GetType().ToString(), DBColumns[GtCol].Type.ToString(), Temporary.Name,
+                                            LstCommonColumns[GtCol], ACsvName, Row);
                             }
                         }
 
@@ -164,7 +164,7 @@ namespace Soldebex.GT.Database
 					catch (Exception E)
 					{
                         StringBuilder S = new StringBuilder("");
-                        for (int i = 0; i < LstColumnNames.Count; i++)
+                        for (int i = 0; i < LstCommonColumns.Count; i++)
                         {
                             if (i > 0) S.Append(";");
                             // The raw CSV values are shown, not the converted ones, to locate the

@@ -282,9 +282,9 @@ namespace Soldebex.GT.Polling
                         new Dictionary<object[], List<PollingAnswerData>>(
                             ComparerUtils.ObjectArrayComparer);
                     m_Dictionary.Add(camp, kvMap);
-                    Dictionary<DateTime, List<PollingAnswerData>> kvMap2 =
+                    Dictionary<DateTime, List<PollingAnswerData>> dupMap =
                         new Dictionary<DateTime, List<PollingAnswerData>>();
-                    m_DuplicatesDictionary.Add(camp, kvMap2);
+                    m_DuplicatesDictionary.Add(camp, dupMap);
                     if (m_AnswererDictionary != null)
                     {
                         HashSet<string> set = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
@@ -341,8 +341,8 @@ namespace Soldebex.GT.Polling
                         throw new EGtException("Error build main dictionary.");
                     }
 
-                    Dictionary<DateTime, List<PollingAnswerData>> kvMap2;
-                    if (!m_DuplicatesDictionary.TryGetValue(camp, out kvMap2))
+                    Dictionary<DateTime, List<PollingAnswerData>> dupMap;
+                    if (!m_DuplicatesDictionary.TryGetValue(camp, out dupMap))
                     {
                         throw new EGtException("Error build duplicates dictionary.");
                     }
@@ -400,11 +400,11 @@ namespace Soldebex.GT.Polling
                         ansList.Add(data);
                     }
 
-                    if (!kvMap2.TryGetValue(data.DateEnvoiUTC, out ansList))
+                    if (!dupMap.TryGetValue(data.DateEnvoiUTC, out ansList))
                     {
                         ansList = new List<PollingAnswerData>();
                         ansList.Add(data);
-                        kvMap2.Add(data.DateEnvoiUTC, ansList);
+                        dupMap.Add(data.DateEnvoiUTC, ansList);
                     }
                     else
                     {
@@ -439,7 +439,7 @@ namespace Soldebex.GT.Polling
         /// skipped. For example, "... Report 42, 1234 x" gives 42 and 1234. An empty digit run
         /// fails the parse.
         /// </summary>
-        bool ExtractCampAndUserId(string ASubject, out long ACampId, out long AQId)
+        bool ExtractCampAndQstId(string ASubject, out long ACampId, out long AQId)
         {
             ACampId = AQId = 0;
 
@@ -595,7 +595,7 @@ namespace Soldebex.GT.Polling
         /// The directory is moved, not copied. On failure the error is logged and the target path
         /// is still returned, so the caller cannot tell whether the move happened.
         /// </summary>
-        string CopyCurrentToNext(string ACurrentDir, string ABaseDir)
+        string MoveCurrentToNext(string ACurrentDir, string ABaseDir)
         {
             string resultPath = IOUtils.GetNextDirName(ABaseDir);
             GTEnvironment.Instance.AddToLog(LogLevel.Debug, "Copying {0} to {1}", ACurrentDir, resultPath);
@@ -752,21 +752,21 @@ namespace Soldebex.GT.Polling
                 {
                     if (m_Stopped)
                         break;
-                    long userId = 0;
+                    long qstId = 0;
                     CalGetMail.Item item = AReceived[i];
                     CampSent camp = new CampSent();
                     PollingAnswerData data = new PollingAnswerData(camp);
                     data.New = true;
 
 
-                    if (!ExtractCampAndUserId(item.Subject, out camp.CSntId, out userId))
+                    if (!ExtractCampAndQstId(item.Subject, out camp.CSntId, out qstId))
                     {
                         GTEnvironment.Instance.AddToLog(LogLevel.Warning, "Invalid mail subject: {0}",
                                            item.Subject);
                         continue;
                     }
 
-                    data.QId = userId;
+                    data.QId = qstId;
 
                     // The transaction starts only after the subject parses, so an item with an
                     // invalid subject never opens one. Every later early exit must roll back
@@ -871,15 +871,15 @@ namespace Soldebex.GT.Polling
                         data.EffectiveAddress = q.AnswerInfo.EffectiveAddress;
                         data.Draft = q.AnswerInfo.Draft;
                         data.Comment = q.AnswerInfo.AnswerComment;
-                        byte[] sentValues = null;
-                        byte[] rootDatas = null;
+                        byte[] answerValues = null;
+                        byte[] answerRootValues = null;
                         if (data.SentKVValues != null)
                         {
                             data.KVValues = GetAnswerAxesValues(q, data.SentKVValues);
                             data.KVValues.SortByColumnNames();
                             data.RootExKVValues = GetAnswerAxesValues(q, data.SentRootExKVValues);
-                            sentValues = data.KVValues.SaveToXml("VS").ToArray();
-                            rootDatas = data.RootExKVValues.SaveToXml("VS").ToArray();
+                            answerValues = data.KVValues.SaveToXml("VS").ToArray();
+                            answerRootValues = data.RootExKVValues.SaveToXml("VS").ToArray();
                         }
 
                         // This enforces the licence limit on distinct answerer addresses per
@@ -923,18 +923,18 @@ namespace Soldebex.GT.Polling
                         // unzipped blobs compared byte by byte.
                         if (data.Orphan == OrphanStatus.None)
                         {
-                            Dictionary<DateTime, List<PollingAnswerData>> kvMap2;
-                            if (!m_DuplicatesDictionary.TryGetValue(camp, out kvMap2))
+                            Dictionary<DateTime, List<PollingAnswerData>> dupMap;
+                            if (!m_DuplicatesDictionary.TryGetValue(camp, out dupMap))
                             {
                                 throw new EGtException("Duplicates dictionary error...");
                             }
 
                             List<PollingAnswerData> dupList;
-                            if (!kvMap2.TryGetValue(data.DateEnvoiUTC, out dupList))
+                            if (!dupMap.TryGetValue(data.DateEnvoiUTC, out dupList))
                             {
                                 dupList = new List<PollingAnswerData>();
                                 dupList.Add(data);
-                                kvMap2.Add(data.DateEnvoiUTC, dupList);
+                                dupMap.Add(data.DateEnvoiUTC, dupList);
                             }
                             else
                             {
@@ -988,15 +988,15 @@ namespace Soldebex.GT.Polling
                             cmd.Parameters[2].Value = data.DateEnvoiUTC;
                             cmd.Parameters[3].Value = data.DateReceivedUTC;
                             cmd.Parameters[4].Value = answerBlob;
-                            cmd.Parameters[5].Value = sentValues;
-                            cmd.Parameters[6].Value = rootDatas;
+                            cmd.Parameters[5].Value = answerValues;
+                            cmd.Parameters[6].Value = answerRootValues;
                             cmd.Parameters[7].Value = (int)data.Refused;
                             cmd.Parameters[8].Value = data.EffectiveAddress;
                             cmd.Parameters[9].Value = HTMLSanitizer.Sanitize(data.Comment);
                             cmd.Parameters[10].Value = answerCertif;
                             // Drafts are stored with validation status 3 and every other answer
                             // with 0.
-                            cmd.Parameters[11].Value = data.Draft ? 3 : 0;
+                            cmd.Parameters[11].Value = data.Draft ? (int)AnswerValidationStatus.Draft : (int)AnswerValidationStatus.None;
                             cmd.ExecuteNonQuery();
                         }
                         finally
@@ -1117,10 +1117,10 @@ namespace Soldebex.GT.Polling
                                     UserPrivilege privi = User.GetUserPrivilegeFromEmail(ADB, u.EMail, camp.MdlId);
                                     if ((privi == UserPrivilege.VALIDATOR) || (privi == UserPrivilege.MANAGER))
                                     {
-                                        int minPrivilegeLevel = 60;
-                                        if (privi == UserPrivilege.MANAGER) minPrivilegeLevel = 70;
+                                        int filterBit = GtCommandConsts.BIT_VALIDATION;
+                                        if (privi == UserPrivilege.MANAGER) filterBit = GtCommandConsts.BIT_DELETE_CAMPAIGN;
 
-                                        if (!((u.AppearsInFilterForModel(camp.MdlId, minPrivilegeLevel, axesFilter))))
+                                        if (!((u.AppearsInFilterForModel(camp.MdlId, filterBit, axesFilter))))
                                         {
                                             continue;
                                         }
@@ -1241,11 +1241,11 @@ namespace Soldebex.GT.Polling
                 GTEnvironment.Instance.AddToLog(LogLevel.Info, resText.TrimEnd('\n', '\r'));
                 // The "clean your mailbox" warning is not raised for POP mailboxes, and only once
                 // more than 50 foreign mails were skipped.
-                if (skipped > 50 && !(GTEnvironment.Instance.Config.Mails.Poller is GTMailPOP))
+                if (skipped > PollingManager.MAX_SKIPPED_MAILS_BEFORE_WARNING && !(GTEnvironment.Instance.Config.Mails.Poller is GTMailPOP))
                     GTEnvironment.Instance.AddToLog(LogLevel.Warning, "{0} non GT mails skipped: clean your mailbox", skipped);
             }
 
-            if (err != 0)
+            if (err != ExternProcess.RUN_SUCCESS)
             {
                 if (calGetMail.StopOnError || !IsNonStoppingError(err))
                 {
@@ -1341,7 +1341,7 @@ namespace Soldebex.GT.Polling
                         // An Interrupted directory is reprocessed in place, so only fresh
                         // directories are moved to a new Interrupted directory.
                         if ((ALevel == DoIntegrateLevel.Current) || (ALevel == DoIntegrateLevel.Posted))
-                            CopyCurrentToNext(ADirectory, GTEnvironment.Instance.EnvDir + POLLING_DIR_STOPPED_BASE);
+                            MoveCurrentToNext(ADirectory, GTEnvironment.Instance.EnvDir + POLLING_DIR_STOPPED_BASE);
                     }
                     else
                         IOUtils.DeleteDirectory(ADirectory);
@@ -1353,7 +1353,7 @@ namespace Soldebex.GT.Polling
                                        todoItems.Count);
                     calGetMail.SaveResults(todoItems);
                     if (ALevel != DoIntegrateLevel.Failed)
-                        CopyCurrentToNext(ADirectory, GTEnvironment.Instance.EnvDir + POLLING_DIR_FAILED_BASE);
+                        MoveCurrentToNext(ADirectory, GTEnvironment.Instance.EnvDir + POLLING_DIR_FAILED_BASE);
                 }
                 else
                 {
@@ -1398,7 +1398,7 @@ namespace Soldebex.GT.Polling
                 // through DoProcessPrecedents at the Failed level.
                 if (ALevel != DoIntegrateLevel.Failed)
                 {
-                    CopyCurrentToNext(ADirectory, GTEnvironment.Instance.EnvDir + POLLING_DIR_FAILED_BASE);
+                    MoveCurrentToNext(ADirectory, GTEnvironment.Instance.EnvDir + POLLING_DIR_FAILED_BASE);
                 }
                 return false;
             }
@@ -1422,7 +1422,7 @@ namespace Soldebex.GT.Polling
                 default:
                     return;
             }
-            DirectoryInfo    workDir = new DirectoryInfo(GTEnvironment.Instance.EnvDir + @"\Polling");
+            DirectoryInfo    workDir = new DirectoryInfo(GTEnvironment.Instance.EnvDir + PollingManager.POLLING_DIR);
             DirectoryInfo[]  directories = workDir.GetDirectories(s + "*");
             foreach (DirectoryInfo info in directories)
             {
@@ -1708,13 +1708,13 @@ namespace Soldebex.GT.Polling
                         {
                             foreach (User u in User.GetVisualiseurForModel(ADB, camp.MdlId))
                             {
-                                ccInfo.Answerers.Add((string)u.EMail);
-                                ccInfo.Corresps.Add((string)u.EMail);
+                                ccInfo.Answerers.Add(u.EMail);
+                                ccInfo.Corresps.Add(u.EMail);
                             }
                         }
                         foreach (User u in User.GetRepliersInEntity(ADB, data.QId))
                         {
-                            ccInfo.Corresps.Add((string)u.EMail);
+                            ccInfo.Corresps.Add(u.EMail);
                         }
 
                         UserPrivilege priv =  User.GetUserPrivilegeFromEmail(ADB, data.SentAddress.Split(new char[] {',', ';'}, StringSplitOptions.RemoveEmptyEntries).First(), data.CSnt.MdlId);
@@ -1791,7 +1791,7 @@ namespace Soldebex.GT.Polling
         /// </summary>
         void DoSendMails(DB ADB)
         {
-            DirectoryInfo directory = new DirectoryInfo(GTEnvironment.Instance.EnvDir + @"\Polling");
+            DirectoryInfo directory = new DirectoryInfo(GTEnvironment.Instance.EnvDir + PollingManager.POLLING_DIR);
             FileInfo[] files = directory.GetFiles(SENDMAIL_BASE_FILENAME + "*.xml");
             if (files.Length == 0)
                 return;
@@ -1934,10 +1934,10 @@ namespace Soldebex.GT.Polling
             PerfCounter    t1 = new PerfCounter();
             PerfCounter    t2 = new PerfCounter();
             t2.Point();
-            string GTPollingDir = GTEnvironment.Instance.EnvDir + @"\Polling";
+            string GTPollingDir = GTEnvironment.Instance.EnvDir + PollingManager.POLLING_DIR;
             string curDir       = GTEnvironment.Instance.EnvDir + POLLING_DIR_CURRENT;
             string precDir      = GTEnvironment.Instance.EnvDir + POLLING_DIR_FAILED_BASE;
-            string postDir      = GTEnvironment.Instance.EnvDir + @"\Polling\PostedAnswers";
+            string postDir      = GTEnvironment.Instance.EnvDir + PollingManager.POSTANSWER_DIR;
             string resXmlFile   = GTPollingDir + "\\" + POLLING_FILENAME;
 
             PollerStatus pollerStatus = PollerStatus.Ok;
@@ -2084,9 +2084,9 @@ namespace Soldebex.GT.Polling
             PerfCounter t1 = new PerfCounter();
             PerfCounter t2 = new PerfCounter();
             t2.Point();
-            string GTPollingDir = GTEnvironment.Instance.EnvDir + @"\Polling";
+            string GTPollingDir = GTEnvironment.Instance.EnvDir + PollingManager.POLLING_DIR;
             string curDir = GTEnvironment.Instance.EnvDir + POLLING_DIR_CURRENT;
-            string postDir = GTEnvironment.Instance.EnvDir + @"\Polling\PostedAnswers";
+            string postDir = GTEnvironment.Instance.EnvDir + PollingManager.POSTANSWER_DIR;
 
             PollerStatus pollerStatus = PollerStatus.Ok;
             LogStringBuilder logger = GTEnvironment.Instance.StartLogLogging();

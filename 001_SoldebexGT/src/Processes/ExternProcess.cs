@@ -83,7 +83,7 @@ namespace Soldebex.GT.Processes
       /// Runs on a thread-pool thread for each stdout line; empty lines are dropped, so blank lines
       /// of the child output are lost.
       /// </summary>
-      private void SortOutputHandler(Object sendingProcess,
+      private void CollectOutputHandler(Object sendingProcess,
                                      DataReceivedEventArgs outLine)
       {
          // Collect the sort command output.
@@ -130,7 +130,7 @@ namespace Soldebex.GT.Processes
             psi.RedirectStandardError = false;
             psi.UseShellExecute = false;
             proc.StartInfo = psi;
-            proc.OutputDataReceived += new DataReceivedEventHandler(SortOutputHandler);
+            proc.OutputDataReceived += new DataReceivedEventHandler(CollectOutputHandler);
             GTEnvironment.Instance.AddToLog(Logs.LogLevel.Cmd, "Starting {0} {1}", Path.GetFileName(Command), Params);
             proc.Start();
             // Asynchronous reading keeps a full stdout pipe from blocking the child while this
@@ -223,7 +223,7 @@ namespace Soldebex.GT.Processes
          int ret = process.RunProcess(command, pars, DEFAULT_MAX_WAIT_SECS, null, true);
          // Warnings are only scanned and logged after a successful run; failures have already
          // thrown.
-         if (ret == 0)
+         if (ret == RUN_SUCCESS)
          {
             System.Collections.Generic.List<string> warns = ExtractTranspoWarnings(process.m_ExecErrMsg);
             System.Text.StringBuilder sb = new System.Text.StringBuilder("Transpo warnings: \n");

@@ -192,21 +192,21 @@ namespace Soldebex.GT.QstX
     }
 
     public int NumberFormatType { get { return m_FormatType; } internal set { m_FormatType = value; } }
-    public bool HasTextFormat { get { return m_FormatType == 256; } }
-    public bool HasDateTimeFormat { get { return m_FormatType == 2 ||
-                                               m_FormatType == 6 ||
-                                               m_FormatType == 4; }
+    public bool HasTextFormat { get { return m_FormatType == Consts.NumberFormatTypes.TEXT; } }
+    public bool HasDateTimeFormat { get { return m_FormatType == Consts.NumberFormatTypes.DATE ||
+                                               m_FormatType == Consts.NumberFormatTypes.DATETIME ||
+                                               m_FormatType == Consts.NumberFormatTypes.TIME; }
     }
 
-    public bool HasNumericFormat { get {  return m_FormatType == 8 ||
-                                                 m_FormatType == 64 ||
-                                                 m_FormatType == 16 ||
-                                                 m_FormatType == 128 ||
-                                                 m_FormatType == 32;
+    public bool HasNumericFormat { get {  return m_FormatType == Consts.NumberFormatTypes.CURRENCY ||
+                                                 m_FormatType == Consts.NumberFormatTypes.FRACTION ||
+                                                 m_FormatType == Consts.NumberFormatTypes.NUMBER ||
+                                                 m_FormatType == Consts.NumberFormatTypes.PERCENT ||
+                                                 m_FormatType == Consts.NumberFormatTypes.SCIENTIFIC;
       }
     }
 
-    public bool HasStdOrDateTimeFormat { get { return (m_FormatType == 0) || HasDateTimeFormat; } }
-    public bool HasStdOrNumericFormat { get { return (m_FormatType == 0) || HasNumericFormat; } }
+    public bool HasStdOrDateTimeFormat { get { return (m_FormatType == Consts.NumberFormatTypes.STD) || HasDateTimeFormat; } }
+    public bool HasStdOrNumericFormat { get { return (m_FormatType == Consts.NumberFormatTypes.STD) || HasNumericFormat; } }
   }
 }

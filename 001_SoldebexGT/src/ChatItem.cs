@@ -164,14 +164,14 @@ namespace Soldebex.GT
 			String paramCId = ADB.SQLMakeParam("CSNTID");
 			Soldebex.GT.Database.DBCommand cmd = ADB.CreateCommand(String.Format("SELECT MDL_ID, CSNT_DATEARRETE FROM {0} C WHERE C.CSNT_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.CampagneSent), paramCId));
 			cmd.AddParameter(paramCId, CId);
-			using (DbDataReader stmt = cmd.ExecuteReader())
+			using (DbDataReader reader = cmd.ExecuteReader())
 			{
-				if (!stmt.Read())
+				if (!reader.Read())
 				{
 					throw new EGtInvalidParams();
 				}
-				MId = Convert.ToInt64(stmt.GetValue(0));
-				DateArrete = stmt.GetDateTime(1).Date;
+				MId = Convert.ToInt64(reader.GetValue(0));
+				DateArrete = reader.GetDateTime(1).Date;
 			}
 		}
 
@@ -248,11 +248,11 @@ namespace Soldebex.GT
 			FilteredAnswers f = new FilteredAnswers(session, calDB, cliDB, modele);
 			// These rights numbers must match the ones read from r below. Each filter narrows the
 			// corresponding flag.
-			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ,23);
-			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, 64);
-			f.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, 62);
-			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, 20);
-			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, 63);
+			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ, GtCommandConsts.BIT_VIEW_QSTENVOYE);
+			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, GtCommandConsts.BIT_VIEW_QSTENVOYE_FOR_MODIF);
+			f.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, GtCommandConsts.BIT_CLOSE_QST);
+			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, GtCommandConsts.BIT_VIEW_ANSWER);
+			f.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, GtCommandConsts.BIT_VIEW_ANSWER_FOR_MODIF);
 
 			bool queryViewRight = true;
 			bool queryViewRightForModif = true;
@@ -270,11 +270,11 @@ namespace Soldebex.GT
 					throw new EGtException("Internal error: R == null");
 				}
 
-				queryViewRight = r[23];
-				queryViewRightForModif = r[64];
-				queryCloseRight = r[62];
-				answerViewRight = r[20];
-				answerViewRightForModif = r[63];
+				queryViewRight = r[GtCommandConsts.BIT_VIEW_QSTENVOYE];
+				queryViewRightForModif = r[GtCommandConsts.BIT_VIEW_QSTENVOYE_FOR_MODIF];
+				queryCloseRight = r[GtCommandConsts.BIT_CLOSE_QST];
+				answerViewRight = r[GtCommandConsts.BIT_VIEW_ANSWER];
+				answerViewRightForModif = r[GtCommandConsts.BIT_VIEW_ANSWER_FOR_MODIF];
 			}
 
 			foreach (ChatItem c in ci)

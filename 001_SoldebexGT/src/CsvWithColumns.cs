@@ -209,13 +209,13 @@ namespace Soldebex.GT
                 }
 
                 List<String> values;
-                bool isEof;
+                bool isEmptyRecord;
 
                 int irow = 1;
                 int iValidRow = 0;
-                while ( ReadNextRecord( out values, out isEof ) )
+                while ( ReadNextRecord( out values, out isEmptyRecord ) )
                 {
-                    if ( !isEof )
+                    if ( !isEmptyRecord )
                     {
                         if ( values.Count > iColCount )
                             throw new ECsvRowMoreColumnsThanHeaders( irow.ToString() );

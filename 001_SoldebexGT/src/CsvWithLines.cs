@@ -244,16 +244,16 @@ namespace Soldebex.GT
                 RebuildColIndexes();
 
                 List<string> values;
-                bool isEof;
+                bool isEmptyRecord;
 
                 // Counts every record read, including the final end-of-file one, so error messages
                 // give the file's data record number.
                 int irow = 1;
 
-                // Records flagged as end of file are skipped but still counted.
-                while ( ReadNextRecord( out values, out isEof ) )
+                // Records flagged as empty are skipped but still counted.
+                while ( ReadNextRecord( out values, out isEmptyRecord ) )
                 {
-                    if ( !isEof )
+                    if ( !isEmptyRecord )
                     {
                         if ( values.Count > iColCount )
                             throw new ECsvRowMoreColumnsThanHeaders( irow.ToString() );

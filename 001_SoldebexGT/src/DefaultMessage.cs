@@ -85,27 +85,27 @@ namespace Soldebex.GT
 
         public static DefaultMessage FromXml(XElement AElement)
         {
-            DefaultMessage vTmpObj;
+            DefaultMessage vMsg;
             XElement vEltAuto;
 
             // The type is cast straight from the attribute, so any integer is accepted here. A
             // value outside MessageType only fails later, in DefaultName.
-            vTmpObj = new DefaultMessage((MessageType)XmlUtils.ReadXmlAttrInt32(AElement, "Type"));
-            vTmpObj.m_Subject = XmlUtils.ReadXmlEltStr(AElement, "Subject");
-            vTmpObj.m_BodyText = XmlUtils.ReadXmlEltStr(AElement, "BodyText");
-            vTmpObj.m_CC = XmlUtils.ReadXmlEltStr(AElement, "CC");
-            vTmpObj.m_BCC = XmlUtils.ReadXmlEltStr(AElement, "BCC");
-            vTmpObj.m_ReplyTo = XmlUtils.ReadXmlEltStr(AElement, "ReplyTo");
+            vMsg = new DefaultMessage((MessageType)XmlUtils.ReadXmlAttrInt32(AElement, "Type"));
+            vMsg.m_Subject = XmlUtils.ReadXmlEltStr(AElement, "Subject");
+            vMsg.m_BodyText = XmlUtils.ReadXmlEltStr(AElement, "BodyText");
+            vMsg.m_CC = XmlUtils.ReadXmlEltStr(AElement, "CC");
+            vMsg.m_BCC = XmlUtils.ReadXmlEltStr(AElement, "BCC");
+            vMsg.m_ReplyTo = XmlUtils.ReadXmlEltStr(AElement, "ReplyTo");
             // When there is no Auto element, AutoTo, AutoCC and AutoBCC keep their default value
             // 0.
             vEltAuto = AElement.Element("Auto");
             if (vEltAuto != null)
             {
-                vTmpObj.m_AutoTo = (MessageAutoTo)XmlUtils.ReadXmlAttrInt32(vEltAuto, "To");
-                vTmpObj.m_AutoCC = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(vEltAuto, "CC");
-                vTmpObj.m_AutoBCC = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(vEltAuto, "BCC");
+                vMsg.m_AutoTo = (MessageAutoTo)XmlUtils.ReadXmlAttrInt32(vEltAuto, "To");
+                vMsg.m_AutoCC = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(vEltAuto, "CC");
+                vMsg.m_AutoBCC = (MessageAutoCC)XmlUtils.ReadXmlAttrInt32(vEltAuto, "BCC");
             }
-            return vTmpObj;
+            return vMsg;
         }
 
         public static void InsertDefaultMessageIfNotExists(DB ADB, 

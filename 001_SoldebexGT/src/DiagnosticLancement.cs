@@ -110,17 +110,17 @@ namespace Soldebex.GT
 
             // check email key 
             String lErrorString;
-            List<String> lEmailAxes = new List<string>();
-            lEmailAxes.Add(AKernel.AddrBook.AxeEMail);
-            if (!ADB.IsTablePrimaryKey(AKernel.AddrBook.Name, lEmailAxes, true, out lErrorString))
+            List<String> lKeyAxes = new List<string>();
+            lKeyAxes.Add(AKernel.AddrBook.AxeEMail);
+            if (!ADB.IsTablePrimaryKey(AKernel.AddrBook.Name, lKeyAxes, true, out lErrorString))
             {
                 AddToLog("EMail axis {0} is not a key for adress book {1}\n{2}", AKernel.AddrBook.AxeEMail, AKernel.AddrBook.Name, lErrorString);
             }
 
             // check linking key
-            lEmailAxes.Clear();
-            lEmailAxes.Add(AKernel.RelAff.AxeLinkAddrbook);
-            if (!ADB.IsTablePrimaryKey(AKernel.AddrBook.Name, lEmailAxes, true, out lErrorString))
+            lKeyAxes.Clear();
+            lKeyAxes.Add(AKernel.RelAff.AxeLinkAddrbook);
+            if (!ADB.IsTablePrimaryKey(AKernel.AddrBook.Name, lKeyAxes, true, out lErrorString))
             {
                 AddToLog("Linking axis {0} is not a key for adress book {1}\n{2}", AKernel.RelAff.AxeLinkAddrbook, AKernel.AddrBook.Name, lErrorString);
             }
@@ -251,11 +251,11 @@ namespace Soldebex.GT
                 if ((lUsage & ColumnUsage.cuAxeDiffusion) == 0 && (lUsage & ColumnUsage.cuEMail) == 0)
                 {
                     var lKernCol = AKernel.TableColumns[i];
-                    Component lQstCol;
-                    if (AQst.GetFirstComponentFromHeader(lKernCol.Name, out lQstCol))
+                    Component lQstComp;
+                    if (AQst.GetFirstComponentFromHeader(lKernCol.Name, out lQstComp))
                     {
-                        if (!lQstCol.Customizable)
-                            AddToLog("Kernel component {0} is not customizable", lQstCol.Header);
+                        if (!lQstComp.Customizable)
+                            AddToLog("Kernel component {0} is not customizable", lQstComp.Header);
                     }
                 }
             }

@@ -4,7 +4,7 @@ namespace Soldebex.GT {
     /// </summary>
     internal class EGtOIDCMissingField : EGtCommand {
         public override int ErrCode() {
-            return 3039; 
+            return GtErrors.ERR_CALDATA_TOKEN_AUTHENTIFICATION_ERROR_MISSING_FIELD; 
         }
         public EGtOIDCMissingField(string field) : base("Invalid User profile exepect a field named \"{0}\"", field) {
         }

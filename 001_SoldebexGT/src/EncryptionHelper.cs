@@ -85,13 +85,13 @@ namespace Soldebex.GT
             // prefix, giving 91 bytes.
             using (System.Security.Cryptography.ECDiffieHellmanCng ecdhKey = new System.Security.Cryptography.ECDiffieHellmanCng(key))
 			{
-                var salt = s_secp256r1Prefix;
+                var prefix = s_secp256r1Prefix;
 
                 byte[] publicKey = new byte[91];
-                System.Buffer.BlockCopy(salt, 0, publicKey, 0, salt.Length);
+                System.Buffer.BlockCopy(prefix, 0, publicKey, 0, prefix.Length);
 
                 byte[] ecdhPublicKeyBytes = ecdhKey.PublicKey.ToByteArray();
-                System.Buffer.BlockCopy(ecdhPublicKeyBytes, 8, publicKey, salt.Length, ecdhPublicKeyBytes.Length - 8);
+                System.Buffer.BlockCopy(ecdhPublicKeyBytes, 8, publicKey, prefix.Length, ecdhPublicKeyBytes.Length - 8);
 
                 var builder = new StringBuilder();
                 builder.AppendLine("-----BEGIN PUBLIC KEY-----");

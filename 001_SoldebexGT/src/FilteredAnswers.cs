@@ -98,14 +98,14 @@ namespace Soldebex.GT
                 {
                     throw new EGtException("Internal error: R == null");
                 }
-                res.HasValidationRight = Rights[60];
-                res.HasQViewRight = Rights[23];
-                res.HasAViewRight = Rights[20];
-                res.HasRelanceRight = Rights[43];
-                res.HasAcceptRefusedRight = Rights[61];
-                res.HasCloseQstRight = Rights[62];
-                res.HasAViewForModifRight = Rights[63];
-                res.HasQViewForModifRight = Rights[64];
+                res.HasValidationRight = Rights[GtCommandConsts.BIT_VALIDATION];
+                res.HasQViewRight = Rights[GtCommandConsts.BIT_VIEW_QSTENVOYE];
+                res.HasAViewRight = Rights[GtCommandConsts.BIT_VIEW_ANSWER];
+                res.HasRelanceRight = Rights[GtCommandConsts.BIT_EXECUTE_ACTION_RELANCE];
+                res.HasAcceptRefusedRight = Rights[GtCommandConsts.BIT_ACCEPT_REFUSED];
+                res.HasCloseQstRight = Rights[GtCommandConsts.BIT_CLOSE_QST];
+                res.HasAViewForModifRight = Rights[GtCommandConsts.BIT_VIEW_ANSWER_FOR_MODIF];
+                res.HasQViewForModifRight = Rights[GtCommandConsts.BIT_VIEW_QSTENVOYE_FOR_MODIF];
             }
 
             return res;
@@ -639,9 +639,9 @@ namespace Soldebex.GT
             // with ADoRootValues the two root-axes columns take 21 and 22, so login, photo and
             // validator photo move from 21/22/23 to 23/24/25. Adding or reordering a selected
             // column requires updating these three indices and the fixed indices read below.
-            int ppos = ADoRootValues ? 23 : 21;
-            int fpos = ADoRootValues ? 24 : 22;
-            int vpos = ADoRootValues ? 25 : 23;
+            int loginPos = ADoRootValues ? 23 : 21;
+            int fromPhotoPos = ADoRootValues ? 24 : 22;
+            int validatorPhotoPos = ADoRootValues ? 25 : 23;
 
             using (var Command = m_calDB.CreateCommand(SQL))
             {
@@ -718,16 +718,16 @@ namespace Soldebex.GT
                         }
                         if (ADoUserInfo)
                         {
-                            ovalue = Reader.GetValue(ppos);
+                            ovalue = Reader.GetValue(loginPos);
                             // When the sender is not a known user, the effective address is shown
                             // in place of a login.
                             Data.UserFromLogin = (ovalue != null && !Convert.IsDBNull(ovalue)) ? Convert.ToString(ovalue) : Data.EffectiveAddress;
-                            ovalue = Reader.GetValue(fpos);
+                            ovalue = Reader.GetValue(fromPhotoPos);
                             if (ovalue != null)
                             {
                                 Data.UserFromPhoto = !Convert.IsDBNull(ovalue) ? (byte[])ovalue : null;
                             }
-                            ovalue = Reader.GetValue(vpos);
+                            ovalue = Reader.GetValue(validatorPhotoPos);
                             if (ovalue != null)
                             {
                                 Data.ValidatorPhoto = !Convert.IsDBNull(ovalue) ? ( Byte[])ovalue : null;
@@ -939,12 +939,12 @@ namespace Soldebex.GT
                 return null;
             }
 
-            CsvLineOrganized<object> First = new CsvLineOrganized<object>( true);
+            CsvLineOrganized<object> histo = new CsvLineOrganized<object>( true);
 
-            First.AddColumn(COLHISTO_NUMREP, null);
-            First.AddColumn(COLHISTO_EMAIL, null);
-            First.AddColumn(COLHISTO_DATESENT_UTC, null);
-            First.AddColumn(COLHISTO_DATERECEP_UTC, null);
+            histo.AddColumn(COLHISTO_NUMREP, null);
+            histo.AddColumn(COLHISTO_EMAIL, null);
+            histo.AddColumn(COLHISTO_DATESENT_UTC, null);
+            histo.AddColumn(COLHISTO_DATERECEP_UTC, null);
             Histos.Sort((a1, a2) => { return DateTime.Compare(a1.DateSent, a2.DateSent); });
             for (int i = 0; i < Histos.Count; i++)
             {
@@ -958,13 +958,13 @@ namespace Soldebex.GT
                     {
                         if ((kv.ColUsage & (ColumnUsage.cuAxeDiffusion | ColumnUsage.cuAddValidationAxis)) != 0)
                         {
-                            First.AddColumn(kv.ColName, null);
+                            histo.AddColumn(kv.ColName, null);
                         }
                     }
-                    First.AddColumn(COLHISTO_VALIDATION_STATUS, null);
-                    First.AddColumn(COLHISTO_VALIDATION_TIME, null);
-                    First.AddColumn(COLHISTO_VALIDATION_COMMENT, null);
-                    First.AddColumn(COLHISTO_VALIDATION_VALIDATOR, null);
+                    histo.AddColumn(COLHISTO_VALIDATION_STATUS, null);
+                    histo.AddColumn(COLHISTO_VALIDATION_TIME, null);
+                    histo.AddColumn(COLHISTO_VALIDATION_COMMENT, null);
+                    histo.AddColumn(COLHISTO_VALIDATION_VALIDATOR, null);
                 }
                 List<object> vals = new List<object>();
                 vals.Add(i + 1);// Numéro réponse
@@ -986,9 +986,9 @@ namespace Soldebex.GT
                 vals.Add( Data.ValidationComment);
                 vals.Add( Data.Validator);
 
-                First.AddLine(vals.ToList());
+                histo.AddLine(vals.ToList());
             }
-            return First;
+            return histo;
         }
 
         public static CsvLineOrganized<object> GetHistorique(Dictionary<string, List<AnswerData>> AKeyDic)

@@ -179,8 +179,8 @@ namespace Soldebex.GT {
     const string XML_INTERNALPERMANENTACCESSTOKEN = "InternalPermanentAccessToken";
 
 		public const int DEF_LOGSMAXFILES = 32;
-		public const int DEF_LOGSMAXSIZEOK = 1024;
-		public const int DEF_IMAGEMAXSIZEOK = 1024;
+		public const int DEF_LOGSMAXSIZEKO = 1024;
+		public const int DEF_IMAGEMAXSIZEKO = 1024;
 
     public const int MINIMAL_POLLING_INT = 30; // Interval de polling minimal
     public const int DEF_MAX_POLLING_LOG_DAYS = 60; // Nombre par défaut
@@ -498,13 +498,13 @@ namespace Soldebex.GT {
 			set { m_LogsMaxFiles = value; }
 		}
 
-		private int m_LogsMaxSizeKo = DEF_LOGSMAXSIZEOK;  // Taille maximale d'un fichier de log
+		private int m_LogsMaxSizeKo = DEF_LOGSMAXSIZEKO;  // Taille maximale d'un fichier de log
 		public int LogsMaxSizeKo {
 			get { return m_LogsMaxSizeKo; }
 			set { m_LogsMaxSizeKo = value; }
 		}
 
-		private int m_ImageMaxSizeKo = DEF_IMAGEMAXSIZEOK;  // Taille maximale d'une image
+		private int m_ImageMaxSizeKo = DEF_IMAGEMAXSIZEKO;  // Taille maximale d'une image
 		public int ImageMaxSizeKo {
 			get { return m_ImageMaxSizeKo; }
 			set { m_ImageMaxSizeKo = value; }
@@ -623,10 +623,10 @@ namespace Soldebex.GT {
 				if (m_LogsMaxFiles <= 0) { m_LogsMaxFiles = GTEnvConfig.DEF_LOGSMAXFILES; }
 
 				m_LogsMaxSizeKo = XmlUtils.ReadXmlEltInt32(envElt, XML_LOGSMAXSIZEKO, m_LogsMaxSizeKo);
-				if (m_LogsMaxSizeKo <= 0) { m_LogsMaxSizeKo = GTEnvConfig.DEF_LOGSMAXSIZEOK; }
+				if (m_LogsMaxSizeKo <= 0) { m_LogsMaxSizeKo = GTEnvConfig.DEF_LOGSMAXSIZEKO; }
 
 				m_ImageMaxSizeKo = XmlUtils.ReadXmlEltInt32(envElt, XML_IMAGEMAXSIZEKO, m_ImageMaxSizeKo);
-				if (m_ImageMaxSizeKo <= 0) { m_ImageMaxSizeKo = GTEnvConfig.DEF_IMAGEMAXSIZEOK; }
+				if (m_ImageMaxSizeKo <= 0) { m_ImageMaxSizeKo = GTEnvConfig.DEF_IMAGEMAXSIZEKO; }
 
         // Checker de mot de passe
         m_PasswordPolicy.EnableForgot = XmlUtils.ReadXmlEltBool(envElt, "EnableForgotPassword");

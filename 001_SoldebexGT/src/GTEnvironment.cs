@@ -209,7 +209,7 @@ namespace Soldebex.GT
 						throw new EGtInvalidGTDBVersion("");
 
 					int gtVersion = Convert.ToInt32(version);
-					if(gtVersion != 31)
+					if(gtVersion != GTDBConsts.I_DB_VERSION)
 						throw new EGtInvalidGTDBVersion(gtVersion.ToString());
 				}
 			}

@@ -175,14 +175,14 @@ namespace Soldebex.GT
       {
         DateTime val = (DateTime)Value;
 
-        bool ADisplayAsLocalTime = GTEnvironment.Instance.Config!=null && GTEnvironment.Instance.Config.UseLocalTimeForSysVars;
+        bool displayAsLocalTime = GTEnvironment.Instance.Config!=null && GTEnvironment.Instance.Config.UseLocalTimeForSysVars;
 
-        // When converting shown date, UTC date is converted to local date in ToString coupled with ADisplayAsLocalTime
+        // When converting shown date, UTC date is converted to local date in ToString coupled with displayAsLocalTime
         if (val == default(DateTime))
           return "";
         if (val.Kind == DateTimeKind.Utc)
         {
-          if (ADisplayAsLocalTime)
+          if (displayAsLocalTime)
           {
             // On affiche la date en temps local avec la zone
             val = val.ToLocalTime();

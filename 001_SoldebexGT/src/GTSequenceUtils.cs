@@ -151,7 +151,7 @@ namespace Soldebex.GT
             }
             finally
             {
-                if (xw != null) ((IDisposable)xw).Dispose();
+                if (xw != null) xw.Dispose();
             }
         }
 
@@ -162,18 +162,16 @@ namespace Soldebex.GT
         public static string PrepareAction(ref GTAction act, DateTime StatementDate = new DateTime())
         {
 
-            string paramsId = "";
+            string prepareParams = "";
 
             switch (act.ActionType())
             {
                 case GTAction.ACT_LAUNCH_CAMP:
                 case GTAction.ACT_RESTITUTION_QST:
-                case GTAction.ACT_LAUNCH_RST: paramsId = StatementDatePrepareParams(StatementDate); break;
+                case GTAction.ACT_LAUNCH_RST: prepareParams = StatementDatePrepareParams(StatementDate); break;
             }
 
-            string prepareResult = act.Prepare(paramsId);
-
-            return prepareResult;
+            return act.Prepare(prepareParams);
         }
 
         public static string CloseCampExecutionParams(DateTime StatementDate)
@@ -191,7 +189,7 @@ namespace Soldebex.GT
             }
             finally
             {
-                if (xw != null) ((IDisposable)xw).Dispose();
+                if (xw != null) xw.Dispose();
             }
         }
 
@@ -224,7 +222,7 @@ namespace Soldebex.GT
             }
             finally
             {
-                if (xw != null) ((IDisposable)xw).Dispose();
+                if (xw != null) xw.Dispose();
             }
         }
 
@@ -287,7 +285,7 @@ namespace Soldebex.GT
             }
             finally
             {
-                if (xw != null) ((IDisposable)xw).Dispose();
+                if (xw != null) xw.Dispose();
             }
         }
 
@@ -304,7 +302,7 @@ namespace Soldebex.GT
             }
             finally
             {
-                if (xw != null) ((IDisposable)xw).Dispose();
+                if (xw != null) xw.Dispose();
             }
         }
 
@@ -348,7 +346,7 @@ namespace Soldebex.GT
         {
             if (statmentDateSrc.Table == null)
                 GTEnvironment.Instance.AddToLog(LogLevel.Debug, "null date src");
-            GTEnvironment.Instance.AddToLog(LogLevel.Debug, "date {0}", new object[] { statmentDateSrc.ReadDateArrete() });
+            GTEnvironment.Instance.AddToLog(LogLevel.Debug, "date {0}", statmentDateSrc.ReadDateArrete());
             return ActionWithKernel(entry, entities, statmentDateSrc.ReadDateArrete());
         }
 
@@ -405,7 +403,7 @@ namespace Soldebex.GT
             }
             finally
             {
-                if (xw != null) ((IDisposable)xw).Dispose();
+                if (xw != null) xw.Dispose();
             }
         }
 
@@ -413,7 +411,7 @@ namespace Soldebex.GT
         {
             if (statmentDateSrc.Table == null)
                 GTEnvironment.Instance.AddToLog(LogLevel.Debug, "null date src");
-            GTEnvironment.Instance.AddToLog(LogLevel.Debug, "date {0}", new object[] { statmentDateSrc.ReadDateArrete() });
+            GTEnvironment.Instance.AddToLog(LogLevel.Debug, "date {0}", statmentDateSrc.ReadDateArrete());
             return ActionOpenCloseQst(entities, statmentDateSrc.ReadDateArrete());
         }
 
@@ -463,7 +461,7 @@ namespace Soldebex.GT
             }
             finally
             {
-                if (xw != null) ((IDisposable)xw).Dispose();
+                if (xw != null) xw.Dispose();
             }
         }
 

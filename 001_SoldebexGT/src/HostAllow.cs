@@ -103,8 +103,8 @@ namespace Soldebex.GT
                     // A prefix of b bits gives a mask of b leading ones. Example: /24 gives
                     // (1<<8)-1 = 0xFF, and inverting it gives 0xFFFFFF00. With /0 the shift by 32
                     // wraps to 1 in C#, so the result depends on that.
-                    int lShift = (1 << (32 - b) ) - 1;
-                    AAddress.m_Mask = (UInt32)(~lShift);
+                    int lHostMask = (1 << (32 - b) ) - 1;
+                    AAddress.m_Mask = (UInt32)(~lHostMask);
 
                     return true;
                 }

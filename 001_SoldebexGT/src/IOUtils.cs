@@ -134,13 +134,13 @@ namespace Soldebex.GT
         /// </summary>
         public static bool IsDirectoryRoot(string ADirectory)
         {
-            string AValue = ADirectory;
-            if (String.IsNullOrEmpty(AValue) || (AValue.IndexOf(System.IO.Path.VolumeSeparatorChar) < 0))
+            string lPath = ADirectory;
+            if (String.IsNullOrEmpty(lPath) || (lPath.IndexOf(System.IO.Path.VolumeSeparatorChar) < 0))
                 return false;
-            while ((AValue.EndsWith("/")) || (AValue.EndsWith(@"\")))
-                AValue = AValue.Remove(AValue.Length - 1);
-            AValue = AValue + "\\";
-            return String.Compare(System.IO.Path.GetPathRoot(AValue), AValue, true) == 0;
+            while ((lPath.EndsWith("/")) || (lPath.EndsWith(@"\")))
+                lPath = lPath.Remove(lPath.Length - 1);
+            lPath = lPath + "\\";
+            return String.Compare(System.IO.Path.GetPathRoot(lPath), lPath, true) == 0;
         }
 
         /// <summary>

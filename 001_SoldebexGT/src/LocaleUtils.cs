@@ -15,17 +15,17 @@ namespace Soldebex.GT
         public static CultureInfo GetFRCulture()
         {
             // Créer un CultureInfo FR.
-            CultureInfo lOutputcultureEN = CultureInfo.CreateSpecificCulture("fr-FR");
+            CultureInfo lCultureFR = CultureInfo.CreateSpecificCulture("fr-FR");
             // ATTENTION : Modifier la norme française il la met à la norme
-            lOutputcultureEN.NumberFormat.NumberDecimalSeparator = ",";
+            lCultureFR.NumberFormat.NumberDecimalSeparator = ",";
             // A new instance is built on each call, so changing it never affects other callers.
-            lOutputcultureEN.DateTimeFormat.DateSeparator = "/";
+            lCultureFR.DateTimeFormat.DateSeparator = "/";
             // Short dates come out as e.g. 31/03/2024 and short times as 14:05:00, with seconds.
-            lOutputcultureEN.DateTimeFormat.ShortDatePattern = "dd/MM/yyyy";
-            lOutputcultureEN.DateTimeFormat.ShortTimePattern = "HH:mm:ss";
-            lOutputcultureEN.DateTimeFormat.TimeSeparator = ":";
+            lCultureFR.DateTimeFormat.ShortDatePattern = "dd/MM/yyyy";
+            lCultureFR.DateTimeFormat.ShortTimePattern = "HH:mm:ss";
+            lCultureFR.DateTimeFormat.TimeSeparator = ":";
 
-            return lOutputcultureEN;
+            return lCultureFR;
         }
     }
 }

@@ -63,9 +63,9 @@ namespace Soldebex.GT
         /// <summary>
         /// Diag is left out of ALL, so a level parsed from "ALL" never includes it.
         /// </summary>
-        public const LogLevel LOGVELL_ALL = LogLevel.Error | LogLevel.Warning | LogLevel.Info | LogLevel.Cmd | LogLevel.SQL | LogLevel.Timings | LogLevel.Tcp | LogLevel.Debug;
-        public const LogLevel LOGVELL_ERRANDWARN = LogLevel.Error | LogLevel.Warning;
-        public const LogLevel LOGVELL_WARNDIAG = LogLevel.Warning | LogLevel.Diag;
+        public const LogLevel LOGLEVEL_ALL = LogLevel.Error | LogLevel.Warning | LogLevel.Info | LogLevel.Cmd | LogLevel.SQL | LogLevel.Timings | LogLevel.Tcp | LogLevel.Debug;
+        public const LogLevel LOGLEVEL_ERRANDWARN = LogLevel.Error | LogLevel.Warning;
+        public const LogLevel LOGLEVEL_WARNDIAG = LogLevel.Warning | LogLevel.Diag;
 
 
         private const string LL_ERROR = "ERR";
@@ -313,7 +313,7 @@ namespace Soldebex.GT
                         lvl = lvl | LogLevel.Debug;
                         break;
                     case LL_ALL:
-                        return Logs.LOGVELL_ALL;
+                        return Logs.LOGLEVEL_ALL;
                 }
             }
             return lvl;

@@ -201,7 +201,7 @@ namespace Soldebex.GT {
         /// <returns>1000</returns>
         public override int ErrCode() {
             // Base code of the CSV group. The specific CSV errors use 1001 to 1009.
-            return 1000;
+            return GtErrors.ERR_CLASS_CSV;
         }
     }
 
@@ -219,7 +219,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1001)
         /// </summary>
         /// <returns>1001</returns>
-        public override int ErrCode() {return 1001;}
+        public override int ErrCode() {return GtErrors.ERR_CSV_INVALIDCOLUMNNAME;}
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1002)
         /// </summary>
         /// <returns>1002</returns>
-        public override int ErrCode() {return 1002;}
+        public override int ErrCode() {return GtErrors.ERR_CSV_INVALIDCOLUMNINDEX;}
     }
 
     /// <summary>
@@ -241,7 +241,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1003)
         /// </summary>
         /// <returns>1003</returns>
-        public override int ErrCode() {return 1003;}
+        public override int ErrCode() {return GtErrors.ERR_CSV_INVALIDROWINDEX;}
     }
 
     /// <summary>
@@ -258,7 +258,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1004)
         /// </summary>
         /// <returns>1004</returns>
-        public override int ErrCode() {return 1004;}
+        public override int ErrCode() {return GtErrors.ERR_CSV_DUPLICATECOLUMN;}
     }
 
     /// <summary>
@@ -274,7 +274,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1005)
         /// </summary>
         /// <returns>1005</returns>
-        public override int ErrCode() {return 1005;}
+        public override int ErrCode() {return GtErrors.ERR_CSV_CANTOPENFILE;}
     }
 
     /// <summary>
@@ -291,7 +291,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1006)
         /// </summary>
         /// <returns>1006</returns>
-        public override int ErrCode() {return 1006;}
+        public override int ErrCode() {return GtErrors.ERR_CSV_EMPTYFILE;}
     }
 
     /// <summary>
@@ -309,7 +309,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1007)
         /// </summary>
         /// <returns>1007</returns>
-        public override int ErrCode() { return 1007; }
+        public override int ErrCode() { return GtErrors.ERR_CSV_MORECOLUMNSTHANHEADERS; }
     }
 
     /// <summary>
@@ -326,7 +326,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1008)
         /// </summary>
         /// <returns>1008</returns>
-        public override int ErrCode() { return 1008; }
+        public override int ErrCode() { return GtErrors.ERR_CSV_CHECKCOLUMNSHEIGHTS; }
     }
 
     /// <summary>
@@ -342,7 +342,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (1009)
         /// </summary>
         /// <returns>1009</returns>
-        public override int ErrCode() { return 1009; }
+        public override int ErrCode() { return GtErrors.ERR_CSV_JOINERROR; }
     }
 
     #endregion
@@ -379,7 +379,7 @@ namespace Soldebex.GT {
         /// <returns>2000</returns>
         public override int ErrCode() {
             // Base code of the GT database group. ECalDBSQL uses 2001.
-            return 2000;
+            return GtErrors.ERR_CLASS_CALDB;
         }
     }
 
@@ -410,7 +410,7 @@ namespace Soldebex.GT {
         public override int ErrCode() {
             // The two-argument constructor puts the SQL statement on its own line after the
             // message, separated by CR LF.
-            return 2001;
+            return GtErrors.ERR_CALDB_SQLERROR;
         }
     }
     #endregion
@@ -440,7 +440,7 @@ namespace Soldebex.GT {
         public override int ErrCode() {
             // Base code of the process group. Fixed codes 20001 to 20004 sit in this range, and so
             // do the computed codes of EGtProcessError.
-            return 20000;
+            return GtErrors.ERR_CLASS_PROCESS;
         }
     }
 
@@ -454,7 +454,7 @@ namespace Soldebex.GT {
         /// <returns>20001</returns>
         public override int ErrCode() {
             // Only a default constructor exists, so the text is the default Exception message.
-            return 20001;
+            return GtErrors.ERR_PROC_TIMEOUT;
         }
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (20002)
         /// </summary>
         /// <returns>20002</returns>
-        public override int ErrCode() {return 20002;}
+        public override int ErrCode() {return GtErrors.ERR_PROC_EXECEXCEPTION;}
     }
 
     /// <summary>
@@ -495,7 +495,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (20003)
         /// </summary>
         /// <returns>20003</returns>
-        public override int ErrCode() { return 20003; }
+        public override int ErrCode() { return GtErrors.ERR_PROC_KILLEXCEPTION; }
     }
 
     /// <summary>
@@ -512,7 +512,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (20004)
         /// </summary>
         /// <returns>20004</returns>
-        public override int ErrCode() { return 20004; }
+        public override int ErrCode() { return GtErrors.ERR_PROC_CANTFINDEXE; }
     }
 
     /// <summary>
@@ -542,7 +542,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (20000 + code)
         /// </summary>
         /// <returns>20000 + code</returns>
-        public override int ErrCode() { return 20000 + m_Code; }
+        public override int ErrCode() { return GtErrors.ERR_CLASS_PROCESS + m_Code; }
     }
 
     #endregion
@@ -570,7 +570,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3000)
         /// </summary>
         /// <returns>3000</returns>
-        public override int ErrCode() { return 3000; }
+        public override int ErrCode() { return GtErrors.ERR_CLASS_CALDATA; }
     }
 
     /// <summary>
@@ -581,7 +581,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3001)
         /// </summary>
         /// <returns>3001</returns>
-        public override int ErrCode() { return 3001; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_NOTFOUND; }
 
         /// <summary>
         /// Test constructor with message format and values
@@ -600,7 +600,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3030)
         /// </summary>
         /// <returns>3030</returns>
-        public override int ErrCode() { return 3030; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_SESSION_EXIST; }
 
 
         /// <summary>
@@ -627,7 +627,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3002)
         /// </summary>
         /// <returns>3002</returns>
-        public override int ErrCode() { return 3002; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_DUPLICATENAME; }
 
         /// <summary>
         /// Duplicate name constructor
@@ -646,7 +646,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3036)
         /// </summary>
         /// <returns>3036</returns>
-        public override int ErrCode() { return 3036; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_DUPLICATEEMAIL; }
 
         /// <summary>
         /// Duplicate email constructor
@@ -672,7 +672,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3003)
         /// </summary>
         /// <returns>3003</returns>
-        public override int ErrCode() { return 3003; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_DEPENDENCIES; }
     }
 
     /// <summary>
@@ -683,7 +683,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3004)
         /// </summary>
         /// <returns>3004</returns>
-        public override int ErrCode() { return 3004; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_TYPEMISMATCH; }
 
         /// <summary>
         /// Default constructor
@@ -706,7 +706,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3005)
         /// </summary>
         /// <returns>3005</returns>
-        public override int ErrCode() { return 3005; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_NULLBLOB; }
 
         /// <summary>
         /// Test constructor with message format and values
@@ -725,7 +725,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3006)
         /// </summary>
         /// <returns>3006</returns>
-        public override int ErrCode() { return 3006; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_QSTLOAD; }
 
         /// <summary>
         /// Message constructor
@@ -742,7 +742,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3007)
         /// </summary>
         /// <returns>3007</returns>
-        public override int ErrCode() { return 3007; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CANTFINDFILE; }
 
         /// <summary>
         /// File name message constructor
@@ -760,7 +760,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3008)
         /// </summary>
         /// <returns>3008</returns>
-        public override int ErrCode() { return 3008; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CANNOTDELETECURRENTUSER; }
 
         /// <summary>
         /// Message constructor
@@ -790,7 +790,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3009)
         /// </summary>
         /// <returns>3009</returns>
-        public override int ErrCode() { return 3009; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CAMPAINNOTFOUND; }
     }
 
     /// <summary>
@@ -809,7 +809,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3010)
         /// </summary>
         /// <returns>3010</returns>
-        public override int ErrCode() { return 3010; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CAMPAINALREADYCLOSED; }
     }
 
     /// <summary>
@@ -828,7 +828,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3011)
         /// </summary>
         /// <returns>3011</returns>
-        public override int ErrCode() { return 3011; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CAMPAINCLOSED; }
     }
 
     /// <summary>
@@ -847,7 +847,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3012)
         /// </summary>
         /// <returns>3012</returns>
-        public override int ErrCode() { return 3012; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CAMPAINNOTCLOSED; }
     }
 
     /// <summary>
@@ -863,7 +863,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3013)
         /// </summary>
         /// <returns>3013</returns>
-        public override int ErrCode() { return 3013; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDIMPORTARCHIVE; }
     }
 
     /// <summary>
@@ -882,7 +882,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3014)
         /// </summary>
         /// <returns>3014</returns>
-        public override int ErrCode() { return 3014; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDIMPORTDBVERSION; }
     }
 
     /// <summary>
@@ -893,7 +893,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3015)
         /// </summary>
         /// <returns>3015</returns>
-        public override int ErrCode() { return 3015; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDIDATA; }
 
         /// <summary>
         /// Message constructor
@@ -917,7 +917,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3016)
         /// </summary>
         /// <returns>3016</returns>
-        public override int ErrCode() { return 3016; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDCHARSINNAME; }
 
         /// <summary>
         /// Test constructor with message format and values
@@ -942,7 +942,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3017)
         /// </summary>
         /// <returns>3017</returns>
-        public override int ErrCode() { return 3017; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_EMPTYNAME; }
     }
 
     /// <summary>
@@ -959,7 +959,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3018)
         /// </summary>
         /// <returns>3018</returns>
-        public override int ErrCode() { return 3018; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_UNKOWNACTIONTYPE; }
     }
 
     /// <summary>
@@ -977,7 +977,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3019)
         /// </summary>
         /// <returns>3019</returns>
-        public override int ErrCode() { return 3019; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CANNOTLOADANSWER; }
     }
 
     /// <summary>
@@ -995,7 +995,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3020)
         /// </summary>
         /// <returns>3020</returns>
-        public override int ErrCode() { return 3020; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_QSTALREADYCLOSED; }
     }
 
     /// <summary>
@@ -1015,7 +1015,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3037)
         /// </summary>
         /// <returns>3037</returns>
-        public override int ErrCode() { return 3037; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_QSTALREADYOPEN; }
     }
 
     /// <summary>
@@ -1026,7 +1026,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3021)
         /// </summary>
         /// <returns>3021</returns>
-        public override int ErrCode() { return 3021; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CANNOTDELETEUNIQUEMESSAGE; }
 
         /// <summary>
         /// Test constructor with message format and values
@@ -1045,7 +1045,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3022)
         /// </summary>
         /// <returns>3022</returns>
-        public override int ErrCode() { return 3022; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_CANNOTDELETEHISTOPENDINGORINPROGRESS; }
 
         /// <summary>
         /// Test constructor with message format and values
@@ -1064,7 +1064,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3023)
         /// </summary>
         /// <returns>3023</returns>
-        public override int ErrCode() { return 3023; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_OLDPASSWORDMISMATCH; }
 
         /// <summary>
         /// Message constructor
@@ -1081,7 +1081,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3024)
         /// </summary>
         /// <returns>3024</returns>
-        public override int ErrCode() { return 3024; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDUSEREMAIL; }
 
         /// <summary>
         /// Message constructor
@@ -1098,7 +1098,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3025)
         /// </summary>
         /// <returns>3025</returns>
-        public override int ErrCode() { return 3025; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_UNABLETOSENDMAIL; }
 
         /// <summary>
         /// Message constructor
@@ -1115,7 +1115,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3026)
         /// </summary>
         /// <returns>3026</returns>
-        public override int ErrCode() { return 3026; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_FORGOTPASSWORDFEATUREDISABLED; }
 
         /// <summary>
         /// Message constructor
@@ -1132,7 +1132,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3027)
         /// </summary>
         /// <returns>3027</returns>
-        public override int ErrCode() { return 3027; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_USERALREADYCONNECTED; }
 
         /// <summary>
         /// Test constructor with message format and values
@@ -1152,7 +1152,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3028)
         /// </summary>
         /// <returns>3028</returns>
-        public override int ErrCode() { return 3028; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_MESSAGENULLOVERRIDETO; }
 
         /// <summary>
         /// Test constructor with message format and values
@@ -1178,7 +1178,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3029)
         /// </summary>
         /// <returns>3029</returns>
-        public override int ErrCode() { return 3029; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_MANDATORY_USEEMAILVALIDATION; }
     }
 
     /// <summary>
@@ -1191,7 +1191,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3031)
         /// </summary>
         /// <returns>3031</returns>
-        public override int ErrCode() { return 3031; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDPASSWORD_SYNTAX; }
         
         /// <summary>
         /// No message argument, so the chained EGtCalData default constructor leaves the default
@@ -1211,7 +1211,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3034)
         /// </summary>
         /// <returns>3034</returns>
-        public override int ErrCode() { return 3034; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDPASSWORD_DICTIONARY; }
 
         /// <summary>
         /// Carries no message; ErrCode is the only information.
@@ -1231,7 +1231,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3032)
         /// </summary>
         /// <returns>3032</returns>
-        public override int ErrCode() { return 3032; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDPASSWORD_PREVIOUS; }
 
         /// <summary>
         /// Carries no message; ErrCode is the only information.
@@ -1251,7 +1251,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3035)
         /// </summary>
         /// <returns>3035</returns>
-        public override int ErrCode() { return 3035; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDPASSWORD_LOGIN; }
 
         /// <summary>
         /// Carries no message; ErrCode is the only information.
@@ -1271,7 +1271,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3033)
         /// </summary>
         /// <returns>3033</returns>
-        public override int ErrCode() { return 3033; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_INVALIDPASSWORD_MINLIFETIME; }
 
         /// <summary>
         /// Carries no message; ErrCode is the only information.
@@ -1293,7 +1293,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (3038)
         /// </summary>
         /// <returns>3038</returns>
-        public override int ErrCode() { return 3038; }
+        public override int ErrCode() { return GtErrors.ERR_CALDATA_LDAP_AUTHENTIFICATION_ERROR; }
 
 
         /// <summary>
@@ -1339,7 +1339,7 @@ namespace Soldebex.GT {
         /// Formats only when args is non-empty; otherwise AStr is used verbatim.
         /// </summary>
         public EGtCliData(string AStr, params object[] args) : base(AStr, args) { }
-        public override int ErrCode() { return 4000; }
+        public override int ErrCode() { return GtErrors.ERR_CLASS_CLIDATA; }
     }
     #region Pivots
         /// <summary>
@@ -1351,7 +1351,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Client data codes run from 4001 to 4011.
             /// </summary>
-            public override int ErrCode() { return 4001; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_PERSOERRORS; }
         }
         /// <summary>
         /// The message is formatted from AStr and args when args is given.
@@ -1361,7 +1361,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4002.
             /// </summary>
-            public override int ErrCode() { return 4002; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_NODATEARRETE; }
         }
         internal class EGtCliDataInvalidArrete : EGtCliData
         {
@@ -1369,7 +1369,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4003.
             /// </summary>
-            public override int ErrCode() { return 4003; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_INVALIDARRETE; }
         }
         internal class EGtCliDataCantFindTable : EGtCliData
         {
@@ -1380,7 +1380,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4004.
             /// </summary>
-            public override int ErrCode() { return 4004; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_CANTFINDTABLE; }
         }
         internal class EGtCliDataNoFieldInTable : EGtCliData
         {
@@ -1388,7 +1388,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4005.
             /// </summary>
-            public override int ErrCode() { return 4005; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_NOFIELDINTABLE; }
         }
         internal class EGtCliDataCannotConvert : EGtCliData
         {
@@ -1401,7 +1401,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4006.
             /// </summary>
-            public override int ErrCode() { return 4006; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_CANNOTCONVERT; }
         }
         internal class EGtCliDataWrongRefAffPrimaryKey : EGtCliData 
         {
@@ -1411,7 +1411,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4007.
             /// </summary>
-            public override int ErrCode() { return 4007; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_WRONGRELAFFPRIMARYKEY; }
         }
         internal class EGtCliDataCannotContainCR : EGtCliData {
             public EGtCliDataCannotContainCR() : base() { }
@@ -1420,7 +1420,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4008.
             /// </summary>
-            public override int ErrCode() { return 4008; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_CANNOTCONTAINSCR; }
         }
         internal class EGtCliDataPivotsAxesContainsNull : EGtCliData {
             public EGtCliDataPivotsAxesContainsNull() : base() { }
@@ -1429,7 +1429,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4009.
             /// </summary>
-            public override int ErrCode() { return 4009; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_PIVOTAXESCONTAINSNULL; }
         }
         #endregion
         /// <summary>
@@ -1441,7 +1441,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4010.
             /// </summary>
-            public override int ErrCode() { return 4010; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_INVALIDEMAIL_FROM_CA; }
         }
         internal class EGtCliDataInvalidEMail : EGtCliData {
             /// <summary>
@@ -1451,7 +1451,7 @@ namespace Soldebex.GT {
             /// <summary>
             /// Code 4011, the last one in the client data group.
             /// </summary>
-            public override int ErrCode() { return 4011; }
+            public override int ErrCode() { return GtErrors.ERR_CLIDATA_INVALIDEMAIL; }
         }
     #endregion
 
@@ -1470,7 +1470,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (5000)
         /// </summary>
         /// <returns>5000</returns>
-        public override int ErrCode() { return 5000; }
+        public override int ErrCode() { return GtErrors.ERR_CLASS_SERVICE; }
     }
 
     /// <summary>
@@ -1487,7 +1487,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (5001)
         /// </summary>
         /// <returns>5001</returns>
-        public override int ErrCode() { return 5001; }
+        public override int ErrCode() { return GtErrors.ERR_SERVICE_ERROR; }
     }
     #endregion
 
@@ -1520,7 +1520,7 @@ namespace Soldebex.GT {
         /// <returns>6000</returns>
         public override int ErrCode() {
             // Base code of the client database group. ECliDBSQL uses 6001.
-            return 6000;
+            return GtErrors.ERR_CLASS_CLIDB;
         }
     }
 
@@ -1546,7 +1546,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (6001)
         /// </summary>
         /// <returns>6001</returns>
-        public override int ErrCode() { return 6001; }
+        public override int ErrCode() { return GtErrors.ERR_CLIDB_SQLERROR; }
     }
 
     #endregion
@@ -1581,7 +1581,7 @@ namespace Soldebex.GT {
         public override int ErrCode() {
             // Base code of the action group. Specific action errors use 7001 to 7009 and are not
             // declared in numeric order.
-            return 7000;
+            return GtErrors.ERR_CLASS_ACTION;
         }
     }
 
@@ -1598,7 +1598,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (7008)
         /// </summary>
         /// <returns>7008</returns>
-        public override int ErrCode() { return 7008; }
+        public override int ErrCode() { return GtErrors.ERR_ACT_NONEXECUTABLE; }
     }
 
     /// <summary>
@@ -1624,7 +1624,7 @@ namespace Soldebex.GT {
         /// <returns>7001</returns>
         public override int ErrCode() {
             // Code 7001. The plain and formatted constructors both report this code.
-            return 7001;
+            return GtErrors.ERR_ACT_INVALIDCONFIG;
         }
     }
 
@@ -1644,7 +1644,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (7002)
         /// </summary>
         /// <returns>7002</returns>
-        public override int ErrCode() { return 7002; }
+        public override int ErrCode() { return GtErrors.ERR_ACT_DIFFERENTKVAXES; }
     }
 
     /// <summary>
@@ -1663,7 +1663,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (7005)
         /// </summary>
         /// <returns>7005</returns>
-        public override int ErrCode() { return 7005; }
+        public override int ErrCode() { return GtErrors.ERR_ACT_DIFFERENTVISUALIZATION_AXES; }
     }
 
     /// <summary>
@@ -1682,7 +1682,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (7003)
         /// </summary>
         /// <returns>7003</returns>
-        public override int ErrCode() { return 7003; }
+        public override int ErrCode() { return GtErrors.ERR_ACT_DIFFERENTUSEADDRVALIDATION; }
     }
 
     /// <summary>
@@ -1701,7 +1701,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (7004)
         /// </summary>
         /// <returns>7004</returns>
-        public override int ErrCode() { return 7004; }
+        public override int ErrCode() { return GtErrors.ERR_ACT_CANNOTCONVERT_ROOTAXISVALUE; }
     }
 
     /// <summary>
@@ -1720,7 +1720,7 @@ namespace Soldebex.GT {
         /// <returns>7006</returns>
         public override int ErrCode() {
             // Code 7006. The message is taken as given, not formatted.
-            return 7006;
+            return GtErrors.ERR_ACT_DUPLICATE_FILENAMES_GENERATED;
         }
     }
 
@@ -1747,7 +1747,7 @@ namespace Soldebex.GT {
         /// <returns>7007</returns>
         public override int ErrCode() {
             // Code 7007.
-            return 7007;
+            return GtErrors.ERR_ACT_DIFFERENT_SYNC_ACTION;
         }
     }
 
@@ -1775,7 +1775,7 @@ namespace Soldebex.GT {
         public override int ErrCode() {
             // Code 7009, the highest in the action group. 7008 belongs to EGtActionNonExecutable
             // above.
-            return 7009;
+            return GtErrors.ERR_ACT_PARTIALY_EXECUTED;
         }
     }
     #endregion
@@ -1815,7 +1815,7 @@ namespace Soldebex.GT {
 		{
 			// Base code of the command group. Command codes 10001 to 10015 are declared out of
 			// numeric order.
-			return 10000;
+			return GtErrors.ERR_CLASS_CMD;
 		}
 	}
 
@@ -1830,7 +1830,7 @@ namespace Soldebex.GT {
         public override int ErrCode() {
             // The int constructor puts the command number in the message. For example, 42 gives
             // "Unknown command n°: 42."
-            return 10001;
+            return GtErrors.ERR_CMD_UNKNOWN;
         }
 
         /// <summary>
@@ -1856,7 +1856,7 @@ namespace Soldebex.GT {
         /// <returns>10008</returns>
         public override int ErrCode() {
             // Code 10008. The default constructor gives "Insufficient rights".
-            return 10008;
+            return GtErrors.ERR_CMD_INSUFFICIENTRIGHTS;
         }
 
         /// <summary>
@@ -1961,7 +1961,7 @@ namespace Soldebex.GT {
         /// <returns>10009</returns>
         public override int ErrCode() {
             // Code 10009. The message is taken as given.
-            return 10009;
+            return GtErrors.ERR_CMD_NOTALLITEMSRIGHTS;
         }
 
         /// <summary>
@@ -1979,7 +1979,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (10006)
         /// </summary>
         /// <returns>10006</returns>
-        public override int ErrCode() { return 10006; }
+        public override int ErrCode() { return GtErrors.ERR_CMD_CALDBDOWN; }
 
         /// <summary>
         /// Exception message constructor
@@ -1998,7 +1998,7 @@ namespace Soldebex.GT {
         /// Returns the GT error code (10007)
         /// </summary>
         /// <returns>10007</returns>
-        public override int ErrCode() { return 10007; }
+        public override int ErrCode() { return GtErrors.ERR_CMD_CLIDBDOWN; }
 
         /// <summary>
         /// Exception message constructor
@@ -2018,7 +2018,7 @@ namespace Soldebex.GT {
         /// <returns>10002</returns>
         public override int ErrCode() {
             // The version text fills {0} in the message.
-            return 10002;
+            return GtErrors.ERR_CMD_INVALIDPROTOCOLVERSION;
         }
 
         /// <summary>
@@ -2039,7 +2039,7 @@ namespace Soldebex.GT {
         public override int ErrCode()
         {
             // The database version text fills {0} in the message.
-            return 10010;
+            return GtErrors.ERR_CMD_INVALIDDBVERSION;
         }
 
         /// <summary>
@@ -2060,7 +2060,7 @@ namespace Soldebex.GT {
         public override int ErrCode()
         {
             // The message holds both the requested repository and the current one, in that order.
-            return 10011;
+            return GtErrors.ERR_CMD_INVALIDREPOGUID;
         }
 
         /// <summary>
@@ -2083,7 +2083,7 @@ namespace Soldebex.GT {
         public override int ErrCode()
         {
             // Code 10012. The message is taken as given.
-            return 10012;
+            return GtErrors.ERR_CMD_POLLINGREQUESTREJECTED;
         }
 
         /// <summary>
@@ -2103,7 +2103,7 @@ namespace Soldebex.GT {
         /// <returns>10005</returns>
         public override int ErrCode() {
             // Code 10005. The default constructor supplies "Invalid command params".
-            return 10005;
+            return GtErrors.ERR_CMD_INVALIDPARAMS;
         }
 
         /// <summary>
@@ -2136,7 +2136,7 @@ namespace Soldebex.GT {
 		public override int ErrCode() {
 			// The long constructor puts the session identifier in the message. For example, 7
 			// gives "Session 7 invalid".
-			return 10003;
+			return GtErrors.ERR_CMD_INVALIDSESSION;
 		}
 
         /// <summary>
@@ -2164,7 +2164,7 @@ namespace Soldebex.GT {
         public override int ErrCode() {
             // The session identifier is taken as a string here, unlike EGtInvalidSession, which
             // takes a long.
-            return 10004;
+            return GtErrors.ERR_CMD_SESSIONTIMEOUT;
         }
 
         /// <summary>
@@ -2189,7 +2189,7 @@ namespace Soldebex.GT {
             // Returns 3039, a stored-data code, even though the class derives from EGtCommand. A
             // caller that groups by code range sees it with the 3000 errors, while a type check
             // sees a command error.
-            return 3039;
+            return GtErrors.ERR_CALDATA_TOKEN_AUTHENTIFICATION_ERROR_MISSING_FIELD;
         }
 
         /// <summary>
@@ -2233,7 +2233,7 @@ namespace Soldebex.GT {
         /// <returns>8000</returns>
         public override int ErrCode() {
             // Base code of the spreadsheet group. Specific spreadsheet errors use 8001 to 8012.
-            return 8000;
+            return GtErrors.ERR_CLASS_XLS;
         }
     } 
 
@@ -2267,7 +2267,7 @@ namespace Soldebex.GT {
         public override int ErrCode() {
             // Parent of the save, open, data and PDF export errors, which report 8009 to 8012. A
             // catch on this type also receives those four.
-            return 8001;
+            return GtErrors.ERR_XLS_EXCEL;
         }
     } 
 
@@ -2287,7 +2287,7 @@ namespace Soldebex.GT {
         /// <returns>8002</returns>
         public override int ErrCode() {
             // Code 8002.
-            return 8002;
+            return GtErrors.ERR_XLS_OPENTOOLONG;
         }
     }
 
@@ -2309,7 +2309,7 @@ namespace Soldebex.GT {
         /// <returns>8003</returns>
         public override int ErrCode() {
             // Code 8003. The message is formatted when Args is given.
-            return 8003;
+            return GtErrors.ERR_XLS_FORMULATOOLONG;
         }
     }
 
@@ -2329,7 +2329,7 @@ namespace Soldebex.GT {
         /// <returns>8004</returns>
         public override int ErrCode() {
             // Code 8004.
-            return 8004;
+            return GtErrors.ERR_XLS_WRONGEXCELVERSIONFOR;
         }
     }
 
@@ -2350,7 +2350,7 @@ namespace Soldebex.GT {
         /// <returns>8005</returns>
         public override int ErrCode() {
             // Code 8005.
-            return 8005;
+            return GtErrors.ERR_XLS_TOOMANYROWSORCOLS;
         }
     }
 
@@ -2370,7 +2370,7 @@ namespace Soldebex.GT {
         /// <returns>8006</returns>
         public override int ErrCode() {
             // Code 8006.
-            return 8006;
+            return GtErrors.ERR_XLS_DUPLICATESHEETNAME;
         }
     }
 
@@ -2391,7 +2391,7 @@ namespace Soldebex.GT {
         /// <returns>8007</returns>
         public override int ErrCode() {
             // Code 8007.
-            return 8007;
+            return GtErrors.ERR_XLS_NOPDFAVAILABLE;
         }
     }
 
@@ -2412,7 +2412,7 @@ namespace Soldebex.GT {
         /// <returns>8008</returns>
         public override int ErrCode() {
             // Code 8008. Derives from EGtXlsException directly, not from EGtXlsExcelException.
-            return 8008;
+            return GtErrors.ERR_XLS_INVALIDDATETIME;
         }
     }
 
@@ -2445,7 +2445,7 @@ namespace Soldebex.GT {
         /// <returns>8011</returns>
         public override int ErrCode() {
             // Code 8011, declared before 8009 and 8010.
-            return 8011;
+            return GtErrors.ERR_XLS_SAVE_WORKBOOK;
         }
     } 
 
@@ -2480,7 +2480,7 @@ namespace Soldebex.GT {
         /// <returns>8009</returns>
         public override int ErrCode() {
             // Code 8009.
-            return 8009;
+            return GtErrors.ERR_XLS_OPEN_WORKBOOK;
         }
     }
 
@@ -2513,7 +2513,7 @@ namespace Soldebex.GT {
         /// <returns>8010</returns>
         public override int ErrCode() {
             // Code 8010.
-            return 8010;
+            return GtErrors.ERR_XLS_DATA;
         }
     }
 
@@ -2546,7 +2546,7 @@ namespace Soldebex.GT {
         /// <returns>8012</returns>
         public override int ErrCode() {
             // Code 8012, the highest in the spreadsheet group.
-            return 8012;
+            return GtErrors.ERR_XLS_PDF_EXPORT;
         }
     } 
     #endregion
@@ -2585,7 +2585,7 @@ namespace Soldebex.GT {
         /// <returns>9001</returns>
         public override int ErrCode() {
             // The only image error, code 9001. 9000 is not used by any base class here.
-            return 9001;
+            return GtErrors.ERR_CLASS_IMAGE_SIZE;
         }
 
     }

@@ -431,7 +431,7 @@ namespace Soldebex.GT.TcpServer
 
         public override int GetCommandBit()
         {
-            return 60;
+            return GtCommandConsts.BIT_VALIDATION;
         }
 
         public override GtClientDisplayRefreshTab[] GetDisplayRefreshTab()

@@ -35,7 +35,7 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             int AVersion;
             if (!Int32.TryParse(AVersionStr, out AVersion)) throw new EGtInvalidProtocolVersion(AVersionStr);
-            if (AVersion != 17) throw new EGtInvalidProtocolVersion(AVersionStr);
+            if (AVersion != GtCommandConsts.I_PROTOCOL_VERSION) throw new EGtInvalidProtocolVersion(AVersionStr);
         }
 
         protected void CheckDBVersion(Soldebex.GT.Database.DB ADB)
@@ -52,7 +52,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 else
                 {
                     Int32 DBVersion = Convert.ToInt32(ver);
-                    if (DBVersion != 31) throw new EGtInvalidGTDBVersion(DBVersion.ToString());
+                    if (DBVersion != GTDBConsts.I_DB_VERSION) throw new EGtInvalidGTDBVersion(DBVersion.ToString());
                 }
             }
         }
@@ -812,7 +812,7 @@ namespace Soldebex.GT.TcpServer.Commands
     internal class GtCommandViewAction : GtCommand
     {
 
-        public override int GetCommandBit() { return 22; }
+        public override int GetCommandBit() { return GtCommandConsts.BIT_VIEW_ACTION; }
 
 
         public override string Execute(string AParams)

@@ -46,7 +46,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 71;
+            return GtCommandConsts.BIT_REOPEN_CAMPAIGN;
         }
 
         public override string Execute(string AParams)

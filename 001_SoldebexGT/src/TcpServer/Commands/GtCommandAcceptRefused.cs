@@ -85,7 +85,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 61;
+            return GtCommandConsts.BIT_ACCEPT_REFUSED;
         }
 
         public override string Execute(string AParams)

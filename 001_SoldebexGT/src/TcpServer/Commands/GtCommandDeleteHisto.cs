@@ -194,7 +194,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 72;
+            return GtCommandConsts.BIT_DELETE_HISTO;
         }
 
         public override string Execute(string AParams)

@@ -11,7 +11,7 @@ namespace Soldebex.GT.TcpServer.Commands
     {
         public override int GetCommandBit()
         {
-            return 100;
+            return GtCommandConsts.BIT_MESSAGE_MANAGEMENT;
         }
 
         public override string Execute(string AParams)

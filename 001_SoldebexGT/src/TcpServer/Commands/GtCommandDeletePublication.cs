@@ -92,7 +92,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 70;
+            return GtCommandConsts.BIT_DELETE_CAMPAIGN;
         }
 
         public override string Execute(string AParams)

@@ -52,7 +52,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 60;
+            return GtCommandConsts.BIT_VALIDATION;
         }
 
         public override GtClientDisplayRefreshTab[] GetDisplayRefreshTab()
@@ -82,7 +82,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 vFilteredAnswers.AddFilterHash(FilteredAnswers.FilterHashType.Values, GetCommandBit());
                 // Bit 60 is passed literally for the validation filter; it equals this command's
                 // bit.
-                vFilteredAnswers.AddFilterHash(FilteredAnswers.FilterHashType.Validation, 60); // Filtre "Synthèse : Validation par items" pour validations
+                vFilteredAnswers.AddFilterHash(FilteredAnswers.FilterHashType.Validation, GtCommandConsts.BIT_VALIDATION); // Filtre "Synthèse : Validation par items" pour validations
                 // The list serves only to check item rights and to collect ids for the online
                 // request.
                 var vList = vFilteredAnswers.GetAnswerDatas(vCommandParams.DateArrete, FilteredAnswers.FilterStatus.Accepted, false, false, true, false);

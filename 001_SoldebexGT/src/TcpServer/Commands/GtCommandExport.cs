@@ -321,7 +321,7 @@ namespace Soldebex.GT.TcpServer.Commands
         lWriter.WriteStartElement("root");
 
         lWriter.WriteStartElement("Export");
-        XmlUtils.WriteStringToXml(lWriter, "DBVersion", 31.ToString());
+        XmlUtils.WriteStringToXml(lWriter, "DBVersion", GTDBConsts.I_DB_VERSION.ToString());
         XmlUtils.WriteBoolToXml(lWriter, "DefaultMessages", AParams.DefaultMessages);
         XmlUtils.WriteBoolToXml(lWriter, "Models", AParams.Models);
         XmlUtils.WriteBoolToXml(lWriter, "ModelActions", AParams.ModelActions);

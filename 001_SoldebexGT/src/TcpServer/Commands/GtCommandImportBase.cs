@@ -61,7 +61,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 if (eltDatas == null) throw new EGtCalDataInvalidImportArchive();
 
                 int nDBVersion = XmlUtils.ReadXmlEltInt32(eltExport, "DBVersion");
-                if (nDBVersion < 6)
+                if (nDBVersion < GTDBConsts.I_MIN_IMPORT_DB_VERSION)
                     throw new EGtCalDataInvalidImportDBVersion(nDBVersion);
 
                 bool bMessageDefault = XmlUtils.ReadXmlEltInt32(eltExport, "DefaultMessages", 0) != 0;

@@ -14,7 +14,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 100;
+            return GtCommandConsts.BIT_MESSAGE_MANAGEMENT;
         }
 
         private CmdParams ParseParams(string AParams)

@@ -32,7 +32,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
     public override int GetCommandBit()
     {
-      return 0;
+      return GtCommandConsts.BIT_LIST_ACTIONS;
     }
   }
 }

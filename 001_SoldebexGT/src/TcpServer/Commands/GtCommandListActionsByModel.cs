@@ -92,7 +92,7 @@ namespace Soldebex.GT.TcpServer.Commands
         /// </summary>
         public override int GetCommandBit()
         {
-            return 0;
+            return GtCommandConsts.BIT_LIST_ACTIONS;
         }
 
         public override string Execute(string AParams)

@@ -31,7 +31,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
     public override int GetCommandBit()
     {
-      return 2;
+      return GtCommandConsts.BIT_LIST_ACTIONSEXESTATUS;
     }
   }
 }

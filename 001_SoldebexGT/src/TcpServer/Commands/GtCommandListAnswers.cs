@@ -183,14 +183,14 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             var answers = new FilteredAnswers(Session, ACalDB, ACliDB, AParams.Model);
             answers.AddFilterHash(FilteredAnswers.FilterHashType.Values, GetCommandBit());
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.Validation, 60);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ, 23);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, 20);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.AcceptRefused, 61);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.Relance, 43);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, 62);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, 63);
-            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, 64);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.Validation, GtCommandConsts.BIT_VALIDATION);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ, GtCommandConsts.BIT_VIEW_QSTENVOYE);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, GtCommandConsts.BIT_VIEW_ANSWER);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.AcceptRefused, GtCommandConsts.BIT_ACCEPT_REFUSED);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.Relance, GtCommandConsts.BIT_EXECUTE_ACTION_RELANCE);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, GtCommandConsts.BIT_CLOSE_QST);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, GtCommandConsts.BIT_VIEW_ANSWER_FOR_MODIF);
+            answers.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, GtCommandConsts.BIT_VIEW_QSTENVOYE_FOR_MODIF);
             var datas = answers.GetQstSentDatas(AParams.DateArrete);
             var answerDatas = answers.GetAnswerDatas(AParams.DateArrete, FilteredAnswers.FilterStatus.All, true, false, true, true);
             // GetQstSentDatas may return null, while GetAnswerDatas is used as a list without a
@@ -429,7 +429,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 4;
+            return GtCommandConsts.BIT_LIST_REPONSES;
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace Soldebex.GT.TcpServer.Commands
                     Rights entityRights;
                     if (Session.User.ModeleTotalRights.TryGetValue(cmdParams.Model.Id, out entityRights))
                     {
-                        if (entityRights[60] || entityRights[20])
+                        if (entityRights[GtCommandConsts.BIT_VALIDATION] || entityRights[GtCommandConsts.BIT_VIEW_ANSWER])
                             seeAll = true;
                     }
                     if (seeAll)

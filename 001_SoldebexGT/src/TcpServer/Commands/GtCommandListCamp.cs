@@ -103,15 +103,15 @@ namespace Soldebex.GT.TcpServer.Commands
                 FilteredAnswers filter = new FilteredAnswers(this.Session, ACalDB, ACliDB, AModel);
                 // Each filter hash is tied to the numbered right used to restrict which answers
                 // the session may see.
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.Values, 4); // VIEWVALEURS
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.Validation, 60); // VALIDFORMS
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ, 23);  // VIEWFORMSENT
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, 20);  // VIEWFORMS
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.AcceptRefused, 61);  // VALIDHISTO
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.Relance, 43);  // RELANCE
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, 62);  // CLOTUREQST
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, 63);  // MODIFVALEURS
-                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, 64);  // MODIFVALEURSENVOYE
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.Values, GtCommandConsts.BIT_LIST_REPONSES); // VIEWVALEURS
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.Validation, GtCommandConsts.BIT_VALIDATION); // VALIDFORMS
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewQ, GtCommandConsts.BIT_VIEW_QSTENVOYE);  // VIEWFORMSENT
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewA, GtCommandConsts.BIT_VIEW_ANSWER);  // VIEWFORMS
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.AcceptRefused, GtCommandConsts.BIT_ACCEPT_REFUSED);  // VALIDHISTO
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.Relance, GtCommandConsts.BIT_EXECUTE_ACTION_RELANCE);  // RELANCE
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.CloseQst, GtCommandConsts.BIT_CLOSE_QST);  // CLOTUREQST
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewAForModif, GtCommandConsts.BIT_VIEW_ANSWER_FOR_MODIF);  // MODIFVALEURS
+                filter.AddFilterHash(FilteredAnswers.FilterHashType.ViewQForModif, GtCommandConsts.BIT_VIEW_QSTENVOYE_FOR_MODIF);  // MODIFVALEURSENVOYE
 
                 List<FilteredAnswers.AnswerData> qstSent = filter.GetQstSentDatas(ADateArrete);
                 List<FilteredAnswers.AnswerData> answers = filter.GetAnswerDatas(ADateArrete, FilteredAnswers.FilterStatus.Accepted, true, false, false, false);

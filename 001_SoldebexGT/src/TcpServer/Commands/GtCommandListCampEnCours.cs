@@ -203,9 +203,9 @@ namespace Soldebex.GT.TcpServer.Commands
                     // 23, 70 and 60 mapped onto the flags.
                     if (this.Session.User.ModeleTotalRights.TryGetValue(ret[i].Modele.Id, out modelRights))
                     {
-                        ret[i].HasViewQstEnvoyeRight = modelRights[23];
-                        ret[i].HasDeleteRight = modelRights[70];
-                        ret[i].HasValidationRight = modelRights[60];
+                        ret[i].HasViewQstEnvoyeRight = modelRights[GtCommandConsts.BIT_VIEW_QSTENVOYE];
+                        ret[i].HasDeleteRight = modelRights[GtCommandConsts.BIT_DELETE_CAMPAIGN];
+                        ret[i].HasValidationRight = modelRights[GtCommandConsts.BIT_VALIDATION];
                         retVal.Add(ret[i]);
                     }
                 }
@@ -281,7 +281,7 @@ namespace Soldebex.GT.TcpServer.Commands
         public override int GetCommandBit()
         {
             // Right bit checked before listing campaigns.
-            return 3;
+            return GtCommandConsts.BIT_LIST_CAMPENCOURS;
         }
 
         /// <summary>

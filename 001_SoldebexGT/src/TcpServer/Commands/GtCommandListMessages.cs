@@ -34,7 +34,7 @@ namespace Soldebex.GT.TcpServer.Commands
         public override int GetCommandBit()
         {
             // Right bit checked before listing messages.
-            return 7;
+            return GtCommandConsts.BIT_LIST_MESSAGES;
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 1;
+            return GtCommandConsts.BIT_LIST_MODEL;
         }
     }
 }

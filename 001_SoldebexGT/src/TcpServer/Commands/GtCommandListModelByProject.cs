@@ -54,7 +54,7 @@ namespace Soldebex.GT.TcpServer.Commands
     /// </summary>
     public override int GetCommandBit()
     {
-      return 1;
+      return GtCommandConsts.BIT_LIST_MODEL;
     }
   }
 }

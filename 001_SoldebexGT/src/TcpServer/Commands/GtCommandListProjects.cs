@@ -263,7 +263,7 @@ namespace Soldebex.GT.TcpServer.Commands
         /// </summary>
         public override int GetCommandBit()
         {
-            return 9;
+            return GtCommandConsts.BIT_LIST_PROJECTS;
         }
 
         virtual protected void DoCheckRights() {

@@ -129,7 +129,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
 					if (lUser.ModeleTotalRights.TryGetValue(lMId, out var lrights))
 					{
-						if (lrights[70] && lUser.AppearsInFilterForModel(lMId, 70, lKVvalues))
+						if (lrights[GtCommandConsts.BIT_DELETE_CAMPAIGN] && lUser.AppearsInFilterForModel(lMId, GtCommandConsts.BIT_DELETE_CAMPAIGN, lKVvalues))
 						{
 							chatUser.privilege = UserPrivilege.MANAGER;
 							result.Add(chatUser);
@@ -139,7 +139,7 @@ namespace Soldebex.GT.TcpServer.Commands
 								usersInEntity.Remove(lUser.EMail);
 							}
 						}
-						else if (lrights[60] && lUser.AppearsInFilterForModel(lMId, 60, lKVvalues))
+						else if (lrights[GtCommandConsts.BIT_VALIDATION] && lUser.AppearsInFilterForModel(lMId, GtCommandConsts.BIT_VALIDATION, lKVvalues))
 						{
 							chatUser.privilege = UserPrivilege.VALIDATOR;
 							result.Add(chatUser);

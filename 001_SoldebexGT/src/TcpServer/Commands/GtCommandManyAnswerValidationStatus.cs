@@ -117,7 +117,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 60;
+            return GtCommandConsts.BIT_VALIDATION;
         }
 
         protected CmdParams ParseParams(string AParams)

@@ -72,7 +72,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override int GetCommandBit()
         {
-            return 62;
+            return GtCommandConsts.BIT_CLOSE_QST;
         }
 
         public override string Execute(string AParams)

@@ -77,7 +77,7 @@ namespace Soldebex.GT.TcpServer.Commands {
             return (AForModification ? answerBlob : Soldebex.GT.QstX.Questionnaire.SetPreviewQst(answerBlob));
         }
         protected virtual bool ViewForModif() { return false; }
-        public override int GetCommandBit() { return 20; }
+        public override int GetCommandBit() { return GtCommandConsts.BIT_VIEW_ANSWER; }
         public override string Execute(string AParams) {
             CmdParams cmdPrms = ParseParams(RemoveSession(AParams));
             if (cmdPrms == null)
@@ -102,6 +102,6 @@ namespace Soldebex.GT.TcpServer.Commands {
     /// </summary>
     internal class GtCommandViewAnswerForModif : GtCommandViewAnswer {
         protected override bool ViewForModif() { return true; }
-        public override int GetCommandBit() { return 63; }
+        public override int GetCommandBit() { return GtCommandConsts.BIT_VIEW_ANSWER_FOR_MODIF; }
     }
 }

@@ -11,7 +11,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         /// <summary>
         /// Retourne le mot de 32 bits représentant les droits nécessaires pour exécuter cette commande.
         /// </summary>
-        public override int GetCommandBit() { return 20; }
+        public override int GetCommandBit() { return GtCommandConsts.BIT_VIEW_ANSWER; }
         /// <summary>
         /// Permet d'exécuter la commande.
         /// </summary>

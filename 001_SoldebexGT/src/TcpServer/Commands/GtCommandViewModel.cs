@@ -10,7 +10,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         /// Retourne le mot de 32 bits représentant les droits nécessaires pour exécuter cette commande.
         /// </summary>
         /// <returns>Valeur correspondant au bit ubSrvModelView.</returns>
-        public override int GetCommandBit() { return 21; }
+        public override int GetCommandBit() { return GtCommandConsts.BIT_VIEW_MODEL; }
         /// <summary>
         /// Permet d'exécuter la commande.
         /// </summary>

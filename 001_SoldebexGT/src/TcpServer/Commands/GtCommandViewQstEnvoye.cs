@@ -27,7 +27,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         protected virtual bool ViewForModif() { return false; }
         public override int GetCommandBit()
         {
-            return 23;
+            return GtCommandConsts.BIT_VIEW_QSTENVOYE;
         }
         /// <summary>
         /// Permet d'exécuter la commande.
@@ -80,7 +80,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         protected override bool ViewForModif() { return true; }
         public override int GetCommandBit()
         {
-            return 64;
+            return GtCommandConsts.BIT_VIEW_QSTENVOYE_FOR_MODIF;
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Soldebex.GT.TcpServer.Commands {
         }
 
         public override int GetCommandBit() {
-            return 23;
+            return GtCommandConsts.BIT_VIEW_QSTENVOYE;
         }
 
         public override string Execute(string AParams) {

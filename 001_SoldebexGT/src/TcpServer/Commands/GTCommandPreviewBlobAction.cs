@@ -37,7 +37,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 string source;
                 int status;
                 act.GetTmpLocationAndStatus(out source, out status);
-                if (status != 4 && status != 5)
+                if (status != (int)Soldebex.GT.Actions.GTAction.Status.Prepared && status != (int)Soldebex.GT.Actions.GTAction.Status.Diagnostic)
                     throw new EGtCalData("Cannot view attachment from non prepared/diagnostic action {0}", act.Id);
                 return BuildResponse("OK", act.GetPreviewItemXml(source, cmdParams.ViewId));
             }

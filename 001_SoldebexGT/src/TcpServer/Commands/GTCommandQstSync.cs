@@ -139,7 +139,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 DateTime dateArrete;
                 int cStatut = CheckCampaignStatus(db, qmdParams.CId, out mId, out dateArrete);
                 if (cStatut == -1) return BuildResponse("OK", HTTP_QST_DELETED.ToString());
-                if (cStatut == 1) return BuildResponse("OK", HTTP_QST_CAMPCLOSED.ToString());
+                if (cStatut == (int)CampaignStatus.Closed) return BuildResponse("OK", HTTP_QST_CAMPCLOSED.ToString());
                 string sentAdress;
                 AxesValues orig = GetOrigValues(db, qmdParams.QId, out sentAdress);
                 // A priori lié à la diffusion de questionnaire suite à une relance mail supprimée 

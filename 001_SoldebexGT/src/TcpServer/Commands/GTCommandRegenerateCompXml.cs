@@ -22,7 +22,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 // On chope les modèles
                 List<InnerModel> models = new List<InnerModel>();
                 using (DBCommand cmd = db.CreateCommand("SELECT MDL_ID, MDL_BLOB FROM {0} WHERE MDL_TYPE = {1}", 
-                    db.GTTableName(GTDBConsts.GTTable.Modele), 0))
+                    db.GTTableName(GTDBConsts.GTTable.Modele), Modele.MODELE_QST))
                 using (DbDataReader reader = cmd.ExecuteReader())
                 while(reader.Read())
                 {

@@ -25,7 +25,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 string source;
                 int status;
                 act.GetTmpLocationAndStatus(out source, out status);
-                if (status != 4 && status != 5)
+                if (status != (int)Soldebex.GT.Actions.GTAction.Status.Prepared && status != (int)Soldebex.GT.Actions.GTAction.Status.Diagnostic)
                     throw new EGtCalData("Cannot rollback non prepared/diagnostic action {0}", act.Id);
                 IOUtils.DeleteDirectory(source);
                 act.DeleteAcs();

@@ -63,7 +63,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 bool ActionPersistent;
                 byte[] ActionConfig = GTActionFactory.GetActionParams(Db, ActionId, out ActionType, out ActionName, out ActionDesc, out ActionSrvId, out ActionFilterId, out ActionSilentMode, out ActionPersistent);
                 // Actions of type 3 and 4 cannot be copied and are refused as invalid parameters.
-                if (ActionType == 4 || ActionType == 3)
+                if (ActionType == GTAction.ACT_CLOSE_CAMP || ActionType == GTAction.ACT_RELANCE_CAMP)
                     throw new EGtInvalidParams("Cannot copy an action of type {0}", ActionType);
                 // Changement du nom
                 ActionName = GetNewName(Db, ActionId, ActionName);

@@ -77,7 +77,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 try
                 {
                     insertCommand.Parameters[0].Value = nextSequenceVal;
-                    insertCommand.Parameters[1].Value = 0;
+                    insertCommand.Parameters[1].Value = (int)Soldebex.GT.Actions.GTAction.Status.Pending;
                     insertCommand.Parameters[2].Value = AId;
                     // Every timestamp in the status rows is written in UTC.
                     insertCommand.Parameters[3].Value = DateTime.UtcNow;
@@ -113,7 +113,7 @@ namespace Soldebex.GT.TcpServer.Commands
             DBCommand updateCommand = AAction.dbCal.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", AAction.AcsId, "ACS_STATUS", "ACS_START_TIME", "ACS_TMPLOCATION", "ACT_TYPE", "ACT_NAME", "ACT_CONFIG");
             try
             {
-                updateCommand.Parameters[0].Value = 1;
+                updateCommand.Parameters[0].Value = (int)Soldebex.GT.Actions.GTAction.Status.InProgress;
                 updateCommand.Parameters[1].Value = actStartTime;
                 updateCommand.Parameters[2].Value = path;
                 updateCommand.Parameters[3].Value = AAction.ActionType();
@@ -143,7 +143,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 DBCommand updateCommand = calConnection.CreateUpdateCommand(GTDBConsts.GTTable.ActionStatus, "ACS_ID", this.AcsId, "ACS_STATUS", "ACS_ERRORTEXT", "ACS_ERRORCODE");
                 try
                 {
-                    updateCommand.Parameters[0].Value = 3;
+                    updateCommand.Parameters[0].Value = (int)Soldebex.GT.Actions.GTAction.Status.Error;
                     updateCommand.Parameters[1].Value = AErrMsg;
                     updateCommand.Parameters[2].Value = AErrCode;
                     updateCommand.ExecuteNonQuery();

@@ -61,7 +61,7 @@ namespace Soldebex.GT.TcpServer.Commands
           lActionData.SyncId = XmlUtils.ReadXmlEltInt64(lAction, "SyncActId", 0);
           lActionData.NonExec = XmlUtils.ReadXmlEltBool(lAction, "NonExec", false);
 
-          if (!lAction.Elements("Visible").Any() && (lActionData.Type == 3 || lActionData.Type == 4))
+          if (!lAction.Elements("Visible").Any() && (lActionData.Type == GTAction.ACT_RELANCE_CAMP || lActionData.Type == GTAction.ACT_CLOSE_CAMP))
             lActionData.Visible = false;
           else
             lActionData.Visible = XmlUtils.ReadXmlEltBool(lAction, "Visible", true);
@@ -148,7 +148,7 @@ namespace Soldebex.GT.TcpServer.Commands
       }
 
       foreach (ActionData lActionData in lData)
-        if (lActionData.Type == 8)
+        if (lActionData.Type == GTAction.ACT_COMBINED)
         {
           using (GTAction lAction = GTActionFactory.GetAction(GTEnvironment.Instance.Config.calDBParams, GTEnvironment.Instance.Config.cliDBParams, lActionData.Id))
           if (lAction is GTActionCombined)

@@ -77,7 +77,7 @@ namespace Soldebex.GT.TcpServer.Commands
             // Without at least one automatic licence, actions of type 8 are left out of the list.
             if (LicenceManager.GetLicence(GTEnvironment.Instance.EnvName).nAuto < 1)
             {
-                sqlCmd += string.Format(" AND A.ACT_TYPE != {0}", 8);
+                sqlCmd += string.Format(" AND A.ACT_TYPE != {0}", Soldebex.GT.Actions.GTAction.ACT_COMBINED);
             }
 
             // Newest project first, then newest action within it.

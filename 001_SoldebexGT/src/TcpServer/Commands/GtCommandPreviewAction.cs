@@ -26,7 +26,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 string sTmpDir;
                 int nStatus;
                 action.GetTmpLocationAndStatus(out sTmpDir, out nStatus);
-                if ((nStatus != 4) && (nStatus != 5))
+                if ((nStatus != (int)GTAction.Status.Prepared) && (nStatus != (int)GTAction.Status.Diagnostic))
                     throw new EGtCalData("Cannot preview non prepared/diagnostic action {0}", action.Id);
 
                 var res = action.GetPreviewXml(sTmpDir);

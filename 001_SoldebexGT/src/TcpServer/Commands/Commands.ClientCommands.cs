@@ -570,7 +570,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
         protected virtual CmdParams ParseParam(string AParams)
         {
-            if (ClientCode() == 101)
+            if (ClientCode() == GtCommandConsts.CMD_SYS_LOGON_DESIGN)
             {
                 return CmdParams.FromLegacyParams(AParams);
             }
@@ -609,7 +609,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 if (user != null)
                 {
                     calConnection.BeginTransaction();
-                    if (param.KillPreviousSession && ClientCode() != 103)
+                    if (param.KillPreviousSession && ClientCode() != GtCommandConsts.CMD_SYS_LOGON_AUTOMATION)
                         Session.DeleteUserSessions(calConnection, user.Id, ClientCode());
 
                     Session session = Session.GetUserSession(calConnection, user, EndPoint, ClientCode());

@@ -16,7 +16,7 @@ namespace Soldebex.GT.TcpServer.Commands
             if (!int.TryParse(AParams, out lInt)) return NullResponse();
             GtClientDisplayRefreshTab lTab = (GtClientDisplayRefreshTab)lInt;
             if (!Enum.GetValues(typeof(GtClientDisplayRefreshTab)).Cast<GtClientDisplayRefreshTab>().Contains(lTab)) return NullResponse();
-            return BuildResponse("OK", GtTcpServer.GetDiplayRefresh((GtClientDisplayRefreshTab)lInt));
+            return BuildResponse("OK", GtTcpServer.GetDiplayRefresh(lTab));
         }
     }
 }

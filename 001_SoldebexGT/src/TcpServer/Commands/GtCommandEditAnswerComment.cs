@@ -55,7 +55,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
 				lReferenceDB.CommitTransaction();
 
-				MigrationRequest.MigrateEditReplyComment((long)lParams.AId);
+				MigrationRequest.MigrateEditReplyComment(lParams.AId);
 				return "OK";
 			}
 			finally

@@ -19,7 +19,7 @@ namespace Soldebex.GT.TcpServer.Commands
 				CmdParams _params = new CmdParams();
 				
 				String[] parameters = AParams.Split( '\t' );
-				if ( parameters.Length != (int) 2 ) {
+				if ( parameters.Length != 2 ) {
 					return null;
 				}
 				

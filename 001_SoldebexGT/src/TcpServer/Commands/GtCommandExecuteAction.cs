@@ -341,7 +341,7 @@ namespace Soldebex.GT.TcpServer.Commands
                     // Log capture stops before the status write in every path, so the builder
                     // holds this run's log.
                     GTEnvironment.Instance.EndLogLogging();
-                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.PartialyExecuted, (Exception)ex, startLogLogging);
+                    GtCommandExecuteAction.UpdateActionStatus(GTAction, Soldebex.GT.Actions.GTAction.Status.PartialyExecuted, ex, startLogLogging);
                     throw;
                 }
                 catch (Exception ex)

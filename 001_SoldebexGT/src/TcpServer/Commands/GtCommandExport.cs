@@ -438,7 +438,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
     public override string Execute(string AParams)
     {
-      if ((int)Session.User.Privilege < 3)
+      if (Session.User.Privilege < UserPrivilege.DEVELOPER)
         throw new EGtCommandInsufficientRights();
 
       ExportParams lParams = ExportParams.FromParams(RemoveSession(AParams));

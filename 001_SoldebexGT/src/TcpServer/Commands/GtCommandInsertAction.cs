@@ -55,16 +55,16 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             ASyncActId = 0L;
             byte[] bytes = null;
-            using (XmlReader xmlReader = XmlReader.Create((Stream)new MemoryStream(Encoding.UTF8.GetBytes(AXmlString))))
+            using (XmlReader xmlReader = XmlReader.Create(new MemoryStream(Encoding.UTF8.GetBytes(AXmlString))))
             {
                 XElement xelement = XElement.Load(xmlReader);
                 AMessages = null;
-                if (xelement.Element((XName)"Messages") != null)
+                if (xelement.Element("Messages") != null)
                 {
                     AMessages = new MessageList();
                     AMessages.FromXml(xelement, "Messages", "Message");
                 }
-                XElement element = xelement.Element((XName)"Action");
+                XElement element = xelement.Element("Action");
                 MemoryStream xmlMemStream;
                 using (XmlWriter AWriter = XmlUtils.GetNewWriter(out xmlMemStream, false))
                 {
@@ -73,7 +73,7 @@ namespace Soldebex.GT.TcpServer.Commands
                     AWriter.Close();
                     bytes = Encoding.UTF8.GetBytes(StringUtils.StreamToString(xmlMemStream));
                 }
-                XElement xelement2 = xelement.Element((XName)"Additional");
+                XElement xelement2 = xelement.Element("Additional");
                 if (xelement2 != null)
                     ASyncActId = XmlUtils.ReadXmlAttrInt64(xelement2, "SyncActId", 0L);
                 return bytes;

@@ -10,7 +10,7 @@ namespace Soldebex.GT.TcpServer.Commands
   {
     protected override string GetColumnDateArrete()
     {
-      return (string) null;
+      return null;
     }
 
     protected override string GetSQLCommand(Soldebex.GT.Database.DB ADB, out string AOrderBy)
@@ -26,7 +26,7 @@ namespace Soldebex.GT.TcpServer.Commands
       if (LicenceManager.GetLicence(GTEnvironment.Instance.EnvName).nAuto < (short) 1)
         selectCommand = selectCommand + (string.IsNullOrEmpty(sqlModelFilter) ? " WHERE" : " AND") + string.Format(" A.ACT_TYPE != {0}", Soldebex.GT.Actions.GTAction.ACT_COMBINED);
       // Sorted by project id descending, then by newest creation.
-      AOrderBy = ADB.SQLGetOrderBy(new DB.OrderInfo((DBTable) null, "M", "PJT_ID", DB.OrderDirection.Desc), new DB.OrderInfo((DBTable) null, "A", "ACT_CREATE_TIME", DB.OrderDirection.Desc));
+      AOrderBy = ADB.SQLGetOrderBy(new DB.OrderInfo(null, "M", "PJT_ID", DB.OrderDirection.Desc), new DB.OrderInfo(null, "A", "ACT_CREATE_TIME", DB.OrderDirection.Desc));
       return selectCommand;
     }
 

@@ -48,7 +48,7 @@ namespace Soldebex.GT.TcpServer.Commands
 				{
 					lDB.BeginTransaction();
 
-					if (lParams.KillPreviousSession && ClientCode() != 103)
+					if (lParams.KillPreviousSession && ClientCode() != GtCommandConsts.CMD_SYS_LOGON_AUTOMATION)
 						Session.DeleteUserSessions(lDB, lUser.Id, ClientCode());
 
 					var lSession = Session.GetUserSession(lDB, lUser, EndPoint, this.ClientCode());

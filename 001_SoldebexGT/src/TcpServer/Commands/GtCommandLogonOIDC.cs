@@ -135,7 +135,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                     lDB.BeginTransaction();
                     // Disconnect all previous session from this user
                     // except from mobile application
-                    if (lCmdParams.KillPreviousSession && ClientCode() != 103 )
+                    if (lCmdParams.KillPreviousSession && ClientCode() != GtCommandConsts.CMD_SYS_LOGON_AUTOMATION )
                         Session.DeleteUserSessions(lDB, lUser.Id, ClientCode());
 
                     // Get the current session

@@ -51,7 +51,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 lFilter.CheckRightsForKVValues(ACliDB, this.Session.User.Identifier, lValues);
 
             using (DBCommand lCmd = ACalDB.CreateCommand(string.Format("UPDATE {0} SET QSNT_REFUSREPONSE = {1} WHERE QSNT_ID = {2}",
-                                        ACalDB.GTTableName(GTDBConsts.GTTable.QstSent), (int)0, AParams.QId)))
+                                        ACalDB.GTTableName(GTDBConsts.GTTable.QstSent), 0, AParams.QId)))
             {
                 lCmd.ExecuteNonQuery();
             }

@@ -444,14 +444,14 @@ namespace Soldebex.GT.TcpServer
             CmdParams @params = ParseParams(RemoveSession(AParams));
             if (@params == null)
                 throw new EGtInvalidParams();
-            DB calDB, gtDB;
-            GetBothConnection(out calDB, out gtDB);
+            DB calDB, cliDB;
+            GetBothConnection(out calDB, out cliDB);
             try
             {
                 // Both connections take part, and nothing is committed unless every step succeeds,
                 // including the sending of notices.
                 calDB.BeginTransaction();
-                gtDB.BeginTransaction();
+                cliDB.BeginTransaction();
                 // Get dates
                 if (!Init(calDB, @params.AId))
                     throw new EGtCalDataNotFound("Cannot find campagne sent for answer {0}", @params.AId);
@@ -472,7 +472,7 @@ namespace Soldebex.GT.TcpServer
                 //GT612.010 comme ma selection du d'infos est la liste complète des réponses, je vérifie que chaque réponse
                 //se trouve dans oFilter.
                 if (oFilter != null)
-                    oFilter.CheckRightsForKVValues(gtDB, Session.User.Identifier, selected.Values);
+                    oFilter.CheckRightsForKVValues(cliDB, Session.User.Identifier, selected.Values);
 
                 // Filter by validation axe
                 List<AnswerInfo> toValidate = FilterByValidationAxes(calDB, infos, selected);
@@ -483,7 +483,7 @@ namespace Soldebex.GT.TcpServer
                 // The two commits are separate, so a failure between them can leave the gt
                 // database uncommitted while cal is committed.
                 calDB.CommitTransaction();
-                gtDB.CommitTransaction();
+                cliDB.CommitTransaction();
 
 
                 // Trigger calimero after commit for answer updated
@@ -500,7 +500,7 @@ namespace Soldebex.GT.TcpServer
             }
             finally
             {
-                DisconnectBoth(calDB, gtDB);
+                DisconnectBoth(calDB, cliDB);
             }
 
         }

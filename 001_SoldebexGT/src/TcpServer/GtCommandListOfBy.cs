@@ -46,14 +46,14 @@ namespace Soldebex.GT.TcpServer
       try {
         CalDB.BeginTransaction();
 
-        string ColumnOriginalDate;
-        string SQLQuery = GetSQLCommand(CalDB, out ColumnOriginalDate);
+        string OrderBy;
+        string SQLQuery = GetSQLCommand(CalDB, out OrderBy);
 
         string rows;
         int maxrows;
         // Offset 0 and limit 0 are passed, so no paging is applied here. The same base query is
         // then turned into a count, so the total shown matches the rows listed.
-        using (DBCommand cmd = CalDB.CreateCommand(CalDB.SQLAddOrderByAndLimit(SQLQuery, ColumnOriginalDate, 0, 0)))
+        using (DBCommand cmd = CalDB.CreateCommand(CalDB.SQLAddOrderByAndLimit(SQLQuery, OrderBy, 0, 0)))
         {
           using (DbDataReader reader = cmd.ExecuteReader())
           {

@@ -393,14 +393,14 @@ namespace Soldebex.GT.TcpServer.Commands
                             ADB.BeginTransaction();
                             result = new User(0, AParams.UserLogin, "", UserPrivilege.REPLIER, AParams.UserLogin, email, false);
 
-                            long scenarioId;
-                            result.Id = result.InsertDB(ADB, null, out scenarioId, true);
+                            long passwordId;
+                            result.Id = result.InsertDB(ADB, null, out passwordId, true);
                             result.Init(ADB);
 
                             result.AddAsReplierToMatchingSentQstModels(ADB);
                             ADB.CommitTransaction();
 
-                            MigrationRequest.MigrateNewUsers(new long[] { result.Id }, (scenarioId > 0 ? new long[] { scenarioId } : null), null);
+                            MigrationRequest.MigrateNewUsers(new long[] { result.Id }, (passwordId > 0 ? new long[] { passwordId } : null), null);
                         }
                     }
                     return result;
@@ -621,8 +621,8 @@ namespace Soldebex.GT.TcpServer.Commands
                     {
                         mustchgpwd = false;
                         user.MustChangePwd = false;
-                        long scenarioId;
-                        user.UpdateDB(calConnection, null, out scenarioId);//force update, dont care about id (same as inserted value)
+                        long passwordId;
+                        user.UpdateDB(calConnection, null, out passwordId);//force update, dont care about id (same as inserted value)
                     }
 
                     string mustchgpwdStr = mustchgpwd ? "1" : "0";

@@ -7,10 +7,10 @@ namespace Soldebex.GT.TcpServer.Commands
 {
     internal class GtCommandQstRestitActionFromLancement : GtCommandAction
     {
-        private string GetNewName(Database.DB ADB, long AScrId, string ASrcName)
+        private string GetNewName(Database.DB ADB, long ASrcId, string ASrcName)
         {
             System.Collections.Generic.HashSet<string> existingNames = new System.Collections.Generic.HashSet<string>();
-            using (Database.DBCommand cmd = ADB.CreateCommand("SELECT ACT_NAME FROM {0} WHERE ACT_ID <> {1}", ADB.GTTableName(GTDBConsts.GTTable.Action), AScrId))
+            using (Database.DBCommand cmd = ADB.CreateCommand("SELECT ACT_NAME FROM {0} WHERE ACT_ID <> {1}", ADB.GTTableName(GTDBConsts.GTTable.Action), ASrcId))
             using (DbDataReader reader = cmd.ExecuteReader())
             while (reader.Read())
             {
@@ -34,24 +34,24 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             if (Session.User.Privilege < UserPrivilege.DEVELOPER)
                 throw new EGtCommandInsufficientRights();
-            long scrId;
-            if (!long.TryParse(RemoveSession(AParams), out scrId))
+            long srcActId;
+            if (!long.TryParse(RemoveSession(AParams), out srcActId))
                 throw new EGtInvalidParams();
 
             Database.DB db = GetCalConnection();
             try
             {
                 db.BeginTransaction();
-                int tp;
-                string appName, modName;
-                long ascrVer, mdlVer;
-                bool preped, diag;
-                byte[] blob = Actions.GTActionFactory.GetActionParams(db, scrId, out tp, out appName, out modName, out ascrVer, out mdlVer, out preped, out diag);
-                if (tp != 0)
+                int actType;
+                string actName, actDescription;
+                long mdlId, syncId;
+                bool nonExec, visible;
+                byte[] blob = Actions.GTActionFactory.GetActionParams(db, srcActId, out actType, out actName, out actDescription, out mdlId, out syncId, out nonExec, out visible);
+                if (actType != Actions.GTAction.ACT_LAUNCH_CAMP)
                     throw new EGtInvalidParams("Cannot copy params from an action of type {0} to type {1}",
-                        tp, 6);
+                        actType, 6);
 
-                appName = GetNewName(db, scrId, appName);
+                actName = GetNewName(db, srcActId, actName);
                 MemoryStream ms = new MemoryStream(blob);
                 XmlDocument doc = new XmlDocument();
                 doc.Load(ms);
@@ -84,8 +84,8 @@ namespace Soldebex.GT.TcpServer.Commands
                     wr.Close();
                     blob = System.Text.Encoding.UTF8.GetBytes(StringUtils.StreamToString(s2));
                 }
-                long id = Actions.GTAction.InsertDB(db, Session.User, appName, modName, 
-                    ascrVer, 6, 
+                long id = Actions.GTAction.InsertDB(db, Session.User, actName, actDescription, 
+                    mdlId, 6, 
                     blob, 0, false, true);
 
                 db.CommitTransaction();

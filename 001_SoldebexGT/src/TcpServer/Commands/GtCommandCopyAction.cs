@@ -14,10 +14,10 @@ namespace Soldebex.GT.TcpServer.Commands
         /// Builds "name (n)" with the smallest n ≥ 1 not used by any other action; "Mail" with
         /// "Mail (1)" taken gives "Mail (2)".
         /// </summary>
-        private string GetNewName(DB ADB, long AScrId, string ASrcName)
+        private string GetNewName(DB ADB, long ASrcId, string ASrcName)
         {
             HashSet<string> HSet = new HashSet<string>();
-            using (DBCommand Cmd = ADB.CreateCommand("SELECT ACT_NAME FROM {0} WHERE ACT_ID <> {1}", ADB.GTTableName(GTDBConsts.GTTable.Action), AScrId))
+            using (DBCommand Cmd = ADB.CreateCommand("SELECT ACT_NAME FROM {0} WHERE ACT_ID <> {1}", ADB.GTTableName(GTDBConsts.GTTable.Action), ASrcId))
             {
                 using (var Iterator = Cmd.ExecuteReader())
                 {
@@ -57,19 +57,19 @@ namespace Soldebex.GT.TcpServer.Commands
                 int ActionType;
                 string ActionName;
                 string ActionDesc;
-                long ActionSrvId;
-                long ActionFilterId;
-                bool ActionSilentMode;
-                bool ActionPersistent;
-                byte[] ActionConfig = GTActionFactory.GetActionParams(Db, ActionId, out ActionType, out ActionName, out ActionDesc, out ActionSrvId, out ActionFilterId, out ActionSilentMode, out ActionPersistent);
+                long ActionMdlId;
+                long ActionSyncId;
+                bool ActionNonExec;
+                bool ActionVisible;
+                byte[] ActionConfig = GTActionFactory.GetActionParams(Db, ActionId, out ActionType, out ActionName, out ActionDesc, out ActionMdlId, out ActionSyncId, out ActionNonExec, out ActionVisible);
                 // Actions of type 3 and 4 cannot be copied and are refused as invalid parameters.
                 if (ActionType == GTAction.ACT_CLOSE_CAMP || ActionType == GTAction.ACT_RELANCE_CAMP)
                     throw new EGtInvalidParams("Cannot copy an action of type {0}", ActionType);
                 // Changement du nom
                 ActionName = GetNewName(Db, ActionId, ActionName);
                 // Insertion de l'action dans son nouvel état
-                long NewActionId = GTAction.InsertDB(Db, Session.User, ActionName, ActionDesc, ActionSrvId, ActionType, ActionConfig, ActionFilterId,
-                    ActionSilentMode, ActionPersistent);
+                long NewActionId = GTAction.InsertDB(Db, Session.User, ActionName, ActionDesc, ActionMdlId, ActionType, ActionConfig, ActionSyncId,
+                    ActionNonExec, ActionVisible);
                 Db.CommitTransaction();
                 return BuildResponse("OK", NewActionId.ToString());
             }

@@ -302,7 +302,7 @@ namespace Soldebex.GT.TcpServer.Commands
         /// <summary>
         /// Same "name (n)" rule as for actions, applied to models other than the source.
         /// </summary>
-        private string GetNewModelName(DB ADB, long mdlId, string scrName)
+        private string GetNewModelName(DB ADB, long mdlId, string srcName)
         {
             HashSet<string> HSet = new HashSet<string>();
             using (DBCommand Cmd = ADB.CreateCommand("SELECT MDL_NAME FROM {0} WHERE MDL_ID <> {1}", ADB.GTTableName(GTDBConsts.GTTable.Modele), mdlId))
@@ -322,7 +322,7 @@ namespace Soldebex.GT.TcpServer.Commands
             do
             {
                 Index++;
-                NewName = string.Format("{0} ({1})", scrName, Index);
+                NewName = string.Format("{0} ({1})", srcName, Index);
             }
             while (HSet.Contains(NewName));
             return NewName;

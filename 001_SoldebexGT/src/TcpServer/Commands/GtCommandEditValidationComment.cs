@@ -19,18 +19,18 @@ namespace Soldebex.GT.TcpServer.Commands
       if (lParams == null)
         throw new EGtInvalidParams();
 
-      DB lOldDB, lNewDB;
-      GetBothConnection(out lOldDB, out lNewDB);
+      DB lCalDB, lCliDB;
+      GetBothConnection(out lCalDB, out lCliDB);
       try
       {
-        lOldDB.BeginTransaction();
-        lNewDB.BeginTransaction();
+        lCalDB.BeginTransaction();
+        lCliDB.BeginTransaction();
 
-        if (!Init(lOldDB, lParams.AId))
+        if (!Init(lCalDB, lParams.AId))
           throw new EGtCalDataNotFound("Cannot find campagne sent for answer {0}", lParams.AId);
 
-        using (DBCommand lQueryCommand = lOldDB.CreateCommand(string.Format("SELECT A.QANS_VALIDATOR FROM {0} A WHERE A.QANS_ID = {1}",
-                  lOldDB.GTTableName(GTDBConsts.GTTable.Answer), lParams.AId)))
+        using (DBCommand lQueryCommand = lCalDB.CreateCommand(string.Format("SELECT A.QANS_VALIDATOR FROM {0} A WHERE A.QANS_ID = {1}",
+                  lCalDB.GTTableName(GTDBConsts.GTTable.Answer), lParams.AId)))
         {
           using (DbDataReader lReader = lQueryCommand.ExecuteReader())
           {
@@ -44,21 +44,21 @@ namespace Soldebex.GT.TcpServer.Commands
           }
         }
 
-        using (DBCommand lUpdateQueryCommand = lOldDB.CreateUpdateCommand(GTDBConsts.GTTable.Answer, "QANS_ID", lParams.AId, new string[] { "QANS_VALIDATIONCOMMENT" }))
+        using (DBCommand lUpdateQueryCommand = lCalDB.CreateUpdateCommand(GTDBConsts.GTTable.Answer, "QANS_ID", lParams.AId, new string[] { "QANS_VALIDATIONCOMMENT" }))
         {
           lUpdateQueryCommand.Parameters[0].Value = HTMLSanitizer.Sanitize(lParams.Comment);
           lUpdateQueryCommand.ExecuteNonQuery();
         }
 
-        lOldDB.CommitTransaction();
-        lNewDB.CommitTransaction();
+        lCalDB.CommitTransaction();
+        lCliDB.CommitTransaction();
         MigrationRequest.MigrateEditReplyComment(lParams.AId, null);
 
         return "OK";
       }
       finally
       {
-        DisconnectBoth(lOldDB, lNewDB);
+        DisconnectBoth(lCalDB, lCliDB);
       }
     }
   }

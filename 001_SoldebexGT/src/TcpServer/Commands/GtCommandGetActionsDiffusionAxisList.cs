@@ -6,17 +6,17 @@ namespace Soldebex.GT.TcpServer.Commands
     {
         public override string Execute(string AParams)
         {
-            long   deviceId;
+            long   pjtId;
 
-            // Whatever remains after the session is removed must parse as a long device number, or
+            // Whatever remains after the session is removed must parse as a long project id, or
             // the command fails with EGtInvalidParams.
-            if (!long.TryParse(RemoveSession(AParams), out deviceId))
+            if (!long.TryParse(RemoveSession(AParams), out pjtId))
                 throw new EGtInvalidParams();
 
             DB   db      ,
-                 lkup    ;
+                 cliDB    ;
 
-            GetBothConnection(out db, out lkup);
+            GetBothConnection(out db, out cliDB);
 
             // Both connections are released in finally, even when the lookup or XML writing
             // throws.
@@ -26,7 +26,7 @@ namespace Soldebex.GT.TcpServer.Commands
 
                 using(System.Xml.XmlWriter  wr= XmlUtils.GetNewWriter(out respStream, false))
                 {
-                    var  list= Trigger.GetActionDiffusionAxes(db, lkup, deviceId);
+                    var  list= Trigger.GetActionDiffusionAxes(db, cliDB, pjtId);
 
                     // An empty list still yields a single empty DiffusionAxis element.
                     wr.WriteStartElement("DiffusionAxis");
@@ -46,7 +46,7 @@ namespace Soldebex.GT.TcpServer.Commands
                 }
             }
             finally
-            { DisconnectBoth(db, lkup); }
+            { DisconnectBoth(db, cliDB); }
         }
     }
 }

@@ -54,11 +54,11 @@ namespace Soldebex.GT.TcpServer.Commands
                 }
                 long ActId = Convert.ToInt64(obj);
                 int ActType;
-                string ActLabel, ActCodeMetier;
-                long MdlId, PlanId;
-                bool AutoRun, OnlyFirst;
+                string ActName, ActDescription;
+                long MdlId, SyncId;
+                bool NonExec, Visible;
                 // Only the parameter bytes are used; the other out values are discarded.
-                byte[] bytes = GTActionFactory.GetActionParams(Db, ActId, out ActType, out ActLabel, out ActCodeMetier, out MdlId, out PlanId, out AutoRun, out OnlyFirst);
+                byte[] bytes = GTActionFactory.GetActionParams(Db, ActId, out ActType, out ActName, out ActDescription, out MdlId, out SyncId, out NonExec, out Visible);
                 return BuildResponse("OK", ActId.ToString(), Encoding.UTF8.GetString(bytes));
             }
             finally

@@ -12,14 +12,14 @@ namespace Soldebex.GT.TcpServer.Commands
             long lModelId;
             if (!long.TryParse(RemoveSession(AParams), out lModelId)) throw new EGtInvalidParams();
 
-            DB lCalDB, lGetCDB;
-            GetBothConnection(out lCalDB, out lGetCDB);
+            DB lCalDB, lCliDB;
+            GetBothConnection(out lCalDB, out lCliDB);
             try
             {
                 MemoryStream lMemStream;
                 using (XmlWriter lWriter = XmlUtils.GetNewWriter(out lMemStream, false))
                 {
-                    List<ActionDiffusionAxis> lAxes = Trigger.GetActionDiffusionAxes(lCalDB, lGetCDB, lModelId);
+                    List<ActionDiffusionAxis> lAxes = Trigger.GetActionDiffusionAxes(lCalDB, lCliDB, lModelId);
 
                     lWriter.WriteStartElement("root");
                     lWriter.WriteStartElement("DiffusionAxis");
@@ -54,7 +54,7 @@ namespace Soldebex.GT.TcpServer.Commands
             }
             finally
             {
-                DisconnectBoth(lCalDB, lGetCDB);
+                DisconnectBoth(lCalDB, lCliDB);
             }
         }
     }

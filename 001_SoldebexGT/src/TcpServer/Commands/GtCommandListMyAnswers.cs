@@ -15,12 +15,12 @@ namespace Soldebex.GT.TcpServer.Commands {
     public override string Execute(string AParams)
     {
       DB calDb;
-      DB driDb;
-      GetBothConnection(out calDb, out driDb);
+      DB cliDb;
+      GetBothConnection(out calDb, out cliDb);
       try
       {
         calDb.BeginTransaction();
-        driDb.BeginTransaction();
+        cliDb.BeginTransaction();
 
         var Params = ParseParams(calDb, AParams);
         if (Params == null)
@@ -29,10 +29,10 @@ namespace Soldebex.GT.TcpServer.Commands {
         // check existing campaign
         Campaign.CheckCampaignExists(calDb, Params.Model.Id, Params.DateArrete, false);
 
-        List<FilteredAnswers.AnswerData> answerList = GetFullData(calDb, driDb, Params);
+        List<FilteredAnswers.AnswerData> answerList = GetFullData(calDb, cliDb, Params);
 
         calDb.CommitTransaction();
-        driDb.CommitTransaction();
+        cliDb.CommitTransaction();
 
         // Sorts by axis values in order, then by newest questionnaire send date, then by newest
         // answer send date. Assumes every answer has at least as many KVValues as a1.
@@ -50,7 +50,7 @@ namespace Soldebex.GT.TcpServer.Commands {
           return -DateTime.Compare(a1.DateSent, a2.DateSent);
         });
 
-        List<EntiteInfo> list = GetEntities(calDb, driDb, answerList, false);
+        List<EntiteInfo> list = GetEntities(calDb, cliDb, answerList, false);
         List<EntiteInfo> list2 = new List<EntiteInfo>();
 
         for (int i = 0; i < list.Count; i++)
@@ -84,7 +84,7 @@ namespace Soldebex.GT.TcpServer.Commands {
       }
       finally
       {
-        DisconnectBoth(calDb, driDb);
+        DisconnectBoth(calDb, cliDb);
       }
     }
   }

@@ -52,7 +52,7 @@ namespace Soldebex.GT.TcpServer.Commands
       }
     }
 
-    protected CmdParams PaQSTParams(DB ADB, string AParams)
+    protected CmdParams ParseParams(DB ADB, string AParams)
     {
       CmdParams result  = new CmdParams();
 
@@ -169,7 +169,7 @@ namespace Soldebex.GT.TcpServer.Commands
         calDB.BeginTransaction();
         cliDB.BeginTransaction();
 
-        CmdParams arg = PaQSTParams(calDB, AParams);
+        CmdParams arg = ParseParams(calDB, AParams);
         if (arg == null) throw new EGtInvalidParams();
 
         List<SentRestitution> list = GetSentRestitutions(calDB, cliDB, arg.Model.Id, arg.DateArrete);

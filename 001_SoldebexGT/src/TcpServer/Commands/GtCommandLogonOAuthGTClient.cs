@@ -69,14 +69,14 @@ namespace Soldebex.GT.TcpServer.Commands
 
 						lUser = new User(0, login, "", UserPrivilege.REPLIER, login, email, false, firstName, lastName);
 
-						lUser.Id = lUser.InsertDB(ADB, null, out var _userId, true);
+						lUser.Id = lUser.InsertDB(ADB, null, out var passwordId, true);
 						lUser.Init(ADB);
 						lUser.AddAsReplierToMatchingSentQstModels(ADB);
 
 						ADB.CommitTransaction();
 
-						var userIds = _userId > 0 ? new long[] { _userId } : null;
-						MigrationRequest.MigrateNewUsers([lUser.Id], userIds);
+						var passwordIds = passwordId > 0 ? new long[] { passwordId } : null;
+						MigrationRequest.MigrateNewUsers([lUser.Id], passwordIds);
 					}
 
 					return lUser;

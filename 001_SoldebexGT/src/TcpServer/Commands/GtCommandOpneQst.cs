@@ -27,7 +27,7 @@ namespace Soldebex.GT.TcpServer.Commands
             return lRes;
         }
 
-        void DoClose(DB ACalDB, DB ACliDB, CmdParams AParams)
+        void DoOpen(DB ACalDB, DB ACliDB, CmdParams AParams)
         {
             long lModelId;
             AxesValues lValues;
@@ -87,7 +87,7 @@ namespace Soldebex.GT.TcpServer.Commands
             {
                 lCal.BeginTransaction();
 
-                DoClose(lCal, lCli, lParams);
+                DoOpen(lCal, lCli, lParams);
 
                 lCal.CommitTransaction();
                 return "OK";

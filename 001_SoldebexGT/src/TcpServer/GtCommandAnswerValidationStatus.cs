@@ -350,7 +350,7 @@ namespace Soldebex.GT.TcpServer
 
                     //On notifie un a un tous ceux qui doivent lire
                     List<long> notified = new List<long>();
-                    //Point 4) Il y a un changement de status d'une réponse
+                    //Il y a un changement de status d'une réponse
                     //à tous les gens, sauf moi même, dans les "to" ET dans les "cc"
                     //on ne notifie qu'une seule fois un utilisateur
                     foreach (string mail in cc.Answerers)
@@ -459,7 +459,6 @@ namespace Soldebex.GT.TcpServer
                 //Vérification de droits AVANT de changer le status
                 CheckRights(m_MdlId, GetCommandBit());
 
-                //GT612.010
                 ItemFilter oFilter = Session.User.GetFilterForModelAndBit(calDB, m_MdlId, GetCommandBit());
 
                 // Get all answers with same dates
@@ -469,7 +468,7 @@ namespace Soldebex.GT.TcpServer
                     throw new EGtCalDataNotFound("Cannot find answer {0}", @params.AId);
 
 
-                //GT612.010 comme ma selection du d'infos est la liste complète des réponses, je vérifie que chaque réponse
+                //comme ma selection du d'infos est la liste complète des réponses, je vérifie que chaque réponse
                 //se trouve dans oFilter.
                 if (oFilter != null)
                     oFilter.CheckRightsForKVValues(cliDB, Session.User.Identifier, selected.Values);

@@ -639,10 +639,10 @@ namespace Soldebex.GT.TcpServer.Commands
                     if (session.User.Privilege >= UserPrivilege.ADMIN)
                     {
                         // On supprime les notifications de plus de 7j si l'utilisateur les a déjà lues
-                        DateTime dateLimit7D = DateTime.UtcNow.AddDays(-7).AsZulu();
+                        DateTime dateLimitRead = DateTime.UtcNow.AddDays(-7).AsZulu();
                         string DATE_LIMIT_7D = calConnection.SQLMakeParam("DATE_LIMIT_7D");
                         // On supprime les notifications de plus de 6 mois
-                        DateTime dateLimit6M = DateTime.UtcNow.AddMonths(-6).AsZulu();
+                        DateTime dateLimitUnread = DateTime.UtcNow.AddMonths(-6).AsZulu();
                         string DATE_LIMIT_6M = calConnection.SQLMakeParam("DATE_LIMIT_6M");
 
 
@@ -654,9 +654,9 @@ namespace Soldebex.GT.TcpServer.Commands
                             calConnection.GTTableName(GTDBConsts.GTTable.Notification), TRUE_DBPARAM_NAME, DATE_LIMIT_7D, FALSE_DBPARAM_NAME, DATE_LIMIT_6M)))
                         {
                             purgeOldMsgCommand.AddParameter(TRUE_DBPARAM_NAME, true);
-                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_7D, dateLimit7D);
+                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_7D, dateLimitRead);
                             purgeOldMsgCommand.AddParameter(FALSE_DBPARAM_NAME, false);
-                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_6M, dateLimit6M);
+                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_6M, dateLimitUnread);
 
                             purgeOldMsgCommand.ExecuteNonQuery();
                         }
@@ -665,10 +665,10 @@ namespace Soldebex.GT.TcpServer.Commands
                     else
                     {
                         // On supprime les notifications de plus de 2 mois si l'utilisateur les a déjà lues
-                        DateTime dateLimit7D = DateTime.UtcNow.AddMonths(-2).AsZulu();
+                        DateTime dateLimitRead = DateTime.UtcNow.AddMonths(-2).AsZulu();
                         string DATE_LIMIT_7D = calConnection.SQLMakeParam("DATE_LIMIT_7D");
                         // On supprime les notifications de plus de 12 mois
-                        DateTime dateLimit6M = DateTime.UtcNow.AddMonths(-12).AsZulu();
+                        DateTime dateLimitUnread = DateTime.UtcNow.AddMonths(-12).AsZulu();
                         string DATE_LIMIT_6M = calConnection.SQLMakeParam("DATE_LIMIT_6M");
 
 
@@ -680,9 +680,9 @@ namespace Soldebex.GT.TcpServer.Commands
                             calConnection.GTTableName(GTDBConsts.GTTable.Notification), TRUE_DBPARAM_NAME, DATE_LIMIT_7D, FALSE_DBPARAM_NAME, DATE_LIMIT_6M)))
                         {
                             purgeOldMsgCommand.AddParameter(TRUE_DBPARAM_NAME, true);
-                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_7D, dateLimit7D);
+                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_7D, dateLimitRead);
                             purgeOldMsgCommand.AddParameter(FALSE_DBPARAM_NAME, false);
-                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_6M, dateLimit6M);
+                            purgeOldMsgCommand.AddParameter(DATE_LIMIT_6M, dateLimitUnread);
 
                             purgeOldMsgCommand.ExecuteNonQuery();
                         }

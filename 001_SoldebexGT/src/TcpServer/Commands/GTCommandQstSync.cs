@@ -124,43 +124,43 @@ namespace Soldebex.GT.TcpServer.Commands
 
         public override string Execute(string AParams)
         {
-            CmdParams qmdParams = ParseParams(AParams);
-            if (qmdParams == null) throw new EGtInvalidParams();
+            CmdParams cmdParams = ParseParams(AParams);
+            if (cmdParams == null) throw new EGtInvalidParams();
             Database.DB db = GetCalConnection();
             try
             {
-                string clientGUID = db.GetRepoGUID();
+                string currentGUID = db.GetRepoGUID();
                 db.BeginTransaction();
 
-                if (qmdParams.RepoGUID != clientGUID)
-                    throw new EGtInvalidRepoGUID(qmdParams.RepoGUID, clientGUID);
+                if (cmdParams.RepoGUID != currentGUID)
+                    throw new EGtInvalidRepoGUID(cmdParams.RepoGUID, currentGUID);
 
                 long mId;
                 DateTime dateArrete;
-                int cStatut = CheckCampaignStatus(db, qmdParams.CId, out mId, out dateArrete);
+                int cStatut = CheckCampaignStatus(db, cmdParams.CId, out mId, out dateArrete);
                 if (cStatut == -1) return BuildResponse("OK", HTTP_QST_DELETED.ToString());
                 if (cStatut == (int)CampaignStatus.Closed) return BuildResponse("OK", HTTP_QST_CAMPCLOSED.ToString());
                 string sentAdress;
-                AxesValues orig = GetOrigValues(db, qmdParams.QId, out sentAdress);
+                AxesValues orig = GetOrigValues(db, cmdParams.QId, out sentAdress);
                 // A priori lié à la diffusion de questionnaire suite à une relance mail supprimée 
                 // ("Modifier les listes de diffusion" obligatoirement).
                 if (orig == null) return "OK";
-                if (!qmdParams.Diff)
+                if (!cmdParams.Diff)
                 {
-                    if (IsQstClosed(db, qmdParams.QId)) return BuildResponse("OK", HTTP_QST_QSTCLOSED.ToString());
+                    if (IsQstClosed(db, cmdParams.QId)) return BuildResponse("OK", HTTP_QST_QSTCLOSED.ToString());
                     return BuildResponse("OK", HTTP_QST_OK.ToString());
                 }
 
                 long newQId;
-                if (!HasNewQst(db, mId, dateArrete, qmdParams, orig, sentAdress, out newQId))
+                if (!HasNewQst(db, mId, dateArrete, cmdParams, orig, sentAdress, out newQId))
                 {
-                    if (IsQstClosed(db, qmdParams.QId)) return BuildResponse("OK", HTTP_QST_QSTCLOSED.ToString());
-                    newQId = qmdParams.QId;
+                    if (IsQstClosed(db, cmdParams.QId)) return BuildResponse("OK", HTTP_QST_QSTCLOSED.ToString());
+                    newQId = cmdParams.QId;
                 }
 
                 string newQstName;
                 byte[] qstBlob = FilteredAnswers.GetQstEnvoyeBlob(db, newQId, false, out newQstName, out orig);
-                if (qmdParams.IsNewWay) return BuildResponse("OK", HTTP_QST_NEWQST.ToString(), Convert.ToBase64String(qstBlob));
+                if (cmdParams.IsNewWay) return BuildResponse("OK", HTTP_QST_NEWQST.ToString(), Convert.ToBase64String(qstBlob));
                 return BuildResponse("OK", HTTP_QST_NEWQST.ToString(), ByteArrayToXml(qstBlob, "root", "Data", "BlobName", newQstName));
             }
             finally

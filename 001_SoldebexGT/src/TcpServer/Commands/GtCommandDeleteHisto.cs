@@ -56,12 +56,12 @@ namespace Soldebex.GT.TcpServer.Commands
 
             var vItemsList = new List<AcsItem>();
 
-            string vCet = ADB.SQLMakeParam("ACS_ID");
+            string vAcsIdParam = ADB.SQLMakeParam("ACS_ID");
             HashSet<long> vMdlSet = new HashSet<long>();
             // One parameterised command is reused for every id; only the parameter value changes.
-            using (var vCmd = ADB.CreateCommand(string.Format("SELECT MDL_ID, ACS_TMPLOCATION, ACS_STATUS FROM {0} WHERE ACS_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.ActionStatus), vCet)))
+            using (var vCmd = ADB.CreateCommand(string.Format("SELECT MDL_ID, ACS_TMPLOCATION, ACS_STATUS FROM {0} WHERE ACS_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.ActionStatus), vAcsIdParam)))
             {
-                var vParamAcsId = vCmd.AddParameter(vCet);
+                var vParamAcsId = vCmd.AddParameter(vAcsIdParam);
                 foreach (var vAcsId in AList)
                 {
                     vParamAcsId.Value = vAcsId;
@@ -118,13 +118,13 @@ namespace Soldebex.GT.TcpServer.Commands
 
         static void DoDeleteRecords(DB ADB, List<AcsItem> AList)
         {
-            string vCet = ADB.SQLMakeParam("ACS_ID");
-            using (var vCmd = ADB.CreateCommand(string.Format("DELETE FROM {0} WHERE ACS_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.ActionStatus), vCet)))
+            string vAcsIdParam = ADB.SQLMakeParam("ACS_ID");
+            using (var vCmd = ADB.CreateCommand(string.Format("DELETE FROM {0} WHERE ACS_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.ActionStatus), vAcsIdParam)))
             {
-                var vParamAcsId = vCmd.AddParameter(vCet);
-                foreach (var vClt in AList)
+                var vParamAcsId = vCmd.AddParameter(vAcsIdParam);
+                foreach (var vItem in AList)
                 {
-                    vParamAcsId.Value = vClt.AcsId;
+                    vParamAcsId.Value = vItem.AcsId;
                     vCmd.ExecuteNonQuery();
                 }
             }

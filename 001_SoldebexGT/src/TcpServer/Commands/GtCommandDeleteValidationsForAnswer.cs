@@ -20,11 +20,11 @@ namespace Soldebex.GT.TcpServer.Commands
         /// </summary>
         private void ResetStatus(DB ADB, List<AnswerInfo> AList)
         {
-            string vCst = ADB.SQLMakeParam("QANS_ID");
+            string vAIdParam = ADB.SQLMakeParam("QANS_ID");
             using (var vCmd = ADB.CreateCommand(string.Format("UPDATE {0} SET QANS_VALIDATIONSTATUS = {1}, QANS_VALIDATIONCOMMENT = null, QANS_VALIDATIONTIME = null, QANS_VALIDATOR = null WHERE QANS_ID = {2}",
-                                                ADB.GTTableName(GTDBConsts.GTTable.Answer), (int)AnswerValidationStatus.None, vCst)))
+                                                ADB.GTTableName(GTDBConsts.GTTable.Answer), (int)AnswerValidationStatus.None, vAIdParam)))
             {
-                var vParamAId = vCmd.AddParameter(vCst);
+                var vParamAId = vCmd.AddParameter(vAIdParam);
 
                 foreach (var vValAnswer in AList)
                 {

@@ -28,24 +28,24 @@ namespace Soldebex.GT.TcpServer.Commands
             /// </summary>
             public static CmdParams FromParams(string AParams)
             {
-                CmdParams params1 = new CmdParams();
+                CmdParams cmdParams = new CmdParams();
                 string[] strArray = AParams.Split(new char[1] { '\t' }, 6);
                 if (strArray.Length != 6)
                     return null;
                 int result;
-                if (!long.TryParse(strArray[0], out params1.AId))
+                if (!long.TryParse(strArray[0], out cmdParams.AId))
                     return null;
-                params1.Name = strArray[1];
-                params1.Description = strArray[2];
+                cmdParams.Name = strArray[1];
+                cmdParams.Description = strArray[2];
                 if (!int.TryParse(strArray[3], out result))
                     return null;
                 // Any non-zero integer counts as true, so "2" and "-1" both set the flag.
-                params1.NonExec = result != 0;
+                cmdParams.NonExec = result != 0;
                 if (!int.TryParse(strArray[4], out result))
                     return null;
-                params1.Visible = result != 0;
-                params1.DataXml = strArray[5];
-                return params1;
+                cmdParams.Visible = result != 0;
+                cmdParams.DataXml = strArray[5];
+                return cmdParams;
             }
         }
 

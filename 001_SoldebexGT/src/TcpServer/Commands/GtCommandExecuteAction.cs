@@ -50,9 +50,9 @@ namespace Soldebex.GT.TcpServer.Commands
         {
             try
             {
-                long result1 = 0;
-                string result2 = "";
-                int result3 = 0;
+                long mdlId = 0;
+                string actName = "";
+                int actType = 0;
                 // The id is a long, so formatting it straight into the SQL gives a plain number.
                 DBCommand dbCommand = ADB.CreateCommand(string.Format("SELECT MDL_ID, ACT_NAME, ACT_TYPE FROM {0} WHERE ACT_ID = {1}", ADB.GTTableName(GTDBConsts.GTTable.Action), AId));
                 try
@@ -61,9 +61,9 @@ namespace Soldebex.GT.TcpServer.Commands
                     {
                         if (!dbDataReader.Read())
                             throw new EGtException("Unknown action id = {0}", AId);
-                        result1 = Convert.ToInt64(dbDataReader.GetValue(0));
-                        result2 = Convert.ToString(dbDataReader.GetValue(1));
-                        result3 = Convert.ToInt32(dbDataReader.GetValue(2));
+                        mdlId = Convert.ToInt64(dbDataReader.GetValue(0));
+                        actName = Convert.ToString(dbDataReader.GetValue(1));
+                        actType = Convert.ToInt32(dbDataReader.GetValue(2));
                         dbDataReader.Close();
                     }
                 }
@@ -81,9 +81,9 @@ namespace Soldebex.GT.TcpServer.Commands
                     insertCommand.Parameters[2].Value = AId;
                     // Every timestamp in the status rows is written in UTC.
                     insertCommand.Parameters[3].Value = DateTime.UtcNow;
-                    insertCommand.Parameters[4].Value = result1;
-                    insertCommand.Parameters[5].Value = result2;
-                    insertCommand.Parameters[6].Value = result3;
+                    insertCommand.Parameters[4].Value = mdlId;
+                    insertCommand.Parameters[5].Value = actName;
+                    insertCommand.Parameters[6].Value = actType;
                     insertCommand.ExecuteNonQuery();
                 }
                 finally
@@ -330,11 +330,11 @@ namespace Soldebex.GT.TcpServer.Commands
                 Logs.LogStringBuilder startLogLogging = GTEnvironment.Instance.StartLogLogging();
                 try
                 {
-                    DateTime min = DateTime.MaxValue;
+                    DateTime actStartTime = DateTime.MaxValue;
                     GTAction.AcsId = this.AcsId;
                     GTAction.Session = this.Session;
-                    string tmpFileName = this.UpdateActionStatusInProgress(GTAction, out min);
-                    GTAction.Execute(tmpFileName, param.Params, min);
+                    string tmpFileName = this.UpdateActionStatusInProgress(GTAction, out actStartTime);
+                    GTAction.Execute(tmpFileName, param.Params, actStartTime);
                 }
                 catch (EGtActionPartialyExecuted ex)
                 {

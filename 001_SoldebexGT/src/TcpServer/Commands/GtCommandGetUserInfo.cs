@@ -39,11 +39,11 @@ namespace Soldebex.GT.TcpServer.Commands
 			DB _ADB = GetCalConnection( );
 			try {
 				String sDATE = _ADB.SQLMakeParam("DATELASTLOGIN");
-				DateTime dtMaintenant = DateTime.UtcNow.AddMonths(-1);
+				DateTime dtLastLoginLimit = DateTime.UtcNow.AddMonths(-1);
 				string szSql = GetSQLCommand(_ADB, Session.User.Id, sDATE);
 				using (DBCommand cmd = _ADB.CreateCommand(szSql))
 				{
-					cmd.AddParameter(sDATE, dtMaintenant.Date);
+					cmd.AddParameter(sDATE, dtLastLoginLimit.Date);
 					using (System.Data.Common.DbDataReader rdr = cmd.ExecuteReader()) {
 						MemoryStream stream;
 						using (System.Xml.XmlWriter xmlW = XmlUtils.GetNewWriter(out stream, false)) {

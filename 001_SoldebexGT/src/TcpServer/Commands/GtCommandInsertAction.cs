@@ -22,26 +22,26 @@ namespace Soldebex.GT.TcpServer.Commands
         /// </summary>
         private GtCommandInsertAction.CmdParams ParseParams(string AParams)
         {
-            GtCommandInsertAction.CmdParams params1 = new GtCommandInsertAction.CmdParams();
+            GtCommandInsertAction.CmdParams cmdParams = new GtCommandInsertAction.CmdParams();
             string[] strArray = AParams.Split(new char[1] { '\t' }, 7);
             if (strArray.Length != 7)
                 return null;
-            if (!int.TryParse(strArray[0], out params1.Type))
+            if (!int.TryParse(strArray[0], out cmdParams.Type))
                 return null;
-            params1.Name = strArray[1];
-            params1.Description = strArray[2];
-            if (!long.TryParse(strArray[3], out params1.MdlId))
+            cmdParams.Name = strArray[1];
+            cmdParams.Description = strArray[2];
+            if (!long.TryParse(strArray[3], out cmdParams.MdlId))
                 return null;
-            int result1 = 0;
-            if (!int.TryParse(strArray[4], out result1))
+            int nonExec = 0;
+            if (!int.TryParse(strArray[4], out nonExec))
                 return null;
-            params1.NonExec = result1 != 0;
-            int result2 = 0;
-            if (!int.TryParse(strArray[5], out result2))
+            cmdParams.NonExec = nonExec != 0;
+            int visible = 0;
+            if (!int.TryParse(strArray[5], out visible))
                 return null;
-            params1.Visible = result2 != 0;
-            params1.XmlData = strArray[6];
-            return params1;
+            cmdParams.Visible = visible != 0;
+            cmdParams.XmlData = strArray[6];
+            return cmdParams;
         }
 
         /// <summary>

@@ -7,11 +7,11 @@ namespace Soldebex.GT.TcpServer.Commands
     class GtCommandListMyPublicationsByModel: GtCommandListPublicationsByModel {
 
         /// <summary>
-        /// Same as the parent command, but limited to publications sent to the user.
+        /// Same as the parent command, but filtered by the user's rights.
         /// </summary>
         protected override System.Collections.Generic.List<GtCommandListCampEnCours.Campaign> GetListCampaign(DB ADB, CmdParams AParams, out int n) {
 
-            return base.GetListCampaign(ADB, AParams, /*filter=*/true, /*isUserSent=*/true, out n);
+            return base.GetListCampaign(ADB, AParams, /*idFilter=*/true, /*rightsFilter=*/true, out n);
 
         }
 

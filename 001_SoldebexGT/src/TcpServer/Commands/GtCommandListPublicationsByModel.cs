@@ -11,11 +11,11 @@ namespace Soldebex.GT.TcpServer.Commands
     class GtCommandListPublicationsByModel: GtCommandListCampEnCours {
 
         /// <summary>
-        /// The filter is on, and publications are not restricted to those sent to the user.
+        /// The publications of the given model, without filtering by the user's rights.
         /// </summary>
         protected override System.Collections.Generic.List<GtCommandListCampEnCours.Campaign> GetListCampaign(DB ADB, CmdParams AParams, out int n) {
 
-            return base.GetListCampaign(ADB, AParams, /*filter=*/true, /*isUserSent=*/false, out n);
+            return base.GetListCampaign(ADB, AParams, /*idFilter=*/true, /*rightsFilter=*/false, out n);
            
         }
 

@@ -53,18 +53,18 @@ namespace Soldebex.GT.TcpServer.Commands
 
 		private void PreExecute(Database.DB ADB, long QId, out long MId, out DateTime DateArrete, out byte[] KVvaluesXML)
 		{
-			using (var lGeneratorQuery = ADB.CreateCommand($"SELECT MDL_ID, CSNT_DATEARRETE, QSNT_KV_AXES_VALUES FROM {ADB.GTTableName(GTDBConsts.GTTable.QstSent)} S, {ADB.GTTableName(GTDBConsts.GTTable.CampagneSent)} C WHERE S.CSNT_ID = C.CSNT_ID AND QSNT_ID = {QId}").ExecuteReader())
+			using (var lReader = ADB.CreateCommand($"SELECT MDL_ID, CSNT_DATEARRETE, QSNT_KV_AXES_VALUES FROM {ADB.GTTableName(GTDBConsts.GTTable.QstSent)} S, {ADB.GTTableName(GTDBConsts.GTTable.CampagneSent)} C WHERE S.CSNT_ID = C.CSNT_ID AND QSNT_ID = {QId}").ExecuteReader())
 			{
-				if (!lGeneratorQuery.Read())
+				if (!lReader.Read())
 				{
 					throw new EGtInvalidParams();
 				}
 				else
 				{
-					MId = Convert.ToInt64(lGeneratorQuery.GetValue(0));
-					DateArrete = lGeneratorQuery.GetDateTime(1).Date;
+					MId = Convert.ToInt64(lReader.GetValue(0));
+					DateArrete = lReader.GetDateTime(1).Date;
 
-					var lTemp = lGeneratorQuery.GetValue(2);
+					var lTemp = lReader.GetValue(2);
 					if (Convert.IsDBNull(lTemp))
 					{
 						throw new EGtInvalidParams();

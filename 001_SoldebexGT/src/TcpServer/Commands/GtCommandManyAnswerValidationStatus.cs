@@ -34,7 +34,7 @@ namespace Soldebex.GT.TcpServer.Commands
             long? lModelId = null;
             DateTime? lStatementDate = null;
             List<BaseAnswerInfo> lRes = new List<BaseAnswerInfo>();
-            string lEntityString = string.Join(", ", CandidateIdList.ConvertAll(x => x.ToString()));
+            string lAnswerIds = string.Join(", ", CandidateIdList.ConvertAll(x => x.ToString()));
 
             using (DBCommand lCmd = ADB.CreateCommand(
                 string.Format("SELECT C.CSNT_DATEARRETE, C.MDL_ID, C.CSNT_ID, M.MDL_NAME, M.MDL_BLOBNAME, M.PJT_ID, A.QANS_ID, A.QANS_EFFECTIVE_ADDRESS, Q.QSNT_ATTACHFILENAME " +
@@ -45,7 +45,7 @@ namespace Soldebex.GT.TcpServer.Commands
                                         ADB.GTTableName(GTDBConsts.GTTable.QstSent),
                                         ADB.GTTableName(GTDBConsts.GTTable.Answer),
                                         ADB.GTTableName(GTDBConsts.GTTable.Modele),
-                                        lEntityString)))
+                                        lAnswerIds)))
             {
                 using (DbDataReader lR = lCmd.ExecuteReader())
                 {

@@ -9,10 +9,10 @@ namespace Soldebex.GT.TcpServer.Commands {
         }
 
         static void ChangeEmail(DB ADB, Int64 Id, string Email) {
-            string useridParam = ADB.SQLMakeParam("EMAIL");
+            string emailParam = ADB.SQLMakeParam("EMAIL");
             using (var cmd = ADB.CreateCommand("UPDATE {0} SET USR_EMAIL = {1} WHERE USR_ID = {2}",
-                ADB.GTTableName(GTDBConsts.GTTable.User), useridParam, Id)) {
-                cmd.AddParameter(useridParam, Email);
+                ADB.GTTableName(GTDBConsts.GTTable.User), emailParam, Id)) {
+                cmd.AddParameter(emailParam, Email);
                 cmd.ExecuteNonQuery();
             }
         }

@@ -14,10 +14,10 @@ namespace Soldebex.GT.TcpServer.Commands
 
         int v = System.Convert.ToInt32(RemoveSession(AParams));
 
-        string strSeen = calDB.SQLMakeParam("BOOLEANPARAM");		// BOOLEAN
-        using (DBCommand cmd = calDB.CreateCommand($"UPDATE {calDB.GTTableName(GTDBConsts.GTTable.User)} SET USR_EMAILNOTIFICATIONS = {strSeen} WHERE USR_ID = {Session.User.Id}"))
+        string strEnabled = calDB.SQLMakeParam("BOOLEANPARAM");		// BOOLEAN
+        using (DBCommand cmd = calDB.CreateCommand($"UPDATE {calDB.GTTableName(GTDBConsts.GTTable.User)} SET USR_EMAILNOTIFICATIONS = {strEnabled} WHERE USR_ID = {Session.User.Id}"))
         {
-          cmd.AddParameter(strSeen, v==1);
+          cmd.AddParameter(strEnabled, v==1);
 
           cmd.ExecuteNonQuery();
         }

@@ -27,7 +27,7 @@ namespace Soldebex.GT.TcpServer.Commands {
             ABlobName = "";
 
             Int64 mdlId;
-            AxesValues preview;
+            AxesValues kvValues;
             byte[] qstData;
             string email = "";
             using (DBCommand cmd = ACalDB.CreateCommand(
@@ -48,7 +48,7 @@ namespace Soldebex.GT.TcpServer.Commands {
                     mdlId = Convert.ToInt64(dr.GetValue(2));
                     Convert.ToInt64(dr.GetValue(0));
                     qstData = (byte[])dr.GetValue(1);
-                    preview = AxesValues.GetNewFromXml((byte[])dr.GetValue(3));
+                    kvValues = AxesValues.GetNewFromXml((byte[])dr.GetValue(3));
                     ABlobName = dr.GetString(4);
                     email = dr.IsDBNull(5) ? "" : dr.GetString(5);
                 }
@@ -65,11 +65,11 @@ namespace Soldebex.GT.TcpServer.Commands {
             if (Session.User.Privilege < UserPrivilege.ADMIN && !sentToUser) {
                 ItemFilter filtre = Session.User.GetFilterForModelAndBit(ACalDB, mdlId, GetCommandBit());
                 if (filtre != null) {
-                    filtre.CheckRightsForKVValues(ACliDB, Session.User.Identifier, preview);
+                    filtre.CheckRightsForKVValues(ACliDB, Session.User.Identifier, kvValues);
                 }
             }
 
-            GTEnvironment.Instance.AddToLog(LogLevel.Info, "View sent restitution for entity {0}", preview.GetEntityString());
+            GTEnvironment.Instance.AddToLog(LogLevel.Info, "View sent restitution for entity {0}", kvValues.GetEntityString());
             return Questionnaire.SetPreviewQst(qstData);
         }
 

@@ -15,7 +15,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1082;
+            return GtCommandConsts.CMD_CLOSE_QST;
         }
 
 

@@ -12,7 +12,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1076;
+            return GtCommandConsts.CMD_DELETE_ANSWER;
         }
 
     }

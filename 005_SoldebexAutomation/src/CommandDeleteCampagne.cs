@@ -13,7 +13,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1069;
+            return GtCommandConsts.CMD_DELETE_CAMPAIGN;
         }
 
 

@@ -10,7 +10,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1063;
+            return GtCommandConsts.CMD_DELETE_USER;
         }
 
         protected override void BuildParams()

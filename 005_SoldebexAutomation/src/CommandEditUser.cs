@@ -10,7 +10,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1064;
+            return GtCommandConsts.CMD_EDIT_USER;
         }
 
 

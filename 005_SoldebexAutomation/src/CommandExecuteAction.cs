@@ -24,7 +24,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1099;
+            return GtCommandConsts.CMD_EXECUTE_ACTION_BYNAME;
         }
 
         protected virtual void AddXmlParams(XmlWriter AWriter)

@@ -10,7 +10,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1052;
+            return GtCommandConsts.CMD_VIEWACTIONLOG;
         }
 
         protected override void BuildParams()

@@ -15,7 +15,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 14;
+            return GtCommandConsts.CMD_SYS_GETACTIONS_FOR_MODELNAME;
         }
 
         protected override void BuildParams()

@@ -14,7 +14,7 @@ namespace Soldebex.Automation
         public Int64 AId;
         protected override int CommandCte()
         {
-            return 1027;
+            return GtCommandConsts.CMD_VIEW_ANSWER;
         }
 
         protected override void BuildParams()
@@ -50,7 +50,7 @@ namespace Soldebex.Automation
     {
         protected override int CommandCte()
         {
-            return 1102;
+            return GtCommandConsts.CMD_VIEW_ANSWER_FOR_MODIF;
         }
     }
 

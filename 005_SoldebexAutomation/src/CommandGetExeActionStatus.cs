@@ -10,7 +10,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1053;
+            return GtCommandConsts.CMD_GETEXECACTION_STATUS;
         }
 
         protected override void BuildParams()

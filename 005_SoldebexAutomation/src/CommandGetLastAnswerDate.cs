@@ -11,7 +11,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 15;
+            return GtCommandConsts.CMD_SYS_GETLASTANSWERDATE;
         }
 
         protected override bool HasSession()

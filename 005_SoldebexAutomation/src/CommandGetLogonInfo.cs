@@ -20,7 +20,7 @@ namespace Soldebex.Automation
         /// </summary>
         protected override bool HasSession() { return false; }
 
-        protected override int CommandCte() { return 1142; }
+        protected override int CommandCte() { return GtCommandConsts.CMD_LOGON_GET_INFO; }
 
         protected override string BuildCommand(string ASessionId)
         {
@@ -29,12 +29,12 @@ namespace Soldebex.Automation
 
         public static string GetInfo(Command.Result result, InstanceInfo info)
         {
-            string[] nv = result.ResponseString.Split('\t');
+            string[] fields = result.ResponseString.Split('\t');
             // The server sends all ten fields only for OAuth authentication; otherwise just the
             // authentication type and the public key. Asking for a field it did not send throws.
-            if (nv.Length <= (int)info)
+            if (fields.Length <= (int)info)
                 throw new Exception("Invalid server response");
-            return nv[(int)info];
+            return fields[(int)info];
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1100;
+            return GtCommandConsts.CMD_VIEW_MESSAGE_FROMNAMES;
         }
 
         protected override void BuildParams()

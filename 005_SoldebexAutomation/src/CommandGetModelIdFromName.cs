@@ -15,7 +15,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 13;
+            return GtCommandConsts.CMD_SYS_GETMODELIDFROMNAME;
         }
 
         protected override void BuildParams()

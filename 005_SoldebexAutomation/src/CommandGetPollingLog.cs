@@ -16,7 +16,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1079;
+            return GtCommandConsts.CMD_VIEW_POLLING;
         }
 
 

@@ -15,7 +15,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1044;
+            return GtCommandConsts.CMD_VIEW_QSTENVOYE;
         }
 
         protected override void BuildParams()
@@ -49,7 +49,7 @@ namespace Soldebex.Automation
     {
         protected override int CommandCte()
         {
-            return 1103;
+            return GtCommandConsts.CMD_VIEW_QSTENVOYE_FOR_MODIF;
         }
     }
 }

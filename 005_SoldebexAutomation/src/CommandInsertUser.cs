@@ -10,7 +10,7 @@ namespace Soldebex.Automation
         internal ECDiffieHellman Secret;
         protected override int CommandCte()
         {
-            return 1062;
+            return GtCommandConsts.CMD_INSERT_USER;
         }
 
 

@@ -10,7 +10,7 @@ namespace Soldebex.Automation
     {
         protected override int CommandCte()
         {
-            return 1039;
+            return GtCommandConsts.CMD_LIST_CAMPENCOURS;
         }
 
 

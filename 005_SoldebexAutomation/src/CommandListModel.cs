@@ -8,7 +8,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1028;
+            return GtCommandConsts.CMD_LIST_MODEL;
         }
 
         #endregion implementation Command

@@ -8,7 +8,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1115;
+            return GtCommandConsts.CMD_LIST_PROJECTS;
         }
 
         #endregion implementation Command

@@ -13,7 +13,7 @@ namespace Soldebex.Automation
 
         protected override int CommandCte()
         {
-            return 1040;
+            return GtCommandConsts.CMD_LIST_REPONSES;
         }
 
         protected override void BuildParams()

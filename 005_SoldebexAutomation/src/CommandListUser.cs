@@ -11,7 +11,7 @@ namespace Soldebex.Automation
     {
         protected override int CommandCte()
         {
-            return 1060;
+            return GtCommandConsts.CMD_LIST_USERS;
         }
 
 

@@ -79,14 +79,14 @@ namespace Soldebex.Automation
         internal override void ToXml(XmlWriter AWriter, byte[] aesKey)
         {
             base.ToXml(AWriter);
-            string cst;
-            string ini;
+            string cypheredPwd;
+            string cypheredInit;
 
             // The encrypted password and its init value are written as a pair; both are needed to
             // recover the password.
-            Command.cypher(Password, aesKey, out cst, out ini);
-            AWriter.WriteElementString("CypheredPwd", cst);
-            AWriter.WriteElementString("CypheredInit", ini);
+            Command.cypher(Password, aesKey, out cypheredPwd, out cypheredInit);
+            AWriter.WriteElementString("CypheredPwd", cypheredPwd);
+            AWriter.WriteElementString("CypheredInit", cypheredInit);
             // Rights are written only for validators and managers; for other privileges the Rights
             // list is ignored.
             if (Privilege == UserPrivilege.VALIDATOR || Privilege == UserPrivilege.MANAGER)

@@ -336,7 +336,7 @@ namespace Brarora
                                     }
                                     rootStore.Close();
                                 }
-                                string roption = "", cmdstr = "", cmdopt = "";
+                                string execErrMsg = "", cmdstr = "", cmdopt = "";
                                 
                                 for (int i = 1; i <= NumInt; i++)
                                 {
@@ -358,14 +358,14 @@ namespace Brarora
 
                                 // If nothing was missing, cmdstr is empty and cmd runs an empty
                                 // /c, which is expected to succeed.
-                                if (frmMain.ExecProcAs("cmd", "/c" + cmdstr, out roption) != 0)
+                                if (frmMain.ExecProcAs("cmd", "/c" + cmdstr, out execErrMsg) != 0)
                                 {
                                     Done = false;
-                                    if (roption == "")
-                                        roption = frmResources.GetString("strCertInstKO");
+                                    if (execErrMsg == "")
+                                        execErrMsg = frmResources.GetString("strCertInstKO");
                                     else
-                                        roption = string.Format(frmResources.GetString("strCertInstKoCont"), roption);
-                                    MessageBox.Show(roption, "Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                        execErrMsg = string.Format(frmResources.GetString("strCertInstKoCont"), execErrMsg);
+                                    MessageBox.Show(execErrMsg, "Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                     n = 2;
                                 }
                                 else

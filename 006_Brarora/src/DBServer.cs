@@ -310,7 +310,7 @@ namespace Brarora
                 string[] Sep = new string[] { strSeparator };
                 // 31 is the target version, so the steps run from Version to 30to31. A database
                 // already at 31 gets an empty script and is reported through strUpgKO2.
-                string[] strSQLInstr = GetUpgradeGTBaseScript(aDBParams, Version, 31).Split(Sep, StringSplitOptions.RemoveEmptyEntries);
+                string[] strSQLInstr = GetUpgradeGTBaseScript(aDBParams, Version, GTDBConsts.I_DB_VERSION).Split(Sep, StringSplitOptions.RemoveEmptyEntries);
                 int x = 0;
                 if (!IsEmbededServer())
                 {
@@ -347,12 +347,12 @@ namespace Brarora
 
                 // These data migrations depend on the version read before the scripts ran, and
                 // they run inside the same transaction.
-                if (Version < 19)
+                if (Version < GTDBConsts.I_DB_MIN_UPGRADEMODELS_VERSION)
                 {
                     // délégation : we must upgrade all models
                     UpdgradeGTModels(aDB);
                 }
-                if (Version < 30)
+                if (Version < GTDBConsts.I_DB_MIN_UPGRADEGROUPS_VERSION)
                 {
                     // we must upgrade all groups
                     UpdgradeGTGroups(aDB);

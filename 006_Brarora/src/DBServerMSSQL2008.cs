@@ -56,7 +56,7 @@ namespace Brarora
 			{
 				for (Int32 i = ifrom; i < ito; i++)
 				{
-					string sResName = new DBServerMSSQL().Name() + "_" + i.ToString() + "to" + ((Int32)(i + 1)).ToString();
+					string sResName = new DBServerMSSQL().Name() + "_" + i.ToString() + "to" + (i + 1).ToString();
 					sRes = sRes + ResMan.GetString(sResName);
 				}
 				return sRes;

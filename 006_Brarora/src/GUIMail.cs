@@ -286,13 +286,13 @@ namespace Brarora {
 
 			ParamControlQuad pcLogin = CreateParamControl(AContainer, typeof(TextBox), null);
 			pcLogin.Lbl.Text = RM.GetString("strLogin");
-			((TextBox)pcLogin.Edit).Text = m.Login;
+			pcLogin.Edit.Text = m.Login;
 
 			ParamControlQuad pcPassWd = CreateParamControl(AContainer, typeof(TextBox), null);
 			pcPassWd.Lbl.Text = RM.GetString("strPasswd");
 			// The stored password is encrypted; it is decrypted for editing and encrypted again on
 			// load.
-			pcPassWd.Edit.Text = EncryptionHelper.Decrypt(((GTMail)m).Password);
+			pcPassWd.Edit.Text = EncryptionHelper.Decrypt(m.Password);
 			((TextBox)pcPassWd.Edit).PasswordChar = '*';
 
 			ParamControlQuad pcSrv = CreateParamControl(AContainer, typeof(TextBox), null);
@@ -342,7 +342,7 @@ namespace Brarora {
 				return false;
 			GTMailPopImapSmtp m = (GTMailPopImapSmtp) m_Mail;
 			m.Login = ParamsCtrls[IDX_LOGIN].Edit.Text;
-			((GTMail)m).Password = EncryptionHelper.Encrypt(ParamsCtrls[IDX_PASS].Edit.Text);
+			m.Password = EncryptionHelper.Encrypt(ParamsCtrls[IDX_PASS].Edit.Text);
 			m.Server = ParamsCtrls[IDX_SERVER].Edit.Text;
 			// On a non-numeric port, login, password and server are already stored, while SSL mode
 			// and timeout keep their old values.
@@ -450,7 +450,7 @@ namespace Brarora {
 
 			ParamControlQuad pcPassWd = CreateParamControl(AContainer, typeof(TextBox), null);
 			pcPassWd.Lbl.Text = RM.GetString("strPasswd");
-			pcPassWd.Edit.Text = EncryptionHelper.Decrypt(((GTMail)m).Password);
+			pcPassWd.Edit.Text = EncryptionHelper.Decrypt(m.Password);
 			((TextBox)pcPassWd.Edit).PasswordChar = '*';
 
 			ParamControlQuad pcVimDir = CreateParamControl(AContainer, typeof(TextBox), typeof(Button));
@@ -474,7 +474,7 @@ namespace Brarora {
 				return false;
 			GTMailVIM m = (GTMailVIM) m_Mail;
 			m.Login = ParamsCtrls[IDX_LOGIN].Edit.Text;
-			((GTMail)m).Password = EncryptionHelper.Encrypt(ParamsCtrls[IDX_PASS].Edit.Text);
+			m.Password = EncryptionHelper.Encrypt(ParamsCtrls[IDX_PASS].Edit.Text);
 			m.VimDir = ParamsCtrls[IDX_DIR].Edit.Text;
 			return !String.IsNullOrEmpty(m.VimDir) && !String.IsNullOrEmpty(m.Login);
 		}
@@ -564,7 +564,7 @@ namespace Brarora {
 				return false;
 			GTMailNotes m = (GTMailNotes)m_Mail;
 			m.NotesIni = ParamsCtrls[IDX_LOGIN].Edit.Text;
-			((GTMail)m).Password = EncryptionHelper.Encrypt(ParamsCtrls[IDX_PASS].Edit.Text);
+			m.Password = EncryptionHelper.Encrypt(ParamsCtrls[IDX_PASS].Edit.Text);
 			m.NotesDir = ParamsCtrls[IDX_DIR].Edit.Text;
 			// The password may be empty; only the folder and INI path are required.
 			return !String.IsNullOrEmpty(m.NotesDir) && ! String.IsNullOrEmpty(m.NotesIni);

@@ -22,7 +22,7 @@ namespace Brarora
         static int Main()
         {
 			Mutex BraroRaMutex=null;
-			Boolean BraroRaAllreadyCreated;
+			Boolean BraroRaMutexCreatedNew;
 			MutexSecurity mutexSecurity = new MutexSecurity();
 			// Everyone gets only Synchronize rights on the mutex.
 			SecurityIdentifier sid = 
@@ -35,17 +35,17 @@ namespace Brarora
 			try
 			{
 				BraroRaMutex = new Mutex(false, GLOBAL_GTAMUTEX_NAME, 
-				                             out BraroRaAllreadyCreated, 
+				                             out BraroRaMutexCreatedNew, 
 				                             mutexSecurity);
 				// Only the creator waits, because the mutex was made unowned. WaitOne gives this
 				// thread ownership, which the ReleaseMutex call after the window closes needs.
-				if (BraroRaAllreadyCreated)
+				if (BraroRaMutexCreatedNew)
 					BraroRaMutex.WaitOne();
 			}
 			catch (UnauthorizedAccessException)
 			{
 				// The mutex exists already and its access list only grants Synchronize.
-				BraroRaAllreadyCreated = false;
+				BraroRaMutexCreatedNew = false;
 			}
 			catch (System.Exception e)
 			{
@@ -55,7 +55,7 @@ namespace Brarora
 			}
 			
 			// A second instance exits with code 15 rather than throwing.
-			if (!BraroRaAllreadyCreated)
+			if (!BraroRaMutexCreatedNew)
 			{
 				// cannot create mutex as allready created by an other instance of BraroRa
 				Console.WriteLine(string.Format("Mutex allready created."));

@@ -376,7 +376,7 @@ namespace Brarora
 			if (frmMain.IsVistaOrMore && !frmMain.UserIsAdmin)
 			{
 				this.btnTrust.FlatStyle = FlatStyle.System;
-				frmMain.SendMessage(this.btnTrust.Handle, 5644u, 0u, uint.MaxValue);
+				frmMain.SendMessage(this.btnTrust.Handle, frmMain.BCM_SETSHIELD, 0u, uint.MaxValue);
 			}
 			// The ellipsis is appended for every non-admin user, whatever the OS version.
 			if (!frmMain.UserIsAdmin)
@@ -559,70 +559,70 @@ namespace Brarora
 					// Debug, 6 Timings, 7 Tcp. The order of the checks does not matter because
 					// the flags are ORed. The resource item order of clbLogLevel must keep this
 					// mapping.
-					if (this.clbLogLevel.GetItemChecked(0))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_ERR))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Error;
 					}
-					if (this.clbLogLevel.GetItemChecked(1))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_WARN))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Warning;
 					}
-					if (this.clbLogLevel.GetItemChecked(2))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_INFO))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Info;
 					}
-					if (this.clbLogLevel.GetItemChecked(3))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_CMD))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Cmd;
 					}
-					if (this.clbLogLevel.GetItemChecked(4))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_SQL))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.SQL;
 					}
-					if (this.clbLogLevel.GetItemChecked(6))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_TIME))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Timings;
 					}
-					if (this.clbLogLevel.GetItemChecked(7))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_TCP))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Tcp;
 					}
-					if (this.clbLogLevel.GetItemChecked(5))
+					if (this.clbLogLevel.GetItemChecked(frmMain.IDX_LL_DBG))
 					{
 						gTEnvConfig.LogLevel |= Soldebex.GT.Logs.LogLevel.Debug;
 					}
 					gTEnvConfig.EventLogLevel = Soldebex.GT.Logs.LogLevel.None;
 					// Same index to flag mapping as clbLogLevel, so clbEventLogLevel items must
 					// stay in the same order.
-					if (this.clbEventLogLevel.GetItemChecked(0))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_ERR))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Error;
 					}
-					if (this.clbEventLogLevel.GetItemChecked(1))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_WARN))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Warning;
 					}
-					if (this.clbEventLogLevel.GetItemChecked(2))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_INFO))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Info;
 					}
-					if (this.clbEventLogLevel.GetItemChecked(3))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_CMD))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Cmd;
 					}
-					if (this.clbEventLogLevel.GetItemChecked(4))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_SQL))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.SQL;
 					}
-					if (this.clbEventLogLevel.GetItemChecked(6))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_TIME))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Timings;
 					}
-					if (this.clbEventLogLevel.GetItemChecked(7))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_TCP))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Tcp;
 					}
-					if (this.clbEventLogLevel.GetItemChecked(5))
+					if (this.clbEventLogLevel.GetItemChecked(frmMain.IDX_LL_DBG))
 					{
 						gTEnvConfig.EventLogLevel |= Soldebex.GT.Logs.LogLevel.Debug;
 					}
@@ -883,9 +883,9 @@ namespace Brarora
 							// newer version, or an older one with no upgrade script to 31, can
 							// only be dropped and reinitialised. Otherwise the upgrade button is
 							// offered.
-							if (gTVersion != 31)
+							if (gTVersion != GTDBConsts.I_DB_VERSION)
 							{
-								if (gTVersion > 31 || dBServer.GetUpgradeGTBaseScript(null, gTVersion, 31) == "")
+								if (gTVersion > GTDBConsts.I_DB_VERSION || dBServer.GetUpgradeGTBaseScript(null, gTVersion, GTDBConsts.I_DB_VERSION) == "")
 								{
 									MessageBox.Show(string.Format(resourceManager.GetString("strCOkVerDelThenInit"), gTVersion), "Gathering Tools BraroRa", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 								}

@@ -43,7 +43,7 @@ namespace Brarora
 					{
 						// 31 is the repository version this console expects; any other version
 						// gets a warning.
-						if (symbolicdbversion == 31)
+						if (symbolicdbversion == GTDBConsts.I_DB_VERSION)
 						{
 							MessageBox.Show(string.Format(rs.GetString("strCOkVerIs"), symbolicdbversion), MsgBCap, MessageBoxButtons.OK, MessageBoxIcon.Information);
 						}
@@ -52,7 +52,7 @@ namespace Brarora
 							// A version above 31, or one with no upgrade script up to 31, can only
 							// be dropped and initialized again; otherwise the upgrade button is
 							// shown as well.
-							if (symbolicdbversion > 31 || dbs.GetUpgradeGTBaseScript(null, symbolicdbversion, 31) == "")
+							if (symbolicdbversion > GTDBConsts.I_DB_VERSION || dbs.GetUpgradeGTBaseScript(null, symbolicdbversion, GTDBConsts.I_DB_VERSION) == "")
 							{
 								MessageBox.Show(string.Format(rs.GetString("strCOkVerDelThenInit"), symbolicdbversion), MsgBCap,
 									MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -757,14 +757,14 @@ namespace Brarora
 						// Log levels 0, 1, 2, 5 and 6 and event log levels 0 and 1 start checked
 						// for a new instance; the indexes follow the item order of these checked
 						// lists.
-						frmWiz.clbLogLevel.SetItemChecked(0, true);
-						frmWiz.clbLogLevel.SetItemChecked(1, true);
-						frmWiz.clbLogLevel.SetItemChecked(2, true);
-						frmWiz.clbLogLevel.SetItemChecked(6, true);
-						frmWiz.clbLogLevel.SetItemChecked(5, true);
+						frmWiz.clbLogLevel.SetItemChecked(IDX_LL_ERR, true);
+						frmWiz.clbLogLevel.SetItemChecked(IDX_LL_WARN, true);
+						frmWiz.clbLogLevel.SetItemChecked(IDX_LL_INFO, true);
+						frmWiz.clbLogLevel.SetItemChecked(IDX_LL_TIME, true);
+						frmWiz.clbLogLevel.SetItemChecked(IDX_LL_DBG, true);
 
-						frmWiz.clbEventLogLevel.SetItemChecked(0, true);
-						frmWiz.clbEventLogLevel.SetItemChecked(1, true);
+						frmWiz.clbEventLogLevel.SetItemChecked(IDX_LL_ERR, true);
+						frmWiz.clbEventLogLevel.SetItemChecked(IDX_LL_WARN, true);
 
 						if (frmWiz.ShowDialog() == DialogResult.OK)
 						{

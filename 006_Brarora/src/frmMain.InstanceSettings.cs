@@ -151,23 +151,23 @@ namespace Brarora
                 // The checklist positions are fixed: 5 is Debug, 6 is Timings and 7 is Tcp.
                 // SaveInst reads the same positions, so reordering the list items means changing
                 // both methods.
-                clbLogLevel.SetItemChecked(0, ((cConfig.LogLevel & LogLevel.Error) == LogLevel.Error));
-                clbLogLevel.SetItemChecked(1, ((cConfig.LogLevel & LogLevel.Warning) == LogLevel.Warning));
-                clbLogLevel.SetItemChecked(2, ((cConfig.LogLevel & LogLevel.Info) == LogLevel.Info));
-                clbLogLevel.SetItemChecked(3, ((cConfig.LogLevel & LogLevel.Cmd) == LogLevel.Cmd));
-                clbLogLevel.SetItemChecked(4, ((cConfig.LogLevel & LogLevel.SQL) == LogLevel.SQL));
-                clbLogLevel.SetItemChecked(6, ((cConfig.LogLevel & LogLevel.Timings) == LogLevel.Timings));
-                clbLogLevel.SetItemChecked(7, ((cConfig.LogLevel & LogLevel.Tcp) == LogLevel.Tcp));
-                clbLogLevel.SetItemChecked(5, ((cConfig.LogLevel & LogLevel.Debug) == LogLevel.Debug));
+                clbLogLevel.SetItemChecked(IDX_LL_ERR, ((cConfig.LogLevel & LogLevel.Error) == LogLevel.Error));
+                clbLogLevel.SetItemChecked(IDX_LL_WARN, ((cConfig.LogLevel & LogLevel.Warning) == LogLevel.Warning));
+                clbLogLevel.SetItemChecked(IDX_LL_INFO, ((cConfig.LogLevel & LogLevel.Info) == LogLevel.Info));
+                clbLogLevel.SetItemChecked(IDX_LL_CMD, ((cConfig.LogLevel & LogLevel.Cmd) == LogLevel.Cmd));
+                clbLogLevel.SetItemChecked(IDX_LL_SQL, ((cConfig.LogLevel & LogLevel.SQL) == LogLevel.SQL));
+                clbLogLevel.SetItemChecked(IDX_LL_TIME, ((cConfig.LogLevel & LogLevel.Timings) == LogLevel.Timings));
+                clbLogLevel.SetItemChecked(IDX_LL_TCP, ((cConfig.LogLevel & LogLevel.Tcp) == LogLevel.Tcp));
+                clbLogLevel.SetItemChecked(IDX_LL_DBG, ((cConfig.LogLevel & LogLevel.Debug) == LogLevel.Debug));
 
-                clbEventLogLevel.SetItemChecked(0, ((cConfig.EventLogLevel & LogLevel.Error) == LogLevel.Error));
-                clbEventLogLevel.SetItemChecked(1, ((cConfig.EventLogLevel & LogLevel.Warning) == LogLevel.Warning));
-                clbEventLogLevel.SetItemChecked(2, ((cConfig.EventLogLevel & LogLevel.Info) == LogLevel.Info));
-                clbEventLogLevel.SetItemChecked(3, ((cConfig.EventLogLevel & LogLevel.Cmd) == LogLevel.Cmd));
-                clbEventLogLevel.SetItemChecked(4, ((cConfig.EventLogLevel & LogLevel.SQL) == LogLevel.SQL));
-                clbEventLogLevel.SetItemChecked(6, ((cConfig.EventLogLevel & LogLevel.Timings) == LogLevel.Timings));
-                clbEventLogLevel.SetItemChecked(7, ((cConfig.EventLogLevel & LogLevel.Tcp) == LogLevel.Tcp));
-                clbEventLogLevel.SetItemChecked(5, ((cConfig.EventLogLevel & LogLevel.Debug) == LogLevel.Debug));
+                clbEventLogLevel.SetItemChecked(IDX_LL_ERR, ((cConfig.EventLogLevel & LogLevel.Error) == LogLevel.Error));
+                clbEventLogLevel.SetItemChecked(IDX_LL_WARN, ((cConfig.EventLogLevel & LogLevel.Warning) == LogLevel.Warning));
+                clbEventLogLevel.SetItemChecked(IDX_LL_INFO, ((cConfig.EventLogLevel & LogLevel.Info) == LogLevel.Info));
+                clbEventLogLevel.SetItemChecked(IDX_LL_CMD, ((cConfig.EventLogLevel & LogLevel.Cmd) == LogLevel.Cmd));
+                clbEventLogLevel.SetItemChecked(IDX_LL_SQL, ((cConfig.EventLogLevel & LogLevel.SQL) == LogLevel.SQL));
+                clbEventLogLevel.SetItemChecked(IDX_LL_TIME, ((cConfig.EventLogLevel & LogLevel.Timings) == LogLevel.Timings));
+                clbEventLogLevel.SetItemChecked(IDX_LL_TCP, ((cConfig.EventLogLevel & LogLevel.Tcp) == LogLevel.Tcp));
+                clbEventLogLevel.SetItemChecked(IDX_LL_DBG, ((cConfig.EventLogLevel & LogLevel.Debug) == LogLevel.Debug));
 
                 // Assigning a NumericUpDown value outside Minimum..Maximum throws. Out-of-range
                 // stored values therefore fall back to 32 files and 1024 KB instead of aborting
@@ -500,69 +500,69 @@ namespace Brarora
                     // 1 - infos générales
                     // 1-1 - niveau de trace
                     cConfig.LogLevel = 0;
-                    if (clbLogLevel.GetItemChecked(0))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_ERR))
                     {
                         cConfig.LogLevel |= LogLevel.Error;
                     }
-                    if (clbLogLevel.GetItemChecked(1))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_WARN))
                     {
                         cConfig.LogLevel |= LogLevel.Warning;
                     }
-                    if (clbLogLevel.GetItemChecked(2))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_INFO))
                     {
                         cConfig.LogLevel |= LogLevel.Info;
                     }
-                    if (clbLogLevel.GetItemChecked(3))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_CMD))
                     {
                         cConfig.LogLevel |= LogLevel.Cmd;
                     }
-                    if (clbLogLevel.GetItemChecked(4))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_SQL))
                     {
                         cConfig.LogLevel |= LogLevel.SQL;
                     }
-                    if (clbLogLevel.GetItemChecked(6))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_TIME))
                     {
                         cConfig.LogLevel |= LogLevel.Timings;
                     }
-                    if (clbLogLevel.GetItemChecked(7))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_TCP))
                     {
                         cConfig.LogLevel |= LogLevel.Tcp;
                     }
-                    if (clbLogLevel.GetItemChecked(5))
+                    if (clbLogLevel.GetItemChecked(IDX_LL_DBG))
                     {
                         cConfig.LogLevel |= LogLevel.Debug;
                     }
 
                     cConfig.EventLogLevel = 0;
-                    if (clbEventLogLevel.GetItemChecked(0))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_ERR))
                     {
                         cConfig.EventLogLevel |= LogLevel.Error;
                     }
-                    if (clbEventLogLevel.GetItemChecked(1))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_WARN))
                     {
                         cConfig.EventLogLevel |= LogLevel.Warning;
                     }
-                    if (clbEventLogLevel.GetItemChecked(2))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_INFO))
                     {
                         cConfig.EventLogLevel |= LogLevel.Info;
                     }
-                    if (clbEventLogLevel.GetItemChecked(3))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_CMD))
                     {
                         cConfig.EventLogLevel |= LogLevel.Cmd;
                     }
-                    if (clbEventLogLevel.GetItemChecked(4))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_SQL))
                     {
                         cConfig.EventLogLevel |= LogLevel.SQL;
                     }
-                    if (clbEventLogLevel.GetItemChecked(6))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_TIME))
                     {
                         cConfig.EventLogLevel |= LogLevel.Timings;
                     }
-                    if (clbEventLogLevel.GetItemChecked(7))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_TCP))
                     {
                         cConfig.EventLogLevel |= LogLevel.Tcp;
                     }
-                    if (clbEventLogLevel.GetItemChecked(5))
+                    if (clbEventLogLevel.GetItemChecked(IDX_LL_DBG))
                     {
                         cConfig.EventLogLevel |= LogLevel.Debug;
                     }

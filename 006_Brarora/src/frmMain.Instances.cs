@@ -234,8 +234,7 @@ namespace Brarora
                 }
                 catch (Exception e)
                 {
-                    string resourceValue1 = string.Format("Cannot create mutex: {0}", e.Message);
-                    Debug.WriteLine(resourceValue1);
+                    Debug.WriteLine(string.Format("Cannot create mutex: {0}", e.Message));
                     if (createdNew)
                     {
                         mInstMutex.ReleaseMutex();
@@ -274,8 +273,7 @@ namespace Brarora
                 }
                 catch (Exception e)
                 {
-                    string resourceValue = string.Format("Cannot remove mutex: {0}", e.Message);
-                    Debug.WriteLine(resourceValue);
+                    Debug.WriteLine(string.Format("Cannot remove mutex: {0}", e.Message));
                     return false;
                 }
 

@@ -201,11 +201,11 @@ namespace Brarora
                     // The chosen language is saved under HKCU\SOFTWARE\Soldebex\BraroRa\Lang.
                     // CreateSubKey opens SOFTWARE\Soldebex for writing, creating it if it does not
                     // exist yet.
-                    Microsoft.Win32.RegistryKey keyHKLMSW = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Soldebex");
-                    Microsoft.Win32.RegistryKey keyCalApp = keyHKLMSW.CreateSubKey("BraroRa");
+                    Microsoft.Win32.RegistryKey keyHKCUSoldebex = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Soldebex");
+                    Microsoft.Win32.RegistryKey keyCalApp = keyHKCUSoldebex.CreateSubKey("BraroRa");
                     keyCalApp.SetValue("Lang", Lang);
                     keyCalApp.Close();
-                    keyHKLMSW.Close();
+                    keyHKCUSoldebex.Close();
 
                     // LangSwitching stays true while lists are cleared and refilled, so
                     // selection-change handlers can tell a relabelling apart from a user edit.

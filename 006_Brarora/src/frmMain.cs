@@ -397,10 +397,10 @@ namespace Brarora
                 // is set first.
                 SendMessage(this.btnTrust.Handle, BCM_SETSHIELD, 0, 0xFFFFFFFF);
                 Icon vshield = Icon.FromHandle(LoadIcon(IntPtr.Zero, (IntPtr)32518));
-                tsmiServiceInstall.Image = (Image)vshield.ToBitmap();
-                tsmiServiceRemove.Image = (Image)vshield.ToBitmap();
-                tsmiServiceStart.Image = (Image)vshield.ToBitmap();
-                tsmiServiceStop.Image = (Image)vshield.ToBitmap();
+                tsmiServiceInstall.Image = vshield.ToBitmap();
+                tsmiServiceRemove.Image = vshield.ToBitmap();
+                tsmiServiceStart.Image = vshield.ToBitmap();
+                tsmiServiceStop.Image = vshield.ToBitmap();
 
                 tsmiServiceInstall.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.ImageAndText;
                 tsmiServiceRemove.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.ImageAndText;

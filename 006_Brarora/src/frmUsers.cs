@@ -120,19 +120,19 @@ namespace Brarora
             string strRes = ex.Message;
             switch (ex.ErrCode())
             {
-                case 3031: // password syntax
+                case GtErrors.ERR_CALDATA_INVALIDPASSWORD_SYNTAX: // password syntax
                     strRes = LocRM.GetString("strGtErrPwdSyntax");
                     break;
-                case 3034: // password in dictionary
+                case GtErrors.ERR_CALDATA_INVALIDPASSWORD_DICTIONARY: // password in dictionary
                     strRes = LocRM.GetString("strGtErrPwdDictionary");
                     break;
-                case 3032: // password recently used
+                case GtErrors.ERR_CALDATA_INVALIDPASSWORD_PREVIOUS: // password recently used
                     strRes = LocRM.GetString("strGtErrPwdPrevious");
                     break;
-                case 3033: // password minimum lifetime
+                case GtErrors.ERR_CALDATA_INVALIDPASSWORD_MINLIFETIME: // password minimum lifetime
                     strRes = LocRM.GetString("strGtErrPwdMinLifetime");
                     break;
-                case 3035: // password contains login
+                case GtErrors.ERR_CALDATA_INVALIDPASSWORD_LOGIN: // password contains login
                     strRes = LocRM.GetString("strGtErrPwdLogin");
                     break;
                 default:

@@ -536,20 +536,6 @@ namespace Soldebex.GT.Actions
                                 noticationIds.Add(noti.InsertDB(dbCal));
                             }
                         }
-
-                        // The second pass repeats the first over the To addresses; the ids it would
-                        // add are already in alreadyNotifyIds.
-                        foreach (string to in tos)
-                        {
-                            var to1 = User.GetUserIdFromEmail(dbCal, to);
-                            if ((to1 != 0) && (to1 != senderId) && !alreadyNotifyIds.Contains(to1))
-                            {
-                                alreadyNotifyIds.Add(to1);
-                                Notification noti = new Notification(NotificationType.FOLLOW_UP,
-                                    to1, senderId, datas.CSntId, datas.QId);
-                                noticationIds.Add(noti.InsertDB(dbCal));
-                            }
-                        }
                     }
 
                     sender.Items.AddRange(its);

@@ -1407,6 +1407,15 @@ namespace Soldebex.GT
     }
 
     /// <summary>
+    /// True when AEMail is one of the addresses of a recipient list separated by ',' or ';'
+    /// (each trimmed, case ignored); a list merely containing it, as a LIKE finds, is not enough.
+    /// </summary>
+    internal static bool IsInAddressList(string AAddressList, string AEMail)
+    {
+      return Array.Exists(AAddressList.Split(new char[] { ',', ';' }), part => string.Equals(part.Trim(), AEMail, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
     /// Adds repliers to the matching model
     /// </summary>
     /// <param name="ADB"></param>
@@ -1428,13 +1437,7 @@ namespace Soldebex.GT
         {
           while (Reader.Read())
           {
-            bool exactMatch = false;
-            foreach (string part in Convert.ToString(Reader.GetValue(1)).Split(new char[] { ',', ';' }))
-            {
-              if (string.Equals(part.Trim(), this.m_EMail, StringComparison.OrdinalIgnoreCase))
-                exactMatch = true;
-            }
-            if (!exactMatch)
+            if (!IsInAddressList(Convert.ToString(Reader.GetValue(1)), this.m_EMail))
               continue;
             long modelId = Convert.ToInt64(Reader.GetValue(0));
             if (!ModelIds.Contains(modelId))

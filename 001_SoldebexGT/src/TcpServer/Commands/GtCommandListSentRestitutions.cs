@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Linq;
 using System.Xml;
 
 using Soldebex.GT.Database;
@@ -118,7 +117,7 @@ namespace Soldebex.GT.TcpServer.Commands
             if (bytes != null && !Convert.IsDBNull(bytes)) rest.UserFromPhoto = (byte[])bytes;
             if (Session.User.Privilege >= UserPrivilege.ADMIN ||
                 (!string.IsNullOrEmpty(Session.User.EMail) &&
-                 rest.Email.Split(new char[] { ';', ',' }).Any(e => string.Equals(e.Trim(), Session.User.EMail.Trim(), StringComparison.OrdinalIgnoreCase))))
+                 User.IsInAddressList(rest.Email, Session.User.EMail.Trim())))
             {
               result.Add(rest);
             }

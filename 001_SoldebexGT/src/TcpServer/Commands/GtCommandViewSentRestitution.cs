@@ -61,7 +61,7 @@ namespace Soldebex.GT.TcpServer.Commands {
 
             string userEmail = Session.User.EMail;
             bool sentToUser = !string.IsNullOrEmpty(userEmail)
-                && email.Split(new char[] { ';', ',' }).Any(e => string.Equals(e.Trim(), userEmail.Trim(), StringComparison.OrdinalIgnoreCase));
+                && User.IsInAddressList(email, userEmail.Trim());
             if (Session.User.Privilege < UserPrivilege.ADMIN && !sentToUser) {
                 ItemFilter filtre = Session.User.GetFilterForModelAndBit(ACalDB, mdlId, GetCommandBit());
                 if (filtre != null) {

@@ -72,6 +72,16 @@ namespace GT.Tests
 
             Assert.Equal("OK", m_Server.Send($"1038\t{s}\t{copy[1]}"));
             Assert.Equal(0L, m_Server.Sql($"SELECT COUNT(*) FROM T_ACTION_ACT WHERE ACT_ID = {copy[1]}"));
+            // A delete reads each combined action's sequence, and keeps no connection for it.
+            m_Server.Row(GTDBConsts.GTTable.Action, GTDBConsts.GTSequence.Action, "ACT_ID", ("ACT_NAME", name + " comb"), ("MDL_ID", mdl),
+                ("ACT_TYPE", GTAction.ACT_COMBINED), ("ACT_CONFIG", System.Text.Encoding.UTF8.GetBytes("<Action><List/></Action>")), ("ACT_NONEXEC", 0), ("ACT_VISIBLE", 1));
+            long connections = 0;
+            for (int i = 0; i < 6; i++)
+            {
+                Assert.Equal("OK", m_Server.Send($"1038\t{s}\t{m_Server.Send($"1089\t{s}\t{id}").Split('\t')[1]}"));
+                if (i == 0) connections = m_Server.Connections();
+            }
+            Assert.Equal(connections, m_Server.Connections());
             Assert.Equal(1L, m_Server.Sql($"SELECT COUNT(*) FROM T_ACTION_ACT WHERE ACT_ID = {c.ActionId}"));
 
             Assert.StartsWith(Licence, m_Server.Send($"1024\t{s}\t0\t0"));

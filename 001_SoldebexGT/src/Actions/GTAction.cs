@@ -538,14 +538,16 @@ namespace Soldebex.GT.Actions
                             object oConfig = readerAction.GetValue(1);
                             if (oConfig != null)
                             {
-                                GTActionCombined combined = new GTActionCombined(ADB.Params, cliDB.Params, actId);
-                                combined.LoadConfig(actId, (byte[])oConfig);
-                                foreach (SequenceEntry sq in combined.SequenceEntries)
+                                using (GTActionCombined combined = new GTActionCombined(ADB.Params, cliDB.Params, actId))
                                 {
-                                    // Only entries of type Action are compared with AId here.
-                                    if (sq.Entry.Type == EntryType.Action && sq.Entry.ActionId == AId)
+                                    combined.LoadConfig(actId, (byte[])oConfig);
+                                    foreach (SequenceEntry sq in combined.SequenceEntries)
                                     {
-                                        throw new EGtCalData("Cannot delete action: used in combined action \"{0}\"", readerAction.GetString(2));
+                                        // Only entries of type Action are compared with AId here.
+                                        if (sq.Entry.Type == EntryType.Action && sq.Entry.ActionId == AId)
+                                        {
+                                            throw new EGtCalData("Cannot delete action: used in combined action \"{0}\"", readerAction.GetString(2));
+                                        }
                                     }
                                 }
                             }

@@ -159,6 +159,11 @@ namespace GT.Tests
                 Assert.Equal(p[1], row.GetCell(header.IndexOf(Models.Entity)).StringCellValue);
                 Assert.Equal(p[1] == "North" ? 5m : 9m, decimal.Parse(row.GetCell(header.IndexOf("amount")).StringCellValue, System.Globalization.CultureInfo.InvariantCulture));
             }
+
+            // With mails off, a line without an address is produced too.
+            m_Server.Sql($"INSERT INTO {table}_rcp VALUES ('', 'West', 'Nobody')");
+            long quiet = Campaigns.InsertAction(m_Server, admin, 6, "Restitute quietly " + tag, model, config.Replace("<DoSendMails>1", "<DoSendMails>0"));
+            Assert.Equal("4", Campaigns.Run(m_Server, admin, quiet, $"<Root><DateArrete>2026-07-31</DateArrete><Preview>1</Preview>{message}</Root>")[1]);
         }
     }
 }

@@ -286,8 +286,9 @@ namespace Soldebex.GT.Actions
 
             var systemVars = new List<SysVar>(ASysVars);
             // The privilege is looked up for the first address only, since the recipient field may
-            // hold several addresses split by ',' or ';'.
-            var mailUserPrivilege = User.GetUserPrivilegeFromEmail(this.dbCal, redir.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).First(), Model.Id);
+            // hold several addresses split by ',' or ';'. A line without an address (mails off)
+            // looks up an empty one, which gives REPLIER.
+            var mailUserPrivilege = User.GetUserPrivilegeFromEmail(this.dbCal, (redir ?? "").Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "", Model.Id);
             systemVars.Add(new SysVarUserPrivilegeFr(mailUserPrivilege));
             systemVars.Add(new SysVarUserPrivilegeEn(mailUserPrivilege));
 

@@ -231,13 +231,13 @@ namespace Soldebex.GT
 
         public static void LoadFromFile(string AFileName)
         {
-            // Reloading replaces the previous lists. If the file cannot be opened after this, the
-            // lists stay empty and everything is allowed.
-            m_Allow.Clear();
-            m_Deny.Clear();
-
+            // Reloading replaces the previous lists once the file is open. If it cannot be opened,
+            // the previous lists stay in force.
             using (TextReader lTReader = new StreamReader(AFileName, Encoding.Default, true))
             {
+                m_Allow.Clear();
+                m_Deny.Clear();
+
                 string lLine = null;
                 int lLineNumber = 1;
                 while((lLine = lTReader.ReadLine()) != null)

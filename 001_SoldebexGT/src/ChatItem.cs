@@ -286,7 +286,7 @@ namespace Soldebex.GT
 				c.m_HasAViewRight = answerViewRight;
 				c.m_HasAViewForModifRight = answerViewRightForModif;
 
-				FilteredAnswers.FilterHashDic fhd = new FilteredAnswers.FilterHashDic();
+				FilteredAnswers.FilterHashDic fhd = f.HashDic;
 				fhd.InitFilterAxePos(c.m_KVValues);
 				FilteredAnswers.FilterHash fh;
 

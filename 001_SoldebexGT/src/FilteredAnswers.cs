@@ -35,6 +35,7 @@ namespace Soldebex.GT
 
         private readonly FilterHashDic m_HashDic = new FilterHashDic();
         public bool NoValueExcluded { get { return m_NoValueExcluded; } }
+        public FilterHashDic HashDic { get { return m_HashDic; } }
 
 
         /// <summary>

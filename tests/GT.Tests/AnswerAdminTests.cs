@@ -29,7 +29,8 @@ namespace GT.Tests
         /// Ann (North) answers; Eve's questionnaire (South) is closed by 1082 before she answers, so hers is
         /// refused. 1039 counts the campaign's entities sent, answered, answers and refused; 1040 lists its
         /// questionnaires and answers; the answer and the sent questionnaire are viewed as stored (1102,
-        /// 1103) or marked for preview (1027, 1044); 1043 gives the answer's status.
+        /// 1103) or marked for preview (1027, 1044); 1043 gives the answer's status. A filtered viewer's 1040 narrows
+        /// the messages' rights.
         /// </summary>
         [Fact]
         public void CampaignCountsAndAnswersAsTheAdministratorSeesThem()
@@ -69,6 +70,29 @@ namespace GT.Tests
             Package(m_Server.Send($"1044\t{session}\t{q}"), out preview);
             Assert.True(preview);
             Assert.StartsWith("ERR\t3001\t", m_Server.Send($"1044\t{session}\t987654321"));
+
+            // A viewer (group 4) whose other group on the model may view sent questionnaires only for the entities
+            // that its filter table gives its identifier: in 1040's messages, only North's keep that right.
+            long viewer = m_Server.NewUser("v" + name, Soldebex.GT.UserPrivilege.VALIDATOR);
+            var rights = new Soldebex.GT.Rights();
+            rights[Soldebex.GT.GtCommandConsts.BIT_VIEW_QSTENVOYE] = true;
+            m_Server.WithDB(db => { Soldebex.GT.Group.InsertDeleteUpdateGroups(db, new List<Soldebex.GT.Group>(),
+                new List<Soldebex.GT.Group> { new Soldebex.GT.Group(0, "f" + name, rights.ToString(), Soldebex.GT.UserPrivilege.VALIDATOR) }); return 0; });
+            long group = Convert.ToInt64(m_Server.Sql($"SELECT grp_id FROM t_group_grp WHERE grp_name = 'f{name}'"));
+            m_Server.Sql($"UPDATE t_user_usr SET usr_identifier = 'v{name}' WHERE usr_id = {viewer}");
+            m_Server.Sql($"INSERT INTO t_l_mgu (usr_id, mdl_id, grp_id) VALUES ({viewer}, {camp.ModelId}, 4), ({viewer}, {camp.ModelId}, {group})");
+            m_Server.Sql($"CREATE TABLE f{name} (who VARCHAR(50), {Models.Entity} VARCHAR(50))");
+            m_Server.Sql($"INSERT INTO f{name} VALUES ('v{name}', 'North')");
+            m_Server.Sql($"INSERT INTO t_l_gmf (mdl_id, grp_id, gmf_tablefilter, gmf_axefilteridentifiant, gmf_axesfiltrants) VALUES ({camp.ModelId}, {group}, 'f{name}', 'who', '{Models.Entity}')");
+            string viewerSession = m_Server.Logon(100, "v" + name, ServerFixture.Password).Split('\t')[1];
+            var entities = XElement.Parse(m_Server.Send($"1040\t{viewerSession}\t{camp.ModelId}\t{camp.Date}\t0\t0").Split('\t')[3]).Element("Entities").Elements("Entity").ToList();
+            Assert.Equal(new[] { "North", "South" }, entities.Select(e => e.Element("Axes").Element("Value").Value).OrderBy(v => v));
+            foreach (XElement entity in entities)
+            {
+                var items = entity.Element("Emails").Elements("Item").ToList();
+                Assert.NotEmpty(items);
+                Assert.All(items, i => Assert.Equal(entity.Element("Axes").Element("Value").Value == "North" ? "1" : "0", (string)i.Element("HasQViewRight")));
+            }
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Ionic.Zip;
+using Soldebex.GT;
 using Xunit;
 
 namespace GT.Tests
@@ -73,11 +74,11 @@ namespace GT.Tests
 
             // A viewer (group 4) whose other group on the model may view sent questionnaires only for the entities
             // that its filter table gives its identifier: in 1040's messages, only North's keep that right.
-            long viewer = m_Server.NewUser("v" + name, Soldebex.GT.UserPrivilege.VALIDATOR);
-            var rights = new Soldebex.GT.Rights();
-            rights[Soldebex.GT.GtCommandConsts.BIT_VIEW_QSTENVOYE] = true;
-            m_Server.WithDB(db => { Soldebex.GT.Group.InsertDeleteUpdateGroups(db, new List<Soldebex.GT.Group>(),
-                new List<Soldebex.GT.Group> { new Soldebex.GT.Group(0, "f" + name, rights.ToString(), Soldebex.GT.UserPrivilege.VALIDATOR) }); return 0; });
+            long viewer = m_Server.NewUser("v" + name, UserPrivilege.VALIDATOR);
+            var rights = new Rights();
+            rights[GtCommandConsts.BIT_VIEW_QSTENVOYE] = true;
+            m_Server.WithDB(db => { Group.InsertDeleteUpdateGroups(db, new List<Group>(),
+                new List<Group> { new Group(0, "f" + name, rights.ToString(), UserPrivilege.VALIDATOR) }); return 0; });
             long group = Convert.ToInt64(m_Server.Sql($"SELECT grp_id FROM t_group_grp WHERE grp_name = 'f{name}'"));
             m_Server.Sql($"UPDATE t_user_usr SET usr_identifier = 'v{name}' WHERE usr_id = {viewer}");
             m_Server.Sql($"INSERT INTO t_l_mgu (usr_id, mdl_id, grp_id) VALUES ({viewer}, {camp.ModelId}, 4), ({viewer}, {camp.ModelId}, {group})");

@@ -288,7 +288,7 @@ namespace Soldebex.GT.Actions
             // The privilege is looked up for the first address only, since the recipient field may
             // hold several addresses split by ',' or ';'. A line without an address (mails off)
             // looks up an empty one, which gives REPLIER.
-            var mailUserPrivilege = User.GetUserPrivilegeFromEmail(this.dbCal, (redir ?? "").Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "", Model.Id);
+            var mailUserPrivilege = User.GetUserPrivilegeFromEmail(this.dbCal, redir?.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "", Model.Id);
             systemVars.Add(new SysVarUserPrivilegeFr(mailUserPrivilege));
             systemVars.Add(new SysVarUserPrivilegeEn(mailUserPrivilege));
 
